@@ -1,0 +1,469 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using System.Windows;
+using System.Windows.Interop;
+using System.Windows.Media.Animation;
+using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
+using BentleyApplication = Bentley.MicroStation;
+using Bentley.DgnPlatformNET;
+using Bentley.DgnPlatformNET.Elements;
+using Bentley.GeometryNET;
+using Common;
+using Bentley.MstnPlatformNET;
+
+namespace BraviLia
+{
+    /// <summary>
+    /// Finds duplicate or orphaned sign data in the active model and focuses or removes it by
+    /// ElementId. Each method logs any exception and returns an empty list or does nothing.
+    /// </summary>
+    class CleanUp
+    {
+        internal CleanUp() { }
+
+        //loop through sign models to detect duplications of sign assemblies
+        internal List<ElementId> GetDuplicateAssemblies()
+        {
+            try
+            {
+                List<string> assemblyNames = new List<string>();
+                List<ElementId> duplicateIds = new List<ElementId>();
+
+                // The element collection is iterated twice. The first pass collects names and the
+                // second pass matches elements against the repeated ones.
+                ModelElementsCollection models = SignsApp.GetActiveDgnModel().GetGraphicElements();
+                foreach (Element element in models)
+                {
+                    AssemblyItemType item = new AssemblyItemType(element);
+                    if (item.IsValid)
+                    {
+                        string assemblyName = item.Name;
+                        if (assemblyName.Trim().Length > 0)
+                        {
+                            assemblyNames.Add(assemblyName);
+                        }
+                    }
+                }
+
+                // Keeps only the names that occur more than once. For example, A, B, A becomes A.
+                assemblyNames = assemblyNames.GroupBy(x => x).Where(group => group.Count() > 1).Select(group => group.Key).ToList();
+
+                foreach (Element element in models)
+                {
+                    AssemblyItemType item = new AssemblyItemType(element);
+                    if (item.IsValid)
+                    {
+                        string assemblyName = item.Name;
+                        if (assemblyName.Trim().Length > 0)
+                        {
+                            foreach (string aName in assemblyNames)
+                            {
+                                // Matching is by substring, not equality. A trimmed name that
+                                // contains a repeated name is flagged too, so if "A1" is repeated,
+                                // "A10" is also reported.
+                                if (assemblyName.Trim().Contains(aName))
+                                {
+                                    duplicateIds.Add(element.ElementId);
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                }
+
+                return duplicateIds;
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogError("CleanUp - GetDuplicateAssemblies: " + ex.Message);
+            }
+            return new List<ElementId>();
+        }
+
+        //loop through sign models to detect duplications of sign posts
+        internal List<ElementId> GetDuplicatePosts()
+        {
+            try
+            {
+                List<string> postNames = new List<string>();
+                List<ElementId> duplicateIds = new List<ElementId>();
+                ModelElementsCollection models = SignsApp.GetActiveDgnModel().GetGraphicElements();
+                foreach (Element element in models)
+                {
+                    PostItemType item = new PostItemType(element);
+                    if (item.IsValid)
+                    {
+                        // Posts are grouped by the assembly name they store, not by a name of
+                        // their own.
+                        string postName = item.AssemblyName;
+                        if (postName.Trim().Length > 0)
+                        {
+                            postNames.Add(postName);
+                        }
+                    }
+                }
+
+                postNames = postNames.GroupBy(x => x).Where(group => group.Count() > 1).Select(group => group.Key).ToList();
+
+                foreach (Element element in models)
+                {
+                    PostItemType item = new PostItemType(element);
+                    if (item.IsValid)
+                    {
+                        string postName = item.AssemblyName;
+                        if (postName.Trim().Length > 0)
+                        {
+                            foreach (string pName in postNames)
+                            {
+                                if (postName.Trim().Contains(pName))
+                                {
+                                    duplicateIds.Add(element.ElementId);
+                                    break;
+                                }
+                            }
+                        }
+                    }
+                }
+                return duplicateIds;
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogError("CleanUp - GetDuplicatePosts: " + ex.Message);
+            }
+
+            return new List<ElementId>();
+        }
+
+        //loop through sign labels to detect duplications
+        internal List<ElementId> GetSameSignLabels()
+        {
+            try
+            {
+                List<ElementId> signIds = new List<ElementId>();
+                List<ElementId> duplicateIds = new List<ElementId>();
+
+                ModelElementsCollection models = SignsApp.GetActiveDgnModel().GetGraphicElements();
+                foreach (Element element in models)
+                {
+                    LabelItemType labelItem = new LabelItemType(element);
+                    if (labelItem.IsValid)
+                    {
+                        // Convert.ToInt64 throws for an empty or non-numeric Id. Any such label
+                        // aborts the whole scan, and the method returns an empty list.
+                        long eId = Convert.ToInt64(labelItem.Id);
+                        ElementId id = new ElementId(ref eId);
+                        signIds.Add(id);
+                    }
+                }
+
+                signIds = signIds.GroupBy(x => x).Where(group => group.Count() > 1).Select(group => group.Key).ToList();
+
+                foreach (Element element in models)
+                {
+                    LabelItemType labelItem = new LabelItemType(element);
+                    if (labelItem.IsValid)
+                    {
+                        string eId = labelItem.Id;
+                        if (eId.Trim().Length > 0)
+                        {
+                            foreach (ElementId signId in signIds)
+                            {
+                                // Substring match on the id text. Id 12 also matches label ids
+                                // such as "123". There is no break here, so a label can be added
+                                // once for each matching id.
+                                if (eId.Trim().Contains(signId.ToString()))
+                                {
+                                    duplicateIds.Add(element.ElementId);
+                                }
+                            }
+                        }
+                    }
+                }
+
+                return duplicateIds;
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogError("CleanUp - GetSameSignLabels: " + ex.Message);
+            }
+            return new List<ElementId>();
+        }
+
+        //Removes a sign label by ElementId
+        internal void RemoveSignLabels(ElementId signId)
+        {
+            try
+            {
+                // Looks the element up by a linear scan of all graphic elements. Nothing is
+                // deleted if the id is not found.
+                Element pickedElement = SignsApp.GetActiveDgnModel().GetGraphicElements().FirstOrDefault(x => x.ElementId == signId);
+                if (pickedElement != null)
+                {
+                    pickedElement.DeleteFromModel();
+                }
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogError("CleanUp - RemoveSignLabels: " + ex.Message);
+            }
+        }
+
+
+        //loop through label elements and check if the id exists in any sign and return missing parents ElementIds
+        internal List<ElementId> GetOrphanedLabels()
+        {
+            try
+            {
+                List<ElementId> orphanedLabels = new List<ElementId>();
+                ModelElementsCollection models = SignsApp.GetActiveDgnModel().GetGraphicElements();
+
+                // Ids are compared as strings, so labelItem.Id must be formatted the same way as
+                // ElementId.ToString().
+                List<string> includedIds = new List<string>();
+                foreach (Element element in models)
+                {
+                    if (element.ElementType == Bentley.DgnPlatformNET.MSElementType.CellHeader)
+                    { 
+                        includedIds.Add(element.ElementId.ToString());
+
+                        // The sub-cells of each cell header are read through the interop model
+                        // reference. That makes nested cells count as valid label parents as well
+                        // as top-level ones.
+                        var modelReference = SignsApp.microstation.ActiveModelReference;
+                        long elementId = (long)element.ElementId;
+                        var element2 = modelReference.GetElementByID(ref elementId);
+                        var cell = element2.AsCellElement();
+                        var subElements = cell.GetSubElements();
+
+                        subElements.Reset();
+                        while (subElements.MoveNext())
+                        {
+                            if (subElements.Current.IsCellElement())
+                            {
+                                includedIds.Add(subElements.Current.ID64.ToString());
+                            }
+                        }
+                    }        
+                }
+               
+
+                foreach (Element element in models)
+                {
+                    LabelItemType labelItem = new LabelItemType(element);
+                    if (labelItem.IsValid)
+                    {
+                        // A label with no parent id is always counted as orphaned.
+                        if (string.IsNullOrEmpty(labelItem.Id))
+                        {
+                            orphanedLabels.Add(element.ElementId);
+                        }
+                        else
+                        {
+                            if (!includedIds.Contains(labelItem.Id))
+                            {
+                                orphanedLabels.Add(element.ElementId);
+                            }
+                        }
+                    }
+                }
+                return orphanedLabels;
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogError("CleanUp - GetOrphanedLabels: " + ex.Message);
+            }
+            return new List<ElementId>();
+        }
+
+        //Removes a sign label by ElementId
+        internal void RemoveLabel(ElementId labelId)
+        {
+            try
+            {
+                Element pickedElement = SignsApp.GetActiveDgnModel().GetGraphicElements().FirstOrDefault(x => x.ElementId == labelId);
+                if (pickedElement != null)
+                {
+                    pickedElement.DeleteFromModel();
+                }
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogError("CleanUp - RemoveLabel: " + ex.Message);
+            }
+        }
+
+        //Removes a sign by ElementId
+        internal void RemoveElementId(ElementId eId)
+        {
+            try
+            {
+                Element pickedElement = SignsApp.GetActiveDgnModel().GetGraphicElements().FirstOrDefault(x => x.ElementId == eId);
+                if (pickedElement != null)
+                {
+                    pickedElement.DeleteFromModel();
+                }
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogError("CleanUp - RemoveAssembly: " + ex.Message);
+            }
+        }
+
+
+        //loop through Assemblies and check if the Alignment still exists
+        internal List<ElementId> GetAssembliesWithMissingAlignment()
+        {
+            try
+            {
+                List<ElementId> orphanedAssemblies = new List<ElementId>();
+                ModelElementsCollection models = SignsApp.GetActiveDgnModel().GetGraphicElements();
+
+                foreach (Element element in models)
+                {
+                    AssemblyItemType assemblyItem = new AssemblyItemType(element);
+                    if (assemblyItem.IsValid)
+                    {
+                        if (!AlignmentUtility.AlignmentExists(assemblyItem.Alignment))
+                        {
+                            orphanedAssemblies.Add(element.ElementId);
+                        }
+                    }
+                }
+
+                // Posts whose alignment is missing go into the same list as assemblies. The result
+                // therefore mixes both kinds.
+                foreach (Element element in models)
+                {
+                    PostItemType labelItem = new PostItemType(element);
+                    if (labelItem.IsValid)
+                    {
+                        if (!AlignmentUtility.AlignmentExists(labelItem.Alignment))
+                        {
+                            orphanedAssemblies.Add(element.ElementId);
+                        }
+                    }
+                }
+  
+                return orphanedAssemblies;
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogError("CleanUp - GetAssembliesWithMissingAlignment: " + ex.Message);
+            }
+            return new List<ElementId>();
+        }
+
+        //Zoom and snap label line to center of active view
+        private void ZoomLabelElement(Element e)
+        {
+            // Zoom view index from user settings, defaulting to 4. Values outside the range 1 to 8
+            // fall back to 4. A setting that is not numeric makes Convert throw, and the calling
+            // Focus method logs the error.
+            int referenceLogicalGridZoom = 4;
+            if (BraviLia.Properties.Settings.Default.userZoomView.Trim().Length > 0)
+            {
+                referenceLogicalGridZoom = Convert.ToInt32(BraviLia.Properties.Settings.Default.userZoomView);
+                if (referenceLogicalGridZoom < 1 || referenceLogicalGridZoom > 8) referenceLogicalGridZoom = 4;
+            }
+
+            DPoint3d eCenter = new DPoint3d(0.0, 0.0, 0.0);
+            DPoint3d zoomTo = new DPoint3d(0.0, 0.0, 0.0);
+
+            ((DisplayableElement)TextQuery.GetAsTextQuery(e)).GetSnapOrigin(out eCenter);
+
+            // The second point is the snap origin doubled, for example (10,5,0) becomes (20,10,0).
+            // The two points are converted to units of resolution and passed to SetGeometry.
+            zoomTo.X = 2.0 * eCenter.X;
+            zoomTo.Y = 2.0 * eCenter.Y;
+            zoomTo.Z = 2.0 * eCenter.Z;
+
+            ViewGroupCollection viewGroups = SignsApp.GetActiveDgnFile().GetViewGroups();
+
+            ViewGroup vGroup = viewGroups.GetActive();
+            ViewInformation vi = viewGroups.GetActiveViewInformation(referenceLogicalGridZoom);
+            vi.SetGeometry(PlacementGuide.ToUor(eCenter), PlacementGuide.ToUor(zoomTo), vi.Rotation);
+            vGroup.SetViewInformation(vi, referenceLogicalGridZoom);
+            vGroup.SaveChanges();
+        }
+
+        //Zoom and snap sign line to center of active view
+        internal void FocusSignLabels(ElementId signId)
+        {
+            try
+            {
+                // Clears earlier highlights so that only the focused element stays highlighted. If
+                // the id is not found, pickElement is null and the exception from the zoom is
+                // logged.
+                TalsaNex.RemoveAllHighlightsFromDrawing();
+                Element pickElement = SignsApp.GetActiveDgnModel().GetGraphicElements().FirstOrDefault(x => x.ElementId == signId);
+
+                TalsaNex.HighlightElement(pickElement);
+
+                ZoomLabelElement(pickElement);
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogError("CleanUp - FocusSignLabels: " + ex.Message);
+            }
+        }
+
+        //Zoom and snap label line to center of active view
+        internal void FocusLabel(ElementId labelId)
+        {
+            try
+            {
+                TalsaNex.RemoveAllHighlightsFromDrawing();
+                Element pickElement = SignsApp.GetActiveDgnModel().GetGraphicElements().FirstOrDefault(x => x.ElementId == labelId);
+
+                TalsaNex.HighlightElement(pickElement);
+
+                ZoomLabelElement(pickElement);
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogError("CleanUp - FocusLabel: " + ex.Message);
+            }
+        }
+
+        //Zoom and snap Element to center of active view
+        internal void FocusElement(ElementId eId)
+        {
+            try
+            {
+                TalsaNex.RemoveAllHighlightsFromDrawing();
+                Element pickElement = SignsApp.GetActiveDgnModel().GetGraphicElements().FirstOrDefault(x => x.ElementId == eId);
+
+                TalsaNex.HighlightElement(pickElement);
+
+                ZoomLabelElement(pickElement);
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogError("CleanUp - FocusAssembly: " + ex.Message);
+            }
+        }
+
+        //Change to View mode when an Assembly with the name exists
+        internal void ViewAssembly(string assemblyName)
+        {
+            try
+            {
+                // Switches to View mode only if a loaded assembly has exactly this name. Otherwise
+                // the mode is left unchanged.
+                if (!TalsaNex.Assemblies.Any(a => a.Name == assemblyName))
+                {
+                    return;
+                }
+
+                TalsaNex.Mode = "View";         
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogError("CleanUp - ViewAssembly: " + ex.Message);
+            }
+        }
+    }
+}

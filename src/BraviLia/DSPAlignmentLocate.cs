@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Bentley.Interop.MicroStationDGN;
+using SignsApp = BraviLia.CM.Application;
+using Bentley.CifNET.SDK.Edit;
+
+namespace BraviLia
+{
+    /// <summary>
+    /// Locate command that takes the picked alignment and starts placing sign panels along it.
+    /// </summary>
+    public class DSPAlignmentLocate : ILocateCommandEvents
+    {
+        public DSPAlignmentLocate()
+        {
+        }
+
+        public void Accept(Element e, ref Point3d Point, View View)
+        {
+        }
+
+        public void LocateFailed()
+        {
+        }
+
+        public void LocateFilter(Element Element, ref Point3d Point, ref bool Accepted)
+        {
+            if (Element.Class == MsdElementClass.Construction)
+                Accepted = false;
+            else
+                GetElementsStartDSPPrimitive(Element, ref Point);
+            // Every element is accepted in the end, so the filter only starts the panel command
+            // and does not limit what can be picked.
+            Accepted = true;
+        }
+
+        public void LocateReset()
+        {
+        }
+        public void Cleanup() { }
+        public void Start()
+        {
+            // Default criteria from CreateLocateCriteria(false), set again whenever this command
+            // starts.
+            LocateCriteria criteria = SignsApp.microstation.CommandState.CreateLocateCriteria(false);
+            SignsApp.microstation.CommandState.SetLocateCriteria(criteria);
+            SignsApp.microstation.ShowCommand("Place Assembly");
+            SignsApp.microstation.ShowPrompt("Select Alignment");
+        }
+
+        public void Dynamics(ref Point3d Point, View View, MsdDrawingMode DrawMode)
+        {
+        }
+
+        /// <summary>
+        /// Finds the picked element in the active model, then in each loaded reference attachment,
+        /// since an alignment can live in a reference file. The first match wins.
+        /// </summary>
+        void GetElementsStartDSPPrimitive(Element e, ref Point3d Point)
+        {
+            try
+            {
+                long element_id = e.ID64;
+                var element_id_ = new Bentley.DgnPlatformNET.ElementId(ref element_id);
+                var element = SignsApp.GetActiveDgnModel().FindElementById(element_id_);
+
+                
+                if (element == null)
+                {
+                    foreach (var attachment in SignsApp.GetActiveDgnModel().GetDgnAttachments())
+                    {
+                        if (!attachment.IsMissingFile)
+                        {
+                            element = attachment.GetDgnModel().FindElementById(element_id_);
+                            
+                        }
+
+                        if (element != null) break;
+                    }
+
+                    if (element == null)
+                    {
+                        
+                        string msg = "Unable to locate the alignment. Halting Place Panel command.";
+                        Common.LogUtility.LogError(msg);
+                        Common.Active.InfoMessage(msg);
+                        return;
+                    }
+
+                    string msg2 = @"Got an element so lets keep going..." + element.ElementId.ToString();
+                    Common.LogUtility.LogError(msg2);
+                    Common.Active.InfoMessage(msg2);
+                }
+
+                ConsensusConnectionEdit connection = ConsensusConnectionEdit.GetActive();
+
+                if (connection == null)
+                {
+                    Common.LogUtility.LogError(@"con is null");
+                }
+
+                // Builds the alignment from the parent element when one exists, because the pick
+                // can land on a child element.
+                TalsaNex.m_al = element.ParentElement == null ? Bentley.CifNET.GeometryModel.SDK.Alignment.CreateFromElement(connection, element) : Bentley.CifNET.GeometryModel.SDK.Alignment.CreateFromElement(connection, element.ParentElement);
+
+                
+                
+                if (TalsaNex.m_al as Bentley.CifNET.SDK.ConsensusItem == null)
+                {
+                    Common.LogUtility.LogError("m_al is null");
+                }
+
+                if (TalsaNex.m_al as Bentley.CifNET.SDK.ConsensusItem == null)
+                {
+                    SignsApp.microstation.MessageCenter.AddMessage("NOT AN ALIGNMENT", "", MsdMessageCenterPriority.Info, false);
+                    Common.LogUtility.LogError("NOT AN ALIGNMENT");
+                    return;
+                }
+
+                List<ChainableElement> _curves = new List<ChainableElement>();
+                // The complex element is split into its chainable pieces; other sub-elements are
+                // skipped. The panel command starts only when at least one curve is found.
+                if (e.IsComplexElement())
+                {
+                    ElementEnumerator enumerator = e.AsComplexElement().GetSubElements();
+                    enumerator.Reset();
+
+                    while (enumerator.MoveNext())
+                    {
+                        if (enumerator.Current.IsChainableElement())
+                        {
+                            Element curve = enumerator.Current;
+                            _curves.Add(curve.AsChainableElement());
+                        }
+                    }
+                }
+                else if (e.IsChainableElement())
+                {
+                    _curves.Add(e.AsChainableElement());
+                }
+
+                if (_curves.Count() > 0)
+                {
+                    TalsaNex.AlignmentSelection.SetElements(_curves, SignsApp.microstation);
+                    SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPanelsAlignment(), false);
+                }
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogEx(ex);
+            }
+
+        }
+
+    }
+}

@@ -1,0 +1,5 @@
+namespace BraviLia {
+    interface IAreaCalculation {
+        double Area(double a, double b);
+    }
+}

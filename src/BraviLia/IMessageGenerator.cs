@@ -1,0 +1,8 @@
+using System;
+
+namespace BraviLia {
+    public interface IMessageGenerator {
+        void SendMessage(string message);
+        void SendExceptionMessage(Exception ex);
+    }
+}

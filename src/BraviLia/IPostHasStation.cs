@@ -1,0 +1,7 @@
+namespace BraviLia
+{
+    public interface IPostHasStation
+    {
+        bool PostHasStationItemTypeValue(object post);
+    }
+}

@@ -1,0 +1,18 @@
+using System.Collections.ObjectModel;
+
+namespace BraviLia
+{
+    public class PostNode
+    {
+        // Children property of hierarchy.
+
+        public int Level { get; set; }
+        public string Name { get; set; }
+
+        /// <summary>
+        /// Not created here; callers must assign it before adding children.
+        /// </summary>
+        public ObservableCollection<PostNode> Children { get; set; }
+
+    }
+}

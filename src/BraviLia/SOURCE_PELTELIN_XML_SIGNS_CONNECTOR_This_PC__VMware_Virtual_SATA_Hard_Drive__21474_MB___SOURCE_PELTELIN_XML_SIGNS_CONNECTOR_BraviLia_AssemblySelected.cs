@@ -1,0 +1,3 @@
+namespace BraviLia {
+    public delegate void AssemblySelected(string assemblyName);
+}

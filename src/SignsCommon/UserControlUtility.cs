@@ -1,0 +1,54 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using Common;
+
+namespace SignsCommon
+{
+  /// <summary>
+  /// Applies the shared light theme to WPF windows and user controls.
+  /// </summary>
+  public static class UserControlUtility
+  {
+    public static void SetTheme(Window window)
+    {
+      try
+      {
+        string assy = "BraviLia";
+        string styl = "ThemeLightMS.xaml";
+        // Clearing first replaces any earlier theme instead of stacking dictionaries.
+        window.Resources.MergedDictionaries.Clear();
+        // Pack URI into the BraviLia assembly; if it cannot be resolved the error is logged and
+        // the element stays unthemed.
+        ResourceDictionary resourceDict = new ResourceDictionary
+        {
+          Source = new Uri($"pack://application:,,/{assy};component/Forms/{styl}", UriKind.Absolute)
+        };
+        window.Resources.MergedDictionaries.Add(resourceDict);
+      }
+      catch (Exception ex)
+      {
+        LogUtility.LogEx(ex);
+      }
+    }
+
+    public static void SetTheme(UserControl userControl)
+    {
+      try
+      {
+        string assy = "BraviLia";
+        string styl = "ThemeLightMS.xaml";
+        userControl.Resources.MergedDictionaries.Clear();
+        ResourceDictionary resourceDict = new ResourceDictionary
+        {
+          Source = new Uri($"pack://application:,,/{assy};component/Forms/{styl}", UriKind.Absolute)
+        };
+        userControl.Resources.MergedDictionaries.Add(resourceDict);
+      }
+      catch (Exception ex)
+      {
+        LogUtility.LogEx(ex);
+      }
+    }
+  }
+}

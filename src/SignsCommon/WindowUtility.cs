@@ -1,0 +1,34 @@
+using System;
+using System.Windows;
+using Common;
+
+namespace SignsCommon
+{
+  public static class WindowUtility
+  {
+    /// <summary>
+    /// An empty title keeps the existing one; the default size mode forbids resizing.
+    /// </summary>
+    public static void SetWindowProperties(Window window, string title = "", ResizeMode resizeMode = ResizeMode.NoResize)
+    {
+      try
+      {
+        if (!string.IsNullOrEmpty(title)) window.Title = title;
+        window.WindowStyle = WindowStyle.SingleBorderWindow;
+        window.WindowState = WindowState.Normal;
+        window.ResizeMode = resizeMode;
+        string assy = "BraviLia";
+        string sty2 = "ThemeLightMS.xaml";
+        // Same theme as UserControlUtility; clearing prevents duplicate dictionaries.
+        window.Resources.MergedDictionaries.Clear();
+        ResourceDictionary resourceDict2 = new ResourceDictionary();
+        resourceDict2.Source = new System.Uri($"pack://application:,,/{assy};component/Forms/{sty2}", UriKind.Absolute);
+        window.Resources.MergedDictionaries.Add(resourceDict2);
+      }
+      catch (Exception ex)
+      {
+        LogUtility.LogEx(ex);
+      }
+    }
+  }
+}
