@@ -22,6 +22,15 @@ namespace BraviLia
             }
         }
 
+        /// <summary>
+        /// A critical problem opens an alert box from the message center and is logged.
+        /// </summary>
+        public static void CriticalNotificationBox(string message)
+        {
+            SignsApp.microstation.MessageCenter.AddMessage(message, "", MsdMessageCenterPriority.msdMessageCenterPriorityError, true);
+            Common.LogUtility.LogError(message);
+        }
+
         public static void AlertMessage(string message)
         {
             // Warnings are never written to the log file.

@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 using Common;
 
 
-namespace BraviLia
+namespace Common
 {
     /// <summary>
     /// A node in the pay item tree; each category can hold subcategories and pay items, both read

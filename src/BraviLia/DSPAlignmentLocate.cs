@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Bentley.Interop.MicroStationDGN;
-using SignsApp = BraviLia.CM.Application;
+using SignsApp = BraviLia.SignsApp;
 using Bentley.CifNET.SDK.Edit;
 
 namespace BraviLia
@@ -84,13 +84,13 @@ namespace BraviLia
                         
                         string msg = "Unable to locate the alignment. Halting Place Panel command.";
                         Common.LogUtility.LogError(msg);
-                        Common.Active.InfoMessage(msg);
+                        Active.InfoMessage(msg);
                         return;
                     }
 
                     string msg2 = @"Got an element so lets keep going..." + element.ElementId.ToString();
                     Common.LogUtility.LogError(msg2);
-                    Common.Active.InfoMessage(msg2);
+                    Active.InfoMessage(msg2);
                 }
 
                 ConsensusConnectionEdit connection = ConsensusConnectionEdit.GetActive();

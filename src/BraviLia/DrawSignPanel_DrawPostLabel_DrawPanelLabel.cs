@@ -9,6 +9,7 @@ using Bentley.DgnPlatformNET;
 using Bentley.Interop.MicroStationDGN;
 using Bentley.CifNET.GeometryModel.SDK;
 using Bentley.CifNET.SDK.Edit;
+using View = Bentley.Interop.MicroStationDGN.View;
 
 namespace BraviLia
 {

@@ -1,8 +1,8 @@
 using System;
 using Bentley.Interop.MicroStationDGN;
-using SignsApp = BraviLia.CM.Application;
+using SignsApp = BraviLia.SignsApp;
 using static BraviLia.CM.Helpers.Helpers;
-using BraviLia.Common;
+using Common;
 using BraviLia.Properties;
 
 namespace BraviLia

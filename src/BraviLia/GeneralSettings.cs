@@ -357,7 +357,7 @@ namespace BraviLia {
         /// </summary>
         private static void WriteValidationReport(string report) {
             try {
-                string logsDir = Program.GetAndEnsureLoggerFolder();
+                string logsDir = SignsApp.GetAndEnsureLoggerFolder();
                 string logName = string.Format("SettingsDefault.Validation.{0:yyyyMMddHHmmss}.txt", DateTime.Now);
                 string fileSpec = Path.Combine(logsDir, logName);
                 File.WriteAllText(fileSpec, report ?? string.Empty);

@@ -26,6 +26,7 @@ using Bentley.CifNET.GeometryModel.SDK;
 using Bentley.CifNET.GeometryModel.SDK.Edit;
 using BraviLia.ProjectWise;
 using System.Windows.Input;
+using SignsCommon;
 
 namespace BraviLia
 {
@@ -88,7 +89,7 @@ namespace BraviLia
 
             this.expPostPayItems.Visibility = Visibility.Visible;
 
-            Common.Alignment.AlignmentUtility.SetAlignmentNames(this);
+            AlignmentUtility.SetAlignmentNames(this);
 
             this.cbSize.IsEditable = true;
             this.cbSize.IsReadOnly = false;
@@ -458,7 +459,7 @@ namespace BraviLia
             }
             else
             {
-                string sSaveFile = Common.GUIUtility.SaveFile("Save Assembly", Properties.Settings.Default.userBrowse, "XML |*.xml", ".xml");
+                string sSaveFile = GUIUtility.SaveFile("Save Assembly", Properties.Settings.Default.userBrowse, "XML |*.xml", ".xml");
 
                 if (string.IsNullOrEmpty(sSaveFile))
                 {
@@ -3159,12 +3160,12 @@ namespace BraviLia
 
         private void ImageAlignment_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            Common.Alignment.SelectAlignment.InstallNewInstance(new Common.Alignment.AlignmentSelected(this.OnAlignmentSelected));
+            SelectAlignment.InstallNewInstance(new AlignmentSelected(this.OnAlignmentSelected));
         }
 
         private void ImageRefresh_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            Common.Alignment.AlignmentUtility.SetAlignmentNames(this);
+            AlignmentUtility.SetAlignmentNames(this);
         }
         private void OnAssemblySelected(string assemblyName)
         {
@@ -3184,7 +3185,7 @@ namespace BraviLia
 
         private void ImageSelectAssembly_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            Forms.Markups.SelectAssembly.InstallNewInstance(new Forms.Markups.AssemblySelected(this.OnAssemblySelected));
+            SelectAssembly.InstallNewInstance(new AssemblySelected(this.OnAssemblySelected));
         }
 
         private void Alignment_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -3225,7 +3226,7 @@ namespace BraviLia
 
                 // The alignment is resolved from the saved setting, which the combobox's
                 // SelectedValue binding updates.
-                Common.Alignment.AlignmentUtility.SetCurrentAlignmentFromName(Properties.Settings.Default.userActiveAlignmentName);
+                AlignmentUtility.SetCurrentAlignmentFromName(Properties.Settings.Default.userActiveAlignmentName);
             }
             catch (Exception exc)
             {
@@ -3269,7 +3270,7 @@ namespace BraviLia
 
         private void ButtonPayItem_Click(object sender, RoutedEventArgs e)
         {
-            BraviLia.Forms.PayItemDatabaseWindow temp = new Forms.PayItemDatabaseWindow("Signing");
+            PayItemDatabaseWindow temp = new PayItemDatabaseWindow("Signing");
             temp.ShowDialog();
             // Post pay fields change only when the dialog was accepted.
             if (temp.DialogResult == true)

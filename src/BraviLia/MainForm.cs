@@ -5,7 +5,7 @@ using System.ComponentModel;
 using Bentley.Interop.MicroStationDGN;
 using Bentley.MicroStation.WPF;
 using Common;
-using BraviLia.APP.TalsaNex.Forms;
+using APP.TalsaNex.Forms;
 using BraviLia.Properties;
 
 namespace BraviLia

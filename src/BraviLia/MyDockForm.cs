@@ -1,6 +1,6 @@
 using Bentley.Windowing;
 using BraviLia;
-using BraviLia.APP.TalsaNex.Forms;
+using APP.TalsaNex.Forms;
 using System;
 using System.ComponentModel;
 using System.Windows.Controls;

@@ -2,7 +2,6 @@ using pwbridge.net;
 using System;
 using System.Linq;
 using System.Text;
-using static BraviLia.Common.ProjectProperties;
 
 namespace BraviLia
 {

@@ -7,10 +7,11 @@ using System.Xml;
 
 using Bentley.DgnPlatformNET;
 using Common;
+using Properties = BraviLia.Properties;
 
 
 
-namespace BraviLia
+namespace Common
 {
     /// <summary>
     /// A singleton merged from payitemdb.xml and MastArmsDB.xml.

@@ -681,6 +681,18 @@ namespace BraviLia
             }   
         }
 
+        /// <summary>
+        /// The station of a point projected on the alignment: its distance along, in master units,
+        /// written as hundreds "+" the rest ("12+34.56"), with the decimals the settings give.
+        /// </summary>
+        private static string GetStationFromPoint(Alignment alignment, LinearPoint point)
+        {
+            int decimals = Math.Max(0, stationprecision);
+            double distance = Math.Round(point.DistanceAlong / m_defaultUnitsToMeters, decimals);
+            double hundreds = Math.Floor(distance / 100);
+            return hundreds + "+" + (distance - hundreds * 100).ToString(decimals > 0 ? "00." + new string('0', decimals) : "00");
+        }
+
         private static int stationprecision
         {
             get

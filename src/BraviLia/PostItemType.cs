@@ -4,6 +4,7 @@ using Bentley.DgnPlatformNET.Elements;
 using Bentley.Interop.MicroStationDGN;
 using Bentley.MstnPlatformNET;
 using Common;
+using SignsCommon;
 
 namespace BraviLia
 {

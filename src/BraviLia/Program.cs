@@ -27,11 +27,12 @@ using Common;
 using System.ComponentModel;
 using System.Windows;
 using DialogResult = System.Windows.Forms.DialogResult;
+using SignsCommon;
 
 namespace BraviLia
 {
     [AddIn(MdlTaskID = "BraviLia")]
-    public sealed class Program : Bentley.MstnPlatformNET.AddIn
+    public sealed class SignsApp : Bentley.MstnPlatformNET.AddIn
     {
         public static readonly string CompanyFolderName = "Contoso";
         public static readonly string LogsFolderName = "Logs";
@@ -42,7 +43,7 @@ namespace BraviLia
         // Runtime gate: XML validation must pass before main form or any dependent settings are loaded
         private bool xmlValidationPassed = false;
 
-        public Program(IntPtr mdlDesc) : base(mdlDesc)
+        public SignsApp(IntPtr mdlDesc) : base(mdlDesc)
         {
             App = this;
             new PostItemType().SetPropertiesIsReadOnly(true);
@@ -79,7 +80,8 @@ namespace BraviLia
             signPostDefaults = SignPostDefaults.LoadFromDefaultLocation();
 
             // 4) Folder settings + default user settings flags (only if folder settings not loaded)
-            if (!SettingsUtility.FolderSettingsWasLoaded())
+            var settingsUtility = new SettingsUtility(false);
+            if (!settingsUtility.FolderSettingsWasLoaded())
             {
                 if (!GeneralSettings.EnsureXmlExistsInExecutableFolder())
                 {
@@ -88,9 +90,9 @@ namespace BraviLia
                 }
 
                 generalSettings = GeneralSettings.LoadFromDefaultLocation();
-                SettingsUtility.LoadFolderSettings();
-                SettingsUtility.LoadDefaultToolboxSettings();
-                SettingsUtility.AddDefaultsLoadedFlag();
+                settingsUtility.LoadFolderSettings();
+                settingsUtility.LoadDefaultToolboxSettings();
+                settingsUtility.AddDefaultsLoadedFlag();
             }
 
             // 5) Open the gate
@@ -126,8 +128,8 @@ namespace BraviLia
             ModifyEventEnabled = false;
             mainForm.CloseCompletely();
         }
-        public static Program App { get; private set; }
-        public static Program Instance()
+        public static SignsApp App { get; private set; }
+        public static SignsApp Instance()
         {
             return App;
         }
@@ -300,6 +302,9 @@ namespace BraviLia
         public static DgnModelRef ActiveModelRef => BentleyApplication.Instance.GetActiveDgnModelRef();
         public static DgnModel ActiveDgnModel => BentleyApplication.Instance.GetActiveDgnModel();
         public static DgnFile ActiveDgnFile => BentleyApplication.Instance.GetActiveDgnFile();
+        public static DgnModel GetActiveDgnModel() => ActiveDgnModel;
+        public static DgnFile GetActiveDgnFile() => ActiveDgnFile;
+        public static Bentley.Interop.MicroStationDGN.Application microstation => Bentley.MstnPlatformNET.InteropServices.Utilities.ComApp;
         private static string AppDataFolderPath => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         /// <summary>
         /// Directory.CreateDirectory does nothing if the folder already exists, so these are safe
@@ -325,5 +330,6 @@ namespace BraviLia
         public static SignStates signStates { get; set; }
         public static SignPostDefaults signPostDefaults { get; set; }
         public static GeneralSettings generalSettings { get; set; }
+        public static DefaultSettings defaultsettings { get; set; }
     }
 }

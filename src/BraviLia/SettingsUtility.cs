@@ -1,5 +1,6 @@
 using APP.TalsaNex;
-using BraviLia.Common;
+using Common;
+using BraviLia.CM.Helpers;
 using System;
 using System.Windows;
 using System.Xml.Linq;

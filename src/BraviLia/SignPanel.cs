@@ -4,6 +4,7 @@ using Common;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using SignsCommon;
 
 namespace BraviLia
 {

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using static Common.FennefenUtilities;
+using SignsCommon;
 
 namespace BraviLia
 {
@@ -15,7 +16,7 @@ namespace BraviLia
     public class SignPost : System.ComponentModel.INotifyPropertyChanged
     {
         /// <summary>Shared cache for post definitions; used only while its usage is signified, otherwise <see cref="TalsaNexXmlPosts.GetPostDefs"/> is read each time.</summary>
-        public static readonly SignifiedUsageCache<List<PostDef>> PostDefCache = new SignifiedUsageCache<List<PostDef>>(valueMayChange: true);
+        public static readonly SignifiedUsageCache<List<PostDef>> PostDefCache = new SignifiedUsageCache<List<PostDef>>(null, nullifyOnUsageSignalEnd: true);
 
         private string installation = "Ground Mount";
         private string mounting = "Single or Multi-Post";

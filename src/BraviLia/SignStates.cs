@@ -312,7 +312,7 @@ namespace BraviLia
         {
             try
             {
-                var folder = Program.GetAndEnsureLoggerFolder();
+                var folder = SignsApp.GetAndEnsureLoggerFolder();
                 var name = $"SignStateSymbology.Validation.{DateTime.Now:yyyyMMddHHmmss}.txt";
                 var path = Path.Combine(folder, name);
 

@@ -1,3 +1,5 @@
+using SignsCommon;
+
 namespace BraviLia
 {
     /// <summary>
@@ -43,8 +45,8 @@ namespace BraviLia
         public ExplicitLifeCycle GetDisposableUsageSignal()
         {
             return new ExplicitLifeCycle(
-                startMethod: () => IncrementUsageSignalCount(),
-                endMethod: () => DecrementUsageSignalCount()
+                onConstruction: () => IncrementUsageSignalCount(),
+                onDisposal: () => DecrementUsageSignalCount()
                 );
         }
     }

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using APP.TalsaNex;
-using BraviLia.Common;
+using Common;
 using Bentley.DgnPlatformNET;
 using Bentley.DgnPlatformNET.Elements;
 

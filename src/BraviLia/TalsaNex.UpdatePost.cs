@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using APP.TalsaNex;
-using BraviLia.Common;
+using Common;
 using BraviLia.Properties;
 using Bentley.CifNET.GeometryModel.SDK;
 using Bentley.DgnPlatformNET;

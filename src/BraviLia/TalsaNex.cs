@@ -20,9 +20,8 @@ using Bentley.DgnPlatformNET;
 using System.Diagnostics.Eventing.Reader;
 using System.Collections.ObjectModel;
 using BraviLia.ProjectWise;
-using BraviLia.Settings;
 using BraviLia.Forms;
-using BraviLia.Common.CountCodes;
+using SignsCommon;
 
 namespace BraviLia
 {

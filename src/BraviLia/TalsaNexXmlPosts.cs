@@ -5,6 +5,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using Bentley.Interop.MicroStationDGN;
 using Common;
+using SignsCommon;
 
 namespace BraviLia
 {

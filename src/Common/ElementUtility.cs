@@ -1335,6 +1335,27 @@ namespace Common
             return result;
         }
 
-
+        /// <summary>
+        /// The centre of the range that holds every element: a cell by its range, any other
+        /// element by its snap origin.
+        /// </summary>
+        public static DPoint3d FindCenterOfElements(List<Element> elements)
+        {
+            double minX = double.MaxValue, minY = double.MaxValue, minZ = double.MaxValue;
+            double maxX = double.MinValue, maxY = double.MinValue, maxZ = double.MinValue;
+            foreach (Element element in elements)
+            {
+                DRange3d range = new DRange3d();
+                if (element is CellHeaderElement cell) cell.AsCellQuery().CalcElementRange(out range);
+                else
+                {
+                    ((DisplayableElement)element).GetSnapOrigin(out DPoint3d origin);
+                    range.Low = origin; range.High = origin;
+                }
+                minX = Math.Min(minX, range.Low.X); minY = Math.Min(minY, range.Low.Y); minZ = Math.Min(minZ, range.Low.Z);
+                maxX = Math.Max(maxX, range.High.X); maxY = Math.Max(maxY, range.High.Y); maxZ = Math.Max(maxZ, range.High.Z);
+            }
+            return elements.Count == 0 ? new DPoint3d(0, 0, 0) : new DPoint3d((minX + maxX) / 2, (minY + maxY) / 2, (minZ + maxZ) / 2);
+        }
     }
 }

@@ -17,7 +17,7 @@ namespace SignsCommon
         
 
         
-        public TalsaNexXmlDocument peltelinXmlDoc { get; set; }
+        public BraviLia.TalsaNexXmlDocument peltelinXmlDoc { get; set; }
         public string DocFolder = string.Empty;
         public string DefaultsPath = string.Empty;
         
@@ -46,7 +46,7 @@ namespace SignsCommon
             {
                 // The four checks below run in order and each returns early, so a failed load
                 // leaves DocFolder and DefaultsPath empty and every table null.
-                this.peltelinXmlDoc = new TalsaNexXmlDocument();
+                this.peltelinXmlDoc = new BraviLia.TalsaNexXmlDocument();
 
                 if(!this.peltelinXmlDoc.IsDocPathFound())
                 {

@@ -7,6 +7,7 @@ using System.Xml;
 
 using BraviLia.SignsCell;
 using Bentley.Interop.MicroStationDGN;
+using BraviLia;
 
 namespace SignsCommon
 {

@@ -4,13 +4,13 @@ using System.Linq;
 using Microsoft.Win32;
 using Bentley.Interop.MicroStationDGN;
 using Bentley.MicroStation.WPF;
-using APP.TalsaNex.Common.Forms;
+using Common.Forms;
 using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Windows;
 using BraviLia;
 using Label = System.Windows.Controls.Label;
-using APP.TalsaNex.Common;
+using Common;
 
 
 namespace APP.TalsaNex.Forms

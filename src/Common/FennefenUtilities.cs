@@ -1,0 +1,9 @@
+namespace Common
+{
+    /// <summary>
+    /// Imported with using static by SignPost; it holds no members.
+    /// </summary>
+    public static class FennefenUtilities
+    {
+    }
+}
