@@ -27,7 +27,7 @@ namespace BraviLia
         {
             get
             {
-                return Path.GetDirectoryName(AssemblyLocation);
+                return Path.GetDirectoryName(AssemblyLocation ?? typeof(ApplicationFolders).Assembly.Location);
             }
         }
 
@@ -39,8 +39,7 @@ namespace BraviLia
         /// <returns>The full path, or an empty string if the file is missing.</returns>
         public static string SetFilePath(string filename, bool showMessageBox)
         {
-            // The assembly location is set again on every call, so AppExecutable is valid only
-            // after this method has run once.
+            // The assembly location is set again on every call.
             AssemblyLocation = typeof(ApplicationFolders).Assembly.Location;
             string resourceFilename = Path.Combine(AppExecutable, filename);
             if (!File.Exists(resourceFilename))

@@ -78,11 +78,11 @@ namespace BraviLia
             // This read sits outside the try block, so a missing or invalid SettingsDefault.xml
             // makes construction fail.
             string defaultSettingsFile = string.Format(@"{0}\{1}", ApplicationFolders.AppExecutable, "SettingsDefault.xml");
-             XmlSerializer reader = new XmlSerializer(typeof(DefaultSettings));
+             XmlSerializer reader = new XmlSerializer(typeof(GeneralSettings));
 
              using (System.IO.FileStream file = new System.IO.FileStream(defaultSettingsFile, System.IO.FileMode.Open))
              {
-                 SignsApp.defaultsettings = (DefaultSettings)reader.Deserialize(file);
+                 SignsApp.defaultsettings = (GeneralSettings)reader.Deserialize(file);
              }
             #endregion
             this.ImageAngleByTwoPoints.Visibility = Visibility.Visible;
@@ -101,11 +101,11 @@ namespace BraviLia
                                    new System.Windows.Controls.TextChangedEventHandler(cbSize_TextChanged));
 
             var utility = new SettingsUtility(false);
-            if (!utility.FolderSettingsWasLoaded())
+            if (!SettingsUtility.FolderSettingsWasLoaded())
             {
-                utility.LoadFolderSettings();
-                utility.LoadDefaultToolboxSettings();
-                utility.AddDefaultsLoadedFlag();
+                SettingsUtility.LoadFolderSettings();
+                SettingsUtility.LoadDefaultToolboxSettings();
+                SettingsUtility.AddDefaultsLoadedFlag();
             }
 
             // Add these panel location buttons to a common list to make enabling/disabling easier.

@@ -66,12 +66,12 @@ namespace BraviLia
             // 1) Ensure required XML exists (extract from embedded resource if missing)
             if (!SignStates.EnsureXmlExistsInExecutableFolder())
             {
-                LoggerUtility.Log($"UNLOADING PELTELIN SIGNS - NO SignStateSettings.xml");
+                LoggerUtility.Log($"UNLOADING PELTELIN SIGNS - NO SignStateSymbology.xml");
                 return 1;
             }
             if (!SignPostDefaults.EnsureXmlExistsInExecutableFolder())
             {
-                LoggerUtility.Log($"UNLOADING PELTELIN SIGNS - NO SettingsDefaults.xml");
+                LoggerUtility.Log($"UNLOADING PELTELIN SIGNS - NO SignPostDefaults.xml");
                 return 1;
             }
 
@@ -80,19 +80,18 @@ namespace BraviLia
             signPostDefaults = SignPostDefaults.LoadFromDefaultLocation();
 
             // 4) Folder settings + default user settings flags (only if folder settings not loaded)
-            var settingsUtility = new SettingsUtility(false);
-            if (!settingsUtility.FolderSettingsWasLoaded())
+            if (!SettingsUtility.FolderSettingsWasLoaded())
             {
                 if (!GeneralSettings.EnsureXmlExistsInExecutableFolder())
                 {
-                    LoggerUtility.Log($"UNLOADING PELTELIN SIGNS - NO DefaultSett.xml");
+                    LoggerUtility.Log($"UNLOADING PELTELIN SIGNS - NO SettingsDefault.xml");
                     return 1;
                 }
 
                 generalSettings = GeneralSettings.LoadFromDefaultLocation();
-                settingsUtility.LoadFolderSettings();
-                settingsUtility.LoadDefaultToolboxSettings();
-                settingsUtility.AddDefaultsLoadedFlag();
+                SettingsUtility.LoadFolderSettings();
+                SettingsUtility.LoadDefaultToolboxSettings();
+                SettingsUtility.AddDefaultsLoadedFlag();
             }
 
             // 5) Open the gate
@@ -109,6 +108,7 @@ namespace BraviLia
 
             talsaNex = new TalsaNex();
 
+            LoadMain();
             return 0;
         }
         private void ClearCellCache()
@@ -330,6 +330,6 @@ namespace BraviLia
         public static SignStates signStates { get; set; }
         public static SignPostDefaults signPostDefaults { get; set; }
         public static GeneralSettings generalSettings { get; set; }
-        public static DefaultSettings defaultsettings { get; set; }
+        public static GeneralSettings defaultsettings { get => generalSettings; set => generalSettings = value; }
     }
 }

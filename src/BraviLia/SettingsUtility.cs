@@ -13,13 +13,13 @@ namespace BraviLia
     /// load step stays null.
     /// </summary>
     public class SettingsUtility {
-        private string AppDataFolderPath { get { return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData); } }
+        private static string AppDataFolderPath { get { return Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData); } }
 
         /// <summary>
         /// Flag to indicate defaults were loaded at deployment
         /// </summary>
         /// <returns></returns>
-        public bool FolderSettingsWasLoaded() {
+        public static bool FolderSettingsWasLoaded() {
             // 1) check for Signs.flag file
             var path = string.Format("{0}\\{1}\\{2}\\{3}", AppDataFolderPath, ProjectInfo.companyname, ProjectInfo.productname, ProjectInfo.VersionName);
             if (System.IO.Directory.Exists(path) == false) {
@@ -36,7 +36,7 @@ namespace BraviLia
         /// <summary>
         /// Set flag on first loading of defaults from xml on deployment
         /// </summary>
-        public void AddDefaultsLoadedFlag() {
+        public static void AddDefaultsLoadedFlag() {
             try {
                 // Same per-version folder as the check above, so a new VersionName starts with no
                 // flag and defaults load again.
@@ -85,7 +85,7 @@ namespace BraviLia
         /// <summary>
         /// Load Folder settings settings
         /// </summary>
-        public void LoadFolderSettings() {
+        public static void LoadFolderSettings() {
             // user Custom guid
             if (Bentley.DgnPlatformNET.ConfigurationManager.IsVariableDefined("TALSANEX_GUIDESIGNS_FILE")) {
                 // These copies run only when the configuration variable is defined; the panel
@@ -112,7 +112,7 @@ namespace BraviLia
         /// <summary>
         /// Load ToolboxSettings defaults
         /// </summary>
-        public void LoadDefaultToolboxSettings() {
+        public static void LoadDefaultToolboxSettings() {
             // Each assignment copies from SignsApp.defaultsettings; one exception stops the rest,
             // leaving a mix of old and default values.
             try {

@@ -367,8 +367,8 @@ namespace APP.TalsaNex.Forms
             // Folder settings are reloaded before the toolbox defaults, and both are handled by a
             // SettingsUtility created with true.
             SettingsUtility settingsUtility = new SettingsUtility(true);
-            settingsUtility.LoadFolderSettings();
-            settingsUtility.LoadDefaultToolboxSettings();
+            SettingsUtility.LoadFolderSettings();
+            SettingsUtility.LoadDefaultToolboxSettings();
         }
 
         private void tbCustom_TextChanged(object sender, TextChangedEventArgs e)

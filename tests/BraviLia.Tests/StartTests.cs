@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using System.Linq;
+using Bentley.HostStandIn;
+using Bentley.MstnPlatformNET;
+using Xunit;
+
+namespace BraviLia.Tests
+{
+    [Collection("AddIn")]
+    public class StartTests
+    {
+        static readonly string[] DataFiles = { "SignStateSymbology.xml", "SignPostDefaults.xml", "SettingsDefault.xml" };
+
+        /// <summary>
+        /// A first start in a fresh process state (its own application domain): the host creates
+        /// the add-in and runs it twice, as two sessions would.
+        /// </summary>
+        [Fact]
+        public void StartExtractsLoadsAppliesFirstRunDefaultsOnceAndLoadsTheSignsXml()
+        {
+            AppDomain domain = AppDomain.CreateDomain("start", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(StartTwice);
+                Assert.Equal("TypeLoadException", domain.GetData("exception"));
+                Assert.Equal(true, domain.GetData("extracted"));
+                Assert.Equal("PROPOSED,EXISTING", domain.GetData("states"));
+                Assert.Equal("SIGN", domain.GetData("prefixAfterFirstRun"));
+                Assert.Equal("MINE", domain.GetData("prefixAfterSecondRun"));
+                Assert.Equal("PROPOSED,EXISTING", domain.GetData("appStates"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        static void StartTwice()
+        {
+            AddInFixture.PrepareEnvironment(Path.Combine(Path.GetTempPath(), "BraviLia.Tests", Guid.NewGuid().ToString("N")));
+            foreach (string file in DataFiles) File.Delete(Path.Combine(AddInFixture.AddInFolder, file));
+            Session.HostOpenDesignFile(Path.Combine(AddInFixture.AddInFolder, "Start.dgn"));
+            Exception ex = Record.Exception(() => new SignsApp(IntPtr.Zero).HostRun());
+            AppDomain d = AppDomain.CurrentDomain;
+            d.SetData("exception", ex?.GetType().Name);
+            d.SetData("extracted", DataFiles.All(f => File.Exists(Path.Combine(AddInFixture.AddInFolder, f))));
+            d.SetData("states", string.Join(",", SignsApp.signStates.States.Select(s => s.name)));
+            d.SetData("prefixAfterFirstRun", Properties.Settings.Default.userAssemblyNamePrefix);
+            d.SetData("appStates", string.Join(",", SignsApp.appSettings.GetStateNames()));
+            Properties.Settings.Default.userAssemblyNamePrefix = "MINE";
+            Record.Exception(() => new SignsApp(IntPtr.Zero).HostRun());
+            d.SetData("prefixAfterSecondRun", Properties.Settings.Default.userAssemblyNamePrefix);
+        }
+    }
+}
