@@ -313,9 +313,8 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// Reads the current field text of a placed panel. Only a nested cell whose ID equals
-        /// panelElementId is searched, and its data entry texts are copied in the order they are
-        /// enumerated.
+        /// Reads the current field text of a placed panel: the data entry texts of the panel cell
+        /// panelElementId, copied in the order they are enumerated.
         /// </summary>
         internal void SetFields(long panelElementId, ref SignPanel panel)
         {
@@ -340,23 +339,14 @@ namespace BraviLia
                 cellElement.Reset();
                 while (cellElement.MoveNext())
                 {
-                    Element element = cellElement.Current;
-                    // Compares the child's ID against the ID of the cell that was looked up, so
-                    // fields are read only when a nested element carries that same ID.
-                    if (element.ID == panelElementId && element.IsGraphical && element.IsCellElement())
+                    // The placed panel cell's own data entry texts, in the order SetFields(panel)
+                    // numbers them in the library cell.
+                    Element ee = cellElement.Current;
+                    if (ee.IsGraphical && ee.IsTextElement() && ee.AsTextElement().DataEntryRegionsCount > 0)
                     {
-                        ElementEnumerator x = element.AsCellElement().GetSubElements();
-                        x.Reset();
-                        while (x.MoveNext())
-                        {
-                            Element ee = x.Current;
-                            if (ee.IsGraphical && ee.IsTextElement() && ee.AsTextElement().DataEntryRegionsCount > 0)
-                            {
-                                panel.Fields[b] = ee.AsTextElement().get_DataEntryRegionText(1);
-                                panel.FieldsUsed[b] = true;
-                                b++;
-                            }
-                        }
+                        panel.Fields[b] = ee.AsTextElement().get_DataEntryRegionText(1);
+                        panel.FieldsUsed[b] = true;
+                        b++;
                     }
                 }
             }

@@ -281,9 +281,8 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// Runs after the renames in UpdatePostPropertyNames would otherwise have carried old
-        /// values over, so any PayName or PayItem left at this point is removed together with its
-        /// data.
+        /// Runs after the renames in UpdatePostPropertyNames, so any PayName or PayItem left at
+        /// this point is removed together with its data.
         /// </summary>
         private void RemoveOldAttributesFromPostItemType()
         {
@@ -420,9 +419,6 @@ namespace BraviLia
         private void AttachNewAttributesToElements()
         {
             ModelElementsCollection elements = SignsApp.GetActiveDgnModel().GetGraphicElements();
-            // Has to run before the element loop and before RemoveOldAttributesFromPostItemType
-            // deletes whatever still carries the old names.
-            this.UpdatePostPropertyNames();
 
             foreach (var element in elements)
             {
@@ -444,13 +440,18 @@ namespace BraviLia
 
         /// <summary>
         /// Quits without changes when the library or the SignPostIT item type does not exist. The
-        /// steps run in order: define attributes, remove retired ones, then update the elements.
+        /// steps run in order: rename the old pay attributes, define attributes, remove retired
+        /// ones, then update the elements.
         /// </summary>
         public void UpdatePanelAndPostAttributes()
         {
             if (!SignsItemTypeLibrary.IsLibraryCreated()) { return; }
             if (!IsItemTypeCreated("SignPostIT")) { return; }
 
+            // The renames run first, before PayItemNumber and PayItemDescription are added and
+            // before RemoveOldAttributesFromPostItemType deletes whatever still carries the old
+            // names, so the values on existing posts are kept.
+            this.UpdatePostPropertyNames();
             AppendNewAttributesToPanelItemType();
             AppendNewAttributesToPostItemType();
             AppendNewAttributesToConnectorItemType();

@@ -280,6 +280,9 @@ namespace BraviLia
             try
             {
                 TalsaNex.Mode = "Create";
+                // Set again, as buttonNew does: the first setting clears the browsed selection,
+                // whose handler ends in View mode.
+                TalsaNex.Mode = "Create";
                 this.tbStep.Text = string.Empty;
 
                 string openFileName = string.Empty;
@@ -348,7 +351,8 @@ namespace BraviLia
                     // post values still show even when no current definition offers them.
                     this.AddAndSetToComboBox(installation, this.cbInstallation);
                     this.AddAndSetToComboBox(mounting, this.cbMounting);
-                    this.AddAndSetToComboBox(state, this.cbPostState);
+                    // cbPostState has an ItemsSource (the state names), so it takes no added items.
+                    this.cbPostState.SelectedItem = state;
                     this.AddAndSetToComboBox(signType, this.cbSignType);
                     this.AddAndSetToComboBox(option, this.cbOption);
                     this.AddAndSetToComboBox(blockName, this.cbPostCellName);
@@ -486,6 +490,9 @@ namespace BraviLia
                 // The copy gets a new name, and its display name is set to the same value.
                 sa.Name = TalsaNex.GetNextAssemblyName(sa.Name);
                 sa.DisplayName = sa.Name;
+                TalsaNex.Mode = "Create";
+                // Set again, as buttonNew does: the first setting clears the browsed selection,
+                // whose handler ends in View mode.
                 TalsaNex.Mode = "Create";
                 this.SetAssemblyModeEdit();
                 this.SetPanelModeEdit(true);
@@ -1527,10 +1534,9 @@ namespace BraviLia
                     var stateEquals = x.State.Equals(state, StringComparison.InvariantCultureIgnoreCase);
                     var signTypeEquals = x.SignType.Equals(signType, StringComparison.InvariantCultureIgnoreCase);
                     var optionEquals = x.Option.Equals(option, StringComparison.InvariantCultureIgnoreCase);
-                    var areaRange = TalsaNex.CurAssembly.Area <= x.AreaMax;
-                    var areaMin = TalsaNex.CurAssembly.Area >= x.AreaMin;
+                    var areaRange = this.InRange(TalsaNex.CurAssembly.Area, x.AreaMin, x.AreaMax, x.AreaMinType, x.AreaMaxType);
                     if (installationEquals && mountingEquals && stateEquals && signTypeEquals && optionEquals &&
-                        areaRange && areaMin)
+                        areaRange)
                     {
                         pd = x;
                         break;
@@ -2304,9 +2310,17 @@ namespace BraviLia
                     return;
                 }
 
+                // In Edit mode the assembly's own name is taken in the drawing, so leaving it
+                // unchanged must not move it on to the next free name.
+                if (TalsaNex.Mode == "Edit" && this.EditAssembly != null && txt == this.EditAssembly.Name)
+                {
+                    return;
+                }
+
                 // The typed name is passed through GetNextAssemblyName before it is kept, so the
-                // stored name can differ from what was typed.
+                // stored name can differ from what was typed; the assembly takes the kept name.
                 this.tbAssemblyName.Text = TalsaNex.GetNextAssemblyName(txt);
+                TalsaNex.CurAssembly.Name = this.tbAssemblyName.Text;
                 if (TalsaNex.Mode == "Edit")
                 {
                     TalsaNex.RenameAssembly(ref this.EditAssembly, this.tbAssemblyName.Text);
@@ -2609,9 +2623,8 @@ namespace BraviLia
                 this.cbClass.Text = panelDef.ClassName;
                 for (int i = 0; i < this.cbName.Items.Count; i++)
                 {
-                    // Matches by substring, and the last matching entry wins, so a short name can
-                    // select a longer name that contains it.
-                    if (this.cbName.Items[i].ToString().Contains(panelDef.PanelName))
+                    // Entries read "name [description]", as cbClass_SelectionChanged builds them.
+                    if (this.cbName.Items[i].ToString() == panelDef.PanelName + " [" + panelDef.PanelDesc + "]")
                     {
                         this.cbName.Text = this.cbName.Items[i].ToString();
                     }
@@ -2707,7 +2720,7 @@ namespace BraviLia
                 this.cbPostState.Text = panelDef.State;
                 this.cbSignType.Text = panelDef.SignType;
                 this.cbOption.Text = panelDef.Option;
-                this.tbPayItem.Text = panelDef.PayItem;
+                this.tbPayItem.Text = panelDef.PayName;
             }
             catch (Exception exc)
             {
@@ -3061,9 +3074,9 @@ namespace BraviLia
 
                 // Checked before the removal, because afterwards CurPanel may refer to a panel
                 // that is no longer in the assembly.
-                bool bIsForm = this.tbLocation.Text == TalsaNex.CurPanel.Location ? true : false;
-
                 string location = btn.Content.ToString();
+                bool bIsForm = location == TalsaNex.CurPanel.Location ? true : false;
+
 
                 if (TalsaNex.CurAssembly.Panels.Any(a => a.Location == location))
                 {
@@ -3178,6 +3191,8 @@ namespace BraviLia
 
             if (this.cbAssemblies.SelectedItem != null)
             {
+                // As buttonEdit does: the copy is what tbAssemblyName_LostFocus renames.
+                this.EditAssembly = TalsaNex.CurAssembly.Copy();
                 TalsaNex.Mode = "Edit";
                 this.SetModeEdit();
             }
@@ -3272,8 +3287,9 @@ namespace BraviLia
         {
             PayItemDatabaseWindow temp = new PayItemDatabaseWindow("Signing");
             temp.ShowDialog();
-            // Post pay fields change only when the dialog was accepted.
-            if (temp.DialogResult == true)
+            // Post pay fields change only when the dialog was accepted with a pay item (OK on a
+            // category node leaves none selected).
+            if (temp.DialogResult == true && temp.SelectedPayItem2 != null)
             {
                 TalsaNex.CurAssembly.Post.PayItem = temp.SelectedPayItem2.attributes.Description;
                 TalsaNex.CurAssembly.Post.PayName = temp.SelectedPayItem2.attributes.Id;

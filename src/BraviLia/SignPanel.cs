@@ -122,8 +122,11 @@ namespace BraviLia
                 copy.panelSize = this.panelSize;
                 copy.payitem = this.payitem;
                 copy.payname = this.payname;
+                copy.panelonlypayitem = this.panelonlypayitem;
+                copy.panelRotation = this.panelRotation;
                 copy.row = this.row;
                 copy.state = this.state;
+                copy.station = this.station;
                 copy.units = this.units;
                 copy.width = this.width;
                 // Items go into the copy's own collections, so the two panels do not share Fields

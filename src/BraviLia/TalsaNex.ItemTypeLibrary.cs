@@ -29,8 +29,7 @@ namespace BraviLia
         /// </summary>
         public static void Create()
         {
-            // A new library gets all six types; an existing one gets only the types it lacks,
-            // except SignAssemblyIT, which this branch never adds.
+            // A new library gets all six types; an existing one gets only the types it lacks.
             try {
                 ItemTypeLibrary library = null;
                 // The using disposes whatever library holds at the end, including one created
@@ -58,6 +57,14 @@ namespace BraviLia
                             library.Write();
                             if (itemType != null) {
                                 CreatePanelProperties(library, itemType);
+                            }
+                        }
+                        itemType = library?.GetItemTypeByName("SignAssemblyIT");
+                        if (itemType == null) {
+                            itemType = library?.AddItemType("SignAssemblyIT");
+                            library.Write();
+                            if (itemType != null) {
+                                CreateAssemblyProperties(library, itemType);
                             }
                         }
                         itemType = library?.GetItemTypeByName("SignLabelIT");

@@ -332,12 +332,9 @@ namespace BraviLia
             }
         }
 
-        /// <summary>
-        /// Sets the field without raising a change notice, so bound views are not told.
-        /// </summary>
         public static void SetCurAssembly(SignAssembly signAssembly)
         {
-            curAssembly = signAssembly;
+            CurAssembly = signAssembly;
         }
 
         private static SignPanel curPanel;

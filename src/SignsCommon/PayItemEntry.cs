@@ -21,6 +21,8 @@ namespace SignsCommon
         public string PayItemNumber { get; set; }
         [XmlElement("PayItemDescription")]
         public string PayItemDescription { get; set; }
+        /// <summary>The row text of the post's pay-item list: "number - description".</summary>
+        public override string ToString() => PayItemNumber + " - " + PayItemDescription;
     }
     #endregion
 
@@ -29,7 +31,8 @@ namespace SignsCommon
         #region methods
         public static void RemovePayItem(int index)
         {
-            // Index must be within the current post's pay item list or RemoveAt throws.
+            // -1 (nothing selected in the list) removes nothing.
+            if (index < 0 || index >= TalsaNex.CurAssembly.Post.PayItems.Count) return;
             TalsaNex.CurAssembly.Post.PayItems.RemoveAt(index);
         }
 

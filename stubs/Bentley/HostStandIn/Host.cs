@@ -111,6 +111,7 @@ namespace Bentley.HostStandIn
                         child.HostPoints.Add(ParsePoints((string)c.Attribute("origin"))[0]);
                         child.HostText = (string)c.Attribute("text") ?? "";
                         if (c.Attribute("height") != null) child.HostTextSize = double.Parse((string)c.Attribute("height"), CultureInfo.InvariantCulture);
+                        if (c.Attribute("field") != null) child.HostDataEntries[1] = (string)c.Attribute("field");
                         break;
                     default: continue;
                 }
