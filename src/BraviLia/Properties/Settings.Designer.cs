@@ -8,9 +8,10 @@ namespace BraviLia.Properties
     {
         private static Settings defaultInstance = (Settings)Synchronized(new Settings());
         public static Settings Default { get { return defaultInstance; } }
-        // Not designer output: Mono writes settings still at their default as empty values, so they are marked set before saving.
+        // Not designer output: Mono writes settings still at their default as empty values, and leaves a string not read since the load empty in memory, so each is read and marked set before saving.
         public override void Save()
         {
+            foreach (SettingsProperty property in Properties) { object read = this[property.Name]; }
             foreach (SettingsPropertyValue value in PropertyValues) if (value.UsingDefaultValue) value.PropertyValue = value.PropertyValue;
             base.Save();
         }
