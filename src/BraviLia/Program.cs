@@ -160,7 +160,7 @@ namespace BraviLia
         public static MainForm mainForm;
         /// <summary>
         /// Matches by type name text and compares snap origins. A modify event counts only when
-        /// both versions are cells with the same origin; other changes are ignored.
+        /// both versions are cells and the origin moved; other changes are ignored.
         /// </summary>
         private static bool TestCellsAndEqualOrigins(Element c0, Element c1)
         {
@@ -170,7 +170,7 @@ namespace BraviLia
             (c0 as CellHeaderElement).GetSnapOrigin(out pt0);
             DPoint3d pt1 = new DPoint3d(0, 0, 0);
             (c1 as CellHeaderElement).GetSnapOrigin(out pt1);
-            if (!pt0.Equals(pt1)) return false;
+            if (pt0.Equals(pt1)) return false;
             return true;
         }
         /// <summary>
