@@ -105,8 +105,8 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// Sets the shared current alignment to the first match and returns true, or returns false
-        /// and leaves it unchanged.
+        /// Sets the shared current alignment and its element id to the first match and returns
+        /// true, or returns false and leaves them unchanged.
         /// </summary>
         public static bool SetCurrentAlignmentFromName(string name)
         {
@@ -122,6 +122,7 @@ namespace BraviLia
                         if (al.Name.Contains(name))
                         {
                             TalsaNex.m_al = al;
+                            TalsaNex.m_alignmentElementID = al.Element.ElementId;
                             return true;
                         }
                     }
@@ -148,6 +149,7 @@ namespace BraviLia
                             if (currentAlignmentName.ToLower().Contains(name.ToLower()))
                             {
                                 TalsaNex.m_al = al;
+                                TalsaNex.m_alignmentElementID = al.Element.ElementId;
                                 return true;
                             }
                         }

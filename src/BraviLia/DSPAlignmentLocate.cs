@@ -37,6 +37,7 @@ namespace BraviLia
 
         public void LocateReset()
         {
+            TalsaNex.IsPlacementCmd = false;
         }
         public void Cleanup() { }
         public void Start()

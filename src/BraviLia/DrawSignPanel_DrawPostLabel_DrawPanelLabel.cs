@@ -66,6 +66,7 @@ namespace BraviLia
 
         public void Reset()
         {
+            TalsaNex.IsPlacementCmd = false;
             SignsApp.microstation.CommandState.StartDefaultCommand();
         }
 
@@ -106,6 +107,7 @@ namespace BraviLia
 
         public void Reset()
         {
+            TalsaNex.IsPlacementCmd = false;
             SignsApp.microstation.CommandState.StartDefaultCommand();
         }
 

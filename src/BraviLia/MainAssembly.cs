@@ -237,6 +237,7 @@ namespace BraviLia
             // Support for Edit Assembly.  No error handling.
             TalsaNex.Mode = "Create";
             this.EditAssembly = null;
+            SignsApp.Assembly2ConnectCell = null;
 
             this.expAssembly.Visibility = Visibility.Visible;
             this.expAssembly.IsExpanded = true;
@@ -486,6 +487,7 @@ namespace BraviLia
                 // The copy gets a new name, and its display name is set to the same value.
                 sa.Name = TalsaNex.GetNextAssemblyName(sa.Name);
                 sa.DisplayName = sa.Name;
+                SignsApp.Assembly2ConnectCell = null;
                 TalsaNex.Mode = "Create";
                 this.SetAssemblyModeEdit();
                 this.SetPanelModeEdit(true);
