@@ -17,12 +17,12 @@ namespace BraviLia.Tests
     /// the element events, run as the tab's handlers run them on the host stand-in.
     /// </summary>
     [Collection("AddIn")]
-    public class AssemblyTabTests
+    public class AssemblyPlacementTests
     {
         static int lane;
         readonly double y0;
 
-        public AssemblyTabTests()
+        public AssemblyPlacementTests()
         {
             foreach (string level in new[] { "Sign_Post_Proposed", "Sign_Panel_Proposed", "Sign_Label", "Sign_Connector" })
                 Host.AddLevel(Host.ActiveFile, level);
