@@ -28,7 +28,8 @@ namespace BraviLia.Tests
                 Host.AddLevel(Host.ActiveFile, level);
             Host.AddTextStyle(Host.ActiveFile, "SignLabel", 0.5);
             // What the tab's constructor does once the drawing is read.
-            if (!SignsItemTypeLibrary.IsLibraryCreated()) { SignsItemTypeLibrary.Create(); new ItemTypeUpdater().UpdatePanelAndPostAttributes(); }
+            SignsItemTypeLibrary.Create();
+            new ItemTypeUpdater().UpdatePanelAndPostAttributes();
             SignsApp.ModifyEventEnabled = true;
             SignsApp.Assembly2ConnectCell = null;
             TalsaNex.IsPlacementCmd = false;

@@ -132,6 +132,7 @@ namespace BraviLia.Tests
             }
             finally
             {
+                Properties.Settings.Default.userPanelBlockFolder = Path.Combine(AddInFixture.StandardsData, "Cell") + Path.DirectorySeparatorChar;
                 CellCache.Clear();
             }
         }
