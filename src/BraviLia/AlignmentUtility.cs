@@ -267,11 +267,25 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// Compares only qualified names from attachments, so an alignment held only in the active
-        /// model is never reported.
+        /// Compares the names GetAlignmentName gives: the plain name in the active model, the
+        /// qualified name in attachments.
         /// </summary>
         public static bool AlignmentExists(string name)
         {
+            // The active model first, as SetCurrentAlignmentFromName searches it.
+            using (var cc = new ConsensusConnection(Bentley.MstnPlatformNET.Session.Instance.GetActiveDgnModelRef()))
+            {
+                foreach (var gm in cc.GetAllGeometricModels())
+                {
+                    foreach (var al in gm.Alignments)
+                    {
+                        if (name == GetAlignmentName(al))
+                        {
+                            return true;
+                        }
+                    }
+                }
+            }
 
             var attachments = Common.DesignModelUtility.GetFilteredDgnAttachmentsFromActiveDgnModel(DgnAttachmentFilter);
             foreach (var attachment in attachments)

@@ -61,10 +61,9 @@ namespace BraviLia
                         {
                             foreach (string aName in assemblyNames)
                             {
-                                // Matching is by substring, not equality. A trimmed name that
-                                // contains a repeated name is flagged too, so if "A1" is repeated,
-                                // "A10" is also reported.
-                                if (assemblyName.Trim().Contains(aName))
+                                // Matching is by equality, so if "A1" is repeated, "A10" is not
+                                // reported.
+                                if (assemblyName == aName)
                                 {
                                     duplicateIds.Add(element.ElementId);
                                     break;
@@ -118,7 +117,7 @@ namespace BraviLia
                         {
                             foreach (string pName in postNames)
                             {
-                                if (postName.Trim().Contains(pName))
+                                if (postName == pName)
                                 {
                                     duplicateIds.Add(element.ElementId);
                                     break;
@@ -171,10 +170,9 @@ namespace BraviLia
                         {
                             foreach (ElementId signId in signIds)
                             {
-                                // Substring match on the id text. Id 12 also matches label ids
-                                // such as "123". There is no break here, so a label can be added
-                                // once for each matching id.
-                                if (eId.Trim().Contains(signId.ToString()))
+                                // Whole match on the id text, so id 12 does not match label ids
+                                // such as "123".
+                                if (eId.Trim() == signId.ToString())
                                 {
                                     duplicateIds.Add(element.ElementId);
                                 }
@@ -374,17 +372,17 @@ namespace BraviLia
 
             ((DisplayableElement)TextQuery.GetAsTextQuery(e)).GetSnapOrigin(out eCenter);
 
-            // The second point is the snap origin doubled, for example (10,5,0) becomes (20,10,0).
-            // The two points are converted to units of resolution and passed to SetGeometry.
-            zoomTo.X = 2.0 * eCenter.X;
-            zoomTo.Y = 2.0 * eCenter.Y;
-            zoomTo.Z = 2.0 * eCenter.Z;
-
             ViewGroupCollection viewGroups = SignsApp.GetActiveDgnFile().GetViewGroups();
 
             ViewGroup vGroup = viewGroups.GetActive();
             ViewInformation vi = viewGroups.GetActiveViewInformation(referenceLogicalGridZoom);
-            vi.SetGeometry(PlacementGuide.ToUor(eCenter), PlacementGuide.ToUor(zoomTo), vi.Rotation);
+            // The view keeps its extent (units of resolution) and its origin moves so that the
+            // snap origin is at the centre of the view.
+            DPoint3d uorCenter = PlacementGuide.ToUor(eCenter);
+            zoomTo.X = uorCenter.X - vi.Delta.X / 2.0;
+            zoomTo.Y = uorCenter.Y - vi.Delta.Y / 2.0;
+            zoomTo.Z = uorCenter.Z - vi.Delta.Z / 2.0;
+            vi.SetGeometry(zoomTo, vi.Delta, vi.Rotation);
             vGroup.SetViewInformation(vi, referenceLogicalGridZoom);
             vGroup.SaveChanges();
         }

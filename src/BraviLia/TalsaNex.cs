@@ -1035,7 +1035,7 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// Deletes only the first label whose Id contains the given id. The shape tied to that
+        /// Deletes only the first label whose Id is the given id. The shape tied to that
         /// label is removed afterwards.
         /// </summary>
         internal static void DeleteLabelIdsFromDrawing(long labelId)
@@ -1046,7 +1046,7 @@ namespace BraviLia
             {
                 LabelItemType li = new LabelItemType(element);
 
-                if (li.IsValid && li.Id.Trim().Contains(labelId.ToString()))
+                if (li.IsValid && li.Id.Trim() == labelId.ToString())
                 {
                     labelElementId = element.ElementId;
                     element.DeleteFromModel();
@@ -1387,7 +1387,7 @@ namespace BraviLia
                 LabelItemType lit = new LabelItemType(element);
                 if (lit.IsValid && lit.IsPostCountLabel)
                 {
-                    if (lit.Id == post.ID.ToString())
+                    if (lit.Id == post.ID64.ToString())
                     {
                         element.DeleteFromModel();
                     }
@@ -1457,9 +1457,9 @@ namespace BraviLia
                             {
                                 Bentley.Interop.MicroStationDGN.TextElement textElement = subElement.AsTextElement();
 
-                                // Only the first text piece containing "STA." or "N/A" is
+                                // Only the first text piece containing "STA." is
                                 // replaced. Other lines of the label stay as they are.
-                                if (textElement.Text.Contains("STA.") || textElement.Text.Contains("N/A"))
+                                if (textElement.Text.Contains("STA."))
                                 {
                                     textElement.Text = station;
                                     Common.ElementUtility.SetSymbologyByLevel(textElement, Properties.Settings.Default.userLabelPostLayer);
@@ -1476,8 +1476,7 @@ namespace BraviLia
                                 // Text node lines are numbered from 1 in this interop API.
                                 for (int lineIndex = 1; lineIndex <= textNodeElement.TextLinesCount; lineIndex++)
                                 {
-                                    if (textNodeElement.get_TextLine(lineIndex).Contains("STA.") ||
-                                        textNodeElement.get_TextLine(lineIndex).Contains("N/A"))
+                                    if (textNodeElement.get_TextLine(lineIndex).Contains("STA."))
                                     {
                                         textNodeElement.set_TextLine(lineIndex, station);
                                         Common.ElementUtility.SetSymbologyByLevel(textNodeElement, Properties.Settings.Default.userLabelPostLayer);

@@ -43,7 +43,7 @@ namespace Bentley.Interop.MicroStationDGN
         public bool IsGraphical => true;
         public Range3d Range { get { DRange3d r = Rec.HostRange(); return new Range3d { Low = Point3d.P(r.Low), High = Point3d.P(r.High) }; } }
         public ModelReference ModelReference => Ref ?? (Rec.HostModel == null ? null : new ModelReference(Rec.HostModel));
-        public int GraphicGroup { get => (int)Rec.HostGraphicGroup; set => Rec.HostGraphicGroup = (uint)value; }
+        public int GraphicGroup { get => (int)Rec.HostGraphicGroup; set { foreach (E.Element d in Rec.HostDescendants()) d.HostGraphicGroup = (uint)value; } }
         public int Color { get => Rec.HostColor; set { foreach (E.Element d in Rec.HostDescendants()) d.HostColor = value; } }
         public int LineWeight { get => Rec.HostWeight; set { foreach (E.Element d in Rec.HostDescendants()) d.HostWeight = value; } }
         public int LineStyle { get => Rec.HostStyle; set { foreach (E.Element d in Rec.HostDescendants()) d.HostStyle = value; } }

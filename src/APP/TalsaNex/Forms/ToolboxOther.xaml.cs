@@ -147,6 +147,14 @@ namespace APP.TalsaNex.Forms
 
         private void btnCleanUp_Click(object sender, RoutedEventArgs e)
         {
+            try
+            {
+                new WindowCleanUp().Show();
+            }
+            catch (Exception ex)
+            {
+                Common.LogUtility.LogEx(ex);
+            }
         }
 
         private void btnGroupLabels_Click(object sender, RoutedEventArgs e)
@@ -274,13 +282,14 @@ namespace APP.TalsaNex.Forms
                                 // rescaled assembly geometry.
                                 element.ReplaceInModel(oldElement);
 
-                                // The old connector would no longer meet the resized assembly, so
-                                // it is deleted and replaced below.
+                                // The posts are found through the connectors, so before those are
+                                // removed. The old connectors would no longer meet the resized
+                                // assembly, so they are deleted and one is redrawn to every post.
+                                List<PostItemType> postItemTypes = BraviLia.TalsaNex.FindAllPostsFromAssemblyElement(element);
                                 BraviLia.TalsaNex.RemoveConnectorByItemId((long)element.ElementId);
-                                Bentley.DgnPlatformNET.Elements.Element shapeElement = BraviLia.TalsaNex.FindPostFromAssemblyName(assemblyName);
-                                if (shapeElement != null)
+                                foreach (PostItemType postItemType in postItemTypes)
                                 {
-                                    PostItemType postItemType = new PostItemType(shapeElement);
+                                    Bentley.DgnPlatformNET.Elements.Element shapeElement = postItemType.Element;
                                     string postId = postItemType.AssemblyName;
 
                                     // The connector drawing works on Interop elements, so both the

@@ -1,0 +1,155 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Bentley.DgnPlatformNET;
+using Bentley.DgnPlatformNET.Elements;
+using Bentley.GeometryNET;
+using Bentley.HostStandIn;
+using BraviLia.Properties;
+using Xunit;
+using BI = Bentley.Interop.MicroStationDGN;
+
+namespace BraviLia.Tests
+{
+    /// <summary>
+    /// The Labels and Tools tabs: each job runs the calls its handler makes, on assemblies placed
+    /// through the Assembly tab's placement tools. Every test works in its own band of the
+    /// drawing (y = band) along its own alignment.
+    /// </summary>
+    [Collection("AddIn")]
+    public class LabelsToolsTabTests
+    {
+        public LabelsToolsTabTests()
+        {
+            DgnFile file = Host.ActiveFile;
+            foreach (string level in new[] { "Sign_Post_Proposed", "Sign_Panel_Proposed", "Sign_Panel_Regulatory", "Sign_Post_Ground", "Sign_Label", "Sign_Connector" })
+                Host.AddLevel(file, level);
+            Host.AddTextStyle(file, "SignLabel", 2.0);
+            SignsItemTypeLibrary.Create();
+            Settings.Default.userLabelWarning = false;
+            Settings.Default.userLabelTextStyle = "SignLabel";
+            Settings.Default.userAddLabelShapes = false;
+            foreach (string option in new[] { "PanelName", "PanelSize", "PanelState", "PostPayItem", "PostStation", "PostState" })
+                Settings.Default["userLabel" + option] = true;
+        }
+
+        /// <summary>An assembly with one R2-1 panel and its post along an alignment from x = 0 at y = band, placed at x.</summary>
+        static (long assembly, long post) Place(string name, string alignment, double x, double band)
+        {
+            if (!AlignmentUtility.SetCurrentAlignmentFromName(alignment) || AlignmentUtility.CurrentAlignmentName != alignment)
+                Host.AddAlignment(Host.ActiveModel, alignment, new DPoint3d(0, band, 0), new DPoint3d(1000, band, 0));
+            Settings.Default.userActiveAlignmentName = alignment;
+            AlignmentUtility.SetCurrentAlignmentFromName(alignment);
+            SignAssembly a = new SignAssembly { Name = name, Structure = "Panel and Post" };
+            SignPanel p = new SignPanel { Application = "Conventional", PanelClass = "Regulatory", State = "PROPOSED", Location = "F(1,1)" };
+            p.PanelName = "R2-1";
+            p.PanelSize = "24\"x30\"";
+            a.Panels.Add(p);
+            a.Post.State = "PROPOSED"; a.Post.SignType = "Single Post"; a.Post.Option = "Standard"; a.Post.AssemblyName = name;
+            a.Post.PayName = "700-1-11"; a.Post.PayItem = "Single Post Sign, F&I Ground Mount, Up to 12 SF";
+            TalsaNex.CurAssembly = a;
+            TalsaNex.Mode = "New";
+            TalsaNex.IsPlacementCmd = true;
+            SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPanelsAlignment(), false);
+            Host.SendDataPoint(new DPoint3d(x, band + 20, 0));
+            TalsaNex.DeletePostByAssemblyname(name);
+            SignsApp.microstation.CommandState.StartPrimitive(new DrawPostAlignment(), false);
+            Host.SendDataPoint(new DPoint3d(x, band + 18, 0));
+            return ((long)Common.ElementUtility.FindAssemblyByName(name).Element.ElementId, (long)TalsaNex.FindPostFromAssemblyName(name).ElementId);
+        }
+
+        static List<Element> Graphic() => SignsApp.GetActiveDgnModel().GetGraphicElements().ToList();
+        static List<LabelItemType> Labels(long id) => Graphic().Select(e => new LabelItemType(e)).Where(l => l.IsValid && l.Id == id.ToString()).ToList();
+        static List<ConnectorItemType> Connectors(long assembly) => TalsaNex.FindConnectorItemTypeInActiveDgnModel().Where(c => c.SourceItemId == assembly.ToString()).ToList();
+        static PostItemType Post(long id) => new PostItemType(Common.ElementUtility.FindElementById(id));
+        static AssemblyItemType Assembly(long id) => new AssemblyItemType(Common.ElementUtility.FindElementById(id));
+        static long PanelId(long assembly) => (long)Common.ElementUtility.FindElementById(assembly).GetChildren().First(c => new PanelItemType(c).IsValid).ElementId;
+
+        /// <summary>The text lines of a placed element, read back from the drawing.</summary>
+        static List<string> Texts(long id) => Texts(SignsApp.microstation.ActiveModelReference.GetElementByID64(id));
+        static List<string> Texts(BI.Element e)
+        {
+            var lines = new List<string>();
+            if (e.IsTextElement()) lines.Add(e.AsTextElement().Text);
+            else if (e.IsTextNodeElement()) for (int i = 1; i <= e.AsTextNodeElement().TextLinesCount; i++) lines.Add(e.AsTextNodeElement().get_TextLine(i));
+            else if (e.IsCellElement()) { var en = e.AsCellElement().GetSubElements(); while (en.MoveNext()) lines.AddRange(Texts(en.Current)); }
+            return lines;
+        }
+
+        // btnPanel_Click, then btnPost_Click, then btnPostCount_Click: key-in, tool, pick, place.
+        static void LabelPanel(DPoint3d pick, DPoint3d at) { Host.SendKeyin("textstyle active \"SignLabel\""); PlaceLabelPanel.InstallNewInstance(); Host.SendDataPoint(pick); Host.SendDataPoint(at); }
+        static void LabelPost(DPoint3d pick, DPoint3d at) { PlaceLabelPost.InstallNewInstance(); Host.SendDataPoint(pick); Host.SendDataPoint(at); }
+        static void LabelPostCount(DPoint3d pick, DPoint3d at)
+        {
+            Host.SendKeyin("textstyle active \"SignLabel\"");
+            SignsApp.microstation.CommandState.StartLocate(new DrawPostCountLabelLocate());
+            Host.SendDataPoint(pick);
+            Host.SendDataPoint(at);
+        }
+
+        [Fact]
+        public void LabelTabPlacesPanelPostAndPostCountLabelsTiedToTheirElements()
+        {
+            var (assembly, post) = Place("LBLA7", "RdLbl", 100, 1000);
+            long panel = PanelId(assembly);
+            LabelPanel(new DPoint3d(101, 1020, 0), new DPoint3d(100, 1040, 0));
+            LabelPost(new DPoint3d(100, 1017, 0), new DPoint3d(120, 1017, 0));
+            LabelPostCount(new DPoint3d(101, 1020, 0), new DPoint3d(80, 1020, 0));
+            LabelPostCount(new DPoint3d(101, 1020, 0), new DPoint3d(80, 1030, 0));
+
+            LabelItemType panelLabel = Labels(panel).Single();
+            Assert.True(panelLabel.IsPanelLabel);
+            Assert.Equal(new[] { "R2-1", "24\"x30\"", "PROPOSED" }, Texts((long)panelLabel.Element.ElementId));
+            LabelItemType postLabel = Labels(post).Single();
+            Assert.True(postLabel.IsPostLabel);
+            Assert.Equal(new[] { "700-1-11", "STA. 1+00", "PROPOSED" }, Texts((long)postLabel.Element.ElementId));
+            // The second post count replaces the first.
+            LabelItemType count = Labels(assembly).Single(l => l.IsPostCountLabel);
+            Assert.Equal(new[] { "1 EA" }, Texts((long)count.Element.ElementId));
+        }
+
+        [Theory]
+        [InlineData(true, false, true, "R2-1|PROPOSED")]
+        [InlineData(false, true, false, "24\"x30\"")]
+        public void PanelLabelLinesFollowTheOptions(bool name, bool size, bool state, string lines)
+        {
+            double band = 1100 + 100 * lines.Length;
+            var (assembly, _) = Place("OPT" + lines.Length + "A7", "RdOpt" + lines.Length, 100, band);
+            Settings.Default.userLabelPanelName = name; Settings.Default.userLabelPanelSize = size; Settings.Default.userLabelPanelState = state;
+            LabelPanel(new DPoint3d(101, band + 20, 0), new DPoint3d(100, band + 40, 0));
+            Assert.Equal(lines, string.Join("|", Texts((long)Labels(PanelId(assembly)).Single().Element.ElementId)));
+        }
+
+        [Fact]
+        public void RelabellingDeletesOnlyTheLabelWithThatExactId()
+        {
+            var (assembly, post) = Place("IDSA7", "RdIds", 100, 2000);
+            long panel = PanelId(assembly);
+            LabelPanel(new DPoint3d(101, 2020, 0), new DPoint3d(100, 2040, 0));
+            // A label whose id only contains the panel's id must stay.
+            CellHeaderElement other = CellHeaderElement.CreateOrphanCellElement(SignsApp.GetActiveDgnModel(), "PanelLabel", new List<Element>());
+            other.AddToModel();
+            new LabelItemType(other).Attach(panel + "9", "True", "PANEL");
+            TalsaNex.DeleteLabelIdsFromDrawing(panel);
+            Assert.Empty(Labels(panel));
+            Assert.Single(Labels(long.Parse(panel + "9")));
+        }
+
+        [Fact]
+        public void LabelTabControlsAreBoundToEverySettingTheLabelToolsRead()
+        {
+            string forms = Path.Combine(AddInFixture.StandardsData, "..", "APP", "TalsaNex", "Forms");
+            var paths = new[] { "ToolboxLabel.xaml", "ToolboxOther.xaml" }
+                .SelectMany(f => XDocument.Load(Path.Combine(forms, f)).Descendants().SelectMany(e => e.Attributes()))
+                .Select(a => System.Text.RegularExpressions.Regex.Match(a.Value, @"p:Settings.Default\}, Path=(\w+)").Groups[1].Value)
+                .Where(p => p.Length > 0).ToList();
+            string[] read = { "userLabelTextStyle", "userLabelPanelName", "userLabelPanelSize", "userLabelPanelState", "userLabelPanelOnlyPayItem",
+                "userLabelPanelOnlyStation", "userLabelPanelLayer", "userLabelPanelSpacing", "userLabelPanelJustification", "userLabelPostPayItem",
+                "userLabelPostStation", "userLabelPostState", "userLabelPostLayer", "userLabelPostSpacing", "userLabelPostJustification",
+                "userLabelPostCountLayer", "userConnectorLayer", "userLabelJigLayer" };
+            Assert.Empty(read.Except(paths));
+            Assert.All(paths, p => Assert.NotNull(typeof(Settings).GetProperty(p)));
+        }
+    }
+}
