@@ -126,11 +126,11 @@ namespace BraviLia.Tests
         {
             var (assembly, post) = Place("IDSA7", "RdIds", 100, 2000);
             long panel = PanelId(assembly);
-            LabelPanel(new DPoint3d(101, 2020, 0), new DPoint3d(100, 2040, 0));
-            // A label whose id only contains the panel's id must stay.
+            // A label whose id only contains the panel's id, found first, must stay.
             CellHeaderElement other = CellHeaderElement.CreateOrphanCellElement(SignsApp.GetActiveDgnModel(), "PanelLabel", new List<Element>());
             other.AddToModel();
             new LabelItemType(other).Attach(panel + "9", "True", "PANEL");
+            LabelPanel(new DPoint3d(101, 2020, 0), new DPoint3d(100, 2040, 0));
             TalsaNex.DeleteLabelIdsFromDrawing(panel);
             Assert.Empty(Labels(panel));
             Assert.Single(Labels(long.Parse(panel + "9")));
@@ -150,6 +150,114 @@ namespace BraviLia.Tests
                 "userLabelPostCountLayer", "userConnectorLayer", "userLabelJigLayer" };
             Assert.Empty(read.Except(paths));
             Assert.All(paths, p => Assert.NotNull(typeof(Settings).GetProperty(p)));
+        }
+        [Fact]
+        public void ConnectAndMatchScaleGiveAConnectorToEveryPostOfTheAssembly()
+        {
+            var (assembly, post) = Place("CONA7", "RdCon", 100, 3000);
+            var (_, second) = Place("CONB7", "RdCon", 200, 3000);
+            // btnConnect_Click: pick the assembly, then the other post.
+            SignsApp.microstation.CommandState.StartLocate(new DrawConnector());
+            Host.SendDataPoint(new DPoint3d(101, 3020, 0));
+            Host.SendDataPoint(new DPoint3d(200, 3017, 0));
+            Assert.Equal(new[] { post, second }.Select(i => i.ToString()), Connectors(assembly).Select(c => c.TargetItemId).OrderBy(i => long.Parse(i)));
+
+            // btnMatchScale_Click (DoWorkMatchScale, WPF class): the assembly branch's calls in order.
+            Element element = Common.ElementUtility.FindElementById(assembly);
+            Element oldElement = Element.GetFromElementRef(element.GetNativeElementRef());
+            ((CellHeaderElement)element).GetTransformOrigin(out DPoint3d origin);
+            element.ApplyTransform(new TransformInfo(DTransform3d.FromUniformScaleAndFixedPoint(origin, TalsaNex.GetAnnoScale / ((CellHeaderElement)element).Scale.X)));
+            element.ReplaceInModel(oldElement);
+            List<PostItemType> posts = TalsaNex.FindAllPostsFromAssemblyElement(element);
+            TalsaNex.RemoveConnectorByItemId((long)element.ElementId);
+            foreach (PostItemType postItemType in posts)
+            {
+                BI.Element newAssembly = SignsApp.microstation.ActiveModelReference.GetElementByID64((long)element.ElementId);
+                BI.Element shape = SignsApp.microstation.ActiveModelReference.GetElementByID64((long)postItemType.Element.ElementId);
+                PlacementGuide.DrawConnectorLine(newAssembly.AsCellElement(), shape.AsCellElement(), postItemType.AssemblyName, false, newAssembly.GraphicGroup);
+            }
+            LabelUtility.RecreatePostLabels();
+            Assert.Equal(2, Connectors(assembly).Count);
+        }
+
+        [Fact]
+        public void RemoveAssociationClearsThePostsAlignment()
+        {
+            var (assembly, post) = Place("REMA7", "RdRem", 100, 4000);
+            SignsApp.microstation.CommandState.StartLocate(new RemoveAlignmentName());
+            Host.SendDataPoint(new DPoint3d(100, 4017, 0));
+            Assert.Equal("", Post(post).Alignment);
+            Assert.Equal("RdRem", Assembly(assembly).Alignment);
+        }
+
+        [Fact]
+        public void UpdateStationsAndPayItemsRewriteThePostsFromAlignmentAndSignsXml()
+        {
+            var (_, post) = Place("UPDA7", "RdUpd", 150, 5000);
+            PostItemType item = Post(post);
+            item.Station = "9+99";
+            item.PayItemNumber = "0";
+            UpdatePost.UpdatePostWithStationsInDrawing();
+            UpdatePost.UpdatePayItemsInDrawing();
+            Assert.Equal("1+50", Post(post).Station);
+            Assert.Equal("700-1-11", Post(post).PayItemNumber);
+        }
+
+        [Fact]
+        public void ChangeAlignmentMovesTheGroupToTheNewAlignmentAndRewritesOnlyTheStationLine()
+        {
+            var (assembly, post) = Place("CHGA7", "RdChg", 100, 6000);
+            Post(post).PayItemNumber = "";
+            LabelPost(new DPoint3d(100, 6017, 0), new DPoint3d(120, 6017, 0));
+            Host.AddAlignment(Host.ActiveModel, "RdNew", new DPoint3d(-50, 6100, 0), new DPoint3d(1000, 6100, 0));
+            // btnChangeAlignments_Click: pick the alignment, then a component of the assembly.
+            ChangeAlignmentTool.InstallNewInstance();
+            Host.SendDataPoint(new DPoint3d(500, 6100, 0));
+            Host.SendDataPoint(new DPoint3d(100, 6017, 0));
+            Host.SendReset();
+            Assert.Equal("RdNew", Assembly(assembly).Alignment);
+            Assert.Equal("RdNew", Post(post).Alignment);
+            Assert.Equal("1+50", Post(post).Station);
+            Assert.Equal(new[] { "N/A", "STA. 1+50", "PROPOSED" }, Texts((long)Labels(post).Single().Element.ElementId));
+        }
+
+        [Fact]
+        public void CopyAssemblyPlacesACopyUnderTheNextNameAtTheDataPoint()
+        {
+            var (assembly, post) = Place("CPYA7", "RdCpy", 100, 7000);
+            DPoint3d before = Common.ElementUtility.FindCenterOfElements(Common.ElementUtility.FindAssemblyElementsForElement(Common.ElementUtility.FindElementById(assembly)));
+            CopyAssemblyTool.InstallNewInstance();
+            Host.SendDataPoint(new DPoint3d(101, 7020, 0));
+            Host.SendDataPoint(new DPoint3d(before.X + 100, before.Y, 0));
+            Host.SendReset();
+            AssemblyItemType copy = Common.ElementUtility.FindAssemblyByName("CPYA7-001");
+            Assert.True(copy.IsValid);
+            Element copyPost = TalsaNex.FindPostFromAssemblyName("CPYA7-001");
+            Assert.Equal(Post(post).Station.Replace("1+00", "2+00"), new PostItemType(copyPost).Station);
+            Assert.Equal(new[] { ((long)copyPost.ElementId).ToString() }, Connectors((long)copy.Element.ElementId).Select(c => c.TargetItemId));
+            ((DisplayableElement)copy.Element).CalcElementRange(out DRange3d range);
+            ((DisplayableElement)Common.ElementUtility.FindElementById(assembly)).CalcElementRange(out DRange3d original);
+            Assert.Equal(original.Low.X + 100, range.Low.X, 6);
+        }
+
+        [Fact]
+        public void CleanUpFindsEachIssueKindAndRemovesAndFocusesIt()
+        {
+            var (assembly, post) = Place("CLNA7", "RdCln", 100, 8000);
+            LabelPanel(new DPoint3d(101, 8020, 0), new DPoint3d(100, 8040, 0));
+            LabelPanel(new DPoint3d(101, 8020, 0), new DPoint3d(100, 8060, 0));
+            CellHeaderElement orphan = CellHeaderElement.CreateOrphanCellElement(SignsApp.GetActiveDgnModel(), "PanelLabel", new List<Element>());
+            orphan.AddToModel();
+            new LabelItemType(orphan).Attach("987654321", "True", "PANEL");
+            Post(post).Alignment = "Gone";
+            CleanUp cleanUp = new CleanUp();
+            Assert.Empty(cleanUp.GetSameSignLabels().Where(i => Labels(PanelId(assembly)).Any(l => l.Element.ElementId == i)));
+            Assert.Contains(orphan.ElementId, cleanUp.GetOrphanedLabels());
+            Assert.Equal(new[] { post }, cleanUp.GetAssembliesWithMissingAlignment().Select(i => (long)i).Where(i => i == post || i == assembly));
+            Assert.DoesNotContain(cleanUp.GetDuplicateAssemblies(), i => (long)i == assembly);
+            cleanUp.FocusElement(new ElementId(ref post));
+            cleanUp.RemoveLabel(orphan.ElementId);
+            Assert.DoesNotContain(orphan.ElementId, cleanUp.GetOrphanedLabels());
         }
     }
 }
