@@ -40,7 +40,7 @@ namespace BraviLia.Tests
             Settings.Default.userJustification = "Center";
             Settings.Default.userStationPrecision = "0.00";
             // Each test works along its own alignment, far from the others' elements.
-            y0 = 1000 * ++lane;
+            y0 = -1000 * ++lane;
         }
 
         // ---- helpers: the tab's steps, and reading the drawing back

@@ -30,6 +30,7 @@ namespace BraviLia.Tests
             Settings.Default.userLabelWarning = false;
             Settings.Default.userLabelTextStyle = "SignLabel";
             Settings.Default.userAddLabelShapes = false;
+            Settings.Default.userStationPrecision = "0.00";
             foreach (string option in new[] { "PanelName", "PanelSize", "PanelState", "PostPayItem", "PostStation", "PostState" })
                 Settings.Default["userLabel" + option] = true;
         }
@@ -103,7 +104,7 @@ namespace BraviLia.Tests
             Assert.Equal(new[] { "R2-1", "24\"x30\"", "PROPOSED" }, Texts((long)panelLabel.Element.ElementId));
             LabelItemType postLabel = Labels(post).Single();
             Assert.True(postLabel.IsPostLabel);
-            Assert.Equal(new[] { "700-1-11", "STA. 1+00", "PROPOSED" }, Texts((long)postLabel.Element.ElementId));
+            Assert.Equal(new[] { "700-1-11", "STA. 1+00.00", "PROPOSED" }, Texts((long)postLabel.Element.ElementId));
             // The second post count replaces the first.
             LabelItemType count = Labels(assembly).Single(l => l.IsPostCountLabel);
             Assert.Equal(new[] { "1 EA" }, Texts((long)count.Element.ElementId));
@@ -199,7 +200,7 @@ namespace BraviLia.Tests
             item.PayItemNumber = "0";
             UpdatePost.UpdatePostWithStationsInDrawing();
             UpdatePost.UpdatePayItemsInDrawing();
-            Assert.Equal("1+50", Post(post).Station);
+            Assert.Equal("1+50.00", Post(post).Station);
             Assert.Equal("700-1-11", Post(post).PayItemNumber);
         }
 
@@ -217,8 +218,8 @@ namespace BraviLia.Tests
             Host.SendReset();
             Assert.Equal("RdNew", Assembly(assembly).Alignment);
             Assert.Equal("RdNew", Post(post).Alignment);
-            Assert.Equal("1+50", Post(post).Station);
-            Assert.Equal(new[] { "N/A", "STA. 1+50", "PROPOSED" }, Texts((long)Labels(post).Single().Element.ElementId));
+            Assert.Equal("1+50.00", Post(post).Station);
+            Assert.Equal(new[] { "N/A", "STA. 1+50.00", "PROPOSED" }, Texts((long)Labels(post).Single().Element.ElementId));
         }
 
         [Fact]
