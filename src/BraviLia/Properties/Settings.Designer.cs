@@ -160,27 +160,5 @@ namespace BraviLia.Properties
         public double PayItemDialogWidth { get { return (double)this["PayItemDialogWidth"]; } set { this["PayItemDialogWidth"] = value; } }
         [UserScopedSetting, DefaultSettingValue("400")]
         public double PayItemDialogHeight { get { return (double)this["PayItemDialogHeight"]; } set { this["PayItemDialogHeight"] = value; } }
-        [UserScopedSetting, DefaultSettingValue("False")]
-        public bool highlightOnHover { get { return (bool)this["highlightOnHover"]; } set { this["highlightOnHover"] = value; } }
-        [UserScopedSetting, DefaultSettingValue("False")]
-        public bool showUserTwist { get { return (bool)this["showUserTwist"]; } set { this["showUserTwist"] = value; } }
-        [UserScopedSetting, DefaultSettingValue("False")]
-        public bool showLabelWarning { get { return (bool)this["showLabelWarning"]; } set { this["showLabelWarning"] = value; } }
-        [UserScopedSetting, DefaultSettingValue("False")]
-        public bool autoConnect { get { return (bool)this["autoConnect"]; } set { this["autoConnect"] = value; } }
-        [UserScopedSetting, DefaultSettingValue("False")]
-        public bool showUserAlignmentMove { get { return (bool)this["showUserAlignmentMove"]; } set { this["showUserAlignmentMove"] = value; } }
-        [UserScopedSetting, DefaultSettingValue("False")]
-        public bool showAlignmentMoveRemove { get { return (bool)this["showAlignmentMoveRemove"]; } set { this["showAlignmentMoveRemove"] = value; } }
-        [UserScopedSetting, DefaultSettingValue("False")]
-        public bool enforceZoom { get { return (bool)this["enforceZoom"]; } set { this["enforceZoom"] = value; } }
-        [UserScopedSetting, DefaultSettingValue("24")]
-        public double StreetSignsSpacing { get { return (double)this["StreetSignsSpacing"]; } set { this["StreetSignsSpacing"] = value; } }
-        [UserScopedSetting, DefaultSettingValue("24")]
-        public double SignsSpacingAboveBelow { get { return (double)this["SignsSpacingAboveBelow"]; } set { this["SignsSpacingAboveBelow"] = value; } }
-        [UserScopedSetting, DefaultSettingValue("24")]
-        public double SignsSpacingFrontBehind { get { return (double)this["SignsSpacingFrontBehind"]; } set { this["SignsSpacingFrontBehind"] = value; } }
-        [UserScopedSetting, DefaultSettingValue("1")]
-        public double zoomFactor { get { return (double)this["zoomFactor"]; } set { this["zoomFactor"] = value; } }
     }
 }

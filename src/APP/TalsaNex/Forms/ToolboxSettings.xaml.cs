@@ -427,9 +427,10 @@ namespace APP.TalsaNex.Forms
             // The parameterless constructor never sets isInitialized, so this handler does nothing
             // there; this also keeps m_frm from being used when no MainForm was passed in.
             if (!this.isInitialized) { return; }
-            // The check reads the combo box text, so any entry containing "Right" moves the tabs
-            // to the right and every other entry, including an empty text, puts them on top.
-            if (cboAlignment.Text.Contains("Right"))
+            // The check reads the selected value (its binding saves it to userTabAlignment, which
+            // the main form reads), so any entry containing "Right" moves the tabs to the right and
+            // every other entry, including no selection, puts them on top.
+            if (Convert.ToString(cboAlignment.SelectedValue).Contains("Right"))
             {
                 this.m_frm.tabMain.Alignment = System.Windows.Forms.TabAlignment.Right;
             }
