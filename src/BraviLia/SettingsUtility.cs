@@ -59,7 +59,7 @@ namespace BraviLia
 
         private string path { get; set; }
         private XDocument xdocument { get; set; }
-        private XElement settingsXE { get; set; }
+        internal XElement settingsXE { get; private set; }
 
         /// <summary>
         /// Default PELTELIN settings
@@ -88,8 +88,7 @@ namespace BraviLia
         public static void LoadFolderSettings() {
             // user Custom guid
             if (Bentley.DgnPlatformNET.ConfigurationManager.IsVariableDefined("TALSANEX_GUIDESIGNS_FILE")) {
-                // These copies run only when the configuration variable is defined; the panel
-                // cells test below runs only when it is not.
+                // Each of the four copies runs only when its configuration variable is defined.
                 Properties.Settings.Default.userCustomGuide = SignsApp.defaultsettings.userCustomGuide;
             }
             // user browse
@@ -98,9 +97,7 @@ namespace BraviLia
             }
 
             // user Panel cells
-            if (!Bentley.DgnPlatformNET.ConfigurationManager.IsVariableDefined("TALSANEX_PANELCELLS_PATH")) {
-                // Inverted test: the panel block folder is reset only when
-                // TALSANEX_PANELCELLS_PATH is undefined.
+            if (Bentley.DgnPlatformNET.ConfigurationManager.IsVariableDefined("TALSANEX_PANELCELLS_PATH")) {
                 Properties.Settings.Default.userPanelBlockFolder = SignsApp.defaultsettings.userPanelBlockFolder;
             }
             // user Post cells

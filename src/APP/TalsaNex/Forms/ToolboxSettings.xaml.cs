@@ -365,8 +365,10 @@ namespace APP.TalsaNex.Forms
         private void btnDefaults_Click(object sender, RoutedEventArgs e)
         {
             // Folder settings are reloaded before the toolbox defaults, and both are handled by a
-            // SettingsUtility created with true.
+            // SettingsUtility created with true; Cancel (or a defaults file that did not load)
+            // leaves its settingsXE null and stops here.
             SettingsUtility settingsUtility = new SettingsUtility(true);
+            if (settingsUtility.settingsXE == null) { return; }
             SettingsUtility.LoadFolderSettings();
             SettingsUtility.LoadDefaultToolboxSettings();
         }
