@@ -114,7 +114,7 @@ namespace BraviLia
             {
                 Properties.Settings.Default.userBrowse = Properties.Settings.Default.LocalBrowse;
             }
-            else if (!File.Exists(Properties.Settings.Default.userBrowse))
+            else if (!Directory.Exists(Properties.Settings.Default.userBrowse))
             {
                 //ORDTools
                 if (Directory.Exists(orgLocation + "PELTELIN\\Apps\\SignTool\\Sign Assemblies\\"))
@@ -146,7 +146,7 @@ namespace BraviLia
             {
                 Properties.Settings.Default.userPanelBlockFolder = Properties.Settings.Default.LocalPanelBlockFolder;
             }
-            else if (!File.Exists(Properties.Settings.Default.userPanelBlockFolder))
+            else if (!Directory.Exists(Properties.Settings.Default.userPanelBlockFolder))
             {
                 //ORDTools
                 if (Directory.Exists(orgLocation + "PELTELIN\\Cell\\"))

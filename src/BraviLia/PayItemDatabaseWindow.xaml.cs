@@ -106,10 +106,6 @@ namespace BraviLia
             try
             {
                 string fileName = PayItemDBUtility.GetDatabaseLocation("payitemdb.xml");
-                // The resolved path is saved before existence is checked, then saved again after a
-                // successful load, which may store a file the user picked instead.
-                Settings.Default.userPayItemDatabaseLocation = fileName;
-                Settings.Default.Save();
 
                 if (Settings.Default != null)
                 {

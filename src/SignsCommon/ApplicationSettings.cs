@@ -94,8 +94,7 @@ namespace SignsCommon
 
         /// <summary>
         /// Normalizes the folder attribute to end in a single separator. For example, "C:\lt//"
-        /// becomes "C:\lt\". The value is then discarded, because this method always returns an
-        /// empty string.
+        /// becomes "C:\lt\". A missing attribute gives an empty string.
         /// </summary>
         public string GetLineTypePath()
         {
@@ -112,6 +111,7 @@ namespace SignsCommon
                     path = path.TrimEnd(new char[] { '/', '\\' });
                     path += Path.DirectorySeparatorChar;
                 }
+                return path;
             }
             catch (Exception e)
             {
