@@ -1,0 +1,253 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Bentley.HostStandIn;
+using BraviLia.ProjectWise;
+using Xunit;
+
+namespace BraviLia.Tests
+{
+    /// <summary>
+    /// The Settings tab (ToolboxSettings). Its handlers sit in a WPF control, so each job runs
+    /// through what its handler calls; the bindings are read from the tab's XAML.
+    /// </summary>
+    [Collection("AddIn")]
+    public class SettingsTabTests
+    {
+        static readonly string[] Variables = { "TALSANEX_BROWSE_PATH", "TALSANEX_PANELCELLS_PATH", "TALSANEX_POSTCELLS_FILE", "TALSANEX_GUIDESIGNS_FILE" };
+        static Properties.Settings S => Properties.Settings.Default;
+
+        static string NewFolder(string name)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "BraviLia.Tests", Guid.NewGuid().ToString("N"), name) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// Runs a job with the configuration variables given (the others undefined) and puts the
+        /// variables and the settings back afterwards.
+        /// </summary>
+        static void Isolated(Action job, params string[] defined)
+        {
+            var env = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+            var settings = S.Properties.Cast<System.Configuration.SettingsProperty>().ToDictionary(p => p.Name, p => S[p.Name]);
+            try
+            {
+                foreach (string v in Variables) Environment.SetEnvironmentVariable(v, defined.Contains(v) ? env[v] ?? NewFolder("var") : null);
+                job();
+            }
+            finally
+            {
+                foreach (var v in env) Environment.SetEnvironmentVariable(v.Key, v.Value);
+                foreach (var s in settings) if (!Equals(S[s.Key], s.Value)) S[s.Key] = s.Value;
+            }
+        }
+
+        static GeneralSettings Defaults => SignsApp.defaultsettings ??= GeneralSettings.LoadFromDefaultLocation();
+
+        static XDocument Xaml => XDocument.Load(Path.Combine(Path.GetDirectoryName(AddInFixture.StandardsData), "APP", "TalsaNex", "Forms", "ToolboxSettings.xaml"));
+
+        // J14, J19: each control writes the setting that the code reads (MainForm reads userTabAlignment).
+        [Theory]
+        [InlineData("chkHighlight", "IsChecked", "userHighlight")]
+        [InlineData("checkBoxUserTwist", "IsChecked", "userTwist")]
+        [InlineData("chkLabelWarning", "IsChecked", "userLabelWarning")]
+        [InlineData("chkConnect", "IsChecked", "userConnectOnPlace")]
+        [InlineData("chkAlignmentMove", "IsChecked", "userAlignmentMove")]
+        [InlineData("chkAlignmentRemove", "IsChecked", "userAlignmentRemove")]
+        [InlineData("chkAlignmentWarning", "IsChecked", "userAlignmentWarning")]
+        [InlineData("tbHorizontalSpacing", "Text", "userAssemblyLayoutSpacingHorizontal")]
+        [InlineData("tbVerticalSpacing", "Text", "userAssemblyLayoutSpacingVertical")]
+        [InlineData("tbFrontBackSpacing", "Text", "userAssemblyLayoutSpacingFrontBack")]
+        [InlineData("chkZoom", "IsChecked", "userZoomUsed")]
+        [InlineData("tbZoom", "Text", "userZoom")]
+        [InlineData("cbDecimalPlaces", "SelectedValue", "userDecimalPlaces")]
+        [InlineData("cboZoomView", "SelectedValue", "userZoomView")]
+        [InlineData("cbSorting", "SelectedValue", "userSorting")]
+        [InlineData("cboStationPrecision", "SelectedValue", "userStationPrecision")]
+        [InlineData("cboAlignment", "SelectedValue", "userTabAlignment")]
+        [InlineData("chkShowToolTips", "IsChecked", "userShowToolTips")]
+        public void ControlIsBoundTwoWayToTheSettingTheCodeReads(string control, string property, string setting)
+        {
+            XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+            XElement element = Xaml.Descendants().Single(e => (string)e.Attribute(x + "Name") == control);
+            Assert.Equal("{Binding Source={x:Static p:Settings.Default}, Path=" + setting + ", Mode=TwoWay}", (string)element.Attribute(property));
+        }
+
+        [Fact]
+        public void EveryBindingOfTheTabNamesADeclaredSetting()
+        {
+            var paths = Xaml.Descendants().Attributes().Select(a => Regex.Match(a.Value, @"Settings\.Default}, Path=(\w+)")).Where(m => m.Success).Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal(27, paths.Count);
+            Assert.All(paths, p => Assert.NotNull(TypeDescriptor.GetProperties(S)[p]));
+        }
+
+        // J16: Restore Defaults copies SettingsDefault.xml's values over the user's settings.
+        [Fact]
+        public void RestoreDefaultsAppliesTheDefaults()
+        {
+            Isolated(() =>
+            {
+                S.userHighlight = !Defaults.userHighlight;
+                S.userAssemblyNamePrefix = "OTHER";
+                S.userZoom = 7;
+                S.userPanelBlockFolder = "elsewhere";
+                SettingsUtility.LoadFolderSettings();
+                SettingsUtility.LoadDefaultToolboxSettings();
+                Assert.Equal(Defaults.userHighlight, S.userHighlight);
+                Assert.Equal("SIGN", S.userAssemblyNamePrefix);
+                Assert.Equal(1, S.userZoom);
+                Assert.Equal(Defaults.userPanelBlockFolder, S.userPanelBlockFolder);
+            }, Variables);
+        }
+
+        // The four folder settings are restored alike: only where their variable is defined.
+        [Theory]
+        [InlineData("TALSANEX_BROWSE_PATH", "userBrowse")]
+        [InlineData("TALSANEX_PANELCELLS_PATH", "userPanelBlockFolder")]
+        [InlineData("TALSANEX_POSTCELLS_FILE", "userPostBlockLib")]
+        [InlineData("TALSANEX_GUIDESIGNS_FILE", "userCustomGuide")]
+        public void RestoreDefaultsResetsAFolderSettingOnlyWhereItsVariableIsDefined(string variable, string setting)
+        {
+            string defaultValue = (string)typeof(GeneralSettings).GetProperty(setting).GetValue(Defaults);
+            Isolated(() => { S[setting] = "mine"; SettingsUtility.LoadFolderSettings(); Assert.Equal(defaultValue, S[setting]); }, variable);
+            Isolated(() => { S[setting] = "mine"; SettingsUtility.LoadFolderSettings(); Assert.Equal("mine", S[setting]); });
+        }
+
+        // J15: with no variable and no ProjectWise, the local choices become the data locations.
+        [Fact]
+        public void DataLocationsComeFromTheLocalChoices()
+        {
+            Isolated(() =>
+            {
+                string cells = Path.Combine(AddInFixture.StandardsData, "Cell") + Path.DirectorySeparatorChar;
+                S.LocalBrowse = NewFolder("Assemblies");
+                S.LocalPanelBlockFolder = cells;
+                S.LocalPostBlockLib = cells + "PavementMarkings.cel";
+                S.LocalCustomGuide = cells + "Guidesigns.cel";
+                Assert.False(ProjectWiseManagement.UseDataFromPW());
+                GUIUtility.SetToolSettingsFile();
+                Assert.Equal(S.LocalBrowse, S.userBrowse);
+                Assert.Equal(cells, S.userPanelBlockFolder);
+                Assert.Equal(S.LocalPostBlockLib, S.userPostBlockLib);
+                Assert.Equal(S.LocalCustomGuide, S.userCustomGuide);
+            });
+        }
+
+        // Without a local choice, an existing folder is kept. A missing one gives way to the
+        // organisation's folder, absent here: the browse folder is then emptied, the panel folder left.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AFolderSettingIsKeptWhileTheFolderExists(bool exists)
+        {
+            Isolated(() =>
+            {
+                S.LocalBrowse = S.LocalPanelBlockFolder = "";
+                S.userBrowse = exists ? NewFolder("Mine") : "/missing/";
+                S.userPanelBlockFolder = exists ? NewFolder("MyCells") : "/missing/";
+                string browse = S.userBrowse, panels = S.userPanelBlockFolder;
+                GUIUtility.SetToolSettingsFile();
+                Assert.Equal(exists ? browse : "", S.userBrowse);
+                Assert.Equal(panels, S.userPanelBlockFolder);
+            });
+        }
+
+        // With the bridge present, ProjectWise choices (pw: paths only) become the data locations;
+        // ProjectWise answers "not available", so browsing gives nothing and a library path
+        // stays the pw: path after an error message.
+        [Fact]
+        public void ProjectWiseLocationsAreChosenAndFallBackWhenProjectWiseAnswersNothing()
+        {
+            string bridge = Path.Combine(ApplicationFolders.AppExecutable, "pwbridge.dll");
+            File.WriteAllText(bridge, "");
+            try
+            {
+                Isolated(() =>
+                {
+                    Assert.True(ProjectWiseManagement.InitializeSupport(true));
+                    S.userPostBlockLib = "kept.cel";
+                    S.PWBrowse = "pw://ds/Signs/Assemblies/";
+                    S.PWPanelBlockFolder = "PW://ds/Signs/Cell/";
+                    S.PWPostBlockLib = "C:\\Cell\\PavementMarkings.cel";
+                    GUIUtility.SetToolSettingsFile();
+                    Assert.Equal(S.PWBrowse, S.userBrowse);
+                    Assert.Equal(S.PWPanelBlockFolder, S.userPanelBlockFolder);
+                    Assert.Equal("kept.cel", S.userPostBlockLib);
+
+                    Assert.Equal("", PWUtility.BrowsePWFolder());
+                    Assert.Equal("", PWUtility.BrowsePWFile());
+                    int before = Host.Messages.Count;
+                    string library = S.userPanelBlockFolder + "Regulatory.cel";
+                    Assert.Equal(library, PWUtility.PWPathToLocalFileSpec(library, "ValidateCellsAvailable"));
+                    Assert.Contains(Host.Messages.Skip(before), m => m.Contains("PW - PWPathToLocalFileSpec from ValidateCellsAvailable"));
+                });
+            }
+            finally
+            {
+                File.Delete(bridge);
+                ProjectWiseManagement.InitializeSupport(true);
+            }
+        }
+
+        // J17: the three files the buttons open are where the handlers look.
+        [Fact]
+        public void TheFilesTheButtonsOpenExist()
+        {
+            Common.LogUtility.Log("Settings tab: open the log");
+            Assert.True(File.Exists(SignsApp.appSettings.peltelinXmlDoc.TalsaNexXmlDocPath));
+            Assert.True(File.Exists(SignsApp.appSettings.DefaultsPath));
+            Assert.True(File.Exists(Path.Combine(Common.LogUtility.SignsAppLogFileSpec, SignsApp.LoggerUtilityFileName)));
+        }
+
+        [Fact]
+        public void TheSignsXmlLineTypeFolderIsKept()
+        {
+            Assert.Equal("LineTypes" + Path.DirectorySeparatorChar, SignsApp.appSettings.lineTypeFolder);
+        }
+
+        /// <summary>
+        /// One panel or post of ValidateCellsAvailable: the library through the ProjectWise
+        /// lookup, its existence, attach, then the cell by exact name. Null: the library is missing.
+        /// </summary>
+        static bool? CellFound(string cellLib, string block)
+        {
+            cellLib = PWUtility.PWPathToLocalFileSpec(cellLib, "ValidateCellsAvailable");
+            if (!File.Exists(cellLib)) return null;
+            SignsApp.microstation.AttachCellLibrary(cellLib, 0);
+            Assert.True(SignsApp.microstation.IsCellLibraryAttached);
+            return new Bentley.MstnPlatformNET.CellLibraryCollection((Bentley.MstnPlatformNET.CellLibraryOptions)9).FirstOrDefault(a => a.Name == block) != null;
+        }
+
+        // J18: the panels and posts TalsaNex.xml names, checked against libraries that lack one cell
+        // and one library.
+        [Fact]
+        public void CellValidationFindsThePresentCellsAndReportsTheMissingOnes()
+        {
+            Isolated(() =>
+            {
+                string folder = NewFolder("Cell");
+                XDocument regulatory = XDocument.Load(Path.Combine(AddInFixture.StandardsData, "Cell", "Regulatory.cel"));
+                regulatory.Root.Elements("Cell").Single(c => (string)c.Attribute("name") == "R3-1").Remove();
+                regulatory.Save(folder + "Regulatory.cel");
+                S.userPanelBlockFolder = folder;
+                S.userPostBlockLib = Path.Combine(AddInFixture.StandardsData, "Cell", "PavementMarkings.cel");
+
+                XElement signs = XDocument.Load(SignsApp.appSettings.peltelinXmlDoc.TalsaNexXmlDocPath).Root;
+                var panels = signs.Element("SignPanels").Elements("Class").SelectMany(c => c.Elements("Panel").Select(p =>
+                    ((string)p.Attribute("block"), CellFound(S.userPanelBlockFolder + (string)c.Attribute("library"), (string)p.Attribute("block"))))).ToList();
+                Assert.Equal(new (string, bool?)[] { ("R2-1", true), ("R3-1", false), ("R5-1", true), ("W1-1", null), ("W3-1", null) }, panels);
+
+                var posts = signs.Descendants("SignType").Elements().Select(p => (string)p.Attribute("block_name")).Distinct().ToList();
+                Assert.Equal(new[] { "SignPost_Single", "SignPost_Multi" }, posts);
+                Assert.All(posts, p => Assert.True(CellFound(S.userPostBlockLib, p)));
+                Assert.False(CellFound(S.userPostBlockLib, "R2-1"));
+            });
+        }
+    }
+}
