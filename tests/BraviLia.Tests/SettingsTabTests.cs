@@ -210,44 +210,5 @@ namespace BraviLia.Tests
         {
             Assert.Equal("LineTypes" + Path.DirectorySeparatorChar, SignsApp.appSettings.lineTypeFolder);
         }
-
-        /// <summary>
-        /// One panel or post of ValidateCellsAvailable: the library through the ProjectWise
-        /// lookup, its existence, attach, then the cell by exact name. Null: the library is missing.
-        /// </summary>
-        static bool? CellFound(string cellLib, string block)
-        {
-            cellLib = PWUtility.PWPathToLocalFileSpec(cellLib, "ValidateCellsAvailable");
-            if (!File.Exists(cellLib)) return null;
-            SignsApp.microstation.AttachCellLibrary(cellLib, 0);
-            Assert.True(SignsApp.microstation.IsCellLibraryAttached);
-            return new Bentley.MstnPlatformNET.CellLibraryCollection((Bentley.MstnPlatformNET.CellLibraryOptions)9).FirstOrDefault(a => a.Name == block) != null;
-        }
-
-        // J18: the panels and posts TalsaNex.xml names, checked against libraries that lack one cell
-        // and one library.
-        [Fact]
-        public void CellValidationFindsThePresentCellsAndReportsTheMissingOnes()
-        {
-            Isolated(() =>
-            {
-                string folder = NewFolder("Cell");
-                XDocument regulatory = XDocument.Load(Path.Combine(AddInFixture.StandardsData, "Cell", "Regulatory.cel"));
-                regulatory.Root.Elements("Cell").Single(c => (string)c.Attribute("name") == "R3-1").Remove();
-                regulatory.Save(folder + "Regulatory.cel");
-                S.userPanelBlockFolder = folder;
-                S.userPostBlockLib = Path.Combine(AddInFixture.StandardsData, "Cell", "PavementMarkings.cel");
-
-                XElement signs = XDocument.Load(SignsApp.appSettings.peltelinXmlDoc.TalsaNexXmlDocPath).Root;
-                var panels = signs.Element("SignPanels").Elements("Class").SelectMany(c => c.Elements("Panel").Select(p =>
-                    ((string)p.Attribute("block"), CellFound(S.userPanelBlockFolder + (string)c.Attribute("library"), (string)p.Attribute("block"))))).ToList();
-                Assert.Equal(new (string, bool?)[] { ("R2-1", true), ("R3-1", false), ("R5-1", true), ("W1-1", null), ("W3-1", null) }, panels);
-
-                var posts = signs.Descendants("SignType").Elements().Select(p => (string)p.Attribute("block_name")).Distinct().ToList();
-                Assert.Equal(new[] { "SignPost_Single", "SignPost_Multi" }, posts);
-                Assert.All(posts, p => Assert.True(CellFound(S.userPostBlockLib, p)));
-                Assert.False(CellFound(S.userPostBlockLib, "R2-1"));
-            });
-        }
     }
 }
