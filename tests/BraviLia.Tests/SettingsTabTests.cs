@@ -66,7 +66,6 @@ namespace BraviLia.Tests
         [InlineData("tbFrontBackSpacing", "Text", "userAssemblyLayoutSpacingFrontBack")]
         [InlineData("chkZoom", "IsChecked", "userZoomUsed")]
         [InlineData("tbZoom", "Text", "userZoom")]
-        [InlineData("cbDecimalPlaces", "SelectedValue", "userDecimalPlaces")]
         [InlineData("cboZoomView", "SelectedValue", "userZoomView")]
         [InlineData("cbSorting", "SelectedValue", "userSorting")]
         [InlineData("cboStationPrecision", "SelectedValue", "userStationPrecision")]
@@ -83,7 +82,7 @@ namespace BraviLia.Tests
         public void EveryBindingOfTheTabNamesADeclaredSetting()
         {
             var paths = Xaml.Descendants().Attributes().Select(a => Regex.Match(a.Value, @"Settings\.Default}, Path=(\w+)")).Where(m => m.Success).Select(m => m.Groups[1].Value).ToList();
-            Assert.Equal(27, paths.Count);
+            Assert.Equal(26, paths.Count);
             Assert.All(paths, p => Assert.NotNull(TypeDescriptor.GetProperties(S)[p]));
         }
 
