@@ -211,7 +211,7 @@ namespace BraviLia
                     
                     var ResourceDictionary = new System.Windows.ResourceDictionary
                     {
-                        Source = new Uri("pack://application:,,/BraviLia;component/Forms/ThemeDark.xaml", UriKind.Absolute)
+                        Source = new Uri("pack://application:,,,/BraviLia;component/Forms/ThemeDark.xaml", UriKind.Absolute)
                     };
 
                     this.Resources.MergedDictionaries.Add(ResourceDictionary);

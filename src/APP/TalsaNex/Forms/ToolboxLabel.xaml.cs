@@ -114,7 +114,7 @@ namespace APP.TalsaNex.Forms
                 // it overrides matching keys from the CAD theme.
                 if (ThemeUtility.IsWindowsInDarkMode())
                 {
-                    string themeFileName = @"pack://application:,,/BraviLia;component/Forms/ThemeDark.xaml";
+                    string themeFileName = @"pack://application:,,,/BraviLia;component/Forms/ThemeDark.xaml";
                     this.Resources.MergedDictionaries.Add(
                         new ResourceDictionary()
                         {

@@ -74,7 +74,7 @@ namespace APP.TalsaNex.Forms
             {
                 if (Common.ThemeUtility.IsWindowsInDarkMode())
                 {
-                    var themeUri = new Uri("pack://application:,,/BraviLia;component/Forms/ThemeDark.xaml", UriKind.Absolute);
+                    var themeUri = new Uri("pack://application:,,,/BraviLia;component/Forms/ThemeDark.xaml", UriKind.Absolute);
                     var newTheme = new ResourceDictionary { Source = themeUri };
                     // This adds a dark dictionary on top of the one chosen from the MicroStation
                     // preference, based on the Windows setting.

@@ -83,7 +83,7 @@ namespace APP.TalsaNex.Forms
                     this.Resources.MergedDictionaries.Add(
                         new ResourceDictionary()
                         {
-                            Source = new Uri("pack://application:,,/BraviLia;component/Forms/ThemeDark.xaml", UriKind.Absolute)
+                            Source = new Uri("pack://application:,,,/BraviLia;component/Forms/ThemeDark.xaml", UriKind.Absolute)
                         });
                 }
             }

@@ -46,7 +46,7 @@ namespace APP.TalsaNex.Forms
                 if (Common.ThemeUtility.IsWindowsInDarkMode())
                 {
                     var dark = new ResourceDictionary();
-                    dark.Source = new System.Uri("pack://application:,,/BraviLia;component/Forms/ThemeDark.xaml", System.UriKind.Absolute);
+                    dark.Source = new System.Uri("pack://application:,,,/BraviLia;component/Forms/ThemeDark.xaml", System.UriKind.Absolute);
                     this.Resources.MergedDictionaries.Add(dark);
                     Common.ThemeUtility.SetDarkTheme(this);
                 }
