@@ -2174,7 +2174,8 @@ namespace BraviLia
 
             // Tool choice: an active alignment name selects alignment placement, the "Absolute"
             // rotation setting selects free placement, and anything else starts a locate step.
-            if (BraviLia.Properties.Settings.Default.userActiveAlignmentName.Trim().Length > 0)
+            // The name is null once a pick has cleared the combo's selection (OnAlignmentSelected).
+            if (BraviLia.Properties.Settings.Default.userActiveAlignmentName?.Trim().Length > 0)
             {
                 SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPanelsAlignment(), false);
             }
@@ -3019,7 +3020,7 @@ namespace BraviLia
                     return;
                 }
 
-                if (BraviLia.Properties.Settings.Default.userActiveAlignmentName.Trim().Length > 0)
+                if (BraviLia.Properties.Settings.Default.userActiveAlignmentName?.Trim().Length > 0)
                 {
                     SignsApp.microstation.CommandState.StartPrimitive(new DrawPostAlignment(), false);
                 }
