@@ -14,8 +14,10 @@ namespace Bentley.CifNET.SDK
     public class ConsensusConnection : IDisposable
     {
         internal readonly DgnModel HostModel;
-        public ConsensusConnection(DgnModelRef modelRef) { HostModel = modelRef?.GetDgnModel(); }
-        public IEnumerable<GeometricModel> GetAllGeometricModels() => HostModel == null ? new GeometricModel[0] : new[] { new GeometricModel(HostModel) };
+        // A connection on an attachment sees the referenced geometry where the attachment places it in the master.
+        internal readonly DTransform3d HostTransform;
+        public ConsensusConnection(DgnModelRef modelRef) { HostModel = modelRef?.GetDgnModel(); HostTransform = (modelRef as DgnAttachment)?.HostTransform ?? DTransform3d.Identity; }
+        public IEnumerable<GeometricModel> GetAllGeometricModels() => HostModel == null ? new GeometricModel[0] : new[] { new GeometricModel(HostModel, HostTransform) };
         public void Dispose() { }
     }
 }
@@ -25,7 +27,7 @@ namespace Bentley.CifNET.SDK.Edit
     {
         private ConsensusConnectionEdit(DgnModel model) : base(model) { }
         public static ConsensusConnectionEdit GetActive() => new ConsensusConnectionEdit(Host.ActiveModel);
-        public GeometricModel GetActiveGeometricModel() => HostModel != null && HostModel.HostElements.Any(e => e.HostAlignmentName != null) ? new GeometricModel(HostModel) : null;
+        public GeometricModel GetActiveGeometricModel() => HostModel != null && HostModel.HostElements.Any(e => e.HostAlignmentName != null) ? new GeometricModel(HostModel, HostTransform) : null;
     }
 }
 namespace Bentley.CifNET.GeometryModel.SDK
@@ -33,22 +35,24 @@ namespace Bentley.CifNET.GeometryModel.SDK
     public class GeometricModel
     {
         private readonly DgnModel model;
-        internal GeometricModel(DgnModel model) { this.model = model; }
-        public IEnumerable<Alignment> Alignments => model.HostElements.Where(e => e.HostAlignmentName != null).Select(e => new Alignment(model, e.HostSnapshot())).ToList();
+        private readonly DTransform3d transform;
+        internal GeometricModel(DgnModel model, DTransform3d transform) { this.model = model; this.transform = transform; }
+        public IEnumerable<Alignment> Alignments => model.HostElements.Where(e => e.HostAlignmentName != null).Select(e => new Alignment(model, e.HostSnapshot(), transform)).ToList();
     }
     public class Alignment : Bentley.CifNET.SDK.ConsensusItem
     {
-        internal Alignment(DgnModel model, Element element) { DgnModel = model; Element = element; }
+        private readonly DTransform3d transform;
+        internal Alignment(DgnModel model, Element element, DTransform3d transform) { DgnModel = model; Element = element; this.transform = transform; }
         public Element Element { get; }
         public DgnModel DgnModel { get; }
         public string Name => Element.HostAlignmentName;
         public string FeatureName => Element.HostFeatureName ?? "";
-        public LinearElement LinearGeometry => new LinearElement(Element.HostPoints);
+        public LinearElement LinearGeometry => new LinearElement(Element.HostPoints.Select(transform.Multiply));
         public static Alignment CreateFromElement(Bentley.CifNET.SDK.ConsensusConnection connection, Element element)
         {
             if (element == null || connection?.HostModel == null || element.HostModel != connection.HostModel) return null;
             Element stored = connection.HostModel.HostFind(element.HostId);
-            return stored?.HostAlignmentName == null ? null : new Alignment(connection.HostModel, stored.HostSnapshot());
+            return stored?.HostAlignmentName == null ? null : new Alignment(connection.HostModel, stored.HostSnapshot(), connection.HostTransform);
         }
     }
 }
