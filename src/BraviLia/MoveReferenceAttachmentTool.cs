@@ -154,22 +154,13 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// An element counts as active-model only if looking up its ID in the active model does not
-        /// throw; any exception means it comes from a reference.
+        /// An element counts as active-model unless its instance id names another file, model or
+        /// logical name; ids are numbered per file, so a referenced element's id may also exist in
+        /// the active model.
         /// </summary>
         private static bool IsElementInActiveDgnModel(Element element)
         {
-            bool result = true;
-            try
-            {
-                SignsApp.microstation.ActiveModelReference.GetElementByID64((long)element.ElementId);
-            }
-            catch (System.Exception)
-            {
-                result = false;
-            }
-            return result;
-
+            return !ElementUtility.ElementIsInReferenceFile(element);
         }
 
         #endregion
