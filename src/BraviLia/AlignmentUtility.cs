@@ -117,9 +117,9 @@ namespace BraviLia
                 {
                     foreach (var al in gm.Alignments)
                     {
-                        // In the active model this test is a case-sensitive substring match on the
-                        // plain name, so "CL" also matches "CL-2".
-                        if (al.Name.Contains(name))
+                        // In the active model the plain name is compared whole and case-sensitively,
+                        // so "CL" does not match "CL-2".
+                        if (al.Name == name)
                         {
                             TalsaNex.m_al = al;
                             TalsaNex.m_alignmentElementID = al.Element.ElementId;
@@ -144,9 +144,9 @@ namespace BraviLia
                             // qualified name.
                             var currentAlignmentName = (name.Contains(":") == true) ? GetAlignmentName(al) : al.Name;
 
-                            // Attachments are matched as a case-insensitive substring, unlike the
+                            // Attachments are matched on the whole name case-insensitively, unlike the
                             // case-sensitive test in the active model above.
-                            if (currentAlignmentName.ToLower().Contains(name.ToLower()))
+                            if (currentAlignmentName.ToLower() == name.ToLower())
                             {
                                 TalsaNex.m_al = al;
                                 TalsaNex.m_alignmentElementID = al.Element.ElementId;
@@ -217,7 +217,7 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// A name without a colon is searched for by substring in the active geometric model only;
+        /// A name without a colon is searched for by whole name in the active geometric model only;
         /// otherwise an exact match on the qualified name is required.
         /// </summary>
         public static Cif.GeometryModel.SDK.Alignment FindAlignmentByName(string name)
@@ -235,7 +235,7 @@ namespace BraviLia
 
                 foreach (var al in activeModel.Alignments)
                 {
-                    if (al.Name.Contains(name))
+                    if (al.Name == name)
                     {
                         return al;
                     }

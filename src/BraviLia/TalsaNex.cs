@@ -1255,8 +1255,8 @@ namespace BraviLia
                     if (element.ElementType == MSDGNX.MSElementType.CellHeader)
                     {
                         AssemblyItemType assYT = new AssemblyItemType(element);
-                        // Matches on substring and zooms only to the first matching cell.
-                        if (!assYT.IsValid || !assYT.Name.Contains(sAssemblyName))
+                        // Matches the whole name and zooms only to the first matching cell.
+                        if (!assYT.IsValid || assYT.Name != sAssemblyName)
                         {
                             continue;
                         }
@@ -1349,13 +1349,13 @@ namespace BraviLia
             // Highlight element
             try
             {
-                // Existing highlights are cleared first, so only assemblies whose name contains
-                // the given one stay lit.
+                // Existing highlights are cleared first, so only assemblies with the given name
+                // stay lit.
                 RemoveAllHighlightsFromDrawing();
                 foreach (MSDGNX.Elements.Element element in SignsApp.GetActiveDgnModel().GetGraphicElements())
                 {
                     AssemblyItemType AYT = new AssemblyItemType(element);
-                    if (AYT.IsValid && AYT.Name.Contains(assemblyName))
+                    if (AYT.IsValid && AYT.Name == assemblyName)
                     {
                         using (MSDGNX.ElementAgendaDisplayable agenda = new MSDGNX.ElementAgendaDisplayable())
                         {
@@ -1636,7 +1636,7 @@ namespace BraviLia
                 AssemblyItemType assemblyItemType = new AssemblyItemType(assemblyElement);
 
                 // The name fallback searches attachments too, skipping missing files, and matches
-                // on substring.
+                // the whole name.
                 foreach (MSDGNE.Element postItemElement in TalsaNex.FindAllPostsByAssemblyName(assemblyItemType.Name))
                 {
                     posts.Add(new PostItemType(postItemElement));
@@ -1662,7 +1662,7 @@ namespace BraviLia
             {
                 PostItemType postItemType = new PostItemType(element);
 
-                if (postItemType.IsValid && postItemType.AssemblyName.Contains(name))
+                if (postItemType.IsValid && postItemType.AssemblyName == name)
                 {
                     result.Add(element);
                 }
@@ -1692,7 +1692,7 @@ namespace BraviLia
         /// <summary>
         /// While a usage signal is held, the first call scans the model once into the cache and
         /// later calls look up the cache by exact name. Without a signal, every call scans and
-        /// returns the first post whose AssemblyName contains the given name. Only the active model
+        /// returns the first post whose AssemblyName is the given name. Only the active model
         /// is searched, not attachments.
         /// </summary>
         internal static MSDGNE.Element FindPostFromAssemblyName(string name)
@@ -1715,7 +1715,7 @@ namespace BraviLia
                             {
                                 FoundPostsCache.Value.Add(postItemType);
 
-                                if (postItemType.AssemblyName.Contains(name))
+                                if (postItemType.AssemblyName == name)
                                 {
                                     FoundPostsCache.Value.Add(postItemType);
                                     result = element;
@@ -1724,8 +1724,6 @@ namespace BraviLia
                         }
                     }
 
-                    // The cached lookup uses exact equality, unlike the substring match of the
-                    // scanning path.
                     int foundIndex = FoundPostsCache.Value.FindIndex(pit => pit.AssemblyName == name);
 
                     if (foundIndex >= 0)
@@ -1739,7 +1737,7 @@ namespace BraviLia
                     {
                         PostItemType postItemType = new PostItemType(element);
 
-                        if (postItemType.IsValid && postItemType.AssemblyName.Contains(name))
+                        if (postItemType.IsValid && postItemType.AssemblyName == name)
                         {
                             result = element;
                             break;

@@ -109,10 +109,11 @@ namespace BraviLia.Tests
         void Point(double x, double dy) => Host.SendDataPoint(new DPoint3d(x, y0 + dy, 0));
 
         /// <summary>Places an assembly and its post along a named alignment: the usual whole path.</summary>
-        (Element assembly, Element post) PlaceAssemblyAndPost(double x)
+        (Element assembly, Element post) PlaceAssemblyAndPost(double x, string name = null)
         {
             ChooseAlignment(AddAlignment("CL-" + lane));
-            NewAssembly();
+            SignAssembly a = NewAssembly();
+            if (name != null) a.Name = name;
             StartSignPlacement();
             Point(x, 20);
             StartPostPlacement();
@@ -237,6 +238,35 @@ namespace BraviLia.Tests
                 Com(post).AsCellElement().GetUserAttributeData(TalsaNex.AttributeId)[0].CopyLong(ref id, false);
                 Assert.Equal((long)Host.ActiveModel.GetGraphicElements().First(e => e.ElementType == MSElementType.LineString && Origin(e).Y == y0).ElementId, id);
             }
+        }
+
+        // ---- names compared whole
+
+        [Fact]
+        public void ChoosingML1WithML10DrawnFirstPlacesAlongML1()
+        {
+            string ml1 = "ML" + lane + "-1";
+            Host.AddAlignment(Host.ActiveModel, ml1 + "0", new DPoint3d(200, y0, 0), new DPoint3d(1000, y0, 0));
+            ChooseAlignment(AddAlignment(ml1));
+            NewAssembly();
+            StartSignPlacement();
+            Point(250, 20);
+            Element cell = Find("SignAssemblyIT");
+            Assert.Equal(ml1, Value(cell, "SignAssemblyIT", "Alignment"));
+            Assert.Equal("2+50.00", Value(cell.GetChildren().First(), "SignPanelIT", "Station"));
+        }
+
+        [Fact]
+        public void PlacingThePostOfST001KeepsThePostOfEAST001()
+        {
+            var (_, eastPost) = PlaceAssemblyAndPost(250, "EAST-001");
+            NewAssembly().Name = "ST-001";
+            StartSignPlacement();
+            Point(300, 20);
+            StartPostPlacement();
+            Point(300, 15);
+            Assert.Equal("EAST-001", Value(Host.ActiveModel.FindElementById(eastPost.ElementId), "SignPostIT", "AssemblyName"));
+            Assert.NotNull(Find("SignPostIT"));
         }
 
         // ---- the rules placement rests on
