@@ -110,7 +110,7 @@ namespace BraviLia
 			this.Attach();
 			SignAssembly cur = TalsaNex.CurAssembly;
 			this.Name = cur.Name;
-			this.Justify = Settings.Default.userJustification;
+			this.Justify = cur.Justification;
 			this.Structure = cur.Structure;
 			// The area is stored as text with two decimals; for example, 3.456 becomes "3.46".
 			this.AssemblyArea = cur.Area.ToString(@"F2");

@@ -39,7 +39,7 @@ namespace BraviLia
         {
             TalsaNex.IsPlacementCmd = false;
         }
-        public void Cleanup() { }
+        public void Cleanup() { TalsaNex.IsPlacementCmd = false; }
         public void Start()
         {
             // Default criteria from CreateLocateCriteria(false), set again whenever this command

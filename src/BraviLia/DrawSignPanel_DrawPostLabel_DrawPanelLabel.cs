@@ -72,6 +72,7 @@ namespace BraviLia
 
         public void Cleanup()
         {
+            TalsaNex.IsPlacementCmd = false;
         }
 
         public void Dynamics(ref Point3d Point, View View, MsdDrawingMode DrawMode)
@@ -113,6 +114,7 @@ namespace BraviLia
 
         public void Cleanup()
         {
+            TalsaNex.IsPlacementCmd = false;
         }
 
         public void Dynamics(ref Point3d Point, View View, MsdDrawingMode DrawMode)

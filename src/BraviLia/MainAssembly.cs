@@ -577,6 +577,12 @@ namespace BraviLia
         /// </summary>
         private void buttonCancel_Click(object sender, RoutedEventArgs e)
         {
+            // A rename made in this edit is taken back in the drawing before it is reloaded.
+            if (TalsaNex.Mode == "Edit" && this.EditAssembly != null)
+            {
+                TalsaNex.RenameAssembly(ref this.EditAssembly, this.oldAssemblyName);
+                TalsaNex.CurAssembly.Name = this.oldAssemblyName;
+            }
             this.ConfirmAssembly();
             this.InitializeState();
             this.SetModeNull();
@@ -2177,6 +2183,9 @@ namespace BraviLia
             // The name is null once a pick has cleared the combo's selection (OnAlignmentSelected).
             if (BraviLia.Properties.Settings.Default.userActiveAlignmentName?.Trim().Length > 0)
             {
+                // The alignment the combo shows, as Alignment_SelectionChanged sets it; another
+                // tool may have left TalsaNex.m_al on another one.
+                AlignmentUtility.SetCurrentAlignmentFromName(BraviLia.Properties.Settings.Default.userActiveAlignmentName);
                 SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPanelsAlignment(), false);
             }
             else if (BraviLia.Properties.Settings.Default.userRotation == "Absolute")
@@ -2758,6 +2767,9 @@ namespace BraviLia
                     return;
                 }
 
+                // The value typed: the box's text with this keystroke put in at the caret.
+                Double.TryParse(this.tbAngle.Text.Remove(this.tbAngle.SelectionStart, this.tbAngle.SelectionLength).Insert(this.tbAngle.SelectionStart, newText), out val);
+
                 if (val <= -360.0 || val >= 360.0)
                 {
                     e.Handled = true;
@@ -3022,6 +3034,7 @@ namespace BraviLia
 
                 if (BraviLia.Properties.Settings.Default.userActiveAlignmentName?.Trim().Length > 0)
                 {
+                    AlignmentUtility.SetCurrentAlignmentFromName(BraviLia.Properties.Settings.Default.userActiveAlignmentName);
                     SignsApp.microstation.CommandState.StartPrimitive(new DrawPostAlignment(), false);
                 }
                 else if (BraviLia.Properties.Settings.Default.userRotation == "Absolute")

@@ -23,7 +23,8 @@ namespace BraviLia
         private string name = String.Empty;
         private string displayName = String.Empty;
         private string structure = String.Empty;
-        private string justification = String.Empty;
+        // A new assembly starts with the user's default justification; the combo and the drawn cell change it.
+        private string justification = BraviLia.Properties.Settings.Default.userJustification;
         private DateTime createdTime = DateTime.Now;
         private SignPost post = new SignPost();
         public List<SignPanel> Panels { get; } = new List<SignPanel>();

@@ -64,9 +64,9 @@ namespace BraviLia
         private static double halfHeight { get; set; }
         private static double halfWidth { get { return .5 * overallWidth; } }
         private static double overallWidth { get; set; }
-        private static bool IsLeftJustified => BraviLia.Properties.Settings.Default.userJustification == "Left";
-        private static bool IsRightJustified => BraviLia.Properties.Settings.Default.userJustification == "Right";
-        private static bool IsCenterJustified => BraviLia.Properties.Settings.Default.userJustification == "Center";
+        private static bool IsLeftJustified => CurAssembly.Justification == "Left";
+        private static bool IsRightJustified => CurAssembly.Justification == "Right";
+        private static bool IsCenterJustified => CurAssembly.Justification == "Center";
         /// <summary>
         /// Only right justification gives -1, and that makes PointBuilderRight step leftwards from
         /// the last column instead of rightwards.
@@ -454,6 +454,7 @@ namespace BraviLia
                 }
 
                 assembly.DisplayName = assemblyItemType.DisplayName;
+                assembly.Justification = assemblyItemType.Justify;
 
                 SignPost post = null;
                 FindPostFromAssemblyName(ref post, assemblyName);
@@ -463,6 +464,8 @@ namespace BraviLia
                 if (post != null)
                 {
                     assembly.Post.PayItem = post.PayItem;
+                    assembly.Post.PayName = post.PayName;
+                    assembly.Post.Units = post.Units;
                     assembly.Post.AssemblyName = post.AssemblyName;
                     assembly.Post.Installation = post.Installation;
                     assembly.Post.Mounting = post.Mounting;

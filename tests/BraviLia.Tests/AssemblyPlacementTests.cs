@@ -86,8 +86,11 @@ namespace BraviLia.Tests
         static void StartSignPlacement()
         {
             TalsaNex.IsPlacementCmd = true;
-            if (Settings.Default.userActiveAlignmentName.Trim().Length > 0)
+            if (Settings.Default.userActiveAlignmentName?.Trim().Length > 0)
+            {
+                AlignmentUtility.SetCurrentAlignmentFromName(Settings.Default.userActiveAlignmentName);
                 SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPanelsAlignment(), false);
+            }
             else if (Settings.Default.userRotation == "Absolute")
                 SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPanels(), false);
             else
@@ -98,8 +101,11 @@ namespace BraviLia.Tests
         static void StartPostPlacement()
         {
             TalsaNex.DeletePostByAssemblyname(TalsaNex.CurAssembly.Name);
-            if (Settings.Default.userActiveAlignmentName.Trim().Length > 0)
+            if (Settings.Default.userActiveAlignmentName?.Trim().Length > 0)
+            {
+                AlignmentUtility.SetCurrentAlignmentFromName(Settings.Default.userActiveAlignmentName);
                 SignsApp.microstation.CommandState.StartPrimitive(new DrawPostAlignment(), false);
+            }
             else if (Settings.Default.userRotation == "Absolute")
                 SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPost(), false);
             else
@@ -269,6 +275,23 @@ namespace BraviLia.Tests
             Assert.NotNull(Find("SignPostIT"));
         }
 
+        [Fact]
+        public void PlaceSignAfterChangeAlignmentUsesTheAlignmentTheComboShows()
+        {
+            PlaceAssemblyAndPost(100);
+            Host.AddAlignment(Host.ActiveModel, "CA-" + lane, new DPoint3d(-100, y0 - 100, 0), new DPoint3d(1000, y0 - 100, 0));
+            ChangeAlignmentTool.InstallNewInstance();            // btnChangeAlignments_Click: the alignment, then the post
+            Point(500, -100);
+            Point(100, 15);
+            Host.SendReset();
+            NewAssembly();
+            StartSignPlacement();
+            Point(250, 20);
+            Element cell = Find("SignAssemblyIT");
+            Assert.Equal("CL-" + lane, Value(cell, "SignAssemblyIT", "Alignment"));
+            Assert.Equal("2+50.00", Value(cell.GetChildren().First(), "SignPanelIT", "Station"));
+        }
+
         // ---- the rules placement rests on
 
         [Theory]
@@ -299,9 +322,9 @@ namespace BraviLia.Tests
         [InlineData("Center", 48, 0.1, 0)]
         public void PanelsAreLaidOutInRowsWithTheSpacingGapAndJustified(string justification, double spacing, double gap, double shortRowX)
         {
-            Settings.Default.userJustification = justification;
             Settings.Default.userAssemblyLayoutSpacingHorizontal = spacing;
             SignAssembly a = NewAssembly("R3-1", "R5-1", "W3-1");
+            a.Justification = justification;                      // cbJustification
             a.Panels[2].Location = "F(1,0)";
             new BuildSignCells().BuildAssemblyCell(a);
             // Placement points are panel centres. Row 0 (2 and 2.5 ft wide, one gap of spacing / 480
@@ -343,6 +366,8 @@ namespace BraviLia.Tests
         [InlineData("post", "")]
         [InlineData("assembly", "reset along the alignment")]
         [InlineData("post", "reset in the alignment locate")]
+        [InlineData("assembly", "another command along the alignment")]
+        [InlineData("post", "another command in the alignment locate")]
         public void DeletingRemovesTheConnectorAndLabels(string which, string cancelledPlacementBefore)
         {
             var (cell, post) = PlaceAssemblyAndPost(250);
@@ -355,7 +380,8 @@ namespace BraviLia.Tests
             {
                 if (cancelledPlacementBefore.Contains("locate")) ChooseAlignment("");
                 StartSignPlacement();
-                Host.SendReset();
+                if (cancelledPlacementBefore.StartsWith("reset")) Host.SendReset();
+                else SignsApp.microstation.CommandState.StartLocate(new DrawPostLabelLocate());
             }
             (which == "assembly" ? cell : post).DeleteFromModel();
             Assert.Null(Find("SignConnectorIT"));

@@ -148,18 +148,43 @@ namespace BraviLia.Tests
         }
 
         [Fact]
-        public void EditRenamesTheDrawnAssemblyAndCancelReloadsIt()
+        public void EditRenamesTheDrawnAssemblyAndCancelGivesTheOldNameBack()
         {
             SignAssembly sa = NewPlacedAssembly(Panel("Regulatory", "R3-1", "24\"x24\"", "F(1,1)"), Panel("Regulatory", "R5-1", "30\"x30\"", "F(2,1)"));
             SignAssembly edit = Imported(sa.Name).Copy();       // buttonEdit / OnAssemblySelected
+            string oldName = edit.Name;                          // SetModeEdit
             string newName = TalsaNex.GetNextAssemblyName("RENAMED");
             TalsaNex.RenameAssembly(ref edit, newName);          // tbAssemblyName_LostFocus
-
-            SignAssembly reloaded = Imported(newName);           // buttonCancel: InitializeState
-            Assert.Equal(edit.Name, newName);
-            Assert.DoesNotContain(TalsaNex.Assemblies, a => a.Name == sa.Name);
+            Imported(newName);
             Assert.All(TalsaNex.FindAllPanelsFromAssemblyElement(TalsaNex.FindAssemblyCellFromAssemblyName(newName)), p => Assert.Equal(newName, p.AssemblyName));
+
+            TalsaNex.RenameAssembly(ref edit, oldName);          // buttonCancel, then InitializeState
+            SignAssembly reloaded = Imported(oldName);
+            Assert.DoesNotContain(TalsaNex.Assemblies, a => a.Name == newName);
+            Assert.All(TalsaNex.FindAllPanelsFromAssemblyElement(TalsaNex.FindAssemblyCellFromAssemblyName(oldName)), p => Assert.Equal(oldName, p.AssemblyName));
             Assert.Equal(2, reloaded.Panels.Count);
+        }
+
+        [Fact]
+        public void BrowseReadsBackTheJustificationAndThePostsPayItemNumber()
+        {
+            TalsaNex.Mode = "Create";
+            SignAssembly sa = new SignAssembly { Name = TalsaNex.GetAssemblyNameAuto(), Structure = "Panel and Post", Justification = "Right" };
+            sa.Panels.Add(Panel("Regulatory", "R2-1", "24\"x30\"", "F(1,1)"));
+            SignPost post = sa.Post;
+            post.Installation = "Ground Mount"; post.Mounting = "Single or Multi-Post"; post.State = "PROPOSED";
+            post.SignType = "Single Post"; post.Option = "Standard"; post.BlockName = "SignPost_Single";
+            post.PayName = "700-1-11"; post.PayItem = "Single Post Sign, F&I Ground Mount, Up to 12 SF";
+            TalsaNex.CurAssembly = sa;
+            SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPanels(), false);     // buttonSignPlacement
+            Host.SendDataPoint(new DPoint3d(nextX += 100, 0, 0));
+            SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPost(), false);       // buttonPostPlacement
+            Host.SendDataPoint(new DPoint3d(nextX, -5, 0));
+
+            Assert.Equal("Right", TalsaNex.GetAssemblyItemType(sa.Name).Justify);
+            SignAssembly read = Imported(sa.Name);
+            Assert.Equal(("Right", "700-1-11"), (read.Justification, read.Post.PayName));
+            Assert.Equal("700-1-11", read.Copy().Post.PayName);                                  // buttonCopy
         }
 
         [Theory]
