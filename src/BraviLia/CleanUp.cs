@@ -324,7 +324,7 @@ namespace BraviLia
                     AssemblyItemType assemblyItem = new AssemblyItemType(element);
                     if (assemblyItem.IsValid)
                     {
-                        if (!AlignmentUtility.AlignmentExists(assemblyItem.Alignment))
+                        if (!string.IsNullOrWhiteSpace(assemblyItem.Alignment) && !AlignmentUtility.AlignmentExists(assemblyItem.Alignment))
                         {
                             orphanedAssemblies.Add(element.ElementId);
                         }
@@ -338,7 +338,7 @@ namespace BraviLia
                     PostItemType labelItem = new PostItemType(element);
                     if (labelItem.IsValid)
                     {
-                        if (!AlignmentUtility.AlignmentExists(labelItem.Alignment))
+                        if (!string.IsNullOrWhiteSpace(labelItem.Alignment) && !AlignmentUtility.AlignmentExists(labelItem.Alignment))
                         {
                             orphanedAssemblies.Add(element.ElementId);
                         }

@@ -1447,45 +1447,54 @@ namespace BraviLia
 
                     if (postLabelElement.IsCellElement())
                     {
-                        Bentley.Interop.MicroStationDGN.ElementEnumerator cellSubElements = postLabelElement.AsCellElement().GetSubElements();
+                        SetPostLabelCellStation(postLabelElement, station);
+                    }
+                }
+            }
+        }
 
-                        while (cellSubElements.MoveNext())
+        /// <summary>
+        /// Rewrites the station line of a post label cell: the first text piece or text-node
+        /// line that contains "STA." gets the station text.
+        /// </summary>
+        internal static void SetPostLabelCellStation(Bentley.Interop.MicroStationDGN.Element postLabelElement, string station)
+        {
+            Bentley.Interop.MicroStationDGN.ElementEnumerator cellSubElements = postLabelElement.AsCellElement().GetSubElements();
+
+            while (cellSubElements.MoveNext())
+            {
+                Bentley.Interop.MicroStationDGN.Element subElement = cellSubElements.Current;
+
+                if (subElement.IsTextElement())
+                {
+                    Bentley.Interop.MicroStationDGN.TextElement textElement = subElement.AsTextElement();
+
+                    // Only the first text piece containing "STA." is
+                    // replaced. Other lines of the label stay as they are.
+                    if (textElement.Text.Contains("STA."))
+                    {
+                        textElement.Text = station;
+                        Common.ElementUtility.SetSymbologyByLevel(textElement, Properties.Settings.Default.userLabelPostLayer);
+                        textElement.Redraw(Bentley.Interop.MicroStationDGN.MsdDrawingMode.Normal);
+                        textElement.Rewrite();
+                        break;
+                    }
+                }
+
+                if (subElement.IsTextNodeElement())
+                {
+                    Bentley.Interop.MicroStationDGN.TextNodeElement textNodeElement = subElement.AsTextNodeElement();
+
+                    // Text node lines are numbered from 1 in this interop API.
+                    for (int lineIndex = 1; lineIndex <= textNodeElement.TextLinesCount; lineIndex++)
+                    {
+                        if (textNodeElement.get_TextLine(lineIndex).Contains("STA."))
                         {
-                            Bentley.Interop.MicroStationDGN.Element subElement = cellSubElements.Current;
-
-                            if (subElement.IsTextElement())
-                            {
-                                Bentley.Interop.MicroStationDGN.TextElement textElement = subElement.AsTextElement();
-
-                                // Only the first text piece containing "STA." is
-                                // replaced. Other lines of the label stay as they are.
-                                if (textElement.Text.Contains("STA."))
-                                {
-                                    textElement.Text = station;
-                                    Common.ElementUtility.SetSymbologyByLevel(textElement, Properties.Settings.Default.userLabelPostLayer);
-                                    textElement.Redraw(Bentley.Interop.MicroStationDGN.MsdDrawingMode.Normal);
-                                    textElement.Rewrite();
-                                    break;
-                                }
-                            }
-
-                            if (subElement.IsTextNodeElement())
-                            {
-                                Bentley.Interop.MicroStationDGN.TextNodeElement textNodeElement = subElement.AsTextNodeElement();
-
-                                // Text node lines are numbered from 1 in this interop API.
-                                for (int lineIndex = 1; lineIndex <= textNodeElement.TextLinesCount; lineIndex++)
-                                {
-                                    if (textNodeElement.get_TextLine(lineIndex).Contains("STA."))
-                                    {
-                                        textNodeElement.set_TextLine(lineIndex, station);
-                                        Common.ElementUtility.SetSymbologyByLevel(textNodeElement, Properties.Settings.Default.userLabelPostLayer);
-                                        textNodeElement.Redraw(Bentley.Interop.MicroStationDGN.MsdDrawingMode.Normal);
-                                        textNodeElement.Rewrite();
-                                        break;
-                                    }
-                                }
-                            }
+                            textNodeElement.set_TextLine(lineIndex, station);
+                            Common.ElementUtility.SetSymbologyByLevel(textNodeElement, Properties.Settings.Default.userLabelPostLayer);
+                            textNodeElement.Redraw(Bentley.Interop.MicroStationDGN.MsdDrawingMode.Normal);
+                            textNodeElement.Rewrite();
+                            break;
                         }
                     }
                 }

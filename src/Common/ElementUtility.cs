@@ -135,6 +135,8 @@ namespace Common
                     copyOfElement.ApplyTransform(transform);
                     copyOfElement.AddToModel();
                     SetGraphicGroupNumber(copyOfElement, graphicGroupNumber);
+                    // Read again, so the copy handed on carries the group set through interop.
+                    copyOfElement = FindElementById((long)copyOfElement.ElementId);
                 }
             }
             catch(Exception ex)
@@ -762,6 +764,10 @@ namespace Common
                         }
                     }
                 }
+                else if (postLabelElement is CellHeaderElement)
+                {
+                    TalsaNex.SetPostLabelCellStation(SignsApp.microstation.ActiveModelReference.GetElementByID64((long)postLabelElement.ElementId), newStation);
+                }
             }
         }
 
@@ -1098,7 +1104,7 @@ namespace Common
         {
             foreach (LabelItemType labelItemType in labelItemTypes)
             {
-                if (labelItemType.IsPanelLabel)
+                if (labelItemType.IsPanelLabel || labelItemType.IsPostCountLabel)
                 {
                     if (assemblyId == labelItemType.Id)
                         return labelItemType;

@@ -223,9 +223,23 @@ namespace BraviLia.Tests
         }
 
         [Fact]
+        public void MovingAPostRewritesTheStationLineOfItsCellLabel()
+        {
+            var (_, post) = Place("MOVA7", "RdMov", 100, 9000);
+            LabelPost(new DPoint3d(100, 9017, 0), new DPoint3d(120, 9017, 0));
+            SignsApp.ModifyEventEnabled = true;
+            Element moved = Common.ElementUtility.FindElementById(post);
+            moved.ApplyTransform(new TransformInfo(DTransform3d.FromTranslation(new DVector3d(50, 0, 0))));
+            moved.ReplaceInModel(Common.ElementUtility.FindElementById(post));
+            Assert.Equal("1+50.00", Post(post).Station);
+            Assert.Contains("STA. 1+50.00", Texts((long)Labels(post).Single().Element.ElementId));
+        }
+
+        [Fact]
         public void CopyAssemblyPlacesACopyUnderTheNextNameAtTheDataPoint()
         {
             var (assembly, post) = Place("CPYA7", "RdCpy", 100, 7000);
+            LabelPostCount(new DPoint3d(101, 7020, 0), new DPoint3d(80, 7020, 0));
             DPoint3d before = Common.ElementUtility.FindCenterOfElements(Common.ElementUtility.FindAssemblyElementsForElement(Common.ElementUtility.FindElementById(assembly)));
             CopyAssemblyTool.InstallNewInstance();
             Host.SendDataPoint(new DPoint3d(101, 7020, 0));
@@ -239,6 +253,11 @@ namespace BraviLia.Tests
             ((DisplayableElement)copy.Element).CalcElementRange(out DRange3d range);
             ((DisplayableElement)Common.ElementUtility.FindElementById(assembly)).CalcElementRange(out DRange3d original);
             Assert.Equal(original.Low.X + 100, range.Low.X, 6);
+            // The copy is a group of its own, and its post-count label came with it.
+            BI.ModelReference model = SignsApp.microstation.ActiveModelReference;
+            Assert.NotEqual(model.GetElementByID64(assembly).GraphicGroup, model.GetElementByID64((long)copy.Element.ElementId).GraphicGroup);
+            Assert.Equal(model.GetElementByID64((long)copy.Element.ElementId).GraphicGroup, model.GetElementByID64((long)copyPost.ElementId).GraphicGroup);
+            Assert.Equal(new[] { "1 EA" }, Texts((long)Labels((long)copy.Element.ElementId).Single(l => l.IsPostCountLabel).Element.ElementId));
         }
 
         [Fact]
@@ -251,10 +270,13 @@ namespace BraviLia.Tests
             orphan.AddToModel();
             new LabelItemType(orphan).Attach("987654321", "True", "PANEL");
             Post(post).Alignment = "Gone";
+            var (unaligned, unalignedPost) = Place("CLNB7", "RdCln", 200, 8000);
+            Assembly(unaligned).Alignment = "";                 // placed with absolute rotation, or Remove Association
+            Post(unalignedPost).Alignment = "";
             CleanUp cleanUp = new CleanUp();
             Assert.Empty(cleanUp.GetSameSignLabels().Where(i => Labels(PanelId(assembly)).Any(l => l.Element.ElementId == i)));
             Assert.Contains(orphan.ElementId, cleanUp.GetOrphanedLabels());
-            Assert.Equal(new[] { post }, cleanUp.GetAssembliesWithMissingAlignment().Select(i => (long)i).Where(i => i == post || i == assembly));
+            Assert.Equal(new[] { post }, cleanUp.GetAssembliesWithMissingAlignment().Select(i => (long)i).Where(i => i == post || i == assembly || i == unaligned || i == unalignedPost));
             Assert.DoesNotContain(cleanUp.GetDuplicateAssemblies(), i => (long)i == assembly);
             cleanUp.FocusElement(new ElementId(ref post));
             cleanUp.RemoveLabel(orphan.ElementId);

@@ -98,10 +98,13 @@ namespace BraviLia.Tests
                 S.userPanelBlockFolder = "elsewhere";
                 SettingsUtility.LoadFolderSettings();
                 SettingsUtility.LoadDefaultToolboxSettings();
+                GUIUtility.SetToolSettingsFile();
                 Assert.Equal(Defaults.userHighlight, S.userHighlight);
                 Assert.Equal("SIGN", S.userAssemblyNamePrefix);
                 Assert.Equal(1, S.userZoom);
-                Assert.Equal(Defaults.userPanelBlockFolder, S.userPanelBlockFolder);
+                // The folders are those the variables give: the panels are found again.
+                Assert.Equal(Environment.GetEnvironmentVariable("TALSANEX_PANELCELLS_PATH"), S.userPanelBlockFolder);
+                Assert.True(File.Exists(S.userPanelBlockFolder + "Regulatory.cel"));
             }, Variables);
         }
 

@@ -371,6 +371,8 @@ namespace APP.TalsaNex.Forms
             if (settingsUtility.settingsXE == null) { return; }
             SettingsUtility.LoadFolderSettings();
             SettingsUtility.LoadDefaultToolboxSettings();
+            // The folders are then resolved from the configuration variables, as at the start.
+            GUIUtility.SetToolSettingsFile();
         }
 
         private void tbCustom_TextChanged(object sender, TextChangedEventArgs e)
