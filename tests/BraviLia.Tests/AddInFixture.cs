@@ -39,6 +39,7 @@ namespace BraviLia.Tests
             Environment.SetEnvironmentVariable("PELTELIN_ASSETMANAGER", StandardsData);
             Environment.SetEnvironmentVariable("TALSANEX_PANELCELLS_PATH", Path.Combine(StandardsData, "Cell") + Path.DirectorySeparatorChar);
             Environment.SetEnvironmentVariable("TALSANEX_POSTCELLS_FILE", Path.Combine(StandardsData, "Cell", "PavementMarkings.cel"));
+            Environment.SetEnvironmentVariable("TALSANEX_GUIDESIGNS_FILE", Path.Combine(StandardsData, "Cell", "Guidesigns.cel"));
             Environment.SetEnvironmentVariable("TALSANEX_BROWSE_PATH", Path.Combine(userFolder, "Assemblies") + Path.DirectorySeparatorChar);
         }
 

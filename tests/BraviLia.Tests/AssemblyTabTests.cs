@@ -103,38 +103,39 @@ namespace BraviLia.Tests
             }
         }
 
+        /// <summary>The panel chosen (its data-entry fields), its field text typed, then placed and browsed.</summary>
+        static (SignAssembly placed, PanelItemType drawn, SignPanel read) PlacedWithFieldText(SignPanel panel, string text)
+        {
+            new FieldSetters().SetFields(panel);
+            Assert.Equal(new[] { true, false }, panel.FieldsUsed.Take(2));
+            panel.Fields[0] = text;
+            SignAssembly sa = NewPlacedAssembly(panel);
+
+            // SetAssemblyFromSelected: the panel ids, each panel's item type, its stored field text.
+            Imported(sa.Name);
+            long id = TalsaNex.GetAssemblyPanelIds(sa.Name).Single();
+            long t = id;
+            PanelItemType pit = new PanelItemType(SignsApp.GetActiveDgnModel().FindElementById(new ElementId(ref t)));
+            SignPanel read = new SignPanel();
+            new FieldSetters().SetFields(id, ref read);
+            return (sa, pit, read);
+        }
+
         [Fact]
         public void BrowseReadsTheDrawnPanelsWithTheirFieldTextAndHighlightsThem()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "BraviLia.Tests", Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(folder + "Warning.cel", "<CellLibrary><Cell name=\"W3-1\"><Shape points=\"-1,0 1,0 1,2 -1,2\" /><Text origin=\"0,1\" text=\"500 FT\" field=\"500 FT\" /></Cell></CellLibrary>");
-            CellCache.Clear();
-            try
-            {
-                Properties.Settings.Default.userPanelBlockFolder = folder;
-                SignPanel panel = Panel("Warning", "W3-1", "30\"x30\"", "F(1,1)", 90);
-                new FieldSetters().SetFields(panel);
-                Assert.Equal(new[] { true, false }, panel.FieldsUsed.Take(2));
-                panel.Fields[0] = "300 FT";
-                SignAssembly sa = NewPlacedAssembly(panel);
+            var (sa, pit, read) = PlacedWithFieldText(Panel("Regulatory", "R2-1", "24\"x30\"", "F(1,1)", 90), "45");
+            Assert.Equal(("R2-1", "24\"x30\"", "PROPOSED", "F(1,1)", 90.0, "45", sa.Name), (pit.PanelName, pit.PanelSize, pit.State, pit.Location, pit.PanelRotation, read.Fields[0], pit.AssemblyName));
+            TalsaNex.HighlightAssembyInDrawing(sa.Name);
+            Assert.Contains((long)TalsaNex.GetAssemblyItemType(sa.Name).Element.ElementId, Host.Highlighted);
+        }
 
-                // SetAssemblyFromSelected: the panel ids, each panel's item type, its stored field text.
-                Imported(sa.Name);
-                long id = TalsaNex.GetAssemblyPanelIds(sa.Name).Single();
-                long t = id;
-                PanelItemType pit = new PanelItemType(SignsApp.GetActiveDgnModel().FindElementById(new ElementId(ref t)));
-                SignPanel read = new SignPanel();
-                new FieldSetters().SetFields(id, ref read);
-                Assert.Equal(("W3-1", "30\"x30\"", "PROPOSED", "F(1,1)", 90.0, "300 FT", sa.Name), (pit.PanelName, pit.PanelSize, pit.State, pit.Location, pit.PanelRotation, read.Fields[0], pit.AssemblyName));
-                TalsaNex.HighlightAssembyInDrawing(sa.Name);
-                Assert.Contains((long)TalsaNex.GetAssemblyItemType(sa.Name).Element.ElementId, Host.Highlighted);
-            }
-            finally
-            {
-                Properties.Settings.Default.userPanelBlockFolder = Path.Combine(AddInFixture.StandardsData, "Cell") + Path.DirectorySeparatorChar;
-                CellCache.Clear();
-            }
+        [Fact]
+        public void AGuideSignOfTheShippedLibraryIsOfferedAndPlacedWithItsFieldText()
+        {
+            Assert.Equal(new[] { "D1-1", "E5-1" }, SignsApp.appSettings.GetPanelNames("Conventional", "Spec"));
+            var (_, pit, read) = PlacedWithFieldText(Panel("Spec", "D1-1", "72\"x24\"", "F(1,1)"), "TAMPA");
+            Assert.Equal(("D1-1", "TAMPA"), (pit.PanelName, read.Fields[0]));
         }
 
         [Fact]

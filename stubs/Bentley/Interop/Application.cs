@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Xml.Linq;
 using Bentley.DgnPlatformNET;
 using Bentley.GeometryNET;
 using Bentley.HostStandIn;
@@ -72,7 +73,14 @@ namespace Bentley.Interop.MicroStationDGN
             DgnFile file = new[] { Host.ActiveFile }.Concat(Host.ActiveModel?.HostAttachments.Select(a => a.GetDgnFile()) ?? Enumerable.Empty<DgnFile>())
                 .FirstOrDefault(f => f != null && string.Equals(Path.GetFullPath(f.GetFileName()), full, StringComparison.OrdinalIgnoreCase));
             if (file == null && !System.IO.File.Exists(full)) throw new FileNotFoundException("Design file not found", fileName);
-            return new DesignFile(file ?? new DgnFile(full), this);
+            if (file == null)
+            {
+                file = new DgnFile(full);
+                // The host gives a cell library's cells as the models of that file.
+                if (string.Equals(Path.GetExtension(full), ".cel", StringComparison.OrdinalIgnoreCase))
+                    foreach (XElement cell in XDocument.Load(full).Root.Elements("Cell")) file.HostAddModel((string)cell.Attribute("name"));
+            }
+            return new DesignFile(file, this);
         }
         // Element factories
         public LineElement CreateLineElement2(Element template, Point3d start, Point3d end) => (LineElement)Element.New(new E.LineElement(Host.ActiveModel, template?.Rec, new DSegment3d(start.D, end.D)));
