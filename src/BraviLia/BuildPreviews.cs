@@ -1,4 +1,4 @@
-// Project type missing from the first commit: the preview images of the Assembly Creation tab, drawn from the panel sizes.
+// The preview images of the Assembly Creation tab, drawn from the panel sizes.
 using System;
 using System.Collections.Generic;
 using System.IO;

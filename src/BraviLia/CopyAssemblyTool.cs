@@ -274,8 +274,6 @@ namespace BraviLia
                 // This must run after the transform, so the connector lines are drawn between the
                 // copies' new positions.
                 res.UpdateElementsAndDrawConnectorLines();
-                // The copy operation gave the posts the station of the originals, before the move.
-                res.CopiedPostItemTypes.ForEach(pit => Common.ElementUtility.UpdatePostAndLabelStation(pit.Element));
 
                 TalsaNex.ImportAssembly(res.AssemblyItemTypeCopy); // registers the copied elements with this application
                 List<PostItemType> copiedPostItemTypes = res.CopiedPostItemTypes;

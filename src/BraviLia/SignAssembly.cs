@@ -1,4 +1,4 @@
-// Project type missing from the first commit: the in-memory sign assembly (panels on a post) with its XML save and open.
+// The in-memory sign assembly (panels on a post) with its XML save and open.
 using Common;
 using SignsCommon;
 using System;

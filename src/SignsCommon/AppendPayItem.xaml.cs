@@ -1,4 +1,4 @@
-// Project type missing from the first commit: the dialog that asks for one more post pay item (number and description).
+// The dialog that asks for one more post pay item (number and description).
 using System.Windows;
 
 namespace SignsCommon

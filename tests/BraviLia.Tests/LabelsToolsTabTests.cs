@@ -31,6 +31,8 @@ namespace BraviLia.Tests
             Settings.Default.userLabelTextStyle = "SignLabel";
             Settings.Default.userAddLabelShapes = false;
             Settings.Default.userStationPrecision = "0.00";
+            // The Assembly tab's constructor turns the element events on.
+            SignsApp.ModifyEventEnabled = true;
             foreach (string option in new[] { "PanelName", "PanelSize", "PanelState", "PostPayItem", "PostStation", "PostState" })
                 Settings.Default["userLabel" + option] = true;
         }
@@ -227,7 +229,6 @@ namespace BraviLia.Tests
         {
             var (_, post) = Place("MOVA7", "RdMov", 100, 9000);
             LabelPost(new DPoint3d(100, 9017, 0), new DPoint3d(120, 9017, 0));
-            SignsApp.ModifyEventEnabled = true;
             Element moved = Common.ElementUtility.FindElementById(post);
             moved.ApplyTransform(new TransformInfo(DTransform3d.FromTranslation(new DVector3d(50, 0, 0))));
             moved.ReplaceInModel(Common.ElementUtility.FindElementById(post));
@@ -264,23 +265,45 @@ namespace BraviLia.Tests
         public void CleanUpFindsEachIssueKindAndRemovesAndFocusesIt()
         {
             var (assembly, post) = Place("CLNA7", "RdCln", 100, 8000);
+            long panel = PanelId(assembly);
             LabelPanel(new DPoint3d(101, 8020, 0), new DPoint3d(100, 8040, 0));
-            LabelPanel(new DPoint3d(101, 8020, 0), new DPoint3d(100, 8060, 0));
-            CellHeaderElement orphan = CellHeaderElement.CreateOrphanCellElement(SignsApp.GetActiveDgnModel(), "PanelLabel", new List<Element>());
-            orphan.AddToModel();
-            new LabelItemType(orphan).Attach("987654321", "True", "PANEL");
+            // A second label of the same panel, and a label whose element is gone.
+            var added = new List<CellHeaderElement>();
+            foreach (string id in new[] { panel.ToString(), "987654321" })
+            {
+                CellHeaderElement label = CellHeaderElement.CreateOrphanCellElement(SignsApp.GetActiveDgnModel(), "PanelLabel", new List<Element>());
+                label.AddToModel();
+                new LabelItemType(label).Attach(id, "True", "PANEL");
+                added.Add(label);
+            }
+            ElementId orphan = added[1].ElementId;
             Post(post).Alignment = "Gone";
-            var (unaligned, unalignedPost) = Place("CLNB7", "RdCln", 200, 8000);
-            Assembly(unaligned).Alignment = "";                 // placed with absolute rotation, or Remove Association
-            Post(unalignedPost).Alignment = "";
+            // A second assembly under the same name, with no alignment (absolute rotation, or Remove Association).
+            var (second, secondPost) = Place("CLNB7", "RdCln", 200, 8000);
+            Assembly(second).Name = "CLNA7";
+            Assembly(second).Alignment = "";
+            Post(secondPost).Alignment = "";
+
             CleanUp cleanUp = new CleanUp();
-            Assert.Empty(cleanUp.GetSameSignLabels().Where(i => Labels(PanelId(assembly)).Any(l => l.Element.ElementId == i)));
-            Assert.Contains(orphan.ElementId, cleanUp.GetOrphanedLabels());
-            Assert.Equal(new[] { post }, cleanUp.GetAssembliesWithMissingAlignment().Select(i => (long)i).Where(i => i == post || i == assembly || i == unaligned || i == unalignedPost));
-            Assert.DoesNotContain(cleanUp.GetDuplicateAssemblies(), i => (long)i == assembly);
-            cleanUp.FocusElement(new ElementId(ref post));
-            cleanUp.RemoveLabel(orphan.ElementId);
-            Assert.DoesNotContain(orphan.ElementId, cleanUp.GetOrphanedLabels());
+            List<long> panelLabels = Labels(panel).Select(l => (long)l.Element.ElementId).ToList();
+            Assert.Equal(2, panelLabels.Count);
+            Assert.Equal(panelLabels, cleanUp.GetSameSignLabels().Select(i => (long)i).Where(panelLabels.Contains).OrderBy(i => i));
+            Assert.Contains(orphan, cleanUp.GetOrphanedLabels());
+            Assert.Equal(new[] { post }, cleanUp.GetAssembliesWithMissingAlignment().Select(i => (long)i).Where(i => i == post || i == assembly || i == second || i == secondPost));
+            Assert.Equal(new[] { assembly, second }, cleanUp.GetDuplicateAssemblies().Select(i => (long)i).Where(i => i == assembly || i == second));
+
+            // A duplicate's row double-clicked: the assembly is highlighted and centred in the zoom view.
+            Settings.Default.userZoomView = "2";
+            cleanUp.FocusElement(new ElementId(ref assembly));
+            Assert.Contains(assembly, Host.Highlighted);
+            ((DisplayableElement)Common.ElementUtility.FindElementById(assembly)).GetSnapOrigin(out DPoint3d origin);
+            DPoint3d uor = PlacementGuide.ToUor(origin);
+            ViewInformation view = SignsApp.GetActiveDgnFile().GetViewGroups().GetActiveViewInformation(2);
+            Assert.Equal(uor.X, view.Origin.X + view.Delta.X / 2, 6);
+            Assert.Equal(uor.Y, view.Origin.Y + view.Delta.Y / 2, 6);
+
+            cleanUp.RemoveLabel(orphan);
+            Assert.DoesNotContain(orphan, cleanUp.GetOrphanedLabels());
         }
     }
 }

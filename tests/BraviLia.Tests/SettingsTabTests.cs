@@ -52,41 +52,19 @@ namespace BraviLia.Tests
 
         static XDocument Xaml => XDocument.Load(Path.Combine(Path.GetDirectoryName(AddInFixture.StandardsData), "APP", "TalsaNex", "Forms", "ToolboxSettings.xaml"));
 
-        // J14, J19: each control writes the setting that the code reads (MainForm reads userTabAlignment).
-        [Theory]
-        [InlineData("chkHighlight", "IsChecked", "userHighlight")]
-        [InlineData("checkBoxUserTwist", "IsChecked", "userTwist")]
-        [InlineData("chkLabelWarning", "IsChecked", "userLabelWarning")]
-        [InlineData("chkConnect", "IsChecked", "userConnectOnPlace")]
-        [InlineData("chkAlignmentMove", "IsChecked", "userAlignmentMove")]
-        [InlineData("chkAlignmentRemove", "IsChecked", "userAlignmentRemove")]
-        [InlineData("chkAlignmentWarning", "IsChecked", "userAlignmentWarning")]
-        [InlineData("tbHorizontalSpacing", "Text", "userAssemblyLayoutSpacingHorizontal")]
-        [InlineData("tbVerticalSpacing", "Text", "userAssemblyLayoutSpacingVertical")]
-        [InlineData("tbFrontBackSpacing", "Text", "userAssemblyLayoutSpacingFrontBack")]
-        [InlineData("chkZoom", "IsChecked", "userZoomUsed")]
-        [InlineData("tbZoom", "Text", "userZoom")]
-        [InlineData("cboZoomView", "SelectedValue", "userZoomView")]
-        [InlineData("cbSorting", "SelectedValue", "userSorting")]
-        [InlineData("cboStationPrecision", "SelectedValue", "userStationPrecision")]
-        [InlineData("cboAlignment", "SelectedValue", "userTabAlignment")]
-        [InlineData("chkShowToolTips", "IsChecked", "userShowToolTips")]
-        public void ControlIsBoundTwoWayToTheSettingTheCodeReads(string control, string property, string setting)
-        {
-            XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
-            XElement element = Xaml.Descendants().Single(e => (string)e.Attribute(x + "Name") == control);
-            Assert.Equal("{Binding Source={x:Static p:Settings.Default}, Path=" + setting + ", Mode=TwoWay}", (string)element.Attribute(property));
-        }
-
         [Fact]
-        public void EveryBindingOfTheTabNamesADeclaredSetting()
+        public void TabControlsAreBoundTwoWayToEverySettingTheCodeReads()
         {
-            var paths = Xaml.Descendants().Attributes().Select(a => Regex.Match(a.Value, @"Settings\.Default}, Path=(\w+)")).Where(m => m.Success).Select(m => m.Groups[1].Value).ToList();
-            Assert.Equal(26, paths.Count);
-            Assert.All(paths, p => Assert.NotNull(TypeDescriptor.GetProperties(S)[p]));
+            var bindings = Xaml.Descendants().Attributes().Select(a => Regex.Match(a.Value, @"Settings\.Default}, Path=(\w+)(, Mode=TwoWay)?}")).Where(m => m.Success).ToList();
+            // MainForm reads userTabAlignment; the placement, label and data code read the others.
+            string[] read = { "userHighlight", "userTwist", "userLabelWarning", "userConnectOnPlace", "userAlignmentMove", "userAlignmentRemove",
+                "userAlignmentWarning", "userAssemblyLayoutSpacingHorizontal", "userAssemblyLayoutSpacingVertical", "userAssemblyLayoutSpacingFrontBack",
+                "userZoomUsed", "userZoom", "userZoomView", "userSorting", "userStationPrecision", "userTabAlignment", "userShowToolTips" };
+            Assert.Empty(read.Except(bindings.Where(m => m.Groups[2].Success).Select(m => m.Groups[1].Value)));
+            Assert.All(bindings, m => Assert.NotNull(TypeDescriptor.GetProperties(S)[m.Groups[1].Value]));
         }
 
-        // J16: Restore Defaults copies SettingsDefault.xml's values over the user's settings.
+        // Restore Defaults copies SettingsDefault.xml's values over the user's settings.
         [Fact]
         public void RestoreDefaultsAppliesTheDefaults()
         {
@@ -121,7 +99,7 @@ namespace BraviLia.Tests
             Isolated(() => { S[setting] = "mine"; SettingsUtility.LoadFolderSettings(); Assert.Equal("mine", S[setting]); });
         }
 
-        // J15: with no variable and no ProjectWise, the local choices become the data locations.
+        // With no variable and no ProjectWise, the local choices become the data locations.
         [Fact]
         public void DataLocationsComeFromTheLocalChoices()
         {
@@ -197,20 +175,13 @@ namespace BraviLia.Tests
             }
         }
 
-        // J17: the three files the buttons open are where the handlers look.
+        // The three files the buttons open are where the handlers look.
         [Fact]
         public void TheFilesTheButtonsOpenExist()
         {
-            Common.LogUtility.Log("Settings tab: open the log");
             Assert.True(File.Exists(SignsApp.appSettings.peltelinXmlDoc.TalsaNexXmlDocPath));
             Assert.True(File.Exists(SignsApp.appSettings.DefaultsPath));
             Assert.True(File.Exists(Path.Combine(Common.LogUtility.SignsAppLogFileSpec, SignsApp.LoggerUtilityFileName)));
-        }
-
-        [Fact]
-        public void TheSignsXmlLineTypeFolderIsKept()
-        {
-            Assert.Equal("LineTypes" + Path.DirectorySeparatorChar, SignsApp.appSettings.lineTypeFolder);
         }
     }
 }

@@ -1,4 +1,4 @@
-// Project type missing from the first commit: the dialog that picks an assembly XML file to open.
+// The dialog that picks an assembly XML file to open.
 using System.Windows;
 
 namespace BraviLia.Forms

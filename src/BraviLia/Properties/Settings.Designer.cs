@@ -1,4 +1,4 @@
-// Settings designer output for Properties/Settings.settings (the file was missing from the first commit).
+// Settings designer output for Properties/Settings.settings.
 using System.Configuration;
 namespace BraviLia.Properties
 {

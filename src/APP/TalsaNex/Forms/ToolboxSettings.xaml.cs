@@ -364,9 +364,9 @@ namespace APP.TalsaNex.Forms
 
         private void btnDefaults_Click(object sender, RoutedEventArgs e)
         {
-            // Folder settings are reloaded before the toolbox defaults, and both are handled by a
-            // SettingsUtility created with true; Cancel (or a defaults file that did not load)
-            // leaves its settingsXE null and stops here.
+            // A SettingsUtility created with true asks first; Cancel (or a defaults file that did
+            // not load) leaves its settingsXE null and stops here. The folder settings are then
+            // reloaded before the toolbox defaults, both from SignsApp.defaultsettings.
             SettingsUtility settingsUtility = new SettingsUtility(true);
             if (settingsUtility.settingsXE == null) { return; }
             SettingsUtility.LoadFolderSettings();
