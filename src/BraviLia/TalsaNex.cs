@@ -1771,7 +1771,7 @@ namespace BraviLia
                 {
                     AssemblyItemType assemblyItemType = new AssemblyItemType(element);
 
-                    if (assemblyItemType.IsValid && assemblyItemType.Name.Contains(assemblyName))
+                    if (assemblyItemType.IsValid && assemblyItemType.Name == assemblyName)
                     {
                         result = element;
                         break;

@@ -151,7 +151,10 @@ namespace BraviLia.Tests
         [Fact]
         public void EditRenamesTheDrawnAssemblyAndCancelGivesTheOldNameBack()
         {
+            SignAssembly east = NewPlacedAssembly(Panel("Regulatory", "R2-1", "24\"x30\"", "F(1,1)"));
             SignAssembly sa = NewPlacedAssembly(Panel("Regulatory", "R3-1", "24\"x24\"", "F(1,1)"), Panel("Regulatory", "R5-1", "30\"x30\"", "F(2,1)"));
+            string eastName = "EAST" + sa.Name;                 // drawn first, its name holds the edited one
+            TalsaNex.RenameAssembly(ref east, eastName);
             SignAssembly edit = Imported(sa.Name).Copy();       // buttonEdit / OnAssemblySelected
             string oldName = edit.Name;                          // SetModeEdit
             string newName = TalsaNex.GetNextAssemblyName("RENAMED");
@@ -164,6 +167,7 @@ namespace BraviLia.Tests
             Assert.DoesNotContain(TalsaNex.Assemblies, a => a.Name == newName);
             Assert.All(TalsaNex.FindAllPanelsFromAssemblyElement(TalsaNex.FindAssemblyCellFromAssemblyName(oldName)), p => Assert.Equal(oldName, p.AssemblyName));
             Assert.Equal(2, reloaded.Panels.Count);
+            Assert.Equal(eastName, new AssemblyItemType(TalsaNex.FindAssemblyCellFromAssemblyName(eastName)).Name);
         }
 
         [Fact]

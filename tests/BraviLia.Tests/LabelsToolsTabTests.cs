@@ -241,6 +241,7 @@ namespace BraviLia.Tests
         {
             var (assembly, post) = Place("CPYA7", "RdCpy", 100, 7000);
             LabelPostCount(new DPoint3d(101, 7020, 0), new DPoint3d(80, 7020, 0));
+            LabelPost(new DPoint3d(100, 7017, 0), new DPoint3d(120, 7017, 0));
             DPoint3d before = Common.ElementUtility.FindCenterOfElements(Common.ElementUtility.FindAssemblyElementsForElement(Common.ElementUtility.FindElementById(assembly)));
             CopyAssemblyTool.InstallNewInstance();
             Host.SendDataPoint(new DPoint3d(101, 7020, 0));
@@ -250,6 +251,7 @@ namespace BraviLia.Tests
             Assert.True(copy.IsValid);
             Element copyPost = TalsaNex.FindPostFromAssemblyName("CPYA7-001");
             Assert.Equal(Post(post).Station.Replace("1+00", "2+00"), new PostItemType(copyPost).Station);
+            Assert.Contains("STA. 2+00.00", Texts((long)Labels((long)copyPost.ElementId).Single().Element.ElementId));
             Assert.Equal(new[] { ((long)copyPost.ElementId).ToString() }, Connectors((long)copy.Element.ElementId).Select(c => c.TargetItemId));
             ((DisplayableElement)copy.Element).CalcElementRange(out DRange3d range);
             ((DisplayableElement)Common.ElementUtility.FindElementById(assembly)).CalcElementRange(out DRange3d original);
@@ -292,11 +294,11 @@ namespace BraviLia.Tests
             Assert.Equal(new[] { post }, cleanUp.GetAssembliesWithMissingAlignment().Select(i => (long)i).Where(i => i == post || i == assembly || i == second || i == secondPost));
             Assert.Equal(new[] { assembly, second }, cleanUp.GetDuplicateAssemblies().Select(i => (long)i).Where(i => i == assembly || i == second));
 
-            // A duplicate's row double-clicked: the assembly is highlighted and centred in the zoom view.
+            // A Missing Alignment row double-clicked: the post is highlighted and centred in the zoom view.
             Settings.Default.userZoomView = "2";
-            cleanUp.FocusElement(new ElementId(ref assembly));
-            Assert.Contains(assembly, Host.Highlighted);
-            ((DisplayableElement)Common.ElementUtility.FindElementById(assembly)).GetSnapOrigin(out DPoint3d origin);
+            cleanUp.FocusElement(new ElementId(ref post));
+            Assert.Contains(post, Host.Highlighted);
+            ((DisplayableElement)Common.ElementUtility.FindElementById(post)).GetSnapOrigin(out DPoint3d origin);
             DPoint3d uor = PlacementGuide.ToUor(origin);
             ViewInformation view = SignsApp.GetActiveDgnFile().GetViewGroups().GetActiveViewInformation(2);
             Assert.Equal(uor.X, view.Origin.X + view.Delta.X / 2, 6);

@@ -140,15 +140,25 @@ namespace Bentley.DgnPlatformNET
     {
         private readonly Element element;
         public CustomItemHost(Element element, bool scheduleChanges) { this.element = element ?? throw new ArgumentNullException(nameof(element)); }
+        // An element that is in a model gives its item data as stored there, even if the object was read before.
+        private List<ItemData> Items
+        {
+            get
+            {
+                Element stored = element.HostModel?.HostFind(element.HostId);
+                if (stored != null && stored != element) element.HostItems = stored.HostItems.Select(d => d.Clone()).ToList();
+                return element.HostItems;
+            }
+        }
         public IDgnECInstance GetCustomItem(string libraryName, string itemTypeName)
         {
-            ItemData data = element.HostItems.FirstOrDefault(d => d.Library == libraryName && d.Type == itemTypeName);
+            ItemData data = Items.FirstOrDefault(d => d.Library == libraryName && d.Type == itemTypeName);
             return data == null ? null : new ItemInstance(element, data);
         }
         public IDgnECInstance ApplyCustomItem(ItemType itemType)
         {
             if (itemType == null) throw new ArgumentNullException(nameof(itemType));
-            ItemData data = element.HostItems.FirstOrDefault(d => d.Library == itemType.HostLibrary && d.Type == itemType.Name);
+            ItemData data = Items.FirstOrDefault(d => d.Library == itemType.HostLibrary && d.Type == itemType.Name);
             if (data != null) return new ItemInstance(element, data);
             data = new ItemData { Library = itemType.HostLibrary, Type = itemType.Name };
             foreach (CustomProperty p in itemType.HostProperties.Where(p => p.DefaultValue != null && !p.IsArray)) data.Values[p.Name] = p.DefaultValue;

@@ -40,7 +40,7 @@ namespace Bentley.DgnPlatformNET
     public static class TextQuery
     {
         public static DisplayableElement GetAsTextQuery(Element element) =>
-            element.HostDescendants().Any(e => e.HostType == MSElementType.Text) ? element as DisplayableElement : null;
+            element.HostType == MSElementType.CellHeader || element.HostType == MSElementType.Text || element.HostType == MSElementType.TextNode ? element as DisplayableElement : null;
     }
     public class TextBlock
     {
