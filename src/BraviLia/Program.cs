@@ -126,7 +126,7 @@ namespace BraviLia
         private void CloseMainForm()
         {
             ModifyEventEnabled = false;
-            mainForm.CloseCompletely();
+            mainForm?.CloseCompletely();
         }
         public static SignsApp App { get; private set; }
         public static SignsApp Instance()

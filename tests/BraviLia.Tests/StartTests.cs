@@ -29,6 +29,9 @@ namespace BraviLia.Tests
                 Assert.Equal("SIGN", domain.GetData("prefixAfterFirstRun"));
                 Assert.Equal("MINE", domain.GetData("prefixAfterSecondRun"));
                 Assert.Equal("PROPOSED,EXISTING", domain.GetData("appStates"));
+                // Another design file opened after the start: it becomes active, and only the panel's WPF fails.
+                Assert.Equal("TypeLoadException", domain.GetData("reopenException"));
+                Assert.EndsWith("Start2.dgn", (string)domain.GetData("reopened"));
             }
             finally
             {
@@ -51,6 +54,8 @@ namespace BraviLia.Tests
             Properties.Settings.Default.userAssemblyNamePrefix = "MINE";
             Record.Exception(() => new SignsApp(IntPtr.Zero).HostRun());
             d.SetData("prefixAfterSecondRun", Properties.Settings.Default.userAssemblyNamePrefix);
+            d.SetData("reopenException", Record.Exception(() => Session.HostOpenDesignFile(Path.Combine(AddInFixture.AddInFolder, "Start2.dgn")))?.GetType().Name);
+            d.SetData("reopened", Host.ActiveFile.GetFileName());
         }
     }
 }
