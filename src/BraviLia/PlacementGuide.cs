@@ -652,9 +652,8 @@ namespace BraviLia
         /// </summary>
         public static DPoint3d ToUor(this DPoint3d p)
         {
-            // This reads the model cached when the class loads, while FromUor reads the active
-            // model at each call, so the two can differ after a model switch.
-            ModelInfo info = m_activeModel.GetModelInfo();
+            // Like FromUor, this reads the active model at each call.
+            ModelInfo info = Session.Instance.GetActiveDgnModel().GetModelInfo();
             double scale = info.UorPerMaster;
             DPoint3d pt = info.GlobalOrigin;
 

@@ -306,6 +306,24 @@ namespace BraviLia.Tests
 
             cleanUp.RemoveLabel(orphan);
             Assert.DoesNotContain(orphan, cleanUp.GetOrphanedLabels());
+
+            // A row of a design file opened since, with 10 units of resolution per master unit and its own global origin.
+            DgnFile master = Host.ActiveFile;
+            DgnModel masterModel = Host.ActiveModel;
+            try
+            {
+                Host.OpenDesignFile("CleanUnits7.dgn");
+                Host.SetUnits(Host.ActiveModel, 10, new DPoint3d(1000, 2000, 0));
+                var line = new LineElement(Host.ActiveModel, null, new DSegment3d(new DPoint3d(30, 40, 0), new DPoint3d(50, 40, 0)));
+                CellHeaderElement cell = CellHeaderElement.CreateOrphanCellElement(Host.ActiveModel, "Sign", new List<Element> { line });
+                cell.AddToModel();
+                long id = (long)cell.ElementId;
+                cleanUp.FocusElement(new ElementId(ref id));
+                view = SignsApp.GetActiveDgnFile().GetViewGroups().GetActiveViewInformation(2);
+                Assert.Equal(1400, view.Origin.X + view.Delta.X / 2, 6);
+                Assert.Equal(2400, view.Origin.Y + view.Delta.Y / 2, 6);
+            }
+            finally { Host.ActiveFile = master; Host.ActiveModel = masterModel; }
         }
     }
 }

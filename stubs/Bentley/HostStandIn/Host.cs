@@ -136,6 +136,7 @@ namespace Bentley.HostStandIn
             }).ToList();
         }
         public static LevelHandle AddLevel(DgnFile file, string name) => file.HostAddLevel(name);
+        public static void SetUnits(DgnModel model, double uorPerMaster, DPoint3d globalOrigin) { model.HostUorPerMaster = uorPerMaster; model.HostGlobalOrigin = globalOrigin; }
         public static DgnTextStyle AddTextStyle(DgnFile file, string name, double height)
         {
             DgnTextStyle style = new DgnTextStyle(name, file);
