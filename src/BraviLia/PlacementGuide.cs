@@ -687,7 +687,7 @@ namespace BraviLia
         private static string GetStationFromPoint(Alignment alignment, LinearPoint point)
         {
             int decimals = Math.Max(0, stationprecision);
-            double distance = Math.Round(point.DistanceAlong / m_defaultUnitsToMeters, decimals);
+            double distance = Math.Round(point.DistanceAlong / FormatSettingsConstants.GetMasterUnitsToMeters(), decimals);
             double hundreds = Math.Floor(distance / 100);
             return hundreds + "+" + (distance - hundreds * 100).ToString(decimals > 0 ? "00." + new string('0', decimals) : "00");
         }
