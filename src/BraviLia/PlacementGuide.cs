@@ -488,8 +488,9 @@ namespace BraviLia
                     string layername = SignsApp.appSettings.GetPostLayer(p.State);
                     newLineCell.Level = SignsApp.microstation.ActiveDesignFile.Levels.Find(layername);
                 }
-                catch
+                catch (Exception e)
                 {
+                    LogUtility.LogEx(e);
                 }
                 newLineCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
                     oMSApp.Matrix3dFromVectorAndRotationAngle(oMSApp.Point3dFromXYZ(0, 0, 1), oMSApp.ActiveSettings.Angle),
