@@ -196,13 +196,19 @@ namespace BraviLia
                 // A second click at the pick point is ignored, leaving a zero move.
                 if (ev.Point == StartPoint) { return false; }
                 // The placement flag is set while connectors and stations are rebuilt and cleared
-                // afterwards; an exception in between leaves it set.
+                // afterwards, also when one of them throws.
                 TalsaNex.IsPlacementCmd = true;
-                MoveReferenceAttachment(ev.Point);
-                RedrawView(ev.ViewNumber);
-                ReplaceConnectors();
-                ElementUtility.UpdatePostAndLabelStationFromActiveDgnModel();
-                TalsaNex.IsPlacementCmd = false;
+                try
+                {
+                    MoveReferenceAttachment(ev.Point);
+                    RedrawView(ev.ViewNumber);
+                    ReplaceConnectors();
+                    ElementUtility.UpdatePostAndLabelStationFromActiveDgnModel();
+                }
+                finally
+                {
+                    TalsaNex.IsPlacementCmd = false;
+                }
                 // The new position becomes the next start point so repeated clicks move the
                 // attachment again from where it now sits.
                 StartPoint = ev.Point;
