@@ -621,6 +621,7 @@ namespace BraviLia
             if (Element.Class == MsdElementClass.Construction)
             {
                 Accepted = false;
+                return;
             }
             else
             {
