@@ -50,10 +50,14 @@ namespace BraviLia
         public void LocateFilter(Element Element, ref Point3d Point, ref bool Accepted)
         {
 
-            // Only cells can be picked. Accepted is never set to false here.
+            // Only cells can be picked.
             if (Element.IsCellElement())
             {
                 Accepted = true;
+            }
+            else
+            {
+                Accepted = false;
             }
         }
 
