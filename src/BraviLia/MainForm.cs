@@ -93,7 +93,7 @@ namespace BraviLia
         /// </summary>
         public void CloseCompletely()
         {
-            this.windowContent.Close();
+            this.windowContent?.Close();
             this.Close();
         }
 
