@@ -225,6 +225,7 @@ namespace BraviLia
                     if (!string.IsNullOrEmpty(libFile))
                     {
                         fileSpec = PWCopyOut(libFile, projId, docId);
+                        if (string.IsNullOrEmpty(fileSpec)) return startpath;
                     }
                     else
                     {
