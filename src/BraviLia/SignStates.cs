@@ -164,7 +164,7 @@ namespace BraviLia
                         {
                             WriteValidationReport(report2);
                             // Thrown into the outer catch, which tries the replacement a second
-                            // time. In the worst case the original file yields two .bad copies.
+                            // time. In the worst case a second .bad copy is made, of the embedded copy.
                             throw new InvalidDataException("SignStateSymbology.xml validation failed after replacement.");
                         }
                     }
@@ -341,7 +341,8 @@ namespace BraviLia
                     return ExtractEmbeddedResourceToFile(filespec);
 
                 var badCopy = filespec + ".bad." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml";
-                File.Copy(filespec, badCopy, true);
+                // A second replacement within the same second keeps the first copy, of the rejected file.
+                if (!File.Exists(badCopy)) File.Copy(filespec, badCopy, true);
 
                 return ExtractEmbeddedResourceToFile(filespec);
             }
