@@ -12,7 +12,7 @@ namespace BraviLia
     {
         public static string SaveFile(string title, string initDirectory, string filter, string defaultExtension)
         {
-            SaveFileDialog dlgSave = new SaveFileDialog();
+            using SaveFileDialog dlgSave = new SaveFileDialog();
             dlgSave.Title = title;
             dlgSave.DefaultExt = defaultExtension;
             dlgSave.Filter = filter;
@@ -32,7 +32,7 @@ namespace BraviLia
 
         public static string OpenFile(string title, string path, string filter, bool multiSelect = false)
         {
-            OpenFileDialog d = new OpenFileDialog();
+            using OpenFileDialog d = new OpenFileDialog();
             d.Title = title;
             d.Multiselect = multiSelect;
             if (!string.IsNullOrEmpty(path))
@@ -63,7 +63,7 @@ namespace BraviLia
         {
             try
             {
-                FolderBrowserDialog dlg = new FolderBrowserDialog();
+                using FolderBrowserDialog dlg = new FolderBrowserDialog();
                 dlg.RootFolder = Environment.SpecialFolder.MyComputer;
 
                 if (dlg.ShowDialog() != DialogResult.OK)
