@@ -488,8 +488,9 @@ namespace BraviLia
                     string layername = SignsApp.appSettings.GetPostLayer(p.State);
                     newLineCell.Level = SignsApp.microstation.ActiveDesignFile.Levels.Find(layername);
                 }
-                catch
+                catch (Exception e)
                 {
+                    LogUtility.LogEx(e);
                 }
                 newLineCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
                     oMSApp.Matrix3dFromVectorAndRotationAngle(oMSApp.Point3dFromXYZ(0, 0, 1), oMSApp.ActiveSettings.Angle),
@@ -652,9 +653,8 @@ namespace BraviLia
         /// </summary>
         public static DPoint3d ToUor(this DPoint3d p)
         {
-            // This reads the model cached when the class loads, while FromUor reads the active
-            // model at each call, so the two can differ after a model switch.
-            ModelInfo info = m_activeModel.GetModelInfo();
+            // Like FromUor, this reads the active model at each call.
+            ModelInfo info = Session.Instance.GetActiveDgnModel().GetModelInfo();
             double scale = info.UorPerMaster;
             DPoint3d pt = info.GlobalOrigin;
 
@@ -688,7 +688,7 @@ namespace BraviLia
         private static string GetStationFromPoint(Alignment alignment, LinearPoint point)
         {
             int decimals = Math.Max(0, stationprecision);
-            double distance = Math.Round(point.DistanceAlong / m_defaultUnitsToMeters, decimals);
+            double distance = Math.Round(point.DistanceAlong / FormatSettingsConstants.GetMasterUnitsToMeters(), decimals);
             double hundreds = Math.Floor(distance / 100);
             return hundreds + "+" + (distance - hundreds * 100).ToString(decimals > 0 ? "00." + new string('0', decimals) : "00");
         }
