@@ -26,8 +26,8 @@ namespace BraviLia
 {
     /// <summary>
     /// Upgrades the sign item-type library in place: adds new attributes to the panel, post and
-    /// connector item types, drops retired post attributes, then sets values and display order on
-    /// every post and panel in the active model.
+    /// connector item types, drops retired post attributes, then sets the values they lack and the
+    /// display order on every post and panel in the active model.
     /// </summary>
     public class ItemTypeUpdater
     {
@@ -310,12 +310,13 @@ namespace BraviLia
 
         /// <summary>
         /// Does nothing when the instance has no property with that name, so a value for a missing
-        /// attribute is skipped.
+        /// attribute is skipped. Only an attribute the element holds no value for yet is set, so
+        /// running the update again keeps the values elements hold.
         /// </summary>
         private void SetAttributeValue(IDgnECInstance appliedItem, string name, string value = "")
         {
             IECPropertyValue property = appliedItem.GetPropertyValue(name);
-            property.OnValidObject(() => { property.StringValue = value; appliedItem.WriteChanges(); });
+            property.OnValidObject(() => { if (property.IsNull) { property.StringValue = value; appliedItem.WriteChanges(); } });
         }
 
         private void RemoveAttribute(IDgnECInstance appliedItem, string name)
@@ -336,7 +337,7 @@ namespace BraviLia
                     string payItemNumber = string.Empty;
 
                     // The old PayItem value seeds both the new number and the new description.
-                    // When it is missing, both become empty.
+                    // When it is missing, both become empty; a panel that holds them keeps them.
                     prop = instance.GetPropertyValue("PayItem");
                     if (prop != null)
                     {

@@ -49,18 +49,24 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// Scans only the graphic elements of the active model, so elements in other models or
-        /// attachments are not returned.
+        /// Scans the graphic elements of every model of the active design file, whose item type
+        /// library this is; elements in attachments (other files) are not returned.
         /// </summary>
         public static List<Tuple<Element, IECPropertyValue>> GetElementsWithProperty(string libraryName, string itemTypeName, string propertyName)
         {
             var results = new List<Tuple<Element, IECPropertyValue>>();
-            foreach (var element in Session.Instance.GetActiveDgnModel().GetGraphicElements())
+            var file = Session.Instance.GetActiveDgnFile();
+            foreach (ModelIndex modelIndex in file.GetModelIndexCollection())
             {
-                var value = GetPropertyFromElement(element, libraryName, itemTypeName, propertyName);
-                if (value != null)
+                var model = file.LoadRootModelById(out StatusInt status, modelIndex.Id, true, false, false);
+                if (model == null) { continue; }
+                foreach (var element in model.GetGraphicElements())
                 {
-                    results.Add(Tuple.Create(element, value));
+                    var value = GetPropertyFromElement(element, libraryName, itemTypeName, propertyName);
+                    if (value != null)
+                    {
+                        results.Add(Tuple.Create(element, value));
+                    }
                 }
             }
             return results;
@@ -106,20 +112,25 @@ namespace BraviLia
         {
             // find library
             var library = ItemTypeLibrary.FindByName(itemTypeLibraryName, Session.Instance.GetActiveDgnFile());
-            // error if we couldn't find it
-            ThrowIfNull(library, "SetPropertyName", "Unable to find item type library \"" + itemTypeLibraryName + "\" in the provided design file.");
-            // find item type
-            var itemType = library.GetItemTypeByName(itemTypeName);
-            ThrowIfNull(itemType, "SetPropertyName", "Unable to find item type \"" + itemTypeName + "\" in library \"" + itemTypeLibraryName + "\"");
-            // find property
-            var property = itemType.GetPropertyByName(currentPropertyName);
-            ThrowIfNull(property, "SetPropertyName", "Unable to find property \"" + currentPropertyName + "\" of item type \"" + itemTypeName + "\" in library \"" + itemTypeLibraryName + "\"");
+            try
+            {
+                // error if we couldn't find it
+                ThrowIfNull(library, "SetPropertyName", "Unable to find item type library \"" + itemTypeLibraryName + "\" in the provided design file.");
+                // find item type
+                var itemType = library.GetItemTypeByName(itemTypeName);
+                ThrowIfNull(itemType, "SetPropertyName", "Unable to find item type \"" + itemTypeName + "\" in library \"" + itemTypeLibraryName + "\"");
+                // find property
+                var property = itemType.GetPropertyByName(currentPropertyName);
+                ThrowIfNull(property, "SetPropertyName", "Unable to find property \"" + currentPropertyName + "\" of item type \"" + itemTypeName + "\" in library \"" + itemTypeLibraryName + "\"");
 
-            ChangePropertyName(library, itemType, property, newPropertyName);
-
-            // The library found here is disposed after the rename; the overload taking objects
-            // leaves disposal to the caller.
-            library.DisposeIfValid();
+                ChangePropertyName(library, itemType, property, newPropertyName);
+            }
+            finally
+            {
+                // The library found here is disposed after the rename, or when it fails; the
+                // overload taking objects leaves disposal to the caller.
+                library.DisposeIfValid();
+            }
         }
 
         /// <summary>
@@ -186,8 +197,8 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// Disposes the library after use, so the returned item type is taken from a library that
-        /// has already been disposed.
+        /// Disposes the library only when no item type is returned: a returned item type belongs
+        /// to the library, which must stay alive while the caller uses it.
         /// </summary>
         public static bool TryGetItemType(string libraryName, string itemTypeName, out ItemType itemTypeOut)
         {
@@ -199,7 +210,7 @@ namespace BraviLia
             {
                 itemTypeOut = null;
             }
-            library.DisposeIfValid();
+            if (itemTypeOut == null) { library.DisposeIfValid(); }
             return itemTypeOut != null;
         }
 
@@ -210,8 +221,7 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// Same disposal order as above; the property comes from a library that is disposed before
-        /// return.
+        /// Same disposal as above: the library is disposed only when no property is returned.
         /// </summary>
         public static bool TryGetItemTypeProperty(string libraryName, string itemTypeName, string propertyName, out CustomProperty propertyOut)
         {
@@ -224,7 +234,7 @@ namespace BraviLia
             {
                 propertyOut = null;
             }
-            library.DisposeIfValid();
+            if (propertyOut == null) { library.DisposeIfValid(); }
             return propertyOut != null;
         }
 

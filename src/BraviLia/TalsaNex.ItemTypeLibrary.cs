@@ -21,7 +21,9 @@ namespace BraviLia
         public static bool IsLibraryCreated()
         {
             // True when the library exists in the active file, whatever item types it holds.
-            return ItemTypeLibrary.FindByName(LibraryName, SignsApp.GetActiveDgnFile()) == null ? false : true;
+            using (ItemTypeLibrary library = ItemTypeLibrary.FindByName(LibraryName, SignsApp.GetActiveDgnFile())) {
+                return library == null ? false : true;
+            }
         }
 
         /// <summary>
@@ -32,13 +34,14 @@ namespace BraviLia
             // A new library gets all six types; an existing one gets only the types it lacks.
             try {
                 ItemTypeLibrary library = null;
-                // The using disposes whatever library holds at the end, including one created
-                // inside the block.
+                // The using disposes the library found; one created inside the block is
+                // disposed there.
                 using (library = ItemTypeLibrary.FindByName(LibraryName, SignsApp.GetActiveDgnFile())) {
                     if (library == null) {
                         library = ItemTypeLibrary.Create(LibraryName, SignsApp.GetActiveDgnFile());
                         if (library != null) {
                             CreateTypesAndProperties(library);
+                            library.Dispose();
                         }
                     } else {
                         var itemType = library?.GetItemTypeByName("SignPostIT");

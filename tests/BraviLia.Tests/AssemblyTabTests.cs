@@ -73,13 +73,18 @@ namespace BraviLia.Tests
                 ItemType post = lib.AddItemType("SignPostIT");
                 foreach (string p in new[] { "PayName", "PayItem", "AssemblyName", "State" }) post.AddProperty(p).Type = CustomProperty.TypeKind.String;
                 lib.Write();
-                Element line = new LineElement(Host.ActiveModel, null, new DSegment3d(DPoint3d.Zero, new DPoint3d(1, 0, 0)));
-                line.AddToModel();
-                IDgnECInstance item = new CustomItemHost(line, false).ApplyCustomItem(ItemTypeLibrary.FindByName("SignITL", Host.ActiveFile).GetItemTypeByName("SignPostIT"));
-                item.SetAsString("PayName", "700-1-11");
-                item.SetAsString("PayItem", "Single Post Sign");
-                item.SetAsString("AssemblyName", "OLD-001");
-                item.WriteChanges();
+                // A post in the active model and one in another model of the file.
+                DgnModel sheet = Host.AddModel(Host.ActiveFile, "Sheet");
+                foreach (DgnModel m in new[] { Host.ActiveModel, sheet })
+                {
+                    Element line = new LineElement(m, null, new DSegment3d(DPoint3d.Zero, new DPoint3d(1, 0, 0)));
+                    line.AddToModel();
+                    IDgnECInstance item = new CustomItemHost(line, false).ApplyCustomItem(ItemTypeLibrary.FindByName("SignITL", Host.ActiveFile).GetItemTypeByName("SignPostIT"));
+                    item.SetAsString("PayName", "700-1-11");
+                    item.SetAsString("PayItem", "Single Post Sign");
+                    item.SetAsString("AssemblyName", "OLD-001");
+                    item.WriteChanges();
+                }
 
                 // MainAssembly's constructor, in its order.
                 TalsaNex.ImportAssembliesFromDrawing();
@@ -95,6 +100,15 @@ namespace BraviLia.Tests
                 Assert.Equal("700-1-11", pit.PayItemNumber);
                 Assert.Equal("Single Post Sign", pit.PayItemDescription);
                 Assert.Null(new CustomItemHost(upgraded, false).GetCustomItem("SignITL", "SignPostIT").GetPropertyValue("PayName"));
+                PostItemType other = new PostItemType(sheet.GetGraphicElements().Single());
+                Assert.Equal(("700-1-11", "Single Post Sign"), (other.PayItemNumber, other.PayItemDescription));
+
+                // The next start upgrades again: the values the post holds by then stay.
+                pit.DesignNotes = "Relocated";
+                pit.UnitOfMeasure = "LF";
+                new ItemTypeUpdater().UpdatePanelAndPostAttributes();
+                pit = new PostItemType(Host.ActiveModel.GetGraphicElements().Single());
+                Assert.Equal(("700-1-11", "Relocated", "LF"), (pit.PayItemNumber, pit.DesignNotes, pit.UnitOfMeasure));
             }
             finally
             {

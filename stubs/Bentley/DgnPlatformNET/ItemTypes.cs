@@ -249,6 +249,7 @@ namespace Bentley.DgnPlatformNET
             }
             set => instance.HostSet(AccessString, value);
         }
+        public bool IsNull => instance.HostGet(AccessString) == null;
         public void SetArrayIndex(int index) { ArrayIndex = index; }
     }
     internal class ArrayValue : IECArrayValue, IECStructArrayValue

@@ -189,9 +189,22 @@ namespace Bentley.DgnPlatformNET
             return l;
         }
         public string GetFileName() => HostFileName;
+        public IEnumerable<ModelIndex> GetModelIndexCollection() => HostModels.Select((m, i) => new ModelIndex(i, m.ModelName)).ToList();
+        public DgnModel LoadRootModelById(out StatusInt status, int modelId, bool fillCache, bool loadRefs, bool includeUndisplayedRefs)
+        {
+            DgnModel m = modelId >= 0 && modelId < HostModels.Count ? HostModels[modelId] : null;
+            status = m == null ? StatusInt.Error : StatusInt.Success;
+            return m;
+        }
         public LevelCache GetLevelCache() => new LevelCache(this);
         public IEnumerable<DgnTextStyle> GetTextStyles() => HostTextStyles.Select(s => s.HostCopy()).ToList();
         public ViewGroupCollection GetViewGroups() => HostViewGroups;
+    }
+    public class ModelIndex
+    {
+        internal ModelIndex(int id, string name) { Id = id; Name = name; }
+        public int Id { get; }
+        public string Name { get; }
     }
     public enum DgnLibSelector { Standards }
     public class DgnLibIterator : IEnumerable<DgnFile>

@@ -6,6 +6,7 @@ namespace Bentley.ECObjects.Instance
         string AccessString { get; }
         string StringValue { get; set; }
         double DoubleValue { get; set; }
+        bool IsNull { get; }
         void SetArrayIndex(int index);
     }
     public interface IECArrayValue

@@ -136,6 +136,7 @@ namespace Bentley.HostStandIn
             }).ToList();
         }
         public static LevelHandle AddLevel(DgnFile file, string name) => file.HostAddLevel(name);
+        public static DgnModel AddModel(DgnFile file, string name) => file.HostAddModel(name);
         public static DgnTextStyle AddTextStyle(DgnFile file, string name, double height)
         {
             DgnTextStyle style = new DgnTextStyle(name, file);
