@@ -61,6 +61,7 @@ namespace BraviLia
                         return false;
                     }
                 }
+                return true;
             }
             catch (Exception ex)
             {
@@ -81,8 +82,8 @@ namespace BraviLia
                 Element ele = subElements.Current;
                 if (ele.IsComplexShapeElement() && ele.AsComplexShapeElement().IsClosedElement() && ele.AsComplexShapeElement().IsHole)
                 {
-                    CheckIfBigShapeEnclosesSmallShape(complexShape, ele.AsComplexShapeElement());
-                    if (complexShape.Area() >= ele.AsComplexShapeElement().Area())
+                    if (CheckIfBigShapeEnclosesSmallShape(complexShape, ele.AsComplexShapeElement()) &&
+                        complexShape.Area() >= ele.AsComplexShapeElement().Area())
                     {
                         return true;
                     }
@@ -186,18 +187,20 @@ namespace BraviLia
                 while (oCell.MoveToNextElement(true, ref cellIndex))
                 {
                     Element ele = oCell.CopyCurrentElement();
-                    // Only text with exactly one data entry region counts. Fields are filled in
-                    // the order they are enumerated, and that must match the order SetFields used
-                    // to number them.
-                    if (ele.IsTextElement() && ele.AsTextElement().DataEntryRegionsCount > 0 &&
-                        ele.AsTextElement().DataEntryRegionsCount == 1)
+                    // Every text with a data entry region counts, as in SetFields. Fields are
+                    // filled in the order they are enumerated, and that must match the order
+                    // SetFields used to number them.
+                    if (ele.IsTextElement() && ele.AsTextElement().DataEntryRegionsCount > 0)
                     {
                         // A blank panel field keeps the cell's existing text, but the field index
                         // still moves on so later fields stay aligned. There must be a Fields
-                        // entry for every matching text element, or the indexing throws.
+                        // entry for every matching text element, or the indexing throws. A text
+                        // with more regions keeps its whole text and gets the field in region 1,
+                        // the region SetFields reads back.
                         if (panel.Fields[scannedFieldAt].Trim().Length > 0)
                         {
-                            ele.AsTextElement().Text = panel.Fields[scannedFieldAt];
+                            if (ele.AsTextElement().DataEntryRegionsCount == 1)
+                                ele.AsTextElement().Text = panel.Fields[scannedFieldAt];
                             ele.AsTextElement().set_DataEntryRegionText(1, panel.Fields[scannedFieldAt]);
                             oCell.ReplaceCurrentElement(ele);
                         }

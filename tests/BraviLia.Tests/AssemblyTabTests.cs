@@ -135,6 +135,49 @@ namespace BraviLia.Tests
             return (sa, pit, read);
         }
 
+        /// <summary>A panel whose cell is the one given, in a cell library of the panel block folder.</summary>
+        static SignPanel PanelOfCell(string cellName, string cellXml)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "BraviLia.Tests", Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(folder + "Test.cel", "<CellLibrary><Cell name=\"" + cellName + "\"><Shape points=\"-1,0 1,0 1,2 -1,2 -1,0\" />" + cellXml + "</Cell></CellLibrary>");
+            Properties.Settings.Default.userPanelBlockFolder = folder;
+            SignPanel p = Panel("Regulatory", "R2-1", "24\"x24\"", "F(1,1)");
+            p.BlockLibrary = "Test.cel";
+            p.BlockName = cellName;
+            return p;
+        }
+
+        // A text with two data-entry regions is one field, as SetFields numbers it, so the fields
+        // after it are placed in their own texts.
+        [Fact]
+        public void PlacedFieldsKeepTheirTextsPastATextWithTwoRegions()
+        {
+            SignPanel p = PanelOfCell("TWO-REGIONS", "<Text origin=\"-0.6,1.2\" text=\"A B\" field=\"A\" field2=\"B\" /><Text origin=\"-0.6,0.4\" text=\"C\" field=\"C\" />");
+            new FieldSetters().SetFields(p);
+            Assert.Equal(new[] { true, true, false }, p.FieldsUsed.Take(3));
+            p.Fields[0] = "NORTH";
+            p.Fields[1] = "55";
+            SignAssembly sa = NewPlacedAssembly(p);
+            Imported(sa.Name);
+            SignPanel read = new SignPanel();
+            new FieldSetters().SetFields(TalsaNex.GetAssemblyPanelIds(sa.Name).Single(), ref read);
+            Assert.Equal(new[] { "NORTH", "55" }, read.Fields.Take(2));
+        }
+
+        // A nested cell's hole is a grouped hole (its fields are refused) only where a shape of
+        // that cell encloses it, not where a larger shape stands beside it.
+        [Theory]
+        [InlineData("-0.5,0 0.5,0 0.5,1 -0.5,1 -0.5,0", false)]
+        [InlineData("1.5,0 3.5,0 3.5,2 1.5,2 1.5,0", true)]
+        public void PanelFieldsAreRefusedOnlyWhereAShapeEnclosesAHole(string shape, bool fieldsTaken)
+        {
+            SignPanel p = PanelOfCell("HOLE-" + fieldsTaken, "<Text origin=\"-0.6,1.2\" text=\"A\" field=\"A\" /><Cell name=\"MASK\">" +
+                "<ComplexShape points=\"-0.2,0.2 0.2,0.2 0.2,0.6 -0.2,0.6 -0.2,0.2\" hole=\"true\" /><ComplexShape points=\"" + shape + "\" /></Cell>");
+            new FieldSetters().SetFields(p);
+            Assert.Equal(fieldsTaken, p.FieldsUsed[0]);
+        }
+
         [Fact]
         public void BrowseReadsTheDrawnPanelsWithTheirFieldTextAndHighlightsThem()
         {

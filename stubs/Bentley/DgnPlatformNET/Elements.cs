@@ -17,6 +17,7 @@ namespace Bentley.DgnPlatformNET.Elements
         internal Element HostParent;
         internal Dictionary<int, string> HostDataEntries = new Dictionary<int, string>();
         internal uint HostGraphicGroup;
+        internal bool HostHole;
         internal int HostLevel, HostColor, HostWeight, HostStyle;
         internal DgnModel HostModel;
         internal long HostId;

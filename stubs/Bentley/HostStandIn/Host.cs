@@ -101,6 +101,18 @@ namespace Bentley.HostStandIn
                         child.HostPoints.AddRange(ParsePoints((string)c.Attribute("points")));
                         if (child.HostPoints.Count > 1 && child.HostPoints[0] != child.HostPoints[child.HostPoints.Count - 1]) child.HostPoints.Add(child.HostPoints[0]);
                         break;
+                    case "ComplexShape":
+                        child = Element.HostCreate(MSElementType.ComplexShape);
+                        child.HostPoints.AddRange(ParsePoints((string)c.Attribute("points")));
+                        child.HostHole = (bool?)c.Attribute("hole") ?? false;
+                        for (int i = 1; i < child.HostPoints.Count; i++)
+                        {
+                            Element segment = Element.HostCreate(MSElementType.Line);
+                            segment.HostPoints.AddRange(new[] { child.HostPoints[i - 1], child.HostPoints[i] });
+                            segment.HostParent = child;
+                            child.HostChildren.Add(segment);
+                        }
+                        break;
                     case "Line":
                         List<DPoint3d> pts = ParsePoints((string)c.Attribute("points"));
                         child = Element.HostCreate(pts.Count > 2 ? MSElementType.LineString : MSElementType.Line);
@@ -112,6 +124,7 @@ namespace Bentley.HostStandIn
                         child.HostText = (string)c.Attribute("text") ?? "";
                         if (c.Attribute("height") != null) child.HostTextSize = double.Parse((string)c.Attribute("height"), CultureInfo.InvariantCulture);
                         if (c.Attribute("field") != null) child.HostDataEntries[1] = (string)c.Attribute("field");
+                        if (c.Attribute("field2") != null) child.HostDataEntries[2] = (string)c.Attribute("field2");
                         break;
                     default: continue;
                 }

@@ -138,7 +138,7 @@ namespace Bentley.Interop.MicroStationDGN
     }
     public class ComplexShapeElement : Element, ComplexElement
     {
-        public bool IsHole => false;
+        public bool IsHole => Rec.HostHole;
         public bool IsClosedElement() => true;
         public double Area()
         {
