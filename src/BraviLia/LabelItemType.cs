@@ -35,7 +35,7 @@ namespace BraviLia
 
         /// <summary>
         /// Empty or missing Id gives a default ElementId instead of throwing; any other text must
-        /// parse as a 32-bit int, so an id above int.MaxValue or non-numeric text throws here.
+        /// parse as a 64-bit element id, so non-numeric text throws here.
         /// </summary>
         public ElementId IdAsElementId
         {
@@ -45,7 +45,7 @@ namespace BraviLia
                 if (string.IsNullOrEmpty(valueAsString))
                     return new ElementId();
                 else
-                    return (ElementId)(long)int.Parse(valueAsString);
+                    return (ElementId)long.Parse(valueAsString);
             }
         }
 

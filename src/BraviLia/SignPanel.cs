@@ -402,21 +402,27 @@ namespace BraviLia
                                 if (building.Length > 0)
                                 {
                                     if (howmany == 0)
-                                        width2 = int.Parse(width2.ToString() + building.ToString());
+                                        width2 += int.Parse(building.ToString());
                                     else if (howmany == 1)
-                                        height2 = int.Parse(height2.ToString() + building.ToString());
+                                        height2 += int.Parse(building.ToString());
                                     else
-                                        bottom2 = int.Parse(bottom2.ToString() + building.ToString());
+                                        bottom2 += int.Parse(building.ToString());
                                 }
                                 howmany++;
                             }
                             building.Clear();
                         }
 
-                        // inches is last chunk.
+                        // inches is last chunk, of the dimension after the last 'x' (or of the
+                        // width when there is no 'x').
                         if (building.Length > 0)
                         {
-                            height2 = int.Parse(height2.ToString() + building.ToString());
+                            if (howmany == 0)
+                                width2 += int.Parse(building.ToString());
+                            else if (howmany == 1)
+                                height2 += int.Parse(building.ToString());
+                            else
+                                bottom2 += int.Parse(building.ToString());
                         }
 
                         // some signs define their readable area size, e.g., W20-1 = 45"x72".

@@ -295,14 +295,13 @@ namespace BraviLia
                             {
                                 if (bHeight)
                                 {
-                                    // Digits before 'x' with no unit are inches, but they are
-                                    // appended to the inch digits already read rather than added.
-                                    // For example, 5"3x gives height inches 53.
-                                    bHeightInchesnumb = int.Parse(bHeightInchesnumb.ToString() + output.ToString());
+                                    // Digits before 'x' with no unit are inches, added to the
+                                    // inches already read. For example, 5"3x gives height inches 8.
+                                    bHeightInchesnumb += int.Parse(output.ToString());
                                 }
                                 else
                                 {
-                                    bWidthInchesnumb = int.Parse(bWidthInchesnumb.ToString() + output.ToString());
+                                    bWidthInchesnumb += int.Parse(output.ToString());
                                 }
                             }
                             bHeight = false;
@@ -311,9 +310,9 @@ namespace BraviLia
                     }
                     if (output.Length > 0)
                     {
-                        // Trailing digits after the 'x' with no unit are treated as width inches
-                        // in the same way, by string concatenation.
-                        bWidthInchesnumb = int.Parse(bWidthInchesnumb.ToString() + output.ToString());
+                        // Trailing digits after the 'x' with no unit are width inches, added in
+                        // the same way.
+                        bWidthInchesnumb += int.Parse(output.ToString());
                     }
 
                     // maximum height/width allowed

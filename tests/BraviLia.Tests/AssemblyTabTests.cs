@@ -334,6 +334,18 @@ namespace BraviLia.Tests
             Assert.Equal((front, row, column), (p.Front, p.Row, p.Column));
         }
 
+        // Unmarked numbers are inches of the dimension they stand in: width, height, bottom.
+        [Theory]
+        [InlineData("24\"x30\"", 24, 30, 0, 5.0)]
+        [InlineData("36x36x36", 36, 36, 36, 3.897114)]
+        [InlineData("36", 36, 0, 0, 7.068583)]
+        public void PanelSizesParse(string size, int width, int height, int bottom, double area)
+        {
+            SignPanel p = new SignPanel { PanelSize = size };
+            Assert.Equal((width, height, bottom), (p.Width, p.Height, p.Bottom));
+            Assert.Equal(area, p.Area, 5);
+        }
+
         [Fact]
         public void ComposedLayoutGivesAssemblyAreaAndWidestRow()
         {
