@@ -60,12 +60,12 @@ namespace BraviLia
                     panelName = value;
 
                     // Apply Name/Desc to Block, Library, Desc.
-                    if (SignsApp.appSettings.panelDefs.Any(a => a.App.ToLower().Contains(Application.ToLower()) && a.ClassName.ToLower().Contains(PanelClass.ToLower()) && a.PanelName.ToLower().Contains(PanelName.ToLower())))
+                    if (SignsApp.appSettings.panelDefs.Any(a => a.App.ToLower().Contains(Application.ToLower()) && a.ClassName.ToLower().Contains(PanelClass.ToLower()) && a.PanelName.ToLower() == PanelName.ToLower()))
                     {
-                        // Matching is case-insensitive substring containment on App, ClassName and
-                        // PanelName. The first definition in panelDefs order wins, so a name "R1"
-                        // also matches a definition named "R1-1" if that one comes first.
-                        PanelDef panelDef = SignsApp.appSettings.panelDefs.First(a => a.App.ToLower().Contains(Application.ToLower()) && a.ClassName.ToLower().Contains(PanelClass.ToLower()) && a.PanelName.ToLower().Contains(PanelName.ToLower()));
+                        // Matching is case-insensitive substring containment on App and ClassName,
+                        // and the whole PanelName: a name "R1" does not match a definition named
+                        // "R1-1". The first definition in panelDefs order wins.
+                        PanelDef panelDef = SignsApp.appSettings.panelDefs.First(a => a.App.ToLower().Contains(Application.ToLower()) && a.ClassName.ToLower().Contains(PanelClass.ToLower()) && a.PanelName.ToLower() == PanelName.ToLower());
                         // These are written to fields, so BlockName, BlockLibrary,
                         // PanelDescription and PanelNameDesc raise no notification. Only
                         // "PanelName" is raised below.

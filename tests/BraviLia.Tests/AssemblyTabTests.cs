@@ -362,6 +362,18 @@ namespace BraviLia.Tests
         {
             SignPanel p = Panel("Regulatory", "R5-1", "30\"x30\"", "F(1,1)");
             Assert.Equal(("R5-1", "Regulatory.cel", "R5-1 [Do Not Enter]", 30, 30), (p.BlockName, p.BlockLibrary, p.PanelNameDesc, p.Width, p.Height));
+
+            // A definition whose name holds this one is another panel.
+            PanelDef longer = new PanelDef { App = "Conventional", ClassName = "Regulatory", ClassLibrary = "Regulatory.cel", PanelName = "R5-1A", PanelBlock = "R5-1A", PanelDesc = "Other" };
+            SignsApp.appSettings.panelDefs.Insert(0, longer);
+            try
+            {
+                Assert.Equal("R5-1", Panel("Regulatory", "R5-1", "30\"x30\"", "F(1,1)").BlockName);
+            }
+            finally
+            {
+                SignsApp.appSettings.panelDefs.Remove(longer);
+            }
         }
 
         [Theory]
