@@ -73,13 +73,18 @@ namespace BraviLia.Tests
                 ItemType post = lib.AddItemType("SignPostIT");
                 foreach (string p in new[] { "PayName", "PayItem", "AssemblyName", "State" }) post.AddProperty(p).Type = CustomProperty.TypeKind.String;
                 lib.Write();
-                Element line = new LineElement(Host.ActiveModel, null, new DSegment3d(DPoint3d.Zero, new DPoint3d(1, 0, 0)));
-                line.AddToModel();
-                IDgnECInstance item = new CustomItemHost(line, false).ApplyCustomItem(ItemTypeLibrary.FindByName("SignITL", Host.ActiveFile).GetItemTypeByName("SignPostIT"));
-                item.SetAsString("PayName", "700-1-11");
-                item.SetAsString("PayItem", "Single Post Sign");
-                item.SetAsString("AssemblyName", "OLD-001");
-                item.WriteChanges();
+                // A post in the active model and one in another model of the file.
+                DgnModel sheet = Host.AddModel(Host.ActiveFile, "Sheet");
+                foreach (DgnModel m in new[] { Host.ActiveModel, sheet })
+                {
+                    Element line = new LineElement(m, null, new DSegment3d(DPoint3d.Zero, new DPoint3d(1, 0, 0)));
+                    line.AddToModel();
+                    IDgnECInstance item = new CustomItemHost(line, false).ApplyCustomItem(ItemTypeLibrary.FindByName("SignITL", Host.ActiveFile).GetItemTypeByName("SignPostIT"));
+                    item.SetAsString("PayName", "700-1-11");
+                    item.SetAsString("PayItem", "Single Post Sign");
+                    item.SetAsString("AssemblyName", "OLD-001");
+                    item.WriteChanges();
+                }
 
                 // MainAssembly's constructor, in its order.
                 TalsaNex.ImportAssembliesFromDrawing();
@@ -95,6 +100,15 @@ namespace BraviLia.Tests
                 Assert.Equal("700-1-11", pit.PayItemNumber);
                 Assert.Equal("Single Post Sign", pit.PayItemDescription);
                 Assert.Null(new CustomItemHost(upgraded, false).GetCustomItem("SignITL", "SignPostIT").GetPropertyValue("PayName"));
+                PostItemType other = new PostItemType(sheet.GetGraphicElements().Single());
+                Assert.Equal(("700-1-11", "Single Post Sign"), (other.PayItemNumber, other.PayItemDescription));
+
+                // The next start upgrades again: the values the post holds by then stay.
+                pit.DesignNotes = "Relocated";
+                pit.UnitOfMeasure = "LF";
+                new ItemTypeUpdater().UpdatePanelAndPostAttributes();
+                pit = new PostItemType(Host.ActiveModel.GetGraphicElements().Single());
+                Assert.Equal(("700-1-11", "Relocated", "LF"), (pit.PayItemNumber, pit.DesignNotes, pit.UnitOfMeasure));
             }
             finally
             {
@@ -119,6 +133,49 @@ namespace BraviLia.Tests
             SignPanel read = new SignPanel();
             new FieldSetters().SetFields(id, ref read);
             return (sa, pit, read);
+        }
+
+        /// <summary>A panel whose cell is the one given, in a cell library of the panel block folder.</summary>
+        static SignPanel PanelOfCell(string cellName, string cellXml)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "BraviLia.Tests", Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(folder + "Test.cel", "<CellLibrary><Cell name=\"" + cellName + "\"><Shape points=\"-1,0 1,0 1,2 -1,2 -1,0\" />" + cellXml + "</Cell></CellLibrary>");
+            Properties.Settings.Default.userPanelBlockFolder = folder;
+            SignPanel p = Panel("Regulatory", "R2-1", "24\"x24\"", "F(1,1)");
+            p.BlockLibrary = "Test.cel";
+            p.BlockName = cellName;
+            return p;
+        }
+
+        // A text with two data-entry regions is one field, as SetFields numbers it, so the fields
+        // after it are placed in their own texts.
+        [Fact]
+        public void PlacedFieldsKeepTheirTextsPastATextWithTwoRegions()
+        {
+            SignPanel p = PanelOfCell("TWO-REGIONS", "<Text origin=\"-0.6,1.2\" text=\"A B\" field=\"A\" field2=\"B\" /><Text origin=\"-0.6,0.4\" text=\"C\" field=\"C\" />");
+            new FieldSetters().SetFields(p);
+            Assert.Equal(new[] { true, true, false }, p.FieldsUsed.Take(3));
+            p.Fields[0] = "NORTH";
+            p.Fields[1] = "55";
+            SignAssembly sa = NewPlacedAssembly(p);
+            Imported(sa.Name);
+            SignPanel read = new SignPanel();
+            new FieldSetters().SetFields(TalsaNex.GetAssemblyPanelIds(sa.Name).Single(), ref read);
+            Assert.Equal(new[] { "NORTH", "55" }, read.Fields.Take(2));
+        }
+
+        // A nested cell's hole is a grouped hole (its fields are refused) only where a shape of
+        // that cell encloses it, not where a larger shape stands beside it.
+        [Theory]
+        [InlineData("-0.5,0 0.5,0 0.5,1 -0.5,1 -0.5,0", false)]
+        [InlineData("1.5,0 3.5,0 3.5,2 1.5,2 1.5,0", true)]
+        public void PanelFieldsAreRefusedOnlyWhereAShapeEnclosesAHole(string shape, bool fieldsTaken)
+        {
+            SignPanel p = PanelOfCell("HOLE-" + fieldsTaken, "<Text origin=\"-0.6,1.2\" text=\"A\" field=\"A\" /><Cell name=\"MASK\">" +
+                "<ComplexShape points=\"-0.2,0.2 0.2,0.2 0.2,0.6 -0.2,0.6 -0.2,0.2\" hole=\"true\" /><ComplexShape points=\"" + shape + "\" /></Cell>");
+            new FieldSetters().SetFields(p);
+            Assert.Equal(fieldsTaken, p.FieldsUsed[0]);
         }
 
         [Fact]
@@ -277,6 +334,18 @@ namespace BraviLia.Tests
             Assert.Equal((front, row, column), (p.Front, p.Row, p.Column));
         }
 
+        // Unmarked numbers are inches of the dimension they stand in: width, height, bottom.
+        [Theory]
+        [InlineData("24\"x30\"", 24, 30, 0, 5.0)]
+        [InlineData("36x36x36", 36, 36, 36, 3.897114)]
+        [InlineData("36", 36, 0, 0, 7.068583)]
+        public void PanelSizesParse(string size, int width, int height, int bottom, double area)
+        {
+            SignPanel p = new SignPanel { PanelSize = size };
+            Assert.Equal((width, height, bottom), (p.Width, p.Height, p.Bottom));
+            Assert.Equal(area, p.Area, 5);
+        }
+
         [Fact]
         public void ComposedLayoutGivesAssemblyAreaAndWidestRow()
         {
@@ -293,6 +362,18 @@ namespace BraviLia.Tests
         {
             SignPanel p = Panel("Regulatory", "R5-1", "30\"x30\"", "F(1,1)");
             Assert.Equal(("R5-1", "Regulatory.cel", "R5-1 [Do Not Enter]", 30, 30), (p.BlockName, p.BlockLibrary, p.PanelNameDesc, p.Width, p.Height));
+
+            // A definition whose name holds this one is another panel.
+            PanelDef longer = new PanelDef { App = "Conventional", ClassName = "Regulatory", ClassLibrary = "Regulatory.cel", PanelName = "R5-1A", PanelBlock = "R5-1A", PanelDesc = "Other" };
+            SignsApp.appSettings.panelDefs.Insert(0, longer);
+            try
+            {
+                Assert.Equal("R5-1", Panel("Regulatory", "R5-1", "30\"x30\"", "F(1,1)").BlockName);
+            }
+            finally
+            {
+                SignsApp.appSettings.panelDefs.Remove(longer);
+            }
         }
 
         [Theory]
