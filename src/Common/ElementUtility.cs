@@ -633,7 +633,7 @@ namespace Common
                     if (modelName!=dgnModel.ModelName)
                         continue;
 
-                    string logicalName = dgnModel.IsDgnAttachment ? dgnModel.AsDgnAttachment().LogicalName : string.Empty;
+                    string logicalName = modelRef.IsDgnAttachment ? modelRef.AsDgnAttachment().LogicalName : string.Empty;
 
                     if (attachmmentLogicalName != logicalName)
                         continue;
@@ -641,6 +641,8 @@ namespace Common
                     long idNumber = Convert.ToInt64(id);
                     ElementId elementId = new ElementId(ref idNumber);
                     Element element = dgnModel.FindElementById(elementId);
+                    if (element == null)
+                        continue;
                     TransformInfo transform = GetDgnTransformInfo(dgnModel);
                     // The element found in the reference is shifted by its attachment's offset, so
                     // it comes back in master coordinates.
@@ -1014,6 +1016,8 @@ namespace Common
             {
                 PostItemType postItemType = new PostItemType(element);
                 ConnectorItemType post = FindConnectorItemTypeForPost(postItemType, connectorItemTypes);
+                if (post == null)
+                    return null;
                 Element parent = FindElementById(Convert.ToInt64(post.SourceItemId));
                 return parent;
             }
@@ -1274,9 +1278,9 @@ namespace Common
                     DrawConnectorLine(newAssemblyItemType, newPostItemType,graphicGroupNumber);
                 }
                 ConnectorItemType connectorItemType = FindConnectorItemTypeForPost(originalPostItemType, connectorItemTypes);
-                // The value may be null when the post has no connector. The valid check when
-                // results are gathered is then reached with that null value.
-                originalConnectorItemTypes.Add(connectorItemType);
+                // The value is null when the post has no connector, and nothing is added then.
+                if (connectorItemType != null)
+                    originalConnectorItemTypes.Add(connectorItemType);
                 LabelItemType assemblyLabelItemType = FindLabelItemTypeForPostItemType(originalPostItemType, labelItemTypes);
                 if (assemblyLabelItemType != null)
                 {

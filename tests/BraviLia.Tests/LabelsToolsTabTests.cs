@@ -264,6 +264,19 @@ namespace BraviLia.Tests
         }
 
         [Fact]
+        public void CopyAssemblyCopiesAnAssemblyWhosePostHasNoConnector()
+        {
+            var (assembly, _) = Place("CPNA7", "RdCpn", 100, 7500);
+            // A connector of an older drawing, with no source id: the post is found by its assembly name.
+            Connectors(assembly).Single().SourceItemId = "";
+            CopyAssemblyTool.InstallNewInstance();
+            Host.SendDataPoint(new DPoint3d(101, 7520, 0));
+            Host.SendDataPoint(new DPoint3d(300, 7520, 0));
+            Host.SendReset();
+            Assert.True(Common.ElementUtility.FindAssemblyByName("CPNA7-001")?.IsValid);
+        }
+
+        [Fact]
         public void CleanUpFindsEachIssueKindAndRemovesAndFocusesIt()
         {
             var (assembly, post) = Place("CLNA7", "RdCln", 100, 8000);

@@ -82,10 +82,15 @@ namespace BraviLia.Tests
 
             var attachment = SignsApp.microstation.ActiveModelReference.Attachments.Single(a => a.LogicalName == "MovRef9");
             Assert.Equal(50, attachment.GetReferenceToMasterTransform().TranslationX, 6);
-            Element seen = Common.ElementUtility.FindElementByInstanceId(Common.ElementUtility.GetElementInstanceId(pick));
+            // The id a connector stores for an element of the reference: file, model, the attachment's logical name, id.
+            string id = Common.ElementUtility.GetElementInstanceId(attachment.GetElementByID64((long)pick.ElementId));
+            Element seen = Common.ElementUtility.FindElementByInstanceId(id);
             ((DisplayableElement)seen).CalcElementRange(out DRange3d range);
             Assert.Equal(540, range.Low.X, 6);
             Assert.Equal("0+50.00", Post(post).Station);
+            // Once the element is gone from the reference, its id finds nothing.
+            pick.DeleteFromModel();
+            Assert.Null(Common.ElementUtility.FindElementByInstanceId(id));
         }
     }
 }
