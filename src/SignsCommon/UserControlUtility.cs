@@ -22,7 +22,7 @@ namespace SignsCommon
         // the element stays unthemed.
         ResourceDictionary resourceDict = new ResourceDictionary
         {
-          Source = new Uri($"pack://application:,,/{assy};component/Forms/{styl}", UriKind.Absolute)
+          Source = new Uri($"pack://application:,,,/{assy};component/Forms/{styl}", UriKind.Absolute)
         };
         window.Resources.MergedDictionaries.Add(resourceDict);
       }
@@ -41,7 +41,7 @@ namespace SignsCommon
         userControl.Resources.MergedDictionaries.Clear();
         ResourceDictionary resourceDict = new ResourceDictionary
         {
-          Source = new Uri($"pack://application:,,/{assy};component/Forms/{styl}", UriKind.Absolute)
+          Source = new Uri($"pack://application:,,,/{assy};component/Forms/{styl}", UriKind.Absolute)
         };
         userControl.Resources.MergedDictionaries.Add(resourceDict);
       }

@@ -22,7 +22,7 @@ namespace SignsCommon
         // Same theme as UserControlUtility; clearing prevents duplicate dictionaries.
         window.Resources.MergedDictionaries.Clear();
         ResourceDictionary resourceDict2 = new ResourceDictionary();
-        resourceDict2.Source = new System.Uri($"pack://application:,,/{assy};component/Forms/{sty2}", UriKind.Absolute);
+        resourceDict2.Source = new System.Uri($"pack://application:,,,/{assy};component/Forms/{sty2}", UriKind.Absolute);
         window.Resources.MergedDictionaries.Add(resourceDict2);
       }
       catch (Exception ex)
