@@ -227,9 +227,9 @@ namespace SignsCommon
                         continue;
                     }
                         panelDef.Sizes = new List<string>();
-                        // Each child of the Application element adds its name attribute as one
-                        // available size.
-                        foreach (XmlNode size in n)
+                        // Each child element of the Application element adds its name attribute as
+                        // one available size.
+                        foreach (XmlNode size in n.OfType<XmlElement>())
                             panelDef.Sizes.Add(size.Attributes["name"].Value);
                         panelDefs.Add(panelDef);
                 }
@@ -384,7 +384,7 @@ namespace SignsCommon
                 XmlNodeList nodes = peltelinXmlDoc.TalsaNexXmlDoc.SelectSingleNode(ApplicationSettings.Path_State_Symbology).ChildNodes;
                 var xmlser = new System.Xml.Serialization.XmlSerializer(typeof(BraviLia.State));
                 var stateSymbologies = new List<BraviLia.State>();
-                foreach (XmlNode node in nodes)
+                foreach (XmlNode node in nodes.OfType<XmlElement>())
                 {
                     var r = new XmlNodeReader(node);
                     // A child that is not a State element makes Deserialize throw, and the whole
@@ -424,7 +424,7 @@ namespace SignsCommon
             {
                 Dictionary<string, string> panelClassLayers = new Dictionary<string, string>();
                 XmlNodeList nodes = peltelinXmlDoc.TalsaNexXmlDoc.SelectSingleNode(Path_Panel_Class_Layer).ChildNodes;
-                foreach (XmlNode node in nodes)
+                foreach (XmlNode node in nodes.OfType<XmlElement>())
                     panelClassLayers.Add(node.Attributes["name"].Value, node.Attributes["layer"].Value);
                 return panelClassLayers;
             }
@@ -440,7 +440,7 @@ namespace SignsCommon
             {
                 Dictionary<string, string> mountingLayers = new Dictionary<string, string>();
                 XmlNodeList nodes = peltelinXmlDoc.TalsaNexXmlDoc.SelectSingleNode(Path_Mounting_Layer).ChildNodes;
-                foreach (XmlNode node in nodes)
+                foreach (XmlNode node in nodes.OfType<XmlElement>())
                     mountingLayers.Add(node.Attributes["name"].Value, node.Attributes["layer"].Value);
                 return mountingLayers;
             }
@@ -458,7 +458,7 @@ namespace SignsCommon
                 XmlNodeList nodes = peltelinXmlDoc.TalsaNexXmlDoc.SelectSingleNode(Path_Label_State).ChildNodes;
                 // The key is the element name, not a name attribute. Repeated element names make
                 // Add throw.
-                foreach (XmlNode node in nodes)
+                foreach (XmlNode node in nodes.OfType<XmlElement>())
                     labelStates.Add(node.Name, node.Attributes["text"].Value);
                 return labelStates;
             }

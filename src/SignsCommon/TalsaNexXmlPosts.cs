@@ -113,7 +113,7 @@ namespace SignsCommon
                 // Throws into the catch when StateSymbology is absent, giving null.
                 XmlNodeList nodes = peltelinXmlDoc.TalsaNexXmlDoc.SelectSingleNode(Path_State_Symbology).ChildNodes;
                 Dictionary<string, string> postDefDict = new Dictionary<string, string>();
-                foreach (XmlNode node in nodes)
+                foreach (XmlNode node in nodes.OfType<XmlElement>())
                 {
                     // Only states whose set attribute equals "true", in any case, are included;
                     // the element name is the key.
@@ -140,7 +140,7 @@ namespace SignsCommon
                 // 3,1,2 give the states in order 1,2,3.
                 XmlNodeList nodes = peltelinXmlDoc.TalsaNexXmlDoc.SelectSingleNode(Path_State_Symbology).ChildNodes;
                 Dictionary<int, string> dict = new Dictionary<int, string>();
-                foreach (XmlNode node in nodes)
+                foreach (XmlNode node in nodes.OfType<XmlElement>())
                 {
                     bool isSet = node.Attributes["set"].Value.ToLower() == "true";
                     if (!isSet) continue;

@@ -36,6 +36,31 @@ namespace BraviLia.Tests
             }
         }
 
+        /// <summary>The start's reading of TalsaNex.xml, with a comment in each section it walks.</summary>
+        [Fact]
+        public void StartReadsTheSignsXmlPastItsComments()
+        {
+            string path = Path.Combine(AddInFixture.AddInFolder, "TalsaNex.xml");
+            string xml = File.ReadAllText(path);
+            try
+            {
+                string commented = xml;
+                foreach (string tag in new[] { "<StateSymbology>", "<PanelClassLayer>", "<MountingLayer>", "<LabelState>", "<Application name=\"Conventional\">" })
+                    commented = commented.Replace(tag, tag + "<!-- note -->");
+                File.WriteAllText(path, commented);
+                var settings = new SignsCommon.ApplicationSettings(ApplicationFolders.AppExecutable);
+                Assert.Equal(new[] { "PROPOSED", "EXISTING" }, settings.GetStateNames());
+                Assert.Equal(new[] { "24\"x30\"", "30\"x36\"" }, settings.panelDefs.Single(p => p.PanelName == "R2-1" && p.App == "Conventional").Sizes);
+                Assert.Equal("Sign_Panel_Warning", settings.GetPanelClassLayer("Warning"));
+                Assert.Equal("Sign_Post_Ground", settings.GetMountingLayer("Single or Multi-Post"));
+                Assert.Equal("EXIST.", settings.GetLabelStateText("EXISTING"));
+            }
+            finally
+            {
+                File.WriteAllText(path, xml);
+            }
+        }
+
         static void StartTwice()
         {
             AddInFixture.PrepareEnvironment(Path.Combine(Path.GetTempPath(), "BraviLia.Tests", Guid.NewGuid().ToString("N")));
