@@ -42,7 +42,7 @@ namespace APP.TalsaNex.Forms.Converters {
             }
 
             if (double.TryParse(text, NumberStyles.Float, culture, out double parsed)) {
-                return parsed;
+                return ToTargetType(parsed, targetType, culture);
             }
 
             // A second try with invariant culture accepts "1.5" typed under a comma-decimal
@@ -50,12 +50,22 @@ namespace APP.TalsaNex.Forms.Converters {
             CultureInfo invariant = CultureInfo.InvariantCulture;
             if (!ReferenceEquals(culture, invariant) &&
                 double.TryParse(text, NumberStyles.Float, invariant, out parsed)) {
-                return parsed;
+                return ToTargetType(parsed, targetType, culture);
             }
 
             // Unparseable text returns UnsetValue, so the binding reports a conversion error and
             // the source is not updated.
             return DependencyProperty.UnsetValue;
+        }
+
+        // A decimal or float source property (nullable or not) takes the number in its own type,
+        // because the binding rejects a double there; any other source gets the double.
+        private static object ToTargetType(double parsed, Type targetType, CultureInfo culture) {
+            Type type = Nullable.GetUnderlyingType(targetType) ?? targetType;
+            if (type == typeof(decimal) || type == typeof(float)) {
+                return System.Convert.ChangeType(parsed, type, culture);
+            }
+            return parsed;
         }
     }
 }
