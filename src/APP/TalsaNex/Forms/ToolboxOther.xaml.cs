@@ -202,6 +202,9 @@ namespace APP.TalsaNex.Forms
                     return;
                 }
 
+                // The value typed: the box's text with this keystroke put in at the caret.
+                double.TryParse(this.tbAngle.Text.Remove(this.tbAngle.SelectionStart, this.tbAngle.SelectionLength).Insert(this.tbAngle.SelectionStart, inputText), out angle);
+
                 // You can also check if it's a valid angle range, e.g., -360 to 360 degrees
                 if (angle <= -360 || angle >= 360)
                 {
@@ -362,7 +365,7 @@ namespace APP.TalsaNex.Forms
 
             if (cellElement is null)
             {
-                // 0 here leads ReplaceShape to a zero scale factor.
+                // 0 here makes ReplaceShape leave the shape as it is.
                 return 0;
             }
 
@@ -397,8 +400,8 @@ namespace APP.TalsaNex.Forms
 
         /// <summary>
         /// Scales a shape so its unrotated height equals 1.5 times the label text height multiplied
-        /// by the annotation scale. Shapes with no labels in the model or no matching label are
-        /// skipped.
+        /// by the annotation scale. Shapes with no labels in the model, no matching label, or a zero
+        /// text or shape height are skipped.
         /// </summary>
         private void ReplaceShape(CellHeaderElement shapeElement, List<LabelItemType> labelItemTypes)
         {
@@ -416,13 +419,17 @@ namespace APP.TalsaNex.Forms
             var textHeight = GetTextHeight(labelElement);
 
             var trueRangeHeight = GetCellTrueRangeHeight(shapeElement);
+            // With no text height or no shape height there is no scale to match, and the shape is
+            // left as it is.
+            if (textHeight == 0 || trueRangeHeight == 0)
+            {
+                return;
+            }
             // Current height expressed in units of 1.5 text heights. Example: range height 30 and
             // text height 5 give 30 / 7.5 = 4; with annotation scale 8 the factor is 2, doubling
             // the shape to height 60.
             var scaleFoctor = trueRangeHeight / (1.5 * textHeight);
 
-            // A zero text height or zero range height makes this division produce infinity or
-            // zero, and that value is passed straight to the transform.
             double factorImage = BraviLia.TalsaNex.GetAnnoScale / scaleFoctor;
 
             // The unmodified copy is taken before the transform so ReplaceInModel can swap it for
