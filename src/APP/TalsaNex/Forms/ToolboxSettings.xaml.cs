@@ -240,9 +240,8 @@ namespace APP.TalsaNex.Forms
                     BraviLia.Properties.Settings.Default.userPostBlockLib,
                     "Project Files (*." + tfile + ")|*." + tfile, false
                     );
-                // ValidateFileName flags the post library label and text box on failure, even when
-                // it is called for the custom guide file.
-                if (!ValidateFileName(localPath, "." + tfile)) { return; }
+                // ValidateFileName flags the custom guide label and text box on failure.
+                if (!ValidateFileName(localPath, "." + tfile, this.labelCustomGuide, this.tbCustom)) { return; }
                 BraviLia.Properties.Settings.Default.LocalCustomGuide = localPath;
                 BraviLia.Properties.Settings.Default.userCustomGuide = localPath;
             }
@@ -280,7 +279,7 @@ namespace APP.TalsaNex.Forms
                     BraviLia.Properties.Settings.Default.userPostBlockLib,
                     "Project Files (*." + tfile + ")|*." + tfile, false
                     );
-                    if (!ValidateFileName(localPath, "." + tfile)) { return; }
+                    if (!ValidateFileName(localPath, "." + tfile, this.labelPostBlockLib, this.tbPostBlockLib)) { return; }
                     BraviLia.Properties.Settings.Default.userPostBlockLib = localPath;
                     BraviLia.Properties.Settings.Default.LocalPostBlockLib = localPath;
 
@@ -328,20 +327,20 @@ namespace APP.TalsaNex.Forms
         }
 
         /// <summary>
-        /// Returns false and shows a message when the name is blank or does not contain the
-        /// extension. The check is a case-sensitive substring match, so "x.CEL" fails and
-        /// "a.cel.bak" passes.
+        /// Returns false, shows a message and marks the given field when the name is blank or does
+        /// not end with the extension. The case is ignored, so "x.CEL" passes and "a.cel.bak"
+        /// fails.
         /// </summary>
-        private bool ValidateFileName(string filename, string filetype)
+        private bool ValidateFileName(string filename, string filetype, FrameworkElement feLabel, FrameworkElement feTextBox)
         {
             if (string.IsNullOrWhiteSpace(filename))
             {
-                ShowPanelPostCellPathError("File name is empty. Please try again.", this.labelPostBlockLib, this.tbPostBlockLib);
+                ShowPanelPostCellPathError("File name is empty. Please try again.", feLabel, feTextBox);
                 return false;
             }
-            if (!filename.Contains(filetype))
+            if (!filename.EndsWith(filetype, StringComparison.OrdinalIgnoreCase))
             {
-                ShowPanelPostCellPathError(filename + " does not appear to be a cel library.", this.labelPostBlockLib, this.tbPostBlockLib);
+                ShowPanelPostCellPathError(filename + " does not appear to be a cel library.", feLabel, feTextBox);
                 return false;
             }
             return true;
