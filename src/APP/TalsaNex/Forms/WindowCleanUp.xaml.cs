@@ -209,6 +209,10 @@ namespace APP.TalsaNex.Forms
                 {
                     cleanUp.FocusElement(ir.objId);
                 }
+                else if (ir.actionType == "Post")
+                {
+                    cleanUp.FocusElement(ir.objId);
+                }
                 else if (ir.actionType == "Xref")
                 {
                     cleanUp.FocusElement(ir.objId);
