@@ -140,7 +140,7 @@ namespace BraviLia
                 // "true" (in any case) are kept, each mapped to its post_layer.
                 XmlNodeList nodes = peltelinXmlDoc.TalsaNexXmlDoc.SelectSingleNode(Path_State_Symbology).ChildNodes;
                 Dictionary<string, string> levels = new Dictionary<string, string>();
-                foreach (XmlNode node in nodes)
+                foreach (XmlNode node in nodes.OfType<XmlElement>())
                 {
                     if (node.Attributes["set"].Value.ToLower() == "true")
                     {
@@ -171,7 +171,7 @@ namespace BraviLia
                 // Keyed by the numeric "key" attribute so the states come back in key order, not
                 // document order. For example keys 3, 1, 2 give the states in the order 1, 2, 3.
                 Dictionary<int, string> c = new Dictionary<int, string>();
-                foreach (XmlNode node in nodes)
+                foreach (XmlNode node in nodes.OfType<XmlElement>())
                 {
                     if (node.Attributes["set"].Value.ToLower() == "true")
                     {
