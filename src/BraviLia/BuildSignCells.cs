@@ -82,9 +82,11 @@ namespace BraviLia
 
                 foreach (SignPanel panel in assembly.Panels)
                 {
-                    // A panel that fails adds a null entry, and it is still passed to
-                    // CreateCellElement1.
-                    elements.Add(GetPanelCellWithFields(panel));
+                    // A panel that fails is left out (GetPanelCellWithFields has logged why), so
+                    // the other panels still make the assembly cell.
+                    CellElement panelCell = GetPanelCellWithFields(panel);
+                    if (panelCell != null)
+                        elements.Add(panelCell);
                 }
 
                 // The assembly cell's origin is the zero point, so panel positions come only from
@@ -160,10 +162,9 @@ namespace BraviLia
                 // This code offsets the origin by the cell's y-length when rotated 90/270 degrees.
                 if (IsEqual(panel.PanelRotation, 90) || IsEqual(panel.PanelRotation, 270))
                 {
-                    // These are sums of the range ends, so each is twice the midpoint: a range
-                    // from 2 to 6 gives 8, not a length of 4.
-                    double y = cell.Range.High.Y + cell.Range.Low.Y;
-                    double x = cell.Range.High.X + cell.Range.Low.X;
+                    // These are the lengths of the range: a range from 2 to 6 gives 4.
+                    double y = cell.Range.High.Y - cell.Range.Low.Y;
+                    double x = cell.Range.High.X - cell.Range.Low.X;
                     if (y > x)
                     {
                         // Move it by the origin by the offset value.

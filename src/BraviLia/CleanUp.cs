@@ -148,11 +148,10 @@ namespace BraviLia
                 foreach (Element element in models)
                 {
                     LabelItemType labelItem = new LabelItemType(element);
-                    if (labelItem.IsValid)
+                    // A label with an empty or non-numeric Id is skipped; it belongs to no sign
+                    // (GetOrphanedLabels reports it).
+                    if (labelItem.IsValid && long.TryParse(labelItem.Id, out long eId))
                     {
-                        // Convert.ToInt64 throws for an empty or non-numeric Id. Any such label
-                        // aborts the whole scan, and the method returns an empty list.
-                        long eId = Convert.ToInt64(labelItem.Id);
                         ElementId id = new ElementId(ref eId);
                         signIds.Add(id);
                     }

@@ -86,9 +86,9 @@ namespace BraviLia
 
                         ShapeElement shp = new ShapeElement(SignsApp.GetActiveDgnModel(), null, dpts.ToArray());
 
-                        // Rotates the box by the cell's orientation about the global origin, not
-                        // about the cell.
-                        TransformInfo tf = new TransformInfo(DTransform3d.FromMatrixAndFixedPoint(emat, DPoint3d.Zero));
+                        // Rotates the box by the cell's orientation about the range midpoint, so
+                        // the box stays on the cell.
+                        TransformInfo tf = new TransformInfo(DTransform3d.FromMatrixAndFixedPoint(emat, cc));
 
                         shp.ApplyTransform(tf);
 
@@ -119,7 +119,7 @@ namespace BraviLia
 
                         ShapeElement shp2 = new ShapeElement(SignsApp.GetActiveDgnModel(), null, dpts.ToArray());
 
-                        TransformInfo tf2 = new TransformInfo(DTransform3d.FromMatrixAndFixedPoint(emat2, DPoint3d.Zero));
+                        TransformInfo tf2 = new TransformInfo(DTransform3d.FromMatrixAndFixedPoint(emat2, cc));
 
                         shp2.ApplyTransform(tf2);
 
@@ -178,10 +178,13 @@ namespace BraviLia
                     }
                 }
             }
-            // After the second cell the count is still 2 and true is returned; every other path
-            // resets the count to zero.
+            // After the second cell true is returned; every path but the first pick resets the
+            // count to zero, so the next pick starts a new pair.
             if (datapointcount == 2)
+            {
+                datapointcount = 0;
                 return true;
+            }
             datapointcount = 0;
             return false;
 

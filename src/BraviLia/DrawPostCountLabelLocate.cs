@@ -28,6 +28,19 @@ namespace BraviLia
     {
         public void Accept(Element e, ref Bentley.Interop.MicroStationDGN.Point3d Point, View View)
         {
+            // Runs on the click only; the filter below also runs while the cursor passes over
+            // elements, so it must not start anything.
+            if (SignsItemTypeLibrary.IsAssemblyElement(e))
+            {
+                // For a panel, the new command is started before the old label is removed, and
+                // PanelLabelId is set first because DrawPostCountLabel reads it.
+                GetPostCountStartLabelPrimitive(e, ref Point);
+                TalsaNex.RemovePostCountLabel(e);
+            }
+            else if (SignsItemTypeLibrary.IsPostElement(e))
+            {
+                GetPostLabelId(e, ref Point);
+            }
         }
 
         public void LocateFailed()
@@ -43,15 +56,10 @@ namespace BraviLia
             {
                 if (SignsItemTypeLibrary.IsAssemblyElement(element))
                 {
-                    // For a panel, the new command is started before the old label is removed, and
-                    // PanelLabelId is set first because DrawPostCountLabel reads it.
-                    GetPostCountStartLabelPrimitive(element, ref point);
-                    TalsaNex.RemovePostCountLabel(element);
                     accepted = true;
                 }
                 else if (SignsItemTypeLibrary.IsPostElement(element))
                 {
-                    GetPostLabelId(element, ref point);
                     accepted = true;
                 }
                 else
@@ -112,7 +120,10 @@ namespace BraviLia
             foreach (ConnectorItemType connectorItemType in connectorItemTypes)
             {
                 // The only time a ConnectorItemeType is made is between a post and a panel
-                if (connectorItemType.TargetItemId != null && Convert.ToInt64(connectorItemType.TargetItemId) == postId)
+                // Connectors with an empty target or source are skipped before conversion, since
+                // Convert.ToInt64 would fail on an empty string.
+                if (!string.IsNullOrEmpty(connectorItemType.TargetItemId) && Convert.ToInt64(connectorItemType.TargetItemId) == postId &&
+                    !string.IsNullOrEmpty(connectorItemType.SourceItemId))
                 {
                     TalsaNex.PanelLabelId = Convert.ToInt64(connectorItemType.SourceItemId);
                     // If the post has several matching connectors, the label is replaced and the

@@ -163,13 +163,15 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// Points run clockwise from point0: top-right, bottom-right, bottom-left. The height is
-        /// textheight and the width is textlengthxwidth.
+        /// Points run from point0 across the text, then down and back: for left-justified text
+        /// point0 is the top-left corner and the box runs right; otherwise point0 is the top-right
+        /// corner and the box runs left. The height is textheight and the width is
+        /// textlengthxwidth.
         /// </summary>
         void SetRemainingBoxPoints()
         {
             point1 = point0;
-            point1.X += textlengthxwidth;
+            point1.X += (LabelPosition == TextPosition.Left ? 1 : -1) * textlengthxwidth;
             point2 = point1;
             point2.Y -= textheight;
             point3 = point2;

@@ -243,7 +243,9 @@ namespace BraviLia
         {
             List<Element> cellElements = new List<Element>();
 
-            DgnTextStyle dgnTextStyle = GetDgnTextStyle(BraviLia.Properties.Settings.Default.userLabelTextStyle);
+            // When the named style is not found in the file or in the standards libraries, a
+            // default style is used instead, as CreateText does.
+            DgnTextStyle dgnTextStyle = GetDgnTextStyle(BraviLia.Properties.Settings.Default.userLabelTextStyle) ?? new DgnTextStyle(string.Empty, Session.Instance.GetActiveDgnFile());
             dgnTextStyle.GetProperty(TextStyleProperty.Height, out var height);
 
             var uorPerMaster = UorPerMaster();
@@ -381,7 +383,9 @@ namespace BraviLia
         {
             List<Element> cellElements = new List<Element>();
 
-            DgnTextStyle dgnTextStyle = GetDgnTextStyle(BraviLia.Properties.Settings.Default.userLabelTextStyle);
+            // When the named style is not found in the file or in the standards libraries, a
+            // default style is used instead, as CreateText does.
+            DgnTextStyle dgnTextStyle = GetDgnTextStyle(BraviLia.Properties.Settings.Default.userLabelTextStyle) ?? new DgnTextStyle(string.Empty, Session.Instance.GetActiveDgnFile());
             dgnTextStyle.GetProperty(TextStyleProperty.Height, out var height);
 
             var uorPerMaster = UorPerMaster();

@@ -197,10 +197,6 @@ namespace BraviLia
 							return false;
 						}
 					}
-
-					// Existing labels are deleted before the new one is built, so cancelling
-					// placement later does not bring them back.
-					TalsaNex.DeleteLabelIdsFromDrawing((long)PanelElement.ElementId);
 				} //if panel has label
 
 				//Create a copy of the not yet selected element and transform
@@ -224,6 +220,9 @@ namespace BraviLia
 				// origin to the point puts its origin at the data point. For example, a point at
 				// (100, 50, 0) moves it by exactly (100, 50, 0).
 				CellElement.ApplyTransform(tavg);
+				// Existing labels are deleted only when the new one is placed, so a reset before
+				// placement keeps them.
+				TalsaNex.DeleteLabelIdsFromDrawing((long)PanelElement.ElementId);
 				CellElement.AddToModel();
 
 				// Graphic group and item data are attached only after the label is in the model,

@@ -1026,7 +1026,7 @@ namespace BraviLia
             foreach (MSDGNX.Elements.Element element in SignsApp.GetActiveDgnModel().GetGraphicElements())
             {
                 ShapeItemType si = new ShapeItemType(element);
-                if (si.IsValid && si.LabelId.Trim().Contains(labelElementId.ToString()))
+                if (si.IsValid && si.LabelId.Trim() == labelElementId.ToString())
                 {
                     element.DeleteFromModel();
                     break;
@@ -1068,9 +1068,10 @@ namespace BraviLia
             {
                 LabelItemType li = new LabelItemType(element);
 
-                if (li.IsValid)
+                // A label with an empty or non-numeric Id belongs to no element and is skipped.
+                if (li.IsValid && long.TryParse(li.Id, out long id))
                 {
-                    labelIds.Add(Convert.ToInt64(li.Id));
+                    labelIds.Add(id);
                 }
             }
 
@@ -1828,7 +1829,7 @@ namespace BraviLia
             {
                 ShapeItemType shape = new ShapeItemType(element);
 
-                if (shape.IsValid && shape.LabelId.Contains(id.ToString()))
+                if (shape.IsValid && shape.LabelId.Trim() == id.ToString())
                 {
                     element.DeleteFromModel();
                 }

@@ -336,6 +336,38 @@ namespace BraviLia.Tests
         }
 
         [Theory]
+        [InlineData(0)]
+        [InlineData(90)]
+        public void AQuarterTurnedPanelStaysCentredWhereItsUnturnedFaceIs(double rotation)
+        {
+            // R2-1 is 2 ft wide and 2.5 ft high, its origin at the bottom centre: turned about its
+            // centre it is 2.5 ft wide and 2 ft high, no taller than wide, so it is not moved up.
+            SignAssembly a = NewAssembly("R2-1");
+            a.Panels[0].PanelRotation = rotation;
+            COM.CellElement cell = new BuildSignCells().BuildAssemblyCell(a);
+            COM.ElementEnumerator panels = cell.GetSubElements();
+            Assert.True(panels.MoveNext());
+            COM.Range3d r = panels.Current.Range;
+            COM.Point3d at = a.Panels[0].BlockPlacementPoint;
+            Assert.Equal(rotation == 0 ? 2 : 2.5, r.High.X - r.Low.X, 6);
+            Assert.Equal(at.X, (r.Low.X + r.High.X) / 2, 6);
+            Assert.Equal(at.Y + 1.25, (r.Low.Y + r.High.Y) / 2, 6);
+        }
+
+        [Fact]
+        public void APanelWhoseCellIsMissingLeavesTheOtherPanelsInTheAssemblyCell()
+        {
+            SignAssembly a = NewAssembly("R2-1", "R3-1");
+            a.Panels[1].BlockName = "R3-1-MISSING";
+            COM.CellElement cell = new BuildSignCells().BuildAssemblyCell(a);
+            Assert.NotNull(cell);
+            COM.ElementEnumerator panels = cell.GetSubElements();
+            Assert.True(panels.MoveNext());
+            Assert.Equal("R2-1", panels.Current.AsCellElement().Name);
+            Assert.False(panels.MoveNext());
+        }
+
+        [Theory]
         [InlineData("0", 250.126, "2+50")]
         [InlineData("0.0", 250.126, "2+50.1")]
         [InlineData("0.00", 250.126, "2+50.13")]

@@ -134,9 +134,23 @@ namespace BraviLia.Tests
             other.AddToModel();
             new LabelItemType(other).Attach(panel + "9", "True", "PANEL");
             LabelPanel(new DPoint3d(101, 2020, 0), new DPoint3d(100, 2040, 0));
+            // The labelled panel picked again, then reset instead of a placement point: the label stays.
+            PlaceLabelPanel.InstallNewInstance();
+            Host.SendDataPoint(new DPoint3d(101, 2020, 0));
+            Host.SendReset();
+            long label = (long)Labels(panel).Single().Element.ElementId;
+            // Placed this time: the new label replaces it.
+            LabelPanel(new DPoint3d(101, 2020, 0), new DPoint3d(100, 2050, 0));
+            long placed = (long)Labels(panel).Single().Element.ElementId;
+            Assert.NotEqual(label, placed);
+            // A shape tied to a label whose id only contains this label's id must stay too.
+            ShapeElement shape = new ShapeElement(SignsApp.GetActiveDgnModel(), null, new[] { new DPoint3d(0, 2100, 0), new DPoint3d(1, 2100, 0), new DPoint3d(1, 2101, 0) });
+            shape.AddToModel();
+            new ShapeItemType(shape).Attach(placed + "9");
             TalsaNex.DeleteLabelIdsFromDrawing(panel);
             Assert.Empty(Labels(panel));
             Assert.Single(Labels(long.Parse(panel + "9")));
+            Assert.NotNull(Common.ElementUtility.FindElementById((long)shape.ElementId));
         }
 
         [Fact]
@@ -181,6 +195,26 @@ namespace BraviLia.Tests
             }
             LabelUtility.RecreatePostLabels();
             Assert.Equal(2, Connectors(assembly).Count);
+        }
+
+        [Fact]
+        public void DrawConnectorNewTrimsToATurnedCellAndStartsANewPairAfterEachLine()
+        {
+            // Four 2 x 2 cells centred on y = 14900 at x = 101 (turned a quarter about its centre), 111, 121 and 131.
+            DgnModel model = SignsApp.GetActiveDgnModel();
+            foreach (double x in new[] { 101.0, 111, 121, 131 })
+            {
+                ShapeElement square = new ShapeElement(model, null, new[] { new DPoint3d(x - 1, 14899, 0), new DPoint3d(x + 1, 14899, 0), new DPoint3d(x + 1, 14901, 0), new DPoint3d(x - 1, 14901, 0) });
+                CellHeaderElement cell = CellHeaderElement.CreateOrphanCellElement(model, "Square", new List<Element> { square });
+                if (x == 101) cell.ApplyTransform(new TransformInfo(DTransform3d.FromMatrixAndFixedPoint(DMatrix3d.Rotation(2, Angle.FromRadians(System.Math.PI / 2)), new DPoint3d(x, 14900, 0))));
+                cell.AddToModel();
+            }
+            DrawConnectorNew.InstallNewInstance();
+            foreach (double x in new[] { 101.0, 111, 121, 131 })
+                Host.SendDataPoint(new DPoint3d(x, 14900, 0));
+            var lines = Graphic().OfType<LineElement>().Select(l => { l.CalcElementRange(out DRange3d r); return r; })
+                .Where(r => r.Low.Y > 14899 && r.High.Y < 14901).Select(r => (System.Math.Round(r.Low.X, 6), System.Math.Round(r.High.X, 6)));
+            Assert.Equal(new[] { (102.0, 110.0), (122.0, 130.0) }, lines);
         }
 
         [Fact]
@@ -264,6 +298,96 @@ namespace BraviLia.Tests
         }
 
         [Fact]
+        public void PassingOverThePanelOrPostInThePostCountLocateKeepsItsLabel()
+        {
+            var (assembly, post) = Place("HOVA7", "RdHov", 100, 10000);
+            LabelPostCount(new DPoint3d(101, 10020, 0), new DPoint3d(80, 10020, 0));
+            long label = (long)Labels(assembly).Single(l => l.IsPostCountLabel).Element.ElementId;
+            // The host runs the locate filter as the cursor passes over an element, before any click.
+            DrawPostCountLabelLocate locate = new DrawPostCountLabelLocate();
+            SignsApp.microstation.CommandState.StartLocate(locate);
+            foreach (long id in new[] { assembly, post })
+            {
+                BI.Point3d at = SignsApp.microstation.Point3dFromXYZ(100, 10018, 0);
+                bool accepted = false;
+                locate.LocateFilter(SignsApp.microstation.ActiveModelReference.GetElementByID64(id), ref at, ref accepted);
+                Assert.True(accepted);
+            }
+            Assert.Equal(new[] { label }, Labels(assembly).Where(l => l.IsPostCountLabel).Select(l => (long)l.Element.ElementId));
+        }
+
+        [Fact]
+        public void AConnectorOrLabelWithAnEmptyIdDoesNotStopTheLabelTools()
+        {
+            var (assembly, post) = Place("EMPA7", "RdEmp", 100, 11000);
+            LineElement connector = new LineElement(SignsApp.GetActiveDgnModel(), null, new DSegment3d(new DPoint3d(300, 11000, 0), new DPoint3d(301, 11000, 0)));
+            connector.AddToModel();
+            new ConnectorItemType(connector).Attach("", "", "");
+            CellHeaderElement label = CellHeaderElement.CreateOrphanCellElement(SignsApp.GetActiveDgnModel(), "PanelLabel", new List<Element>());
+            label.AddToModel();
+            new LabelItemType(label).Attach("", "True", "PANEL");
+            // Post count, picking the post.
+            LabelPostCount(new DPoint3d(100, 11017, 0), new DPoint3d(80, 11020, 0));
+            Assert.Equal(new[] { "1 EA" }, Texts((long)Labels(assembly).Single(l => l.IsPostCountLabel).Element.ElementId));
+            // The post label locate.
+            SignsApp.microstation.CommandState.StartLocate(new DrawPostLabelLocate());
+            Host.SendDataPoint(new DPoint3d(100, 11017, 0));
+            Host.SendDataPoint(new DPoint3d(120, 11017, 0));
+            Assert.Single(Labels(post));
+            connector.DeleteFromModel();
+            label.DeleteFromModel();
+        }
+
+        [Fact]
+        public void PanelAndPostLabelsAreMadeWhenTheLabelTextStyleIsMissing()
+        {
+            var (assembly, post) = Place("STYA7", "RdSty", 100, 12000);
+            LabelPost(new DPoint3d(100, 12017, 0), new DPoint3d(120, 12017, 0));
+            Settings.Default.userLabelTextStyle = "NoSuchStyle";
+            LabelPanel(new DPoint3d(101, 12020, 0), new DPoint3d(100, 12040, 0));
+            Assert.Equal(new[] { "R2-1", "24\"x30\"", "PROPOSED" }, Texts((long)Labels(PanelId(assembly)).Single().Element.ElementId));
+            // Match Scale's rebuild of the post labels deletes each one and makes it again.
+            LabelUtility.RecreatePostLabels();
+            Assert.Equal(new[] { "700-1-11", "STA. 1+00.00", "PROPOSED" }, Texts((long)Labels(post).Single().Element.ElementId));
+        }
+
+        [Theory]
+        [InlineData(0u)]
+        [InlineData(6u)]
+        [InlineData(12u)]
+        public void APanelLabelsOvalSpansItsTextWithEndsBulgingOutward(uint justification)
+        {
+            double band = 13000 + 100 * justification;
+            var (assembly, _) = Place("OVL" + justification + "A7", "RdOvl" + justification, 100, band);
+            Settings.Default.userAddLabelShapes = true;
+            foreach (string option in new[] { "PanelSize", "PanelState", "PanelOnlyPayItem", "PanelOnlyStation" })
+                Settings.Default["userLabel" + option] = false;
+            Host.AddTextStyle(Host.ActiveFile, "SignLabelJ", 1.0).SetProperty(TextStyleProperty.Justification, justification);
+            Host.AddTextStyle(Host.ActiveFile, "Default", 1.0).SetProperty(TextStyleProperty.Justification, 2u);
+            try
+            {
+                SignsApp.microstation.CadInputQueue.SendKeyin("textstyle active \"SignLabelJ\"");
+                SignsApp.microstation.CommandState.StartLocate(new DrawPanelLabelLocate());
+                Host.SendDataPoint(new DPoint3d(101, band + 20, 0));
+                Host.SendDataPoint(new DPoint3d(100, band + 40, 0));
+            }
+            finally
+            {
+                SignsApp.microstation.CadInputQueue.SendKeyin("textstyle active \"Default\"");
+            }
+            BI.ModelReference model = SignsApp.microstation.ActiveModelReference;
+            long text = (long)Labels(assembly).Concat(Labels(PanelId(assembly))).Single().Element.ElementId;
+            BI.Range3d t = model.GetElementByID64(text).Range;
+            BI.Element oval = Graphic().Where(e => e is CellHeaderElement c && c.CellName == "ORDSIGNSOVL").Select(e => model.GetElementByID64((long)e.ElementId)).Single(e => e.GraphicGroup == model.GetElementByID64(text).GraphicGroup);
+            BI.ElementEnumerator parts = oval.AsCellElement().GetSubElements();
+            var sides = new List<BI.Range3d>();
+            while (parts.MoveNext()) if (parts.Current.IsLineElement()) sides.Add(parts.Current.Range);
+            Assert.Equal(2, sides.Count);
+            Assert.All(sides, r => Assert.True(r.Low.X <= t.Low.X && r.High.X >= t.High.X));
+            Assert.True(oval.Range.Low.X < sides[0].Low.X - 1e-6 && oval.Range.High.X > sides[0].High.X + 1e-6);
+        }
+
+        [Fact]
         public void CleanUpFindsEachIssueKindAndRemovesAndFocusesIt()
         {
             var (assembly, post) = Place("CLNA7", "RdCln", 100, 8000);
@@ -271,7 +395,7 @@ namespace BraviLia.Tests
             LabelPanel(new DPoint3d(101, 8020, 0), new DPoint3d(100, 8040, 0));
             // A second label of the same panel, and a label whose element is gone.
             var added = new List<CellHeaderElement>();
-            foreach (string id in new[] { panel.ToString(), "987654321" })
+            foreach (string id in new[] { panel.ToString(), "987654321", "" })
             {
                 CellHeaderElement label = CellHeaderElement.CreateOrphanCellElement(SignsApp.GetActiveDgnModel(), "PanelLabel", new List<Element>());
                 label.AddToModel();
@@ -306,6 +430,7 @@ namespace BraviLia.Tests
 
             cleanUp.RemoveLabel(orphan);
             Assert.DoesNotContain(orphan, cleanUp.GetOrphanedLabels());
+            cleanUp.RemoveLabel(added[2].ElementId);
         }
     }
 }

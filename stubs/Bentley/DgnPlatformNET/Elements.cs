@@ -13,6 +13,7 @@ namespace Bentley.DgnPlatformNET.Elements
         internal DMatrix3d HostRotation = DMatrix3d.Identity;
         internal string HostName, HostText, HostDescription, HostAlignmentName, HostFeatureName;
         internal double HostTextSize = 1;
+        internal int HostJustification = 2;
         internal List<Element> HostChildren = new List<Element>();
         internal Element HostParent;
         internal Dictionary<int, string> HostDataEntries = new Dictionary<int, string>();

@@ -132,6 +132,7 @@ namespace Bentley.Interop.MicroStationDGN
             t.HostPoints.Add(origin.D);
             t.HostRotation = rotation.D;
             t.HostTextSize = ActiveSettings.TextStyle.Height;
+            t.HostJustification = (int)ActiveSettings.TextStyle.Justification;
             return t;
         }
         // Point, matrix and transform math

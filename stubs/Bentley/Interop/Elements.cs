@@ -197,7 +197,7 @@ namespace Bentley.Interop.MicroStationDGN
             if (!Rec.HostDataEntries.ContainsKey(index)) throw new ArgumentOutOfRangeException(nameof(index));
             Rec.HostDataEntries[index] = text;
         }
-        public TextStyle TextStyle => new TextStyle("", Rec.HostTextSize, Rec.HostTextSize, 0, MsdTextJustification.msdTextJustificationLeftBottom);
+        public TextStyle TextStyle => new TextStyle("", Rec.HostTextSize, Rec.HostTextSize, 0, (MsdTextJustification)Rec.HostJustification);
     }
     public class TextNodeElement : Element, ComplexElement
     {
