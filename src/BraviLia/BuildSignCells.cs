@@ -116,9 +116,9 @@ namespace BraviLia
                 {
                     if (string.IsNullOrWhiteSpace(Properties.Settings.Default.userPanelBlockFolder))
                     {
-                        // A blank panel block folder stops the whole loop, so later panels are not
-                        // attached either.
-                        return;
+                        // A blank panel block folder skips this panel only; later panels are still
+                        // attached.
+                        continue;
                     }
                     else
                         libraryPath = Properties.Settings.Default.userPanelBlockFolder + panel.BlockLibrary;

@@ -1443,12 +1443,12 @@ namespace BraviLia
                 else if (labelItemType.IsValid && labelItemType.IsPostLabel)
                 {
                     // If no post in the group came before the label, the text becomes "STA. N/A".
-                    station = "STA. " + (string.IsNullOrEmpty(station) ? "N/A" : station);
+                    string stationText = "STA. " + (string.IsNullOrEmpty(station) ? "N/A" : station);
                     Bentley.Interop.MicroStationDGN.Element postLabelElement = SignsApp.microstation.ActiveModelReference.GetElementByID64((long)element.ElementId);
 
                     if (postLabelElement.IsCellElement())
                     {
-                        SetPostLabelCellStation(postLabelElement, station);
+                        SetPostLabelCellStation(postLabelElement, stationText);
                     }
                 }
             }
@@ -1548,7 +1548,7 @@ namespace BraviLia
 
                 if (targetElement == null)
                 {
-                    return null;
+                    continue;
                 }
 
                 if (postElement.ElementId == targetElement.ElementId)
@@ -1730,7 +1730,6 @@ namespace BraviLia
 
                                 if (postItemType.AssemblyName == name)
                                 {
-                                    FoundPostsCache.Value.Add(postItemType);
                                     result = element;
                                 }
                             }
