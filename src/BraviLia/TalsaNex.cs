@@ -1026,7 +1026,7 @@ namespace BraviLia
             foreach (MSDGNX.Elements.Element element in SignsApp.GetActiveDgnModel().GetGraphicElements())
             {
                 ShapeItemType si = new ShapeItemType(element);
-                if (si.IsValid && si.LabelId.Trim().Contains(labelElementId.ToString()))
+                if (si.IsValid && si.LabelId.Trim() == labelElementId.ToString())
                 {
                     element.DeleteFromModel();
                     break;
@@ -1068,9 +1068,10 @@ namespace BraviLia
             {
                 LabelItemType li = new LabelItemType(element);
 
-                if (li.IsValid)
+                // A label with an empty or non-numeric Id belongs to no element and is skipped.
+                if (li.IsValid && long.TryParse(li.Id, out long id))
                 {
-                    labelIds.Add(Convert.ToInt64(li.Id));
+                    labelIds.Add(id);
                 }
             }
 
@@ -1442,12 +1443,12 @@ namespace BraviLia
                 else if (labelItemType.IsValid && labelItemType.IsPostLabel)
                 {
                     // If no post in the group came before the label, the text becomes "STA. N/A".
-                    station = "STA. " + (string.IsNullOrEmpty(station) ? "N/A" : station);
+                    string stationText = "STA. " + (string.IsNullOrEmpty(station) ? "N/A" : station);
                     Bentley.Interop.MicroStationDGN.Element postLabelElement = SignsApp.microstation.ActiveModelReference.GetElementByID64((long)element.ElementId);
 
                     if (postLabelElement.IsCellElement())
                     {
-                        SetPostLabelCellStation(postLabelElement, station);
+                        SetPostLabelCellStation(postLabelElement, stationText);
                     }
                 }
             }
@@ -1547,7 +1548,7 @@ namespace BraviLia
 
                 if (targetElement == null)
                 {
-                    return null;
+                    continue;
                 }
 
                 if (postElement.ElementId == targetElement.ElementId)
@@ -1729,7 +1730,6 @@ namespace BraviLia
 
                                 if (postItemType.AssemblyName == name)
                                 {
-                                    FoundPostsCache.Value.Add(postItemType);
                                     result = element;
                                 }
                             }
@@ -1828,7 +1828,7 @@ namespace BraviLia
             {
                 ShapeItemType shape = new ShapeItemType(element);
 
-                if (shape.IsValid && shape.LabelId.Contains(id.ToString()))
+                if (shape.IsValid && shape.LabelId.Trim() == id.ToString())
                 {
                     element.DeleteFromModel();
                 }
