@@ -18,6 +18,9 @@ namespace BraviLia
 
         public void Accept(Element e, ref Point3d Point, View View)
         {
+            // Runs on the click only; the filter below also runs while the cursor passes over
+            // elements, so it must not start anything.
+            GetElementsStartDSPPrimitive(e, ref Point);
         }
 
         public void LocateFailed()
@@ -27,11 +30,11 @@ namespace BraviLia
         public void LocateFilter(Element Element, ref Point3d Point, ref bool Accepted)
         {
             if (Element.Class == MsdElementClass.Construction)
+            {
                 Accepted = false;
-            else
-                GetElementsStartDSPPrimitive(Element, ref Point);
-            // Every element is accepted in the end, so the filter only starts the panel command
-            // and does not limit what can be picked.
+                return;
+            }
+            // Every other element is accepted; the panel command starts on the click, in Accept.
             Accepted = true;
         }
 

@@ -88,12 +88,38 @@ namespace BraviLia
         #region Data Button
         public void Accept(Bentley.Interop.MicroStationDGN.Element e, ref Point3d Point, View View)
         {
+            // Runs on the click only; the filter below also runs while the cursor passes over
+            // elements, so it must not pick anything. Only cell elements can advance the stages.
+            if (e.IsCellElement())
+            {
+                if (activeStage == Stage.LocatePanel)
+                {
+                    if (SignsItemTypeLibrary.IsAssemblyElement(e))
+                    {
+                        //Add ECInstance variables
+                        assemblyCellElement = e.AsCellElement();
+                        assemblyItemType = new AssemblyItemType(assemblyCellElement);
+                        PromptForPost();
+                    }
+                }
+                else if (activeStage == Stage.LocatePost)
+                {
+                    if (SignsItemTypeLibrary.IsPostElement(e))
+                    {
+                        postItemType = new PostItemType(e);
+                        postCellElement = e.AsCellElement();
+                        activeStage = Stage.PanelAndPostLocated;
+                    }
+                }
+            }
             // Element event handling is suspended while connectors are removed and drawn.
             using (new SuspendElementEventHandler())
             {
+                // Checked after the stage switches above, so the same pick that finds the post
+                // also draws the connector.
                 if (activeStage == Stage.PanelAndPostLocated)
                 {
-                    
+                    connectorsForPost = FindConnectorsForPost(postItemType);
 
                     // Old connectors are removed before the new one is drawn so the post keeps
                     // only a single connector.
@@ -139,39 +165,11 @@ namespace BraviLia
 
         public void LocateFilter(Bentley.Interop.MicroStationDGN.Element Element, ref Point3d Point, ref bool Accepted)
         {
-            // Only cell elements can advance the stages; anything else is silently ignored.
+            // Cell elements are accepted; the stages advance on the click, in Accept, and
+            // anything else is silently ignored.
             if (Element.IsCellElement())
             {
-                if (activeStage == Stage.LocatePanel)
-                {
-                    if (SignsItemTypeLibrary.IsAssemblyElement(Element))
-                    {
-                        //Add ECInstance variables
-                        assemblyCellElement = Element.AsCellElement();
-                        assemblyItemType = new AssemblyItemType(assemblyCellElement);
-                        PromptForPost();
-                    }
-                }
-                else if (activeStage == Stage.LocatePost)
-                {
-                    if (SignsItemTypeLibrary.IsPostElement(Element))
-                    {
-                        postItemType = new PostItemType(Element);
-                        postCellElement = Element.AsCellElement();
-                        activeStage = Stage.PanelAndPostLocated;
-                    }
-                }
-
-
-                // Checked after the stage switches above, so the same pick that finds the post is
-                // also accepted.
-                if (activeStage == Stage.PanelAndPostLocated)
-                {
-                    connectorsForPost = FindConnectorsForPost(postItemType);
-
-
-                    Accepted = true;
-                }
+                Accepted = true;
             }
         }
 

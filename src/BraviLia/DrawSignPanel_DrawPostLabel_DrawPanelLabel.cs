@@ -139,6 +139,12 @@ namespace BraviLia
     {
         public void Accept(Element e, ref Point3d Point, View View)
         {
+            // Runs on the click only; the filter below also runs while the cursor passes over
+            // elements, so it must not start anything.
+            if (SignsItemTypeLibrary.IsPostElement(e))
+            {
+                GetPostStartLabelPrimitive(e, ref Point);
+            }
         }
 
         /// <summary>
@@ -157,7 +163,6 @@ namespace BraviLia
             {
                 if (SignsItemTypeLibrary.IsPostElement(e))
                 {
-                    GetPostStartLabelPrimitive(e, ref Point);
                     Accepted = true;
                 }
                 else
@@ -483,6 +488,12 @@ namespace BraviLia
     {
         public void Accept(Element e, ref Point3d Point, View View)
         {
+            // Runs on the click only; the filter below also runs while the cursor passes over
+            // elements, so it must not start anything.
+            if (SignsItemTypeLibrary.IsAssemblyElement(e))
+            {
+                GetPanelStartLabelPrimitive(e, ref Point);
+            }
         }
 
         public void LocateFailed()
@@ -496,7 +507,6 @@ namespace BraviLia
             {
                 if (SignsItemTypeLibrary.IsAssemblyElement(e))
                 {
-                    GetPanelStartLabelPrimitive(e, ref Point);
                     Accepted = true;
                 }
                 else
@@ -609,6 +619,9 @@ namespace BraviLia
     {
         public void Accept(Element e, ref Point3d Point, View View)
         {
+            // Runs on the click only; the filter below also runs while the cursor passes over
+            // elements, so it must not start anything.
+            GetElementsStartDSPPrimitive(e, ref Point);
         }
 
         public void LocateFailed()
@@ -622,10 +635,6 @@ namespace BraviLia
             {
                 Accepted = false;
                 return;
-            }
-            else
-            {
-                GetElementsStartDSPPrimitive(Element, ref Point);
             }
             Accepted = true;
         }

@@ -246,6 +246,34 @@ namespace BraviLia.Tests
             }
         }
 
+        [Fact]
+        public void PassingOverTheAlignmentInTheSignOrPostLocateStartsNoPlacement()
+        {
+            AddAlignment("HL-" + lane);
+            COM.Element alignment = Com(Host.ActiveModel.GetGraphicElements().Last());
+            ChooseAlignment("");
+            NewAssembly();
+            TalsaNex.IsPlacementCmd = true;
+            foreach (COM.ILocateCommandEvents locate in new COM.ILocateCommandEvents[] { new DSPAlignmentLocate(), new DrawPostAlignmentLocate() })
+            {
+                bool sign = locate is DSPAlignmentLocate;
+                if (!sign) TalsaNex.DeletePostByAssemblyname(TalsaNex.CurAssembly.Name);
+                SignsApp.microstation.CommandState.StartLocate(locate);
+                // The host runs the locate filter as the cursor passes over the alignment; the next
+                // click, away from it, places nothing.
+                COM.Point3d at = SignsApp.microstation.Point3dFromXYZ(500, y0, 0);
+                bool accepted = false;
+                locate.LocateFilter(alignment, ref at, ref accepted);
+                Assert.True(accepted);
+                Point(250, sign ? 20 : 15);
+                Assert.Null(Find(sign ? "SignAssemblyIT" : "SignPostIT"));
+                // Clicked: the alignment is picked, and the next point places.
+                Point(500, 0);
+                Point(250, sign ? 20 : 15);
+                Assert.NotNull(Find(sign ? "SignAssemblyIT" : "SignPostIT"));
+            }
+        }
+
         // ---- names compared whole
 
         [Fact]

@@ -172,9 +172,14 @@ namespace BraviLia.Tests
         public void ConnectAndMatchScaleGiveAConnectorToEveryPostOfTheAssembly()
         {
             var (assembly, post) = Place("CONA7", "RdCon", 100, 3000);
-            var (_, second) = Place("CONB7", "RdCon", 200, 3000);
-            // btnConnect_Click: pick the assembly, then the other post.
-            SignsApp.microstation.CommandState.StartLocate(new DrawConnector());
+            var (other, second) = Place("CONB7", "RdCon", 200, 3000);
+            // btnConnect_Click: pick the assembly, then the other post; the cursor passes over the
+            // other assembly first, which the host runs the locate filter on.
+            DrawConnector connect = new DrawConnector();
+            SignsApp.microstation.CommandState.StartLocate(connect);
+            BI.Point3d over = SignsApp.microstation.Point3dFromXYZ(201, 3020, 0);
+            bool accepted = false;
+            connect.LocateFilter(SignsApp.microstation.ActiveModelReference.GetElementByID64(other), ref over, ref accepted);
             Host.SendDataPoint(new DPoint3d(101, 3020, 0));
             Host.SendDataPoint(new DPoint3d(200, 3017, 0));
             Assert.Equal(new[] { post, second }.Select(i => i.ToString()), Connectors(assembly).Select(c => c.TargetItemId).OrderBy(i => long.Parse(i)));
@@ -327,6 +332,34 @@ namespace BraviLia.Tests
                 Assert.True(accepted);
             }
             Assert.Equal(new[] { label }, Labels(assembly).Where(l => l.IsPostCountLabel).Select(l => (long)l.Element.ElementId));
+        }
+
+        [Fact]
+        public void PassingOverThePostOrPanelInTheLabelLocatesKeepsTheirLabels()
+        {
+            var (assembly, post) = Place("HOVB7", "RdHvb", 100, 10500);
+            var locates = new (BI.ILocateCommandEvents locate, long id, DPoint3d pick)[]
+                { (new DrawPostLabelLocate(), post, new DPoint3d(100, 10517, 0)), (new DrawPanelLabelLocate(), assembly, new DPoint3d(101, 10520, 0)) };
+            // Each labelled through its own locate: a pick, then the placement point.
+            foreach (var (locate, _, pick) in locates)
+            {
+                SignsApp.microstation.CommandState.StartLocate(locate);
+                Host.SendDataPoint(pick);
+                Host.SendDataPoint(new DPoint3d(pick.X + 20, pick.Y + 20, 0));
+            }
+            List<long> LabelIds() => new[] { post, assembly, PanelId(assembly) }.SelectMany(i => Labels(i)).Select(l => (long)l.Element.ElementId).ToList();
+            List<long> labels = LabelIds();
+            Assert.Equal(2, labels.Count);
+            // The host runs the locate filter as the cursor passes over an element, before any click.
+            foreach (var (locate, id, pick) in locates)
+            {
+                SignsApp.microstation.CommandState.StartLocate(locate);
+                BI.Point3d at = SignsApp.microstation.Point3dFromXYZ(pick.X, pick.Y, 0);
+                bool accepted = false;
+                locate.LocateFilter(SignsApp.microstation.ActiveModelReference.GetElementByID64(id), ref at, ref accepted);
+                Assert.True(accepted);
+            }
+            Assert.Equal(labels, LabelIds());
         }
 
         [Fact]
