@@ -214,9 +214,8 @@ namespace BraviLia
                         DialogResult.OK)
                         return;
                 }
-                // Removes old labels first, keeping one label per post.
-                TalsaNex.DeleteLabelIdsFromDrawing(e.AsCellElement().ID64);
-                // The label primitive reads the TalsaNex values set above, so they must be
+                // The label primitive deletes the old labels when it places the new one, keeping
+                // one label per post. It reads the TalsaNex values set above, so they must be
                 // filled before it starts.
                 SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPostLabel(), false);
             }
@@ -255,6 +254,9 @@ namespace BraviLia
 
         public void DataPoint(ref Point3d Point, View View)
         {
+            // Existing labels are deleted only when the new one is placed, so a reset before
+            // placement keeps them.
+            TalsaNex.DeleteLabelIdsFromDrawing(TalsaNex.PanelLabelId);
             DSPanelLabel(ref Point, View, MsdDrawingMode.Normal);
             // After placing a panel label, the command returns to panel selection so another panel
             // can be labelled.
@@ -609,8 +611,8 @@ namespace BraviLia
                     return;
             }
 
-            //remove the existing label.  One label per panel is preferred
-            TalsaNex.DeleteLabelIdsFromDrawing(labelId);
+            // The label primitive removes the existing label when it places the new one.  One label
+            // per panel is preferred
             SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPanelLabel(), false);
         }
     }

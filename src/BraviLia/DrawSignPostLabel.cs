@@ -20,6 +20,8 @@ namespace BraviLia
         public void DataPoint(ref Point3d Point, View View)
         {
             // Places the label for real, then hands control to a locate command for the next pick.
+            // Existing labels are deleted only now, so a reset before placement keeps them.
+            TalsaNex.DeleteLabelIdsFromDrawing(TalsaNex.PostLabelId);
             DSPostLabel(ref Point, View, MsdDrawingMode.Normal);
             SignsApp.microstation.CommandState.StartLocate(new DrawPostLabelLocate());
         }

@@ -176,10 +176,8 @@ namespace BraviLia
                         }
                     }
 
-                    // Existing labels are deleted first, then the old post's pay item, station and
-                    // state are stored in shared static fields. This happens only when a label
-                    // already existed.
-                    TalsaNex.DeleteLabelIdsFromDrawing((long)cursorElement.ElementId);
+                    // The old post's pay item, station and state are stored in shared static
+                    // fields. This happens only when a label already existed.
                     TalsaNex.PostLabelPayItem = PostItemType.PayItemNumber;
                     TalsaNex.PostLabelStation = PostItemType.Station;
                     TalsaNex.PostLabelState = PostItemType.State;
@@ -205,7 +203,9 @@ namespace BraviLia
                 // Translating by the vector from the origin to the point puts the label's origin
                 // at the data point.
                 CellElement.ApplyTransform(tavg);
-
+                // Existing labels are deleted only when the new one is placed, so a reset before
+                // placement keeps them.
+                TalsaNex.DeleteLabelIdsFromDrawing((long)postElement.ElementId);
                 CellElement.AddToModel();
 
                 // Graphic group and item data need the element id the label gets from AddToModel.

@@ -98,6 +98,10 @@ namespace BraviLia.Tests
             long panel = PanelId(assembly);
             LabelPanel(new DPoint3d(101, 1020, 0), new DPoint3d(100, 1040, 0));
             LabelPost(new DPoint3d(100, 1017, 0), new DPoint3d(120, 1017, 0));
+            // The labelled post picked again, then reset instead of a placement point: the label stays.
+            PlaceLabelPost.InstallNewInstance();
+            Host.SendDataPoint(new DPoint3d(100, 1017, 0));
+            Host.SendReset();
             LabelPostCount(new DPoint3d(101, 1020, 0), new DPoint3d(80, 1020, 0));
             LabelPostCount(new DPoint3d(101, 1020, 0), new DPoint3d(80, 1030, 0));
 
@@ -358,6 +362,14 @@ namespace BraviLia.Tests
                 bool accepted = false;
                 locate.LocateFilter(SignsApp.microstation.ActiveModelReference.GetElementByID64(id), ref at, ref accepted);
                 Assert.True(accepted);
+            }
+            Assert.Equal(labels, LabelIds());
+            // A pick, then a reset instead of the placement point: the labels stay.
+            foreach (var (locate, _, pick) in locates)
+            {
+                SignsApp.microstation.CommandState.StartLocate(locate);
+                Host.SendDataPoint(pick);
+                Host.SendReset();
             }
             Assert.Equal(labels, LabelIds());
         }
