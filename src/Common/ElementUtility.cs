@@ -981,6 +981,9 @@ namespace Common
         {
             if (!connectorItemType.IsValid)
                 return null;
+            // A connector with an empty source id ties to no assembly.
+            if (string.IsNullOrEmpty(connectorItemType.SourceItemId))
+                return null;
             return FindElementById(Convert.ToInt64(connectorItemType.SourceItemId));
         }
 
@@ -1003,7 +1006,10 @@ namespace Common
         /// </summary>
         private static Element FindAssemblyElementFromItemType(LabelItemType labelItemType, List<ConnectorItemType> connectorItemTypes)
         {
-            Element element = FindElementById(Convert.ToInt64(labelItemType.Id));
+            // A label with an empty or non-numeric Id belongs to no element.
+            if (!long.TryParse(labelItemType.Id, out long id))
+                return null;
+            Element element = FindElementById(id);
             if (SignsItemTypeLibrary.IsAssemblyElement(element))
             {
                 return element;

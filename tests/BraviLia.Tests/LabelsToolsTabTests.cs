@@ -392,6 +392,9 @@ namespace BraviLia.Tests
             Host.SendDataPoint(new DPoint3d(100, 11017, 0));
             Host.SendDataPoint(new DPoint3d(120, 11017, 0));
             Assert.Single(Labels(post));
+            // Copy Assembly's pick of either finds no assembly.
+            Assert.Empty(Common.ElementUtility.FindAssemblyElementsForElement(connector));
+            Assert.Empty(Common.ElementUtility.FindAssemblyElementsForElement(label));
             connector.DeleteFromModel();
             label.DeleteFromModel();
         }
