@@ -58,8 +58,9 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// Finds the picked element in the active model, then in each loaded reference attachment,
-        /// since an alignment can live in a reference file. The first match wins.
+        /// Finds the picked element in the active model or, when it was picked in a reference, in
+        /// the loaded attachment of that logical name, since an alignment can live in a reference
+        /// file and ids are numbered per file.
         /// </summary>
         void GetElementsStartDSPPrimitive(Element e, ref Point3d Point)
         {
@@ -67,14 +68,14 @@ namespace BraviLia
             {
                 long element_id = e.ID64;
                 var element_id_ = new Bentley.DgnPlatformNET.ElementId(ref element_id);
-                var element = SignsApp.GetActiveDgnModel().FindElementById(element_id_);
+                var element = e.ModelReference.IsAttachment ? null : SignsApp.GetActiveDgnModel().FindElementById(element_id_);
 
                 
                 if (element == null)
                 {
                     foreach (var attachment in SignsApp.GetActiveDgnModel().GetDgnAttachments())
                     {
-                        if (!attachment.IsMissingFile)
+                        if (!attachment.IsMissingFile && attachment.LogicalName == e.ModelReference.AsAttachment.LogicalName)
                         {
                             element = attachment.GetDgnModel().FindElementById(element_id_);
                             

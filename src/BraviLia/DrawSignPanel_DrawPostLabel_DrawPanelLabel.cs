@@ -674,16 +674,18 @@ namespace BraviLia
 
                 ElementId _nativeElementId = new ElementId(ref idd);
 
-                Bentley.DgnPlatformNET.Elements.Element nativeElement = SignsApp.GetActiveDgnModel().FindElementById(_nativeElementId);
+                // Ids are numbered per file, so an element picked in a reference is looked up only
+                // in its own attachment, even when the active model holds the same id.
+                Bentley.DgnPlatformNET.Elements.Element nativeElement = e.ModelReference.IsAttachment ? null : SignsApp.GetActiveDgnModel().FindElementById(_nativeElementId);
 
-                // The ID may belong to a referenced model. Attachments with missing files are
-                // skipped, and the search stops at the first match.
+                // The ID may belong to a referenced model. Attachments with missing files or
+                // another logical name are skipped, and the search stops at the first match.
                 if (nativeElement == null)
                 {
                     // find the element in a reference...
                     foreach (DgnAttachment reference in SignsApp.GetActiveDgnModel().GetDgnAttachments())
                     {
-                        if (!reference.IsMissingFile)
+                        if (!reference.IsMissingFile && reference.LogicalName == e.ModelReference.AsAttachment.LogicalName)
                         {
                             nativeElement = reference.GetDgnModel().FindElementById(_nativeElementId);
                         }

@@ -274,6 +274,38 @@ namespace BraviLia.Tests
             }
         }
 
+        [Fact]
+        public void AnAlignmentPickedInAReferenceIsNotTakenForTheActiveAlignmentOfItsId()
+        {
+            AddAlignment("AA-" + lane);
+            long id = Host.ActiveModel.GetGraphicElements().Last().ElementId;
+            // Ids are numbered per file: the referenced file's alignment gets the id of the active one.
+            DgnFile masterFile = Host.ActiveFile;
+            DgnModel master = Host.ActiveModel;
+            Host.OpenDesignFile("PickRef" + lane + ".dgn");
+            DgnModel road = Host.ActiveModel;
+            Host.ActiveFile = masterFile;
+            Host.ActiveModel = master;
+            for (long filler = 1; filler < id; filler++)
+                new LineElement(road, null, new DSegment3d(new DPoint3d(0, y0 - 500, 0), new DPoint3d(1, y0 - 500, 0))).AddToModel();
+            Assert.Equal(id, (long)Host.AddAlignment(road, "AR-" + lane, new DPoint3d(0, y0 + 50, 0), new DPoint3d(1000, y0 + 50, 0)).ElementId);
+            Host.AttachReference(master, road, "PickRef" + lane);
+            ChooseAlignment("");
+            NewAssembly();
+            foreach (bool sign in new[] { true, false })
+            {
+                if (sign) StartSignPlacement(); else StartPostPlacement();
+                // The referenced alignment picked, where nothing of the active file is: nothing is
+                // placed along the active alignment.
+                Point(500, 50);
+                Point(250, sign ? 20 : 15);
+                Assert.Null(Find(sign ? "SignAssemblyIT" : "SignPostIT"));
+                // The assembly placed along the active alignment, for the post's turn.
+                Point(500, 0);
+                Point(250, 20);
+            }
+        }
+
         // ---- names compared whole
 
         [Fact]

@@ -153,8 +153,12 @@ namespace Bentley.Interop.MicroStationDGN
                 }
                 if (primitive != null) { primitive.DataPoint(ref p, v); return; }
                 E.Element found = Host.Locate(point, Host.LocateTolerance);
+                // As the host's locate, a point on nothing of the active model finds an element of a loaded
+                // reference where its attachment places it; the element belongs to that attachment.
+                DgnAttachment attachment = found != null || Host.ActiveModel == null ? null : Host.ActiveModel.HostAttachments.Where(a => !a.IsMissingFile)
+                    .FirstOrDefault(a => (found = a.GetDgnModel().HostElements.Reverse().FirstOrDefault(r => { E.Element placed = r.HostCopy(true); placed.HostTransform(a.HostTransform); return placed.HostHit(point, Host.LocateTolerance); })) != null);
                 if (found == null) { locate.LocateFailed(); return; }
-                Element e = Element.New(found.HostSnapshot(), app.ActiveModelReference);
+                Element e = Element.New(found.HostSnapshot(), attachment == null ? app.ActiveModelReference : new Attachment(attachment));
                 bool accepted = true;
                 locate.LocateFilter(e, ref p, ref accepted);
                 if (!accepted) locate.LocateFailed();
