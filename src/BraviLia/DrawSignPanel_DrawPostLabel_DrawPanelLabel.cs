@@ -139,6 +139,12 @@ namespace BraviLia
     {
         public void Accept(Element e, ref Point3d Point, View View)
         {
+            // Runs on the click only; the filter below also runs while the cursor passes over
+            // elements, so it must not start anything.
+            if (SignsItemTypeLibrary.IsPostElement(e))
+            {
+                GetPostStartLabelPrimitive(e, ref Point);
+            }
         }
 
         /// <summary>
@@ -157,7 +163,6 @@ namespace BraviLia
             {
                 if (SignsItemTypeLibrary.IsPostElement(e))
                 {
-                    GetPostStartLabelPrimitive(e, ref Point);
                     Accepted = true;
                 }
                 else
@@ -209,9 +214,8 @@ namespace BraviLia
                         DialogResult.OK)
                         return;
                 }
-                // Removes old labels first, keeping one label per post.
-                TalsaNex.DeleteLabelIdsFromDrawing(e.AsCellElement().ID64);
-                // The label primitive reads the TalsaNex values set above, so they must be
+                // The label primitive deletes the old labels when it places the new one, keeping
+                // one label per post. It reads the TalsaNex values set above, so they must be
                 // filled before it starts.
                 SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPostLabel(), false);
             }
@@ -250,6 +254,9 @@ namespace BraviLia
 
         public void DataPoint(ref Point3d Point, View View)
         {
+            // Existing labels are deleted only when the new one is placed, so a reset before
+            // placement keeps them.
+            TalsaNex.DeleteLabelIdsFromDrawing(TalsaNex.PanelLabelId);
             DSPanelLabel(ref Point, View, MsdDrawingMode.Normal);
             // After placing a panel label, the command returns to panel selection so another panel
             // can be labelled.
@@ -483,6 +490,12 @@ namespace BraviLia
     {
         public void Accept(Element e, ref Point3d Point, View View)
         {
+            // Runs on the click only; the filter below also runs while the cursor passes over
+            // elements, so it must not start anything.
+            if (SignsItemTypeLibrary.IsAssemblyElement(e))
+            {
+                GetPanelStartLabelPrimitive(e, ref Point);
+            }
         }
 
         public void LocateFailed()
@@ -496,7 +509,6 @@ namespace BraviLia
             {
                 if (SignsItemTypeLibrary.IsAssemblyElement(e))
                 {
-                    GetPanelStartLabelPrimitive(e, ref Point);
                     Accepted = true;
                 }
                 else
@@ -599,8 +611,8 @@ namespace BraviLia
                     return;
             }
 
-            //remove the existing label.  One label per panel is preferred
-            TalsaNex.DeleteLabelIdsFromDrawing(labelId);
+            // The label primitive removes the existing label when it places the new one.  One label
+            // per panel is preferred
             SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPanelLabel(), false);
         }
     }
@@ -609,6 +621,9 @@ namespace BraviLia
     {
         public void Accept(Element e, ref Point3d Point, View View)
         {
+            // Runs on the click only; the filter below also runs while the cursor passes over
+            // elements, so it must not start anything.
+            GetElementsStartDSPPrimitive(e, ref Point);
         }
 
         public void LocateFailed()
@@ -622,10 +637,6 @@ namespace BraviLia
             {
                 Accepted = false;
                 return;
-            }
-            else
-            {
-                GetElementsStartDSPPrimitive(Element, ref Point);
             }
             Accepted = true;
         }
@@ -663,16 +674,18 @@ namespace BraviLia
 
                 ElementId _nativeElementId = new ElementId(ref idd);
 
-                Bentley.DgnPlatformNET.Elements.Element nativeElement = SignsApp.GetActiveDgnModel().FindElementById(_nativeElementId);
+                // Ids are numbered per file, so an element picked in a reference is looked up only
+                // in its own attachment, even when the active model holds the same id.
+                Bentley.DgnPlatformNET.Elements.Element nativeElement = e.ModelReference.IsAttachment ? null : SignsApp.GetActiveDgnModel().FindElementById(_nativeElementId);
 
-                // The ID may belong to a referenced model. Attachments with missing files are
-                // skipped, and the search stops at the first match.
+                // The ID may belong to a referenced model. Attachments with missing files or
+                // another logical name are skipped, and the search stops at the first match.
                 if (nativeElement == null)
                 {
                     // find the element in a reference...
                     foreach (DgnAttachment reference in SignsApp.GetActiveDgnModel().GetDgnAttachments())
                     {
-                        if (!reference.IsMissingFile)
+                        if (!reference.IsMissingFile && reference.LogicalName == e.ModelReference.AsAttachment.LogicalName)
                         {
                             nativeElement = reference.GetDgnModel().FindElementById(_nativeElementId);
                         }
