@@ -89,6 +89,12 @@ namespace BraviLia
                         elements.Add(panelCell);
                 }
 
+                // No panel made a cell: there is no assembly to place.
+                if (elements.Count == 0)
+                {
+                    return null;
+                }
+
                 // The assembly cell's origin is the zero point, so panel positions come only from
                 // their own placement points.
                 return SignsApp.microstation.CreateCellElement1(assembly.Name, elements.ToArray(), SignsApp.microstation.Point3dZero(), false);

@@ -425,6 +425,13 @@ namespace BraviLia.Tests
             Assert.True(panels.MoveNext());
             Assert.Equal("R2-1", panels.Current.AsCellElement().Name);
             Assert.False(panels.MoveNext());
+
+            // An assembly whose only panel has no cell places nothing.
+            ChooseAlignment(AddAlignment("MC-" + lane));
+            NewAssembly("R3-1").Panels[0].BlockName = "R3-1-MISSING";
+            StartSignPlacement();
+            Point(250, 20);
+            Assert.Null(Find("SignAssemblyIT"));
         }
 
         [Theory]
