@@ -156,7 +156,7 @@ namespace BraviLia
         {
             foreach (var id in assemblyAndPanelIds)
             {
-                var labelItemType = Common.ElementUtility.FindLabelItemTypeForAssembyId(id, labelItemTypes);
+                var labelItemType = Common.ElementUtility.FindLabelItemTypeForAssemblyId(id, labelItemTypes);
                 if (labelItemType != null)
                 {
                     var shapeItemType = Common.ElementUtility.FindShapeItemTypeForLabelItemType(labelItemType);

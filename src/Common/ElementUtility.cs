@@ -514,7 +514,7 @@ namespace Common
         /// intersectable is skipped and the search goes on; if no attachment fits, the value from
         /// the last attachment tried is returned.
         /// </summary>
-        public static Bentley.Interop.MicroStationDGN.Element GetElementByID64(long id, bool testinsterstaable)
+        public static Bentley.Interop.MicroStationDGN.Element GetElementByID64(long id, bool testIntersectable)
         {
             if (id == 0)
                 return null;
@@ -531,7 +531,7 @@ namespace Common
                     try
                     {
                         element = attachment.GetElementByID64((long)elementId);
-                        if(testinsterstaable)
+                        if(testIntersectable)
                         {
                             if (element as IntersectableElement == null)
                                 continue;
@@ -617,7 +617,7 @@ namespace Common
                     return null;
                 string designFileName = parts[0];
                 string modelName = parts[1];
-                string attachmmentLogicalName = parts[2];
+                string attachmentLogicalName = parts[2];
                 string id = parts[3];
                 foreach (DgnModelRef modelRef in SignsApp.GetActiveDgnModel().GetDgnAttachments())
                 {
@@ -635,7 +635,7 @@ namespace Common
 
                     string logicalName = modelRef.IsDgnAttachment ? modelRef.AsDgnAttachment().LogicalName : string.Empty;
 
-                    if (attachmmentLogicalName != logicalName)
+                    if (attachmentLogicalName != logicalName)
                         continue;
 
                     long idNumber = Convert.ToInt64(id);
@@ -1070,9 +1070,9 @@ namespace Common
         {
             return new PanelItemType(CopyElement(panelItemType.Element, transform, graphicGroupNumber));
         }
-        public static AssemblyItemType Copy(AssemblyItemType assembyItemType, TransformInfo transform, uint graphicGroupNumber)
+        public static AssemblyItemType Copy(AssemblyItemType assemblyItemType, TransformInfo transform, uint graphicGroupNumber)
         {
-            return new AssemblyItemType(CopyElement(assembyItemType.Element, transform, graphicGroupNumber));
+            return new AssemblyItemType(CopyElement(assemblyItemType.Element, transform, graphicGroupNumber));
         }
         public static PostItemType Copy(PostItemType postItemType, TransformInfo transform, uint graphicGroupNumber)
         {
@@ -1110,7 +1110,7 @@ namespace Common
             }
             return null;
         }
-        public static LabelItemType FindLabelItemTypeForAssembyId(string assemblyId, List<LabelItemType> labelItemTypes)
+        public static LabelItemType FindLabelItemTypeForAssemblyId(string assemblyId, List<LabelItemType> labelItemTypes)
         {
             foreach (LabelItemType labelItemType in labelItemTypes)
             {
@@ -1223,7 +1223,7 @@ namespace Common
 
             foreach (string panelId in panelIds)
             {
-                LabelItemType labelItemType = FindLabelItemTypeForAssembyId(panelId, labelItemTypes);
+                LabelItemType labelItemType = FindLabelItemTypeForAssemblyId(panelId, labelItemTypes);
                 if (labelItemType != null)
                 {
                     originalAssemblyLabelItemTypes.Add(labelItemType);

@@ -16,7 +16,7 @@ namespace Common
             return level != null ? level.LevelId : (LevelId)(-1);
         }
 
-        public static void BuilldLayerList(ref List<string> layerList)
+        public static void BuildLayerList(ref List<string> layerList)
         {
             foreach (Bentley.Interop.MicroStationDGN.Level level in Utilities.ComApp.ActiveDesignFile.Levels)
                 layerList.Add(level.Name);

@@ -288,7 +288,7 @@ namespace APP.TalsaNex.Forms
 
                 List<string> layerList = new List<string>();
 
-                Common.LevelUtility.BuilldLayerList(ref layerList);
+                Common.LevelUtility.BuildLayerList(ref layerList);
                 // Levels use the same natural order; every level combo box gets the identical
                 // list.
                 layerList = layerList.OrderBy(x => x, new NaturalStringComparer()).ToList();

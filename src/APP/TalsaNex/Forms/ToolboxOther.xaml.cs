@@ -100,7 +100,7 @@ namespace APP.TalsaNex.Forms
                 // Levels are sorted with a natural comparer, so "Level 2" appears before "Level
                 // 10".
                 List<string> allLevel = new List<string>();
-                Common.LevelUtility.BuilldLayerList(ref allLevel);
+                Common.LevelUtility.BuildLayerList(ref allLevel);
                 allLevel = allLevel.OrderBy(x => x, new Common.Forms.NaturalStringComparer()).ToList();
 
                 foreach (string Level in allLevel)
