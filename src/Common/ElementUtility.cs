@@ -190,10 +190,10 @@ namespace Common
 
         public static void ChangeCellName(Element element, string name)
         {
-            Bentley.Interop.MicroStationDGN.Element element2 = Utilities.ComApp.ActiveModelReference.GetElementByID64((long)element.ElementId);
-            if (element2.IsCellElement())
+            Bentley.Interop.MicroStationDGN.Element interopElement = Utilities.ComApp.ActiveModelReference.GetElementByID64((long)element.ElementId);
+            if (interopElement.IsCellElement())
             {
-                var ce = element2.AsCellElement();
+                var ce = interopElement.AsCellElement();
                 ce.Name = name;
                 ce.Rewrite();
             }
@@ -624,9 +624,9 @@ namespace Common
                     if (modelRef.AsDgnAttachment().IsMissingFile)
                         continue;
 
-                    string fn2 = Path.GetFileName(modelRef.GetDgnFile().GetFileName());
+                    string attachmentFileName = Path.GetFileName(modelRef.GetDgnFile().GetFileName());
 
-                    if (designFileName != fn2)
+                    if (designFileName != attachmentFileName)
                         continue;
                     DgnModel dgnModel = modelRef.GetDgnModel();
 
@@ -683,10 +683,10 @@ namespace Common
                 DPoint3d fromPoint = new DPoint3d(0, 0, 0);
                 DPoint3d toPoint = new DPoint3d(0, 0, 0);
                 (post as CellHeaderElement).GetSnapOrigin(out fromPoint);
-                double ratioUorsToMeters = SignsApp.microstation.ActiveModelReference.UORsPerMasterUnit;
-                toPoint.X = fromPoint.X / ratioUorsToMeters;
-                toPoint.Y = fromPoint.Y / ratioUorsToMeters;
-                toPoint.Z = fromPoint.Z / ratioUorsToMeters;
+                double uorsPerMasterUnit = SignsApp.microstation.ActiveModelReference.UORsPerMasterUnit;
+                toPoint.X = fromPoint.X / uorsPerMasterUnit;
+                toPoint.Y = fromPoint.Y / uorsPerMasterUnit;
+                toPoint.Z = fromPoint.Z / uorsPerMasterUnit;
 
                 if (AlignmentUtility.SetCurrentAlignmentFromName(postItemType.Alignment))
                 {
@@ -778,7 +778,7 @@ namespace Common
         /// the connect-on-place setting is on. When the setting is off, the post is left with no
         /// connector.
         /// </summary>
-        public static void ReplaceConnector(AssemblyItemType assemblyItemType, PostItemType postItemType, ConnectorItemType connectorElement)
+        public static void ReplaceConnector(AssemblyItemType assemblyItemType, PostItemType postItemType, ConnectorItemType connectorItemType)
         {
             if (!assemblyItemType.IsValid || !postItemType.IsValid)
                 return;
@@ -788,8 +788,8 @@ namespace Common
             if (assemblyElement == null || postElement == null)
                 return;
 
-            if(connectorElement.IsValid)
-                connectorElement.Element.DeleteFromModel();
+            if(connectorItemType.IsValid)
+                connectorItemType.Element.DeleteFromModel();
             if (BraviLia.Properties.Settings.Default.userConnectOnPlace)
                 PlacementGuide.DrawConnectorLine(assemblyElement.AsCellElement(), postElement.AsCellElement(), postItemType.AssemblyName, false, assemblyElement.GraphicGroup);
         }
@@ -1021,11 +1021,10 @@ namespace Common
             else if (SignsItemTypeLibrary.IsPostElement(element))
             {
                 PostItemType postItemType = new PostItemType(element);
-                ConnectorItemType post = FindConnectorItemTypeForPost(postItemType, connectorItemTypes);
-                if (post == null)
+                ConnectorItemType connector = FindConnectorItemTypeForPost(postItemType, connectorItemTypes);
+                if (connector == null)
                     return null;
-                Element parent = FindElementById(Convert.ToInt64(post.SourceItemId));
-                return parent;
+                return FindElementById(Convert.ToInt64(connector.SourceItemId));
             }
             return null;
         }
@@ -1089,10 +1088,10 @@ namespace Common
         public static void DrawConnectorLine(AssemblyItemType assemblyItemType, PostItemType postItemType, uint graphicGroupNumber)
         {
             string name = postItemType.AssemblyName;
-            CellElement cellElement1 = Utilities.ComApp.ActiveModelReference.GetElementByID64((long)assemblyItemType.Element.ElementId).AsCellElement();
-            CellElement cellElement2 = Utilities.ComApp.ActiveModelReference.GetElementByID64((long)postItemType.Element.ElementId).AsCellElement();
+            CellElement assemblyCellElement = Utilities.ComApp.ActiveModelReference.GetElementByID64((long)assemblyItemType.Element.ElementId).AsCellElement();
+            CellElement postCellElement = Utilities.ComApp.ActiveModelReference.GetElementByID64((long)postItemType.Element.ElementId).AsCellElement();
             // graphicGroupNumber is a poor name -> should be anchorNumber
-            PlacementGuide.DrawConnectorLine(cellElement1, cellElement2, name, false,(int) graphicGroupNumber);
+            PlacementGuide.DrawConnectorLine(assemblyCellElement, postCellElement, name, false,(int) graphicGroupNumber);
         }
 
         public static LabelItemType FindLabelItemTypeForPostItemType(PostItemType postItemType, List<LabelItemType> labelItemTypes)
@@ -1249,10 +1248,10 @@ namespace Common
                             if(originalPanelItemType != null)
                             {
                                 string location = originalPanelItemType.Location;
-                                PanelItemType newPanelElement = FindPanelItemTypeForLocation(newAssemblyItemType, location);
-                                if(newPanelElement !=null)
+                                PanelItemType newPanelItemType = FindPanelItemTypeForLocation(newAssemblyItemType, location);
+                                if(newPanelItemType !=null)
                                 {
-                                    newAssemblyIdString = newPanelElement.Element.ElementId.ToString();
+                                    newAssemblyIdString = newPanelItemType.Element.ElementId.ToString();
                                 }
                             }
                         }
@@ -1287,18 +1286,18 @@ namespace Common
                 // The value is null when the post has no connector, and nothing is added then.
                 if (connectorItemType != null)
                     originalConnectorItemTypes.Add(connectorItemType);
-                LabelItemType assemblyLabelItemType = FindLabelItemTypeForPostItemType(originalPostItemType, labelItemTypes);
-                if (assemblyLabelItemType != null)
+                LabelItemType postLabelItemType = FindLabelItemTypeForPostItemType(originalPostItemType, labelItemTypes);
+                if (postLabelItemType != null)
                 {
-                    originalPostLabelItemTypes.Add(assemblyLabelItemType);
-                    LabelItemType newAssemblyLabelItemtype = null;
+                    originalPostLabelItemTypes.Add(postLabelItemType);
+                    LabelItemType newPostLabelItemType = null;
                     if (transform != null)
                     {
-                        newAssemblyLabelItemtype = Copy(assemblyLabelItemType, transform, graphicGroupNumber);
+                        newPostLabelItemType = Copy(postLabelItemType, transform, graphicGroupNumber);
                         // The copied post label is tied to the copied post by element id.
-                        newAssemblyLabelItemtype.Id = newPostItemType.Element.ElementId.ToString();
+                        newPostLabelItemType.Id = newPostItemType.Element.ElementId.ToString();
                     }
-                    ShapeItemType postShapeItemType = FindShapeItemTypeForLabelItemType(assemblyLabelItemType);
+                    ShapeItemType postShapeItemType = FindShapeItemTypeForLabelItemType(postLabelItemType);
                     if (postShapeItemType != null)
                     {
                         originalPostShapeItemTypes.Add(postShapeItemType);
@@ -1307,7 +1306,7 @@ namespace Common
                             ShapeItemType newPostShapeItemtype = Copy(postShapeItemType, transform, graphicGroupNumber);
                             // The shape is tied to the copied label, so the label is copied before
                             // its shape.
-                            newPostShapeItemtype.LabelId = newAssemblyLabelItemtype.Element.ElementId.ToString();
+                            newPostShapeItemtype.LabelId = newPostLabelItemType.Element.ElementId.ToString();
                         }
                     }
                 }
