@@ -173,8 +173,7 @@ namespace Common
         public static uint GetGraphicGroupNumber(Element element)
         {
             ElementPropertiesGetter propertiesGetter = new ElementPropertiesGetter(element);
-            uint number = propertiesGetter.GraphicGroup;
-            return number;
+            return propertiesGetter.GraphicGroup;
         }
 
         /// <summary>
@@ -362,9 +361,8 @@ namespace Common
                 string designFileName = element.ModelReference.DesignFile.Name;
                 string modelName = element.ModelReference.Name;
                 string attachLogicalName = element.ModelReference.AsAttachment.LogicalName;
-                string id = string.Format("{0}:{1}:{2}:{3}", designFileName, modelName,
+                return string.Format("{0}:{1}:{2}:{3}", designFileName, modelName,
                     attachLogicalName, elemId);
-                return id;
             }
         }
 
