@@ -1301,10 +1301,10 @@ namespace Common
                         originalPostShapeItemTypes.Add(postShapeItemType);
                         if (transform != null)
                         {
-                            ShapeItemType newPostShapeItemtype = Copy(postShapeItemType, transform, graphicGroupNumber);
+                            ShapeItemType newPostShapeItemType = Copy(postShapeItemType, transform, graphicGroupNumber);
                             // The shape is tied to the copied label, so the label is copied before
                             // its shape.
-                            newPostShapeItemtype.LabelId = newPostLabelItemType.Element.ElementId.ToString();
+                            newPostShapeItemType.LabelId = newPostLabelItemType.Element.ElementId.ToString();
                         }
                     }
                 }
