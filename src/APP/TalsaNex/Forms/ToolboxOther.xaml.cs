@@ -52,10 +52,10 @@ namespace APP.TalsaNex.Forms
                 // The MicroStation dark-theme preference selects the resource dictionary; a zero
                 // value means the light theme.
                 var isDarkTheme = SignsApp.microstation.GetCExpressionValue("userPrefsP->flags.useDarkTheme", null);
-                string ssourceFormTheme = (int)isDarkTheme == 0 ? "pack://application:,,,/BraviLia;component/Forms/ThemeLightMS.xaml" : "pack://application:,,,/BraviLia;component/Forms/ThemeDark.xaml";
+                string themeSource = (int)isDarkTheme == 0 ? "pack://application:,,,/BraviLia;component/Forms/ThemeLightMS.xaml" : "pack://application:,,,/BraviLia;component/Forms/ThemeDark.xaml";
                 ResourceDictionary rdFormTheme = new ResourceDictionary
                 {
-                    Source = new Uri(ssourceFormTheme, UriKind.Absolute)
+                    Source = new Uri(themeSource, UriKind.Absolute)
                 };
                 // Clearing first prevents theme dictionaries from stacking when the theme is
                 // applied again.
@@ -236,8 +236,8 @@ namespace APP.TalsaNex.Forms
 
             try
             {
-                Bentley.DgnPlatformNET.DgnModel dgnMode = SignsApp.GetActiveDgnModel();
-                var elements = dgnMode.GetGraphicElements();
+                Bentley.DgnPlatformNET.DgnModel dgnModel = SignsApp.GetActiveDgnModel();
+                var elements = dgnModel.GetGraphicElements();
 
                 foreach (Bentley.DgnPlatformNET.Elements.Element element in elements)
                 {
@@ -371,10 +371,10 @@ namespace APP.TalsaNex.Forms
 
             double cellRotation = PlacementGuide.GetAssemblyRotation(cellElement);
             Bentley.Interop.MicroStationDGN.Range3d range = cellElement.Range;
-            Bentley.Interop.MicroStationDGN.Point3d orginPoint = new Bentley.Interop.MicroStationDGN.Point3d() { X = (range.High.X + range.Low.X) / 2, Y = (range.High.Y + range.Low.Y) / 2 };
+            Bentley.Interop.MicroStationDGN.Point3d originPoint = new Bentley.Interop.MicroStationDGN.Point3d() { X = (range.High.X + range.Low.X) / 2, Y = (range.High.Y + range.Low.Y) / 2 };
 
             Bentley.Interop.MicroStationDGN.CellElement rotatedCellElement = cellElement.Clone() as Bentley.Interop.MicroStationDGN.CellElement;
-            rotatedCellElement.RotateAboutZ(ref orginPoint, -cellRotation);
+            rotatedCellElement.RotateAboutZ(ref originPoint, -cellRotation);
 
             return rotatedCellElement.Range.High.Y - rotatedCellElement.Range.Low.Y;
         }
@@ -428,15 +428,13 @@ namespace APP.TalsaNex.Forms
             // Current height expressed in units of 1.5 text heights. Example: range height 30 and
             // text height 5 give 30 / 7.5 = 4; with annotation scale 8 the factor is 2, doubling
             // the shape to height 60.
-            var scaleFoctor = trueRangeHeight / (1.5 * textHeight);
+            var scaleFactor = trueRangeHeight / (1.5 * textHeight);
 
-            double factorImage = BraviLia.TalsaNex.GetAnnoScale / scaleFoctor;
+            double factorImage = BraviLia.TalsaNex.GetAnnoScale / scaleFactor;
 
             // The unmodified copy is taken before the transform so ReplaceInModel can swap it for
             // the scaled element.
             var oldElement = Bentley.DgnPlatformNET.Elements.Element.GetFromElementRef(shapeElement.GetNativeElementRef());
-
-            var scale = shapeElement.Scale;
 
             Bentley.GeometryNET.DPoint3d transformOrigin = new Bentley.GeometryNET.DPoint3d(0, 0, 0);
             shapeElement.GetTransformOrigin(out transformOrigin);
