@@ -105,10 +105,10 @@ namespace APP.TalsaNex.Forms
             this.cbSorting.Visibility = System.Windows.Visibility.Collapsed;
             this.C3DFileLocations.Visibility = System.Windows.Visibility.Collapsed;
             this.ORDFileLocations.Visibility = System.Windows.Visibility.Visible;
-            string foo = Common.OrganizationUtility.PELTELINOrganization();
+            string organization = Common.OrganizationUtility.PELTELINOrganization();
             // The organization is written into the shared settings, which feeds the ORDOrg label
             // through its binding.
-            BraviLia.Properties.Settings.Default.ORDOrganization = foo;
+            BraviLia.Properties.Settings.Default.ORDOrganization = organization;
             this.borderShowToolTips.Visibility = System.Windows.Visibility.Visible;
 
             // The default labels are set first and are only overwritten for the browse folder and
@@ -215,8 +215,8 @@ namespace APP.TalsaNex.Forms
         {
             // The library type "Cell" and the extension "cel" are combined below into the dialog
             // title, the file filter and the extension check.
-            string bfile = "Cell";
-            string tfile = "cel";
+            string libraryType = "Cell";
+            string extension = "cel";
 
 
             if (BraviLia.ProjectWise.ProjectWiseManagement.UseDataFromPW())
@@ -236,12 +236,12 @@ namespace APP.TalsaNex.Forms
                 // The dialog starts from the post library path, not from the current custom guide
                 // path.
                 string localPath = GUIUtility.OpenFile(
-                    "Browse Guide Signs " + bfile + " Library",
+                    "Browse Guide Signs " + libraryType + " Library",
                     BraviLia.Properties.Settings.Default.userPostBlockLib,
-                    "Project Files (*." + tfile + ")|*." + tfile, false
+                    "Project Files (*." + extension + ")|*." + extension, false
                     );
                 // ValidateFileName flags the custom guide label and text box on failure.
-                if (!ValidateFileName(localPath, "." + tfile, this.labelCustomGuide, this.tbCustom)) { return; }
+                if (!ValidateFileName(localPath, "." + extension, this.labelCustomGuide, this.tbCustom)) { return; }
                 BraviLia.Properties.Settings.Default.LocalCustomGuide = localPath;
                 BraviLia.Properties.Settings.Default.userCustomGuide = localPath;
             }
@@ -254,8 +254,8 @@ namespace APP.TalsaNex.Forms
                 return;
             }
 
-            string bfile = "Cell";
-            string tfile = "cel";
+            string libraryType = "Cell";
+            string extension = "cel";
 
 
             if (BraviLia.ProjectWise.ProjectWiseManagement.UseDataFromPW())
@@ -275,11 +275,11 @@ namespace APP.TalsaNex.Forms
                     // The exception handler covers the dialog and the settings writes. A failure
                     // is only logged and leaves the previous path in place.
                     string localPath = GUIUtility.OpenFile(
-                    "Browse Post " + bfile + " Library",
+                    "Browse Post " + libraryType + " Library",
                     BraviLia.Properties.Settings.Default.userPostBlockLib,
-                    "Project Files (*." + tfile + ")|*." + tfile, false
+                    "Project Files (*." + extension + ")|*." + extension, false
                     );
-                    if (!ValidateFileName(localPath, "." + tfile, this.labelPostBlockLib, this.tbPostBlockLib)) { return; }
+                    if (!ValidateFileName(localPath, "." + extension, this.labelPostBlockLib, this.tbPostBlockLib)) { return; }
                     BraviLia.Properties.Settings.Default.userPostBlockLib = localPath;
                     BraviLia.Properties.Settings.Default.LocalPostBlockLib = localPath;
 
