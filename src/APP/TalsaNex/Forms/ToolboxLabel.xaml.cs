@@ -92,13 +92,13 @@ namespace APP.TalsaNex.Forms
                     "pack://application:,,,/BraviLia;component/Forms/ThemeDark.xaml";
 
                 // Load the dynamic resource file.
-                ResourceDictionary myresdic = new ResourceDictionary();
-                myresdic.Source = new Uri(themeFileName, UriKind.Absolute);
+                ResourceDictionary themeDictionary = new ResourceDictionary();
+                themeDictionary.Source = new Uri(themeFileName, UriKind.Absolute);
                 // Clearing first makes repeated calls swap the theme instead of stacking
                 // dictionaries. Among merged dictionaries the last one added wins on duplicate
                 // keys, so stacking would hide a later theme change.
                 this.Resources.MergedDictionaries.Clear();
-                this.Resources.MergedDictionaries.Add(myresdic);
+                this.Resources.MergedDictionaries.Add(themeDictionary);
             }
             catch (System.Exception ex)
             {
