@@ -386,7 +386,6 @@ namespace SignsCommon
                 var stateSymbologies = new List<BraviLia.State>();
                 foreach (XmlNode node in nodes.OfType<XmlElement>())
                 {
-                    var r = new XmlNodeReader(node);
                     // A child that is not a State element makes Deserialize throw, and the whole
                     // list then comes back null.
                     var state = xmlser.Deserialize(new XmlNodeReader(node)) as BraviLia.State;
@@ -416,7 +415,7 @@ namespace SignsCommon
         public List<string> GetStateNames()
         {
             // Throws if stateSymbologies is null, because this method has no catch.
-            return stateSymbologies.ConvertAll(a => a.name as string);
+            return stateSymbologies.ConvertAll(a => a.name);
         }
         public Dictionary<string, string> GetPanelClassLayersFromXml()
         {
@@ -505,8 +504,6 @@ namespace SignsCommon
 
                     double x_a = 0, x_b = 0;
                     double y_a = 0, y_b = 0;
-
-                    string str0 = string.Empty, str1 = string.Empty;
 
 
                     // Only digits and 'x' are kept, so "36 x 48 in" becomes "36x48".
