@@ -318,8 +318,7 @@ namespace SignsCommon
             try
             {
                 // If panelDefs is null, this throws, and the catch returns null.
-                List<string> applications = this.panelDefs.Select(a => a.App).Distinct().ToList<string>();
-                return applications;
+                return this.panelDefs.Select(a => a.App).Distinct().ToList<string>();
             }
             catch (Exception e)
             {
@@ -331,9 +330,8 @@ namespace SignsCommon
         {
             try
             {
-                List<string> classes = this.panelDefs.Where(a => a.App == application)
+                return this.panelDefs.Where(a => a.App == application)
                     .Select(a => a.ClassName).Distinct().ToList<string>();
-                return classes;
             }
             catch (Exception e)
             {
@@ -346,9 +344,8 @@ namespace SignsCommon
         {
             try
             {
-                List<string> panels = this.panelDefs.Where(a => a.App == application && a.ClassName == className)
+                return this.panelDefs.Where(a => a.App == application && a.ClassName == className)
                     .Select(a => a.PanelName).Distinct().ToList<string>();
-                return panels;
             }
             catch (Exception e)
             {
@@ -362,8 +359,7 @@ namespace SignsCommon
             {
                 // Distinct compares PanelDef references, so this only removes the same object
                 // appearing twice, not equal definitions.
-                List<PanelDef> panelDefs = this.panelDefs.Where(a => a.App == application && a.ClassName == className).Distinct().ToList<PanelDef>();
-                return panelDefs;
+                return this.panelDefs.Where(a => a.App == application && a.ClassName == className).Distinct().ToList<PanelDef>();
             }
             catch (Exception e)
             {
