@@ -200,14 +200,14 @@ namespace SignsCommon
                 List<PanelDef> panelDefs = new List<PanelDef>();
                 XmlNodeList xmlPanelDefs = peltelinXmlDoc.TalsaNexXmlDoc.SelectNodes("ApplicationSettings/SignPanels/Class/Panel/Application");
                 Common.LogUtility.LogError("xmlPanelDefs");
-                foreach (XmlNode n in xmlPanelDefs)
+                foreach (XmlNode applicationNode in xmlPanelDefs)
                 {
                     PanelDef panelDef = new PanelDef();
                     // A missing name, block, description or library attribute throws here. The
                     // catch then makes the whole method return null, not a partial list.
-                    panelDef.App = n.Attributes["name"].Value;
+                    panelDef.App = applicationNode.Attributes["name"].Value;
 
-                    XmlNode parent = n.ParentNode;
+                    XmlNode parent = applicationNode.ParentNode;
                     panelDef.PanelName = parent.Attributes["name"].Value;
                     panelDef.PanelBlock = parent.Attributes["block"].Value;
                     panelDef.PanelDesc = parent.Attributes["description"].Value;
@@ -229,7 +229,7 @@ namespace SignsCommon
                         panelDef.Sizes = new List<string>();
                         // Each child element of the Application element adds its name attribute as
                         // one available size.
-                        foreach (XmlNode size in n.OfType<XmlElement>())
+                        foreach (XmlNode size in applicationNode.OfType<XmlElement>())
                             panelDef.Sizes.Add(size.Attributes["name"].Value);
                         panelDefs.Add(panelDef);
                 }
@@ -260,20 +260,20 @@ namespace SignsCommon
                 guideClassNames.Add("Oversized");
 
 
-                foreach (String bname in blockNames)
+                foreach (String blockName in blockNames)
                 {
-                    Common.LogUtility.LogError("searching for blocks: blockName = " + bname);
-                    if (bname.Length == 0) continue;
+                    Common.LogUtility.LogError("searching for blocks: blockName = " + blockName);
+                    if (blockName.Length == 0) continue;
                     // Names starting with '*' are skipped, as are empty names.
-                    if (bname[0] == '*') continue;
+                    if (blockName[0] == '*') continue;
                     // Each library model is repeated once for each of the five guide classes. For
                     // example, 3 models give 15 Spec entries with no sizes.
-                    foreach (String gName in guideClassNames)
+                    foreach (String guideClassName in guideClassNames)
                     {
                         PanelDef panelDef = new PanelDef();
-                        panelDef.App = gName;
-                        panelDef.PanelName = bname;
-                        panelDef.PanelBlock = bname;
+                        panelDef.App = guideClassName;
+                        panelDef.PanelName = blockName;
+                        panelDef.PanelBlock = blockName;
                         panelDef.PanelDesc = "Guide Sign";
                         panelDef.ClassName = "Spec";
                         panelDef.Sizes = new List<string>();
@@ -498,8 +498,8 @@ namespace SignsCommon
                     string x_name = x.Attributes["name"].Value;
                     string y_name = y.Attributes["name"].Value;
 
-                    double x_a = 0, x_b = 0;
-                    double y_a = 0, y_b = 0;
+                    double x_width = 0, x_height = 0;
+                    double y_width = 0, y_height = 0;
 
 
                     // Only digits and 'x' are kept, so "36 x 48 in" becomes "36x48".
@@ -510,37 +510,37 @@ namespace SignsCommon
                     // stays 0, 0.
                     if (x_name.Count(c => c == 'x') == 1 && x_name.IndexOf('x') != 0 && x_name.IndexOf('x') != x_name.Length - 1)
                     {
-                        x_a = double.Parse(x_name.Substring(0, x_name.IndexOf('x')));
-                        x_b = double.Parse(x_name.Substring(x_name.IndexOf('x') + 1));
+                        x_width = double.Parse(x_name.Substring(0, x_name.IndexOf('x')));
+                        x_height = double.Parse(x_name.Substring(x_name.IndexOf('x') + 1));
                     }
 
 
                     if (y_name.Count(c => c == 'x') == 1 && y_name.IndexOf('x') != 0 && y_name.IndexOf('x') != y_name.Length - 1)
                     {
-                        y_a = double.Parse(y_name.Substring(0, y_name.IndexOf('x')));
-                        y_b = double.Parse(y_name.Substring(y_name.IndexOf('x') + 1));
+                        y_width = double.Parse(y_name.Substring(0, y_name.IndexOf('x')));
+                        y_height = double.Parse(y_name.Substring(y_name.IndexOf('x') + 1));
                     }
 
                     // A width of 0 is treated as unparsed, so a parsed "0x5" sorts among the
                     // unparsed names.
-                    if (x_a != 0 && y_a == 0)
+                    if (x_width != 0 && y_width == 0)
                         return -1;
-                    if (x_a == 0 && y_a != 0)
+                    if (x_width == 0 && y_width != 0)
                         return 1;
-                    if (x_a == 0 && y_a == 0)
+                    if (x_width == 0 && y_width == 0)
                         return x_name.CompareTo(y_name);
 
-                    //xa,ya > 0
-                    if (x_a > y_a) return 1;
-                    if (y_a > x_a) return -1;
+                    //x_width,y_width > 0
+                    if (x_width > y_width) return 1;
+                    if (y_width > x_width) return -1;
 
-                    //xa=ya
-                    if (x_a == y_a)
+                    //x_width=y_width
+                    if (x_width == y_width)
                     {
-                        //x_b,y_b > 0
-                        if (x_b > y_b) return 1;
-                        if (y_b > x_b) return -1;
-                        if (x_b == y_b) return 0;
+                        //x_height,y_height > 0
+                        if (x_height > y_height) return 1;
+                        if (y_height > x_height) return -1;
+                        if (x_height == y_height) return 0;
                     }
 
                     //not reached
@@ -573,9 +573,9 @@ namespace SignsCommon
                     return 1;
                 try
                 {
-                    string xa = x.Attributes["name"].Value;
-                    string ya = y.Attributes["name"].Value;
-                    return xa.CompareTo(ya);
+                    string xName = x.Attributes["name"].Value;
+                    string yName = y.Attributes["name"].Value;
+                    return xName.CompareTo(yName);
                 }
                 catch
                 {
