@@ -14,15 +14,15 @@ namespace SignsCommon
     {
       try
       {
-        string assy = "BraviLia";
-        string styl = "ThemeLightMS.xaml";
+        string assemblyName = "BraviLia";
+        string themeFile = "ThemeLightMS.xaml";
         // Clearing first replaces any earlier theme instead of stacking dictionaries.
         window.Resources.MergedDictionaries.Clear();
         // Pack URI into the BraviLia assembly; if it cannot be resolved the error is logged and
         // the element stays unthemed.
         ResourceDictionary resourceDict = new ResourceDictionary
         {
-          Source = new Uri($"pack://application:,,,/{assy};component/Forms/{styl}", UriKind.Absolute)
+          Source = new Uri($"pack://application:,,,/{assemblyName};component/Forms/{themeFile}", UriKind.Absolute)
         };
         window.Resources.MergedDictionaries.Add(resourceDict);
       }
@@ -36,12 +36,12 @@ namespace SignsCommon
     {
       try
       {
-        string assy = "BraviLia";
-        string styl = "ThemeLightMS.xaml";
+        string assemblyName = "BraviLia";
+        string themeFile = "ThemeLightMS.xaml";
         userControl.Resources.MergedDictionaries.Clear();
         ResourceDictionary resourceDict = new ResourceDictionary
         {
-          Source = new Uri($"pack://application:,,,/{assy};component/Forms/{styl}", UriKind.Absolute)
+          Source = new Uri($"pack://application:,,,/{assemblyName};component/Forms/{themeFile}", UriKind.Absolute)
         };
         userControl.Resources.MergedDictionaries.Add(resourceDict);
       }

@@ -17,13 +17,13 @@ namespace SignsCommon
         window.WindowStyle = WindowStyle.SingleBorderWindow;
         window.WindowState = WindowState.Normal;
         window.ResizeMode = resizeMode;
-        string assy = "BraviLia";
-        string sty2 = "ThemeLightMS.xaml";
+        string assemblyName = "BraviLia";
+        string themeFile = "ThemeLightMS.xaml";
         // Same theme as UserControlUtility; clearing prevents duplicate dictionaries.
         window.Resources.MergedDictionaries.Clear();
-        ResourceDictionary resourceDict2 = new ResourceDictionary();
-        resourceDict2.Source = new System.Uri($"pack://application:,,,/{assy};component/Forms/{sty2}", UriKind.Absolute);
-        window.Resources.MergedDictionaries.Add(resourceDict2);
+        ResourceDictionary resourceDict = new ResourceDictionary();
+        resourceDict.Source = new System.Uri($"pack://application:,,,/{assemblyName};component/Forms/{themeFile}", UriKind.Absolute);
+        window.Resources.MergedDictionaries.Add(resourceDict);
       }
       catch (Exception ex)
       {
