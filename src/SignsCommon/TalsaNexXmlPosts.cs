@@ -56,7 +56,7 @@ namespace SignsCommon
         {
             try
             {
-                List<PostDef> lstRet = new List<PostDef>();
+                List<PostDef> results = new List<PostDef>();
                 int iRet = 0;
                 // Each PayItem leaf becomes one PostDef; the four ancestors supply sign type,
                 // state, mounting and installation.
@@ -85,18 +85,18 @@ namespace SignsCommon
                     };
                     // Walk upward in fixed order: SignType, State, Mounting, InstallationMethod,
                     // matching the path above.
-                    XmlNode tmp = node.ParentNode;
-                    postDef.SignType = tmp.Attributes["name"].Value;
-                    tmp = tmp.ParentNode;
-                    postDef.State = tmp.Attributes["name"].Value;
-                    tmp = tmp.ParentNode;
-                    postDef.Mounting = tmp.Attributes["name"].Value;
-                    tmp = tmp.ParentNode;
-                    postDef.Installation = tmp.Attributes["name"].Value;
-                    lstRet.Add(postDef);
+                    XmlNode ancestor = node.ParentNode;
+                    postDef.SignType = ancestor.Attributes["name"].Value;
+                    ancestor = ancestor.ParentNode;
+                    postDef.State = ancestor.Attributes["name"].Value;
+                    ancestor = ancestor.ParentNode;
+                    postDef.Mounting = ancestor.Attributes["name"].Value;
+                    ancestor = ancestor.ParentNode;
+                    postDef.Installation = ancestor.Attributes["name"].Value;
+                    results.Add(postDef);
 
                 }
-                return lstRet;
+                return results;
             }
             catch (Exception ex) { Console.WriteLine("TalsaNexXmlPosts - GetPostDefs: " + ex.Message); }
             // Null, not an empty list, signals that the file could not be read.
@@ -112,7 +112,7 @@ namespace SignsCommon
             {
                 // Throws into the catch when StateSymbology is absent, giving null.
                 XmlNodeList nodes = peltelinXmlDoc.TalsaNexXmlDoc.SelectSingleNode(Path_State_Symbology).ChildNodes;
-                Dictionary<string, string> postDefDict = new Dictionary<string, string>();
+                Dictionary<string, string> postLayers = new Dictionary<string, string>();
                 foreach (XmlNode node in nodes.OfType<XmlElement>())
                 {
                     // Only states whose set attribute equals "true", in any case, are included;
@@ -120,9 +120,9 @@ namespace SignsCommon
                     bool isSet = node.Attributes["set"].Value.ToLower() == "true";
                     if (!isSet) continue;
                     // A repeated state element name throws and the whole result becomes null.
-                    postDefDict.Add(node.Name, node.Attributes["post_layer"].Value);
+                    postLayers.Add(node.Name, node.Attributes["post_layer"].Value);
                 }
-                return postDefDict;
+                return postLayers;
             }
             catch (Exception ex) { Console.WriteLine("TalsaNexXmlPosts - GetPostLayers: " + ex.Message); }
             return null;
@@ -139,18 +139,18 @@ namespace SignsCommon
                 // Returns enabled state names ordered by their numeric key attribute, e.g. keys
                 // 3,1,2 give the states in order 1,2,3.
                 XmlNodeList nodes = peltelinXmlDoc.TalsaNexXmlDoc.SelectSingleNode(Path_State_Symbology).ChildNodes;
-                Dictionary<int, string> dict = new Dictionary<int, string>();
+                Dictionary<int, string> statesByKey = new Dictionary<int, string>();
                 foreach (XmlNode node in nodes.OfType<XmlElement>())
                 {
                     bool isSet = node.Attributes["set"].Value.ToLower() == "true";
                     if (!isSet) continue;
                     // A non-integer or duplicate key throws, so the whole call returns null.
                     int key = int.Parse(node.Attributes["key"].Value);
-                    dict.Add(key, node.Name);
+                    statesByKey.Add(key, node.Name);
                 }
-                var psts = new List<string>();
-                foreach (var item in dict.OrderBy(a => a.Key).ToList()) psts.Add(item.Value);
-                return psts;
+                var postStates = new List<string>();
+                foreach (var item in statesByKey.OrderBy(a => a.Key).ToList()) postStates.Add(item.Value);
+                return postStates;
             }
             catch (Exception ex) { Console.WriteLine("TalsaNexXmlPosts - GetPostStates: " + ex.Message); }
             return null;
@@ -188,15 +188,15 @@ namespace SignsCommon
                     XmlNodeList nodes = peltelinXmlDoc.TalsaNexXmlDoc.SelectNodes("ApplicationSettings/DefaultProperties/Post");
                     foreach (XmlNode node in nodes)
                     {
-                        PostDefaults obj = new PostDefaults();
-                        obj.installation = node.Attributes["installation"].Value;
-                        obj.mounting = node.Attributes["mounting"].Value;
-                        obj.state = node.Attributes["state"].Value;
-                        obj.signtype = node.Attributes["signtype"].Value;
-                        obj.option = node.Attributes["option"].Value;
-                        obj.payitemname = node.Attributes["payitemname"].Value;
-                        obj.payitemdesc = node.Attributes["payitemdesc"].Value;
-                        ret.Add(obj);
+                        PostDefaults postDefaults = new PostDefaults();
+                        postDefaults.installation = node.Attributes["installation"].Value;
+                        postDefaults.mounting = node.Attributes["mounting"].Value;
+                        postDefaults.state = node.Attributes["state"].Value;
+                        postDefaults.signtype = node.Attributes["signtype"].Value;
+                        postDefaults.option = node.Attributes["option"].Value;
+                        postDefaults.payitemname = node.Attributes["payitemname"].Value;
+                        postDefaults.payitemdesc = node.Attributes["payitemdesc"].Value;
+                        ret.Add(postDefaults);
                     }
                 }
                 catch (Exception ex) { Common.LogUtility.LogEx(ex); }
