@@ -72,7 +72,7 @@ namespace BraviLia
             HitPath locateResult = DoLocate(ev, true, 1);
             if (locateResult == null)
                 return false;
-            Element element = ((DisplayPath)locateResult).GetCursorElement();
+            Element element = locateResult.GetCursorElement();
             if (element == null)
                 return false;
 

@@ -103,7 +103,7 @@ namespace BraviLia
 
             // The interop element is needed because ProjectPointOnPerpendicular2 is only on the
             // COM IntersectableElement.
-            return (Bentley.Interop.MicroStationDGN.Element)Common.ElementUtility.GetElementByID64((long)Data.AlignmentFromProperty.Element.ElementId, true);
+            return Common.ElementUtility.GetElementByID64((long)Data.AlignmentFromProperty.Element.ElementId, true);
         }
 
         private double ConvertMasterToUor(double numberInMeters)
@@ -183,7 +183,7 @@ namespace BraviLia
             HitPath locateResult = DoLocate(ev, true, 0);
             if (locateResult == null)
                 return false;
-            element = ((DisplayPath)locateResult).GetCursorElement();
+            element = locateResult.GetCursorElement();
             if (element == null)
                 return false;
 
