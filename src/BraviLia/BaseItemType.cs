@@ -109,8 +109,7 @@ namespace BraviLia
         {
             try
             {
-                CustomItemHost customItemHost1 = new CustomItemHost(this.element, false);
-                return customItemHost1.GetCustomItem(LibraryName, TypeName);
+                return new CustomItemHost(this.element, false).GetCustomItem(LibraryName, TypeName);
             }
             catch { }
 

@@ -276,8 +276,7 @@ namespace BraviLia
                 res.UpdateElementsAndDrawConnectorLines();
 
                 TalsaNex.ImportAssembly(res.AssemblyItemTypeCopy); // registers the copied elements with this application
-                List<PostItemType> copiedPostItemTypes = res.CopiedPostItemTypes;
-                foreach (PostItemType copiedPostItemType in copiedPostItemTypes)
+                foreach (PostItemType copiedPostItemType in res.CopiedPostItemTypes)
                 {
                     // Posts that belong to a different assembly are registered separately; the
                     // rest are already covered by the import above.

@@ -160,8 +160,7 @@ namespace BraviLia
         /// </summary>
         public static void TransformElements(CopyAssemblyTool tool, CopyAssemblyTransformParameters tmParams)
         {
-            var newTool = new CopyAssemblyToolTransformations(tool, tool.Data);
-            newTool.Transform(tmParams);
+            new CopyAssemblyToolTransformations(tool, tool.Data).Transform(tmParams);
         }
 
         /// <summary>
@@ -169,8 +168,7 @@ namespace BraviLia
         /// </summary>
         public static void TransformAndRedrawDynamicElements(CopyAssemblyTool tool, DPoint3d eventPoint)
         {
-            var newTool = new CopyAssemblyToolTransformations(tool, tool.Data);
-            newTool.TransformAndRedrawDynamicElements(eventPoint);
+            new CopyAssemblyToolTransformations(tool, tool.Data).TransformAndRedrawDynamicElements(eventPoint);
         }
     }
 }

@@ -734,7 +734,7 @@ namespace BraviLia
                     {
                         if (subelements.Current.IsChainableElement())
                         {
-                            var asChain = subelements.Current; chainList.Add(asChain.AsChainableElement());
+                            chainList.Add(subelements.Current.AsChainableElement());
                         }
 
                     }

@@ -53,10 +53,9 @@ namespace BraviLia
             get
             {
                 var id = element.ID64;
-                var idelment = new ElementId(ref id);
+                var elementId = new ElementId(ref id);
                 var dgnmodel = SignsApp.GetActiveDgnModel();
-                var labelelment = dgnmodel.FindElementById(idelment);
-                return labelelment;
+                return dgnmodel.FindElementById(elementId);
             }
         }
         private double factor

@@ -634,9 +634,7 @@ namespace BraviLia
             textBlock.AppendText(text);
 
             // create text element
-            var textHandler = TextHandlerBase.CreateElement(null, textBlock);
-
-            return textHandler;
+            return TextHandlerBase.CreateElement(null, textBlock);
         }
 
         /// <summary>
