@@ -20,7 +20,7 @@ namespace BraviLia
         /// <summary>
         /// This method returns list of vertices created by Sub elements of complex shape.
         /// </summary>
-        private Point3d[] GetVerticesFromComplextShape(ComplexShapeElement complexShape)
+        private Point3d[] GetVerticesFromComplexShape(ComplexShapeElement complexShape)
         {
             List<Point3d> vertices = new List<Point3d>();
             ElementEnumerator subElements = complexShape.GetSubElements();
@@ -51,8 +51,8 @@ namespace BraviLia
         {
             try
             {
-                Point3d[] smallShapeVertices = GetVerticesFromComplextShape(smallComplexShape);
-                Point3d[] bigShapeVertices = GetVerticesFromComplextShape(bigComplexShape);
+                Point3d[] smallShapeVertices = GetVerticesFromComplexShape(smallComplexShape);
+                Point3d[] bigShapeVertices = GetVerticesFromComplexShape(bigComplexShape);
                 for (int i = 0; i < smallShapeVertices.Count(); i++)
                 {
                     if (0 > SignsApp.microstation.Point3dInPolygonXY(smallShapeVertices[i],
@@ -235,7 +235,7 @@ namespace BraviLia
 
                 string libname = panel.BlockLibrary;
                 string cellname = panel.BlockName;
-                string celllibFolder = string.Empty;
+                string cellLibraryPath = string.Empty;
 
                 if (string.IsNullOrWhiteSpace(cellname))
                 {
@@ -247,8 +247,8 @@ namespace BraviLia
                 {
                     // For guide signs the cell library is the file userCustomGuide. libname is set
                     // to its folder, but it is not used after this point.
-                    celllibFolder = Properties.Settings.Default.userCustomGuide;
-                    FileInfo fi = new FileInfo(celllibFolder);
+                    cellLibraryPath = Properties.Settings.Default.userCustomGuide;
+                    FileInfo fi = new FileInfo(cellLibraryPath);
                     libname = fi.DirectoryName;
                 }
                 else
@@ -265,10 +265,10 @@ namespace BraviLia
                     }
                     // Plain string concatenation, so userPanelBlockFolder must end with a
                     // backslash, as BrowseLocalFolder guarantees.
-                    celllibFolder = Properties.Settings.Default.userPanelBlockFolder + libname;
+                    cellLibraryPath = Properties.Settings.Default.userPanelBlockFolder + libname;
                 }
 
-                if (!File.Exists(celllibFolder))
+                if (!File.Exists(cellLibraryPath))
                 {
                     return;
                 }
@@ -276,7 +276,7 @@ namespace BraviLia
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'MicroStation' is unsupported on: 'ios', 'maccatalyst', 'tvos'
                 // The cell library must be attached before CreateCellElement3 can find the cell by
                 // name.
-                SignsApp.microstation.AttachCellLibrary(celllibFolder, default(MsdConversionMode));
+                SignsApp.microstation.AttachCellLibrary(cellLibraryPath, default(MsdConversionMode));
 #pragma warning restore CA1416 // This call site is reachable on all platforms. 'MicroStation' is unsupported on: 'ios', 'maccatalyst', 'tvos'
 
                 //Get Cell Data
@@ -294,18 +294,18 @@ namespace BraviLia
                     return;
                 }
 
-                ElementEnumerator cellElement = cell.GetSubElements();
+                ElementEnumerator subElements = cell.GetSubElements();
 
-                int b = 0;
-                cellElement.Reset();
-                while (cellElement.MoveNext())
+                int fieldIndex = 0;
+                subElements.Reset();
+                while (subElements.MoveNext())
                 {
-                    Element element = cellElement.Current;
+                    Element element = subElements.Current;
                     if (element.IsGraphical && element.IsTextElement() && element.AsTextElement().DataEntryRegionsCount > 0)
                     {
-                        panel.Fields[b] = "";
-                        panel.FieldsUsed[b] = true;
-                        b++;
+                        panel.Fields[fieldIndex] = "";
+                        panel.FieldsUsed[fieldIndex] = true;
+                        fieldIndex++;
                     }
                 }
             }
@@ -334,22 +334,22 @@ namespace BraviLia
                 ModelReference model = SignsApp.microstation.ActiveModelReference;
 
                 long id = panelElementId;
-                Element modelele = model.GetElementByID(ref id);
-                var cell = modelele.AsCellElement();
-                ElementEnumerator cellElement = cell.GetSubElements();
+                Element panelElement = model.GetElementByID(ref id);
+                var cell = panelElement.AsCellElement();
+                ElementEnumerator subElements = cell.GetSubElements();
 
-                int b = 0;
-                cellElement.Reset();
-                while (cellElement.MoveNext())
+                int fieldIndex = 0;
+                subElements.Reset();
+                while (subElements.MoveNext())
                 {
                     // The placed panel cell's own data entry texts, in the order SetFields(panel)
                     // numbers them in the library cell.
-                    Element ee = cellElement.Current;
-                    if (ee.IsGraphical && ee.IsTextElement() && ee.AsTextElement().DataEntryRegionsCount > 0)
+                    Element element = subElements.Current;
+                    if (element.IsGraphical && element.IsTextElement() && element.AsTextElement().DataEntryRegionsCount > 0)
                     {
-                        panel.Fields[b] = ee.AsTextElement().get_DataEntryRegionText(1);
-                        panel.FieldsUsed[b] = true;
-                        b++;
+                        panel.Fields[fieldIndex] = element.AsTextElement().get_DataEntryRegionText(1);
+                        panel.FieldsUsed[fieldIndex] = true;
+                        fieldIndex++;
                     }
                 }
             }
