@@ -231,8 +231,8 @@ namespace BraviLia
                         // as top-level ones.
                         var modelReference = SignsApp.microstation.ActiveModelReference;
                         long elementId = (long)element.ElementId;
-                        var element2 = modelReference.GetElementByID(ref elementId);
-                        var cell = element2.AsCellElement();
+                        var interopElement = modelReference.GetElementByID(ref elementId);
+                        var cell = interopElement.AsCellElement();
                         var subElements = cell.GetSubElements();
 
                         subElements.Reset();

@@ -66,9 +66,9 @@ namespace BraviLia
         {
             try
             {
-                long element_id = e.ID64;
-                var element_id_ = new Bentley.DgnPlatformNET.ElementId(ref element_id);
-                var element = e.ModelReference.IsAttachment ? null : SignsApp.GetActiveDgnModel().FindElementById(element_id_);
+                long id64 = e.ID64;
+                var elementId = new Bentley.DgnPlatformNET.ElementId(ref id64);
+                var element = e.ModelReference.IsAttachment ? null : SignsApp.GetActiveDgnModel().FindElementById(elementId);
 
                 
                 if (element == null)
@@ -77,7 +77,7 @@ namespace BraviLia
                     {
                         if (!attachment.IsMissingFile && attachment.LogicalName == e.ModelReference.AsAttachment.LogicalName)
                         {
-                            element = attachment.GetDgnModel().FindElementById(element_id_);
+                            element = attachment.GetDgnModel().FindElementById(elementId);
                             
                         }
 
@@ -123,7 +123,7 @@ namespace BraviLia
                     return;
                 }
 
-                List<ChainableElement> _curves = new List<ChainableElement>();
+                List<ChainableElement> curves = new List<ChainableElement>();
                 // The complex element is split into its chainable pieces; other sub-elements are
                 // skipped. The panel command starts only when at least one curve is found.
                 if (e.IsComplexElement())
@@ -136,18 +136,18 @@ namespace BraviLia
                         if (enumerator.Current.IsChainableElement())
                         {
                             Element curve = enumerator.Current;
-                            _curves.Add(curve.AsChainableElement());
+                            curves.Add(curve.AsChainableElement());
                         }
                     }
                 }
                 else if (e.IsChainableElement())
                 {
-                    _curves.Add(e.AsChainableElement());
+                    curves.Add(e.AsChainableElement());
                 }
 
-                if (_curves.Count() > 0)
+                if (curves.Count() > 0)
                 {
-                    TalsaNex.AlignmentSelection.SetElements(_curves, SignsApp.microstation);
+                    TalsaNex.AlignmentSelection.SetElements(curves, SignsApp.microstation);
                     SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPanelsAlignment(), false);
                 }
             }

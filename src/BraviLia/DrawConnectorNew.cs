@@ -62,24 +62,24 @@ namespace BraviLia
                         cq.CalcElementRange(out erange);
                         cq.GetOrientation(out emat);
                         Bentley.GeometryNET.DPoint3d cc = new DPoint3d(0, 0, 0);
-                        Bentley.GeometryNET.DPoint3d L = new DPoint3d(0, 0, 0);
+                        Bentley.GeometryNET.DPoint3d corner = new DPoint3d(0, 0, 0);
                         List<DPoint3d> dpts = new List<DPoint3d>();
                         // Closed rectangle from the range corners: Low, (Low.X, High.Y), High,
                         // (High.X, Low.Y), back to Low. For example Low (0,0) and High (4,2) give
                         // (0,0),(0,2),(4,2),(4,0),(0,0).
                         dpts.Add(erange.Low);
-                        L = erange.Low;
-                        L.Y = erange.High.Y;
-                        dpts.Add(L);
+                        corner = erange.Low;
+                        corner.Y = erange.High.Y;
+                        dpts.Add(corner);
                         dpts.Add(erange.High);
-                        L = erange.Low;
-                        L.X = erange.High.X;
-                        dpts.Add(L);
+                        corner = erange.Low;
+                        corner.X = erange.High.X;
+                        dpts.Add(corner);
                         dpts.Add(erange.Low);
 
-                        DSegment3d sg3 = new DSegment3d(erange.Low, erange.High);
+                        DSegment3d diagonal = new DSegment3d(erange.Low, erange.High);
 
-                        LineElement le = new LineElement(SignsApp.GetActiveDgnModel(), null, sg3);
+                        LineElement le = new LineElement(SignsApp.GetActiveDgnModel(), null, diagonal);
                         // Gets the midpoint of the range diagonal; with the range above that is
                         // (2,1).
                         le.GetCurveVector().GetPrimitive(0).FractionToPoint(.5, out cc);
@@ -102,18 +102,18 @@ namespace BraviLia
 
                         dpts.Clear();
                         dpts.Add(erange2.Low);
-                        L = erange2.Low;
-                        L.Y = erange2.High.Y;
-                        dpts.Add(L);
+                        corner = erange2.Low;
+                        corner.Y = erange2.High.Y;
+                        dpts.Add(corner);
                         dpts.Add(erange2.High);
-                        L = erange2.Low;
-                        L.X = erange2.High.X;
-                        dpts.Add(L);
+                        corner = erange2.Low;
+                        corner.X = erange2.High.X;
+                        dpts.Add(corner);
                         dpts.Add(erange2.Low);
 
-                        sg3 = new DSegment3d(erange2.Low, erange2.High);
+                        diagonal = new DSegment3d(erange2.Low, erange2.High);
 
-                        le = new LineElement(SignsApp.GetActiveDgnModel(), null, sg3);
+                        le = new LineElement(SignsApp.GetActiveDgnModel(), null, diagonal);
                         le.GetCurveVector().GetPrimitive(0).FractionToPoint(.5, out cc);
 
 

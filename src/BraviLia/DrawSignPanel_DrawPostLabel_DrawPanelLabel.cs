@@ -670,13 +670,13 @@ namespace BraviLia
                 // Stores the picked element's id for later alignment placement steps.
                 TalsaNex.m_alignmentElementID = e.ID64;
 
-                var idd = e.ID64;
+                var id64 = e.ID64;
 
-                ElementId _nativeElementId = new ElementId(ref idd);
+                ElementId nativeElementId = new ElementId(ref id64);
 
                 // Ids are numbered per file, so an element picked in a reference is looked up only
                 // in its own attachment, even when the active model holds the same id.
-                Bentley.DgnPlatformNET.Elements.Element nativeElement = e.ModelReference.IsAttachment ? null : SignsApp.GetActiveDgnModel().FindElementById(_nativeElementId);
+                Bentley.DgnPlatformNET.Elements.Element nativeElement = e.ModelReference.IsAttachment ? null : SignsApp.GetActiveDgnModel().FindElementById(nativeElementId);
 
                 // The ID may belong to a referenced model. Attachments with missing files or
                 // another logical name are skipped, and the search stops at the first match.
@@ -687,7 +687,7 @@ namespace BraviLia
                     {
                         if (!reference.IsMissingFile && reference.LogicalName == e.ModelReference.AsAttachment.LogicalName)
                         {
-                            nativeElement = reference.GetDgnModel().FindElementById(_nativeElementId);
+                            nativeElement = reference.GetDgnModel().FindElementById(nativeElementId);
                         }
 
                         if (nativeElement != null) { break; }

@@ -173,9 +173,9 @@ namespace BraviLia {
                         // The restored copy is validated too. A broken embedded resource throws
                         // into the catch below, which tries one more replacement.
                         settings = DeserializeFromFile(filespec);
-                        string report2;
-                        if (!settings.Validate(filespec, out report2)) {
-                            WriteValidationReport(report2);
+                        string restoredReport;
+                        if (!settings.Validate(filespec, out restoredReport)) {
+                            WriteValidationReport(restoredReport);
                             throw new InvalidDataException("SettingsDefault.xml validation failed after replacement.");
                         }
                         return settings;
@@ -196,17 +196,17 @@ namespace BraviLia {
                 try {
                     if (TryReplaceWithEmbedded(filespec)) {
                         GeneralSettings s = DeserializeFromFile(filespec);
-                        string report3;
-                        if (!s.Validate(filespec, out report3)) {
-                            WriteValidationReport(report3);
+                        string restoredReport;
+                        if (!s.Validate(filespec, out restoredReport)) {
+                            WriteValidationReport(restoredReport);
                             throw new InvalidDataException("SettingsDefault.xml validation failed after replacement.");
                         }
                         return s;
                     }
                 }
-                catch (Exception inner2) {
-                    LoggerUtility.Log("GeneralSettings - LoadFromFile (replace and retry failed): " + inner2.Message);
-                    LoggerUtility.LogEx(inner2);
+                catch (Exception retryEx) {
+                    LoggerUtility.Log("GeneralSettings - LoadFromFile (replace and retry failed): " + retryEx.Message);
+                    LoggerUtility.LogEx(retryEx);
                     try {
                         Active.CriticalNotificationBox("SettingsDefault.xml is invalid and could not be replaced. The program will not work correctly without this file. Please contact support.");
                     }
