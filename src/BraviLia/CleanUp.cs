@@ -34,8 +34,8 @@ namespace BraviLia
 
                 // The element collection is iterated twice. The first pass collects names and the
                 // second pass matches elements against the repeated ones.
-                ModelElementsCollection models = SignsApp.GetActiveDgnModel().GetGraphicElements();
-                foreach (Element element in models)
+                ModelElementsCollection elements = SignsApp.GetActiveDgnModel().GetGraphicElements();
+                foreach (Element element in elements)
                 {
                     AssemblyItemType item = new AssemblyItemType(element);
                     if (item.IsValid)
@@ -51,7 +51,7 @@ namespace BraviLia
                 // Keeps only the names that occur more than once. For example, A, B, A becomes A.
                 assemblyNames = assemblyNames.GroupBy(x => x).Where(group => group.Count() > 1).Select(group => group.Key).ToList();
 
-                foreach (Element element in models)
+                foreach (Element element in elements)
                 {
                     AssemblyItemType item = new AssemblyItemType(element);
                     if (item.IsValid)
@@ -89,8 +89,8 @@ namespace BraviLia
             {
                 List<string> postNames = new List<string>();
                 List<ElementId> duplicateIds = new List<ElementId>();
-                ModelElementsCollection models = SignsApp.GetActiveDgnModel().GetGraphicElements();
-                foreach (Element element in models)
+                ModelElementsCollection elements = SignsApp.GetActiveDgnModel().GetGraphicElements();
+                foreach (Element element in elements)
                 {
                     PostItemType item = new PostItemType(element);
                     if (item.IsValid)
@@ -107,7 +107,7 @@ namespace BraviLia
 
                 postNames = postNames.GroupBy(x => x).Where(group => group.Count() > 1).Select(group => group.Key).ToList();
 
-                foreach (Element element in models)
+                foreach (Element element in elements)
                 {
                     PostItemType item = new PostItemType(element);
                     if (item.IsValid)
@@ -144,8 +144,8 @@ namespace BraviLia
                 List<ElementId> signIds = new List<ElementId>();
                 List<ElementId> duplicateIds = new List<ElementId>();
 
-                ModelElementsCollection models = SignsApp.GetActiveDgnModel().GetGraphicElements();
-                foreach (Element element in models)
+                ModelElementsCollection elements = SignsApp.GetActiveDgnModel().GetGraphicElements();
+                foreach (Element element in elements)
                 {
                     LabelItemType labelItem = new LabelItemType(element);
                     // A label with an empty or non-numeric Id is skipped; it belongs to no sign
@@ -159,7 +159,7 @@ namespace BraviLia
 
                 signIds = signIds.GroupBy(x => x).Where(group => group.Count() > 1).Select(group => group.Key).ToList();
 
-                foreach (Element element in models)
+                foreach (Element element in elements)
                 {
                     LabelItemType labelItem = new LabelItemType(element);
                     if (labelItem.IsValid)
@@ -215,12 +215,12 @@ namespace BraviLia
             try
             {
                 List<ElementId> orphanedLabels = new List<ElementId>();
-                ModelElementsCollection models = SignsApp.GetActiveDgnModel().GetGraphicElements();
+                ModelElementsCollection elements = SignsApp.GetActiveDgnModel().GetGraphicElements();
 
                 // Ids are compared as strings, so labelItem.Id must be formatted the same way as
                 // ElementId.ToString().
                 List<string> includedIds = new List<string>();
-                foreach (Element element in models)
+                foreach (Element element in elements)
                 {
                     if (element.ElementType == Bentley.DgnPlatformNET.MSElementType.CellHeader)
                     { 
@@ -247,7 +247,7 @@ namespace BraviLia
                 }
                
 
-                foreach (Element element in models)
+                foreach (Element element in elements)
                 {
                     LabelItemType labelItem = new LabelItemType(element);
                     if (labelItem.IsValid)
@@ -316,9 +316,9 @@ namespace BraviLia
             try
             {
                 List<ElementId> orphanedAssemblies = new List<ElementId>();
-                ModelElementsCollection models = SignsApp.GetActiveDgnModel().GetGraphicElements();
+                ModelElementsCollection elements = SignsApp.GetActiveDgnModel().GetGraphicElements();
 
-                foreach (Element element in models)
+                foreach (Element element in elements)
                 {
                     AssemblyItemType assemblyItem = new AssemblyItemType(element);
                     if (assemblyItem.IsValid)
@@ -332,12 +332,12 @@ namespace BraviLia
 
                 // Posts whose alignment is missing go into the same list as assemblies. The result
                 // therefore mixes both kinds.
-                foreach (Element element in models)
+                foreach (Element element in elements)
                 {
-                    PostItemType labelItem = new PostItemType(element);
-                    if (labelItem.IsValid)
+                    PostItemType postItem = new PostItemType(element);
+                    if (postItem.IsValid)
                     {
-                        if (!string.IsNullOrWhiteSpace(labelItem.Alignment) && !AlignmentUtility.AlignmentExists(labelItem.Alignment))
+                        if (!string.IsNullOrWhiteSpace(postItem.Alignment) && !AlignmentUtility.AlignmentExists(postItem.Alignment))
                         {
                             orphanedAssemblies.Add(element.ElementId);
                         }
@@ -359,11 +359,11 @@ namespace BraviLia
             // Zoom view index from user settings, defaulting to 4. Values outside the range 1 to 8
             // fall back to 4. A setting that is not numeric makes Convert throw, and the calling
             // Focus method logs the error.
-            int referenceLogicalGridZoom = 4;
+            int viewIndex = 4;
             if (BraviLia.Properties.Settings.Default.userZoomView.Trim().Length > 0)
             {
-                referenceLogicalGridZoom = Convert.ToInt32(BraviLia.Properties.Settings.Default.userZoomView);
-                if (referenceLogicalGridZoom < 1 || referenceLogicalGridZoom > 8) referenceLogicalGridZoom = 4;
+                viewIndex = Convert.ToInt32(BraviLia.Properties.Settings.Default.userZoomView);
+                if (viewIndex < 1 || viewIndex > 8) viewIndex = 4;
             }
 
             DPoint3d eCenter = new DPoint3d(0.0, 0.0, 0.0);
@@ -374,7 +374,7 @@ namespace BraviLia
             ViewGroupCollection viewGroups = SignsApp.GetActiveDgnFile().GetViewGroups();
 
             ViewGroup vGroup = viewGroups.GetActive();
-            ViewInformation vi = viewGroups.GetActiveViewInformation(referenceLogicalGridZoom);
+            ViewInformation vi = viewGroups.GetActiveViewInformation(viewIndex);
             // The view keeps its extent (units of resolution) and its origin moves so that the
             // snap origin is at the centre of the view.
             DPoint3d uorCenter = PlacementGuide.ToUor(eCenter);
@@ -382,7 +382,7 @@ namespace BraviLia
             zoomTo.Y = uorCenter.Y - vi.Delta.Y / 2.0;
             zoomTo.Z = uorCenter.Z - vi.Delta.Z / 2.0;
             vi.SetGeometry(zoomTo, vi.Delta, vi.Rotation);
-            vGroup.SetViewInformation(vi, referenceLogicalGridZoom);
+            vGroup.SetViewInformation(vi, viewIndex);
             vGroup.SaveChanges();
         }
 
