@@ -37,48 +37,48 @@ namespace BraviLia
                 id = new ElementId(ref eId);
                 Bentley.DgnPlatformNET.Elements.Element element2 = SignsApp.GetActiveDgnModel().FindElementById(id);
 
-                using (ItemTypeLibrary labelItemTypeLibrary = ItemTypeLibrary.FindByName("SignITL", SignsApp.GetActiveDgnFile()))
+                using (ItemTypeLibrary library = ItemTypeLibrary.FindByName("SignITL", SignsApp.GetActiveDgnFile()))
                 {
                     host = new CustomItemHost(element2, false);
                     // If the library has no SignPostIT type this is null and ApplyCustomItem fails
                     // inside the try.
-                    ItemType panelItemType = labelItemTypeLibrary.ItemTypes.FirstOrDefault(a => a.Name == "SignPostIT");
-                    IDgnECInstance panelItemTypeInstance = host.ApplyCustomItem(panelItemType);
+                    ItemType postItemType = library.ItemTypes.FirstOrDefault(a => a.Name == "SignPostIT");
+                    IDgnECInstance postItemTypeInstance = host.ApplyCustomItem(postItemType);
                     // If the source element lacks the item or property, FindPropertyValue gives
                     // nothing usable and the copy stops at that property; earlier properties stay
                     // written because each one is written out on its own.
-                    panelItemTypeInstance.GetPropertyValue("PayItemNumber").StringValue = itemInstance.FindPropertyValue("PayItemNumber", false, false, false).StringValue;
-                    panelItemTypeInstance.WriteChanges();
+                    postItemTypeInstance.GetPropertyValue("PayItemNumber").StringValue = itemInstance.FindPropertyValue("PayItemNumber", false, false, false).StringValue;
+                    postItemTypeInstance.WriteChanges();
 
-                    panelItemTypeInstance.GetPropertyValue("PayItemDescription").StringValue = itemInstance.FindPropertyValue("PayItemDescription", false, false, false).StringValue;
-                    panelItemTypeInstance.WriteChanges();
+                    postItemTypeInstance.GetPropertyValue("PayItemDescription").StringValue = itemInstance.FindPropertyValue("PayItemDescription", false, false, false).StringValue;
+                    postItemTypeInstance.WriteChanges();
 
-                    panelItemTypeInstance.GetPropertyValue("UnitOfMeasure").StringValue = itemInstance.FindPropertyValue("UnitOfMeasure", false, false, false).StringValue;
-                    panelItemTypeInstance.WriteChanges();
+                    postItemTypeInstance.GetPropertyValue("UnitOfMeasure").StringValue = itemInstance.FindPropertyValue("UnitOfMeasure", false, false, false).StringValue;
+                    postItemTypeInstance.WriteChanges();
 
-                    panelItemTypeInstance.GetPropertyValue("AssemblyName").StringValue = itemInstance.FindPropertyValue("AssemblyName", false, false, false).StringValue;
-                    panelItemTypeInstance.WriteChanges();
+                    postItemTypeInstance.GetPropertyValue("AssemblyName").StringValue = itemInstance.FindPropertyValue("AssemblyName", false, false, false).StringValue;
+                    postItemTypeInstance.WriteChanges();
 
-                    panelItemTypeInstance.GetPropertyValue("Installation").StringValue = itemInstance.FindPropertyValue("Installation", false, false, false).StringValue;
-                    panelItemTypeInstance.WriteChanges();
+                    postItemTypeInstance.GetPropertyValue("Installation").StringValue = itemInstance.FindPropertyValue("Installation", false, false, false).StringValue;
+                    postItemTypeInstance.WriteChanges();
 
-                    panelItemTypeInstance.GetPropertyValue("Mounting").StringValue = itemInstance.FindPropertyValue("Mounting", false, false, false).StringValue;
-                    panelItemTypeInstance.WriteChanges();
+                    postItemTypeInstance.GetPropertyValue("Mounting").StringValue = itemInstance.FindPropertyValue("Mounting", false, false, false).StringValue;
+                    postItemTypeInstance.WriteChanges();
 
-                    panelItemTypeInstance.GetPropertyValue("State").StringValue = itemInstance.FindPropertyValue("State", false, false, false).StringValue;
-                    panelItemTypeInstance.WriteChanges();
+                    postItemTypeInstance.GetPropertyValue("State").StringValue = itemInstance.FindPropertyValue("State", false, false, false).StringValue;
+                    postItemTypeInstance.WriteChanges();
 
-                    panelItemTypeInstance.GetPropertyValue("SignType").StringValue = itemInstance.FindPropertyValue("SignType", false, false, false).StringValue;
-                    panelItemTypeInstance.WriteChanges();
+                    postItemTypeInstance.GetPropertyValue("SignType").StringValue = itemInstance.FindPropertyValue("SignType", false, false, false).StringValue;
+                    postItemTypeInstance.WriteChanges();
 
-                    panelItemTypeInstance.GetPropertyValue("Option").StringValue = itemInstance.FindPropertyValue("Option", false, false, false).StringValue;
-                    panelItemTypeInstance.WriteChanges();
+                    postItemTypeInstance.GetPropertyValue("Option").StringValue = itemInstance.FindPropertyValue("Option", false, false, false).StringValue;
+                    postItemTypeInstance.WriteChanges();
 
-                    panelItemTypeInstance.GetPropertyValue("BlockName").StringValue = itemInstance.FindPropertyValue("BlockName", false, false, false).StringValue;
-                    panelItemTypeInstance.WriteChanges();
+                    postItemTypeInstance.GetPropertyValue("BlockName").StringValue = itemInstance.FindPropertyValue("BlockName", false, false, false).StringValue;
+                    postItemTypeInstance.WriteChanges();
 
-                    panelItemTypeInstance.GetPropertyValue("Station").StringValue = itemInstance.FindPropertyValue("Station", false, false, false).StringValue;
-                    panelItemTypeInstance.WriteChanges();
+                    postItemTypeInstance.GetPropertyValue("Station").StringValue = itemInstance.FindPropertyValue("Station", false, false, false).StringValue;
+                    postItemTypeInstance.WriteChanges();
                 }
             }
             catch (Exception ex)
