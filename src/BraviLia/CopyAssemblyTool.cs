@@ -108,12 +108,11 @@ namespace BraviLia
 
         private double ConvertMasterToUor(double numberInMeters)
         {
-            // The variable name says per millimetre, but this is UORs per master unit. A value is
-            // first turned into master units, then scaled, so 2 master units at 10000 UORs per
-            // unit gives 20000.
-            double uorsPerMM = SignsApp.microstation.ActiveModelReference.UORsPerMasterUnit;
-            double mm = Common.ObjectUtility.ConvertMeterToMaster(numberInMeters);
-            return uorsPerMM * mm;
+            // A value is first turned into master units, then scaled, so 2 master units at 10000
+            // UORs per unit gives 20000.
+            double uorsPerMasterUnit = SignsApp.microstation.ActiveModelReference.UORsPerMasterUnit;
+            double masterUnits = Common.ObjectUtility.ConvertMeterToMaster(numberInMeters);
+            return uorsPerMasterUnit * masterUnits;
         }
 
         /// <summary>

@@ -149,10 +149,10 @@ namespace BraviLia
         {
             get
             {
-                Element parentLabel = Common.ElementUtility.GetElementByID64(TalsaNex.PostLabelId);
-                if (parentLabel != null)
+                Element post = Common.ElementUtility.GetElementByID64(TalsaNex.PostLabelId);
+                if (post != null)
                 {
-                    return parentLabel.GraphicGroup;
+                    return post.GraphicGroup;
                 }
                 else { return 0; }
             }

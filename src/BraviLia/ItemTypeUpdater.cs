@@ -170,15 +170,15 @@ namespace BraviLia
         /// </summary>
         private void AddDoubleAttributeToItemType(ItemType itemtype, string name, int priority, double defaultValue = 0.0)
         {
-            CustomProperty stringProp = itemtype.GetPropertyByName(name);
-            if (stringProp == null)
+            CustomProperty doubleProp = itemtype.GetPropertyByName(name);
+            if (doubleProp == null)
             {
-                stringProp = itemtype.AddProperty(name);
-                stringProp.Type = CustomProperty.TypeKind.Double;
+                doubleProp = itemtype.AddProperty(name);
+                doubleProp.Type = CustomProperty.TypeKind.Double;
             }
 
-            stringProp.Priority = priority;
-            stringProp.DefaultValue = defaultValue;
+            doubleProp.Priority = priority;
+            doubleProp.DefaultValue = defaultValue;
         }
 
         /// <summary>

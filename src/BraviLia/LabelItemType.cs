@@ -168,10 +168,10 @@ namespace BraviLia
             ModelElementsCollection elementCollection = Session.Instance.GetActiveDgnModel().GetElements();
             foreach (Bentley.DgnPlatformNET.Elements.Element element in elementCollection)
             {
-                LabelItemType s = new LabelItemType(element);
-                if (s.IsValid)
+                LabelItemType label = new LabelItemType(element);
+                if (label.IsValid)
                 {
-                    list.Add(s);
+                    list.Add(label);
                 }
             }
             return list;

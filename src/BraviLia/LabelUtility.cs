@@ -577,11 +577,11 @@ namespace BraviLia
             var dgnLibs = new DgnLibIterator(DgnLibSelector.Standards);
             foreach (var dgnLib in dgnLibs)
             {
-                foreach (var test in dgnLib.GetTextStyles())
+                foreach (var textStyle in dgnLib.GetTextStyles())
                 {
-                    if (string.Equals(name, test.Name))
+                    if (string.Equals(name, textStyle.Name))
                     {
-                        return test;
+                        return textStyle;
                     }
                 }
             }
