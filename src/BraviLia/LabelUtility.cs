@@ -614,7 +614,7 @@ namespace BraviLia
         private static TextHandlerBase CreateTextHardCoded(string text, DPoint3d userOrigin)
         {
             DgnTextStyle textStyle = new DgnTextStyle(string.Empty, Session.Instance.GetActiveDgnFile());
-            textStyle.SetProperty(TextStyleProperty.Justification, 1u);
+            textStyle.SetProperty(TextStyleProperty.Justification, (uint)TextElementJustification.LeftMiddle);
 
             TextBlock textBlock = new TextBlock(textStyle, Session.Instance.GetActiveDgnModel());
 
