@@ -66,9 +66,9 @@ namespace BraviLia
 
             // Only reached when the active model gives no alignment, so the active model always
             // wins over an attachment.
-            var ats = Common.DesignModelUtility.GetFilteredDgnAttachmentsFromActiveDgnModel(DgnAttachmentFilter);
+            var attachments = Common.DesignModelUtility.GetFilteredDgnAttachmentsFromActiveDgnModel(DgnAttachmentFilter);
             // Now check the attachments
-            foreach (var attachment in ats)
+            foreach (var attachment in attachments)
             {
                 using (var conn = new ConsensusConnection(attachment))
                 {

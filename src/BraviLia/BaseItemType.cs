@@ -363,8 +363,6 @@ namespace BraviLia
 
 
 
-        /// added methods
-
         public void DeleteFromModel()
         {
             Element.DeleteFromModel();
