@@ -103,17 +103,16 @@ namespace BraviLia
 
             // The interop element is needed because ProjectPointOnPerpendicular2 is only on the
             // COM IntersectableElement.
-            return (Bentley.Interop.MicroStationDGN.Element)Common.ElementUtility.GetElementByID64((long)Data.AlignmentFromProperty.Element.ElementId, true);
+            return Common.ElementUtility.GetElementByID64((long)Data.AlignmentFromProperty.Element.ElementId, true);
         }
 
         private double ConvertMasterToUor(double numberInMeters)
         {
-            // The variable name says per millimetre, but this is UORs per master unit. A value is
-            // first turned into master units, then scaled, so 2 master units at 10000 UORs per
-            // unit gives 20000.
-            double uorsPerMM = SignsApp.microstation.ActiveModelReference.UORsPerMasterUnit;
-            double mm = Common.ObjectUtility.ConvertMeterToMaster(numberInMeters);
-            return uorsPerMM * mm;
+            // A value is first turned into master units, then scaled, so 2 master units at 10000
+            // UORs per unit gives 20000.
+            double uorsPerMasterUnit = SignsApp.microstation.ActiveModelReference.UORsPerMasterUnit;
+            double masterUnits = Common.ObjectUtility.ConvertMeterToMaster(numberInMeters);
+            return uorsPerMasterUnit * masterUnits;
         }
 
         /// <summary>
@@ -183,7 +182,7 @@ namespace BraviLia
             HitPath locateResult = DoLocate(ev, true, 0);
             if (locateResult == null)
                 return false;
-            element = ((DisplayPath)locateResult).GetCursorElement();
+            element = locateResult.GetCursorElement();
             if (element == null)
                 return false;
 
@@ -276,8 +275,7 @@ namespace BraviLia
                 res.UpdateElementsAndDrawConnectorLines();
 
                 TalsaNex.ImportAssembly(res.AssemblyItemTypeCopy); // registers the copied elements with this application
-                List<PostItemType> copiedPostItemTypes = res.CopiedPostItemTypes;
-                foreach (PostItemType copiedPostItemType in copiedPostItemTypes)
+                foreach (PostItemType copiedPostItemType in res.CopiedPostItemTypes)
                 {
                     // Posts that belong to a different assembly are registered separately; the
                     // rest are already covered by the import above.

@@ -577,11 +577,11 @@ namespace BraviLia
             var dgnLibs = new DgnLibIterator(DgnLibSelector.Standards);
             foreach (var dgnLib in dgnLibs)
             {
-                foreach (var test in dgnLib.GetTextStyles())
+                foreach (var textStyle in dgnLib.GetTextStyles())
                 {
-                    if (string.Equals(name, test.Name))
+                    if (string.Equals(name, textStyle.Name))
                     {
-                        return test;
+                        return textStyle;
                     }
                 }
             }
@@ -614,7 +614,7 @@ namespace BraviLia
         private static TextHandlerBase CreateTextHardCoded(string text, DPoint3d userOrigin)
         {
             DgnTextStyle textStyle = new DgnTextStyle(string.Empty, Session.Instance.GetActiveDgnFile());
-            textStyle.SetProperty(TextStyleProperty.Justification, 1u);
+            textStyle.SetProperty(TextStyleProperty.Justification, (uint)TextElementJustification.LeftMiddle);
 
             TextBlock textBlock = new TextBlock(textStyle, Session.Instance.GetActiveDgnModel());
 
@@ -634,9 +634,7 @@ namespace BraviLia
             textBlock.AppendText(text);
 
             // create text element
-            var textHandler = TextHandlerBase.CreateElement(null, textBlock);
-
-            return textHandler;
+            return TextHandlerBase.CreateElement(null, textBlock);
         }
 
         /// <summary>
