@@ -1,5 +1,5 @@
 using Bentley.CifNET.GeometryModel.SDK;
 
 namespace BraviLia {
-    public delegate void AlignmentSelected(Alignment x);
+    public delegate void AlignmentSelected(Alignment alignment);
 }
