@@ -17,11 +17,11 @@ namespace BraviLia
             try
             {
                 var id = e.ID64;
-                var idelment = new ElementId(ref id);
+                var elementId = new ElementId(ref id);
                 var dgnmodel = SignsApp.GetActiveDgnModel();
                 // The interop element is mapped to its DgnPlatform element by ID, because the
                 // item-type wrappers take that type.
-                var element = dgnmodel.FindElementById(idelment);
+                var element = dgnmodel.FindElementById(elementId);
                 SignsApp.microstation.MessageCenter.AddMessage("Remove Alignment Name ", "", MsdMessageCenterPriority.msdMessageCenterPriorityInfo, false);
                 var postitem = new PostItemType(element);
                 if (postitem.IsValid)
@@ -32,9 +32,9 @@ namespace BraviLia
                     // not posts.
                     return;
                 }
-                var panelitem = new AssemblyItemType(element);
-                if(panelitem.IsValid)
-                    panelitem.Alignment = string.Empty;
+                var assemblyitem = new AssemblyItemType(element);
+                if(assemblyitem.IsValid)
+                    assemblyitem.Alignment = string.Empty;
             }
             catch (Exception ex)
             {
