@@ -153,7 +153,6 @@ namespace BraviLia
 				return false;
 			}
 
-			int iElement = hitPath.Count;
 			Element cursorElement = hitPath.GetCursorElement();
 			if (cursorElement == null)
 			{

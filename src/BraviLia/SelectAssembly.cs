@@ -118,8 +118,7 @@ namespace BraviLia
 			ConnectorItemType connectorItem = new ConnectorItemType(element);
 			PostItemType postItem = new PostItemType(element);
 
-			var foo = assemblyItem.IsValid || panelItem.IsValid || connectorItem.IsValid || postItem.IsValid;
-			return foo;
+			return assemblyItem.IsValid || panelItem.IsValid || connectorItem.IsValid || postItem.IsValid;
 		}
 
 		/// <summary>
