@@ -32,13 +32,13 @@ namespace BraviLia
             // Translation is divided by UOR per master unit so it is in master units; the rotation
             // rows are copied unscaled. With 1000 UORs per master, a translation X of 5000 becomes
             // 5.
-            double just = Transforms.UorPerMaster();
+            double uorPerMaster = Transforms.UorPerMaster();
             Bentley.Interop.MicroStationDGN.Transform3d rtransform = new Bentley.Interop.MicroStationDGN.Transform3d();
             DTransform3d dTrans = transform.GetTransform();
 
-            rtransform.TranslationX = dTrans.Translation.X / just;
-            rtransform.TranslationY = dTrans.Translation.Y / just;
-            rtransform.TranslationZ = dTrans.Translation.Z / just;
+            rtransform.TranslationX = dTrans.Translation.X / uorPerMaster;
+            rtransform.TranslationY = dTrans.Translation.Y / uorPerMaster;
+            rtransform.TranslationZ = dTrans.Translation.Z / uorPerMaster;
 
             rtransform.RowX.X = dTrans.RowX.X;
             rtransform.RowX.Y = dTrans.RowX.Y;
