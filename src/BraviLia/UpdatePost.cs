@@ -162,10 +162,10 @@ namespace BraviLia
         private static Bentley.GeometryNET.DPoint3d DividePointByUORPerMast(Bentley.GeometryNET.DPoint3d point) {
             Bentley.GeometryNET.DPoint3d returnpoint = new Bentley.GeometryNET.DPoint3d(0, 0, 0);
             // With 1000 UORs per master unit, a point of (2000, 500, 0) becomes (2, 0.5, 0).
-            double m_UORPerMaster = (double)SignsApp.microstation.ActiveModelReference.UORsPerMasterUnit;
-            returnpoint.X = point.X / m_UORPerMaster;
-            returnpoint.Y = point.Y / m_UORPerMaster;
-            returnpoint.Z = point.Z / m_UORPerMaster;
+            double uorPerMaster = SignsApp.microstation.ActiveModelReference.UORsPerMasterUnit;
+            returnpoint.X = point.X / uorPerMaster;
+            returnpoint.Y = point.Y / uorPerMaster;
+            returnpoint.Z = point.Z / uorPerMaster;
             return returnpoint;
         }
         /// <summary>
