@@ -137,8 +137,7 @@ namespace BraviLia
         private static List<Bentley.DgnPlatformNET.Elements.Element> GetDesignFilePosts() {
             using (Common.TimerManager.CreateTimer("UpdatePost.GetDesignFilePosts")) {
                 // Scans every graphic element of the active model and checks its item type.
-                var posts = SignsApp.GetActiveDgnModel().GetGraphicElements().Where(s => SignsItemTypeLibrary.IsPostElement(s)).ToList();
-                return posts;
+                return SignsApp.GetActiveDgnModel().GetGraphicElements().Where(s => SignsItemTypeLibrary.IsPostElement(s)).ToList();
             }
         }
         /// <summary>
@@ -149,8 +148,7 @@ namespace BraviLia
             using (Common.TimerManager.CreateTimer("UpdatePost.GetDesignFilePostsWithStations")) {
                 var posts = GetDesignFilePosts();
                 IPostHasStation pst = new PostHasStation();
-                var postswithstations = posts.Where(s => pst.PostHasStationItemTypeValue(s)).ToList();
-                return postswithstations;
+                return posts.Where(s => pst.PostHasStationItemTypeValue(s)).ToList();
             }
         }
 
