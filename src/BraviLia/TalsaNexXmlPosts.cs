@@ -170,7 +170,7 @@ namespace BraviLia
                 XmlNodeList nodes = peltelinXmlDoc.TalsaNexXmlDoc.SelectSingleNode(Path_State_Symbology).ChildNodes;
                 // Keyed by the numeric "key" attribute so the states come back in key order, not
                 // document order. For example keys 3, 1, 2 give the states in the order 1, 2, 3.
-                Dictionary<int, string> c = new Dictionary<int, string>();
+                Dictionary<int, string> statesByKey = new Dictionary<int, string>();
                 foreach (XmlNode node in nodes.OfType<XmlElement>())
                 {
                     if (node.Attributes["set"].Value.ToLower() == "true")
@@ -178,16 +178,16 @@ namespace BraviLia
                         // A missing or non-numeric key, or a key used twice, throws; the catch
                         // then returns null.
                         int key = int.Parse(node.Attributes["key"].Value);
-                        c.Add(key, node.Name);
+                        statesByKey.Add(key, node.Name);
                     }
                 }
 
-                List<string> s = new List<string>();
-                foreach (KeyValuePair<int, string> p in c.OrderBy(a => a.Key).ToList())
+                List<string> states = new List<string>();
+                foreach (KeyValuePair<int, string> state in statesByKey.OrderBy(a => a.Key).ToList())
                 {
-                    s.Add(p.Value);
+                    states.Add(state.Value);
                 }
-                return s;
+                return states;
             }
             catch (Exception ex)
             {
