@@ -20,7 +20,7 @@ namespace BraviLia.VersionTools.Validators
                 return result;
             foreach (ItemType itemType in result.Library.ItemTypes)
             {
-                CustomProperty property = ((CustomPropertyContainer)itemType).GetPropertyByName(OldPropertyName);
+                CustomProperty property = itemType.GetPropertyByName(OldPropertyName);
                 if (property != null)
                     result.ItemTypesWithAlignmentNameProperty.Add(new ItemTypeAndProperty(itemType, property));
             }
