@@ -516,7 +516,7 @@ namespace BraviLia
 
                                         // The library is attached again for every panel, even when
                                         // the previous panel used the same file.
-                                        SignsApp.microstation.AttachCellLibrary(cellLib, (Bentley.Interop.MicroStationDGN.MsdConversionMode)0);
+                                        SignsApp.microstation.AttachCellLibrary(cellLib, Bentley.Interop.MicroStationDGN.MsdConversionMode.msdConversionModeNone);
                                         // If attaching fails, the panel is counted but gets no
                                         // report line and no pass.
                                         if (SignsApp.microstation.IsCellLibraryAttached)
@@ -613,7 +613,7 @@ namespace BraviLia
                                             continue;
                                         }
 
-                                        SignsApp.microstation.AttachCellLibrary(cellLib, (Bentley.Interop.MicroStationDGN.MsdConversionMode)0);
+                                        SignsApp.microstation.AttachCellLibrary(cellLib, Bentley.Interop.MicroStationDGN.MsdConversionMode.msdConversionModeNone);
 
                                         if (SignsApp.microstation.IsCellLibraryAttached)
                                         {
