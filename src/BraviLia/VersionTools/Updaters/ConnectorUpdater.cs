@@ -55,7 +55,7 @@ namespace BraviLia.VersionTools.Updaters
         /// </summary>
         private static void ReportConnectorsIfIdsCannotBeSwapped(List<ConnectorItemType> connectors)
         {
-            int deletedCount = 0;
+            int unswappableCount = 0;
             foreach (ConnectorItemType connector in connectors)
             {
                 PostItemType post = new PostItemType(Common.ElementUtility.FindElementByInstanceId(connector.SourceItemId));
@@ -71,11 +71,11 @@ namespace BraviLia.VersionTools.Updaters
                 }
                 else
                 {
-                    ++deletedCount;
+                    ++unswappableCount;
                 }
             }
 
-            if (deletedCount > 0) Log(string.Format("{0} connectors with incorrect source/target element item types were found.", deletedCount));
+            if (unswappableCount > 0) Log(string.Format("{0} connectors with incorrect source/target element item types were found.", unswappableCount));
         }
 
         private static void UpdateMismatchedConnectorAssemblyNames(IEnumerable<ConnectorValidator.ConnectorWithBadAssemblyName> connectorsWithBadAssemblyNames)
