@@ -110,13 +110,13 @@ namespace BraviLia {
                 LoggerUtility.LogEx(ex);
                 try {
                     if (TryReplaceWithEmbedded(filespec)) {
-                        SignPostDefaults s = DeserializeFromFile(filespec);
-                        if (!s.Validate(out string report3)) {
+                        SignPostDefaults defaults = DeserializeFromFile(filespec);
+                        if (!defaults.Validate(out string report3)) {
                             WriteValidationReport(report3);
                             throw new InvalidDataException("SignPostDefaults.xml validation failed after replacement.");
                         }
 
-                        return s;
+                        return defaults;
                     }
                 }
                 catch (Exception inner2) {
