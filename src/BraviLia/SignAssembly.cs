@@ -134,19 +134,19 @@ namespace BraviLia
                 }
                 root.Add(panel);
             }
-            SignPost s = assembly.Post ?? new SignPost();
+            SignPost assemblyPost = assembly.Post ?? new SignPost();
             XElement postElement = new XElement("Post",
-                new XAttribute("Installation", s.Installation ?? ""),
-                new XAttribute("Mounting", s.Mounting ?? ""),
-                new XAttribute("State", s.State ?? ""),
-                new XAttribute("SignType", s.SignType ?? ""),
-                new XAttribute("Option", s.Option ?? ""),
-                new XAttribute("BlockName", s.BlockName ?? ""),
-                new XAttribute("PayItem", s.PayItem ?? ""),
-                new XAttribute("PayName", s.PayName ?? ""),
-                new XAttribute("Units", s.Units ?? ""),
-                new XAttribute("AssemblyName", s.AssemblyName ?? ""));
-            foreach (PayItemEntry item in s.PayItems)
+                new XAttribute("Installation", assemblyPost.Installation ?? ""),
+                new XAttribute("Mounting", assemblyPost.Mounting ?? ""),
+                new XAttribute("State", assemblyPost.State ?? ""),
+                new XAttribute("SignType", assemblyPost.SignType ?? ""),
+                new XAttribute("Option", assemblyPost.Option ?? ""),
+                new XAttribute("BlockName", assemblyPost.BlockName ?? ""),
+                new XAttribute("PayItem", assemblyPost.PayItem ?? ""),
+                new XAttribute("PayName", assemblyPost.PayName ?? ""),
+                new XAttribute("Units", assemblyPost.Units ?? ""),
+                new XAttribute("AssemblyName", assemblyPost.AssemblyName ?? ""));
+            foreach (PayItemEntry item in assemblyPost.PayItems)
             {
                 postElement.Add(new XElement("PayItemEntry", new XElement("PayItemNumber", item.PayItemNumber ?? ""), new XElement("PayItemDescription", item.PayItemDescription ?? "")));
             }
