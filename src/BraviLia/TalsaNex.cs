@@ -1242,7 +1242,7 @@ namespace BraviLia
             }
         }
 
-        internal static void ZoomAssemblyToView(string sAssemblyName)
+        internal static void ZoomAssemblyToView(string assemblyName)
         {
             try
             {
@@ -1258,9 +1258,9 @@ namespace BraviLia
                 {
                     if (element.ElementType == MSDGNX.MSElementType.CellHeader)
                     {
-                        AssemblyItemType assYT = new AssemblyItemType(element);
+                        AssemblyItemType assemblyItemType = new AssemblyItemType(element);
                         // Matches the whole name and zooms only to the first matching cell.
-                        if (!assYT.IsValid || assYT.Name != sAssemblyName)
+                        if (!assemblyItemType.IsValid || assemblyItemType.Name != assemblyName)
                         {
                             continue;
                         }
@@ -1358,8 +1358,8 @@ namespace BraviLia
                 RemoveAllHighlightsFromDrawing();
                 foreach (MSDGNX.Elements.Element element in SignsApp.GetActiveDgnModel().GetGraphicElements())
                 {
-                    AssemblyItemType AYT = new AssemblyItemType(element);
-                    if (AYT.IsValid && AYT.Name == assemblyName)
+                    AssemblyItemType assemblyItemType = new AssemblyItemType(element);
+                    if (assemblyItemType.IsValid && assemblyItemType.Name == assemblyName)
                     {
                         using (MSDGNX.ElementAgendaDisplayable agenda = new MSDGNX.ElementAgendaDisplayable())
                         {
