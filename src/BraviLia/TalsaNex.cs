@@ -889,8 +889,8 @@ namespace BraviLia
 
                 // The library and item type are checked first, and postStation stays empty unless
                 // both exist and the element is valid.
-                if (ItemTypeUtility.TryGetItemTypeLibrary("SignITL", out MSDGNX.ItemTypeLibrary ifc) &&
-                    ItemTypeUtility.TryGetItemType(ifc, "SignPostIT", out MSDGNX.ItemType _) &&
+                if (ItemTypeUtility.TryGetItemTypeLibrary("SignITL", out MSDGNX.ItemTypeLibrary library) &&
+                    ItemTypeUtility.TryGetItemType(library, "SignPostIT", out MSDGNX.ItemType _) &&
                     postElement.IsValid)
                 {
                     PostItemType postItemType = new PostItemType(postElement);
@@ -902,7 +902,7 @@ namespace BraviLia
                 }
 
                 // The library is disposed on every path, including the one where it was not found.
-                Common.ObjectUtility.DisposeIfValid(ifc);
+                Common.ObjectUtility.DisposeIfValid(library);
 
                 return postStation;
             }
@@ -1690,12 +1690,12 @@ namespace BraviLia
             {
                 List<MSDGNE.Element> result = FindAllPostsByAssemblyName(name, SignsApp.GetActiveDgnModel());
 
-                foreach (MSDGNX.DgnAttachment dgnModel in SignsApp.GetActiveDgnModel().GetDgnAttachments())
+                foreach (MSDGNX.DgnAttachment attachment in SignsApp.GetActiveDgnModel().GetDgnAttachments())
                 {
-                    if (dgnModel.IsMissingFile)
+                    if (attachment.IsMissingFile)
                         continue;
 
-                    result.AddRange(FindAllPostsByAssemblyName(name, dgnModel.GetDgnModel()));
+                    result.AddRange(FindAllPostsByAssemblyName(name, attachment.GetDgnModel()));
                 }
 
                 return result;
