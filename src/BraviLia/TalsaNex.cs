@@ -1946,8 +1946,7 @@ namespace BraviLia
                 return 0;
             }
 
-            double axisDelta = Math.Abs(panelWidth - panelHeight) / 2;
-            return axisDelta;
+            return Math.Abs(panelWidth - panelHeight) / 2;
         }
 
         private static double GetRotatedGapWidth(List<SignPanel> signPanels, int currentPanelIndex)
