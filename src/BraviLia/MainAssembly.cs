@@ -2876,7 +2876,7 @@ namespace BraviLia
 
                     if (BraviLia.Properties.Settings.Default.userHighlight)
                     {
-                        TalsaNex.HighlightAssembyInDrawing(TalsaNex.CurAssembly.Name);
+                        TalsaNex.HighlightAssemblyInDrawing(TalsaNex.CurAssembly.Name);
                     }
 
                     if (BraviLia.Properties.Settings.Default.userZoomUsed)
@@ -2997,7 +2997,7 @@ namespace BraviLia
             /* Handle Highlighting */
             if (BraviLia.Properties.Settings.Default.userHighlight)
             {
-                TalsaNex.HighlightAssembyInDrawing(assembly.Name);
+                TalsaNex.HighlightAssemblyInDrawing(assembly.Name);
             }
         }
 

@@ -1348,7 +1348,7 @@ namespace BraviLia
         {
             HighlightGraphicGroup(Common.ElementUtility.GetGraphicGroupNumber(element));
         }
-        internal static void HighlightAssembyInDrawing(string assemblyName)
+        internal static void HighlightAssemblyInDrawing(string assemblyName)
         {
             // Highlight element
             try

@@ -183,7 +183,7 @@ namespace BraviLia.Tests
         {
             var (sa, pit, read) = PlacedWithFieldText(Panel("Regulatory", "R2-1", "24\"x30\"", "F(1,1)", 90), "45");
             Assert.Equal(("R2-1", "24\"x30\"", "PROPOSED", "F(1,1)", 90.0, "45", sa.Name), (pit.PanelName, pit.PanelSize, pit.State, pit.Location, pit.PanelRotation, read.Fields[0], pit.AssemblyName));
-            TalsaNex.HighlightAssembyInDrawing(sa.Name);
+            TalsaNex.HighlightAssemblyInDrawing(sa.Name);
             Assert.Contains((long)TalsaNex.GetAssemblyItemType(sa.Name).Element.ElementId, Host.Highlighted);
         }
 
