@@ -63,7 +63,7 @@ namespace BraviLia
             LoggerUtility.Initialize(GetAndEnsureLoggerFolder(), LoggerUtilityFileName);
             LoggerUtility.Log("PELTELIN SIGNS Loaded");
 
-            // 1) Ensure required XML exists (extract from embedded resource if missing)
+            // Ensure required XML exists (extract from embedded resource if missing)
             if (!SignStates.EnsureXmlExistsInExecutableFolder())
             {
                 LoggerUtility.Log($"UNLOADING PELTELIN SIGNS - NO SignStateSymbology.xml");
@@ -75,11 +75,11 @@ namespace BraviLia
                 return 1;
             }
 
-            // 3) Load files
+            // Load files
             signStates = SignStates.LoadFromDefaultLocation();
             signPostDefaults = SignPostDefaults.LoadFromDefaultLocation();
 
-            // 4) Folder settings + default user settings flags (only if folder settings not loaded)
+            // Folder settings + default user settings flags (only if folder settings not loaded)
             if (!SettingsUtility.FolderSettingsWasLoaded())
             {
                 if (!GeneralSettings.EnsureXmlExistsInExecutableFolder())
@@ -94,7 +94,7 @@ namespace BraviLia
                 SettingsUtility.AddDefaultsLoadedFlag();
             }
 
-            // 5) Open the gate
+            // Open the gate
             xmlValidationPassed = true;
 
             // Settings

@@ -20,7 +20,7 @@ namespace BraviLia
         /// </summary>
         /// <returns></returns>
         public static bool FolderSettingsWasLoaded() {
-            // 1) check for Signs.flag file
+            // check for Signs.flag file
             var path = string.Format("{0}\\{1}\\{2}\\{3}", AppDataFolderPath, ProjectInfo.companyname, ProjectInfo.productname, ProjectInfo.VersionName);
             if (System.IO.Directory.Exists(path) == false) {
                 return false;
