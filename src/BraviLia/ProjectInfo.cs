@@ -48,8 +48,7 @@ namespace BraviLia
             {
                 // The file version of the assembly on disk, which can differ from the assembly
                 // version. It may be null if no version resource exists.
-                var version = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-                return version;
+                return System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
             }
         }
 
