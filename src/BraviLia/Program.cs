@@ -102,9 +102,9 @@ namespace BraviLia
             Properties.Settings.Default.PropertyChanged += SaveSettings;
 
             // Events
-            Session.Instance.OnMasterFileChanging += (DgnFile) => { CloseMainForm(); };
-            Session.Instance.OnMasterFileStart += (DgnFile) => { SetupMainForm(); };
-            Session.Instance.OnMasterFileStart += (DgnFile) => { ClearCellCache(); };
+            Session.Instance.OnMasterFileChanging += (file) => { CloseMainForm(); };
+            Session.Instance.OnMasterFileStart += (file) => { SetupMainForm(); };
+            Session.Instance.OnMasterFileStart += (file) => { ClearCellCache(); };
 
             talsaNex = new TalsaNex();
 
