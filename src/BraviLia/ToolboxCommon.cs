@@ -523,10 +523,10 @@ namespace BraviLia
                                         {
                                             // The cell name is matched exactly and
                                             // case-sensitively against the attached libraries.
-                                            var findLib = new Bentley.MstnPlatformNET.CellLibraryCollection(
+                                            var foundCell = new Bentley.MstnPlatformNET.CellLibraryCollection(
                                                 (Bentley.MstnPlatformNET.CellLibraryOptions)9).FirstOrDefault(a => a.Name == blockName);
 
-                                            if (findLib == null)
+                                            if (foundCell == null)
                                             {
                                                 sBuild.AppendLine("Line " + lineInfo.LineNumber + ": Panel \"" + blockName + "\" not found in \"" + libName + "\".");
                                             }
@@ -617,10 +617,10 @@ namespace BraviLia
 
                                         if (SignsApp.microstation.IsCellLibraryAttached)
                                         {
-                                            var findLib = new Bentley.MstnPlatformNET.CellLibraryCollection(
+                                            var foundCell = new Bentley.MstnPlatformNET.CellLibraryCollection(
                                                 (Bentley.MstnPlatformNET.CellLibraryOptions)9).FirstOrDefault(a => a.Name == blockName);
 
-                                            if (findLib == null)
+                                            if (foundCell == null)
                                             {
                                                 sBuild.AppendLine(string.Format("Line {0}: Post \"{1}\" not found in \"{2}\".", lineInfo.LineNumber, blockName,
                                                     Properties.Settings.Default.userPostBlockLib));
