@@ -1295,9 +1295,8 @@ namespace BraviLia
                                 // (10,4,0) zooms about (5,2,0).
                                 var centerOfMass = app.Point3dAddScaled(ref low, ref rangeAdjusted, 0.5);
 
-                                Bentley.Interop.MicroStationDGN.View viewNew = view;
                                 rangeAdjusted = centerOfMass;
-                                viewNew.ZoomAboutPoint(ref rangeAdjusted, zoomFactor);
+                                view.ZoomAboutPoint(ref rangeAdjusted, zoomFactor);
                                 view.Redraw();
 
                                 break;
