@@ -39,8 +39,8 @@ namespace BraviLia
             string signType = postItem.SignType;
             string option = postItem.Option;
 
-            var xmldoc = new TalsaNexXmlPosts(SignsApp.appSettings.peltelinXmlDoc);
-            var postXMLCellDef = xmldoc.GetPostDefs().Find(post => post.Installation == installation
+            var xmlPosts = new TalsaNexXmlPosts(SignsApp.appSettings.peltelinXmlDoc);
+            var postXMLCellDef = xmlPosts.GetPostDefs().Find(post => post.Installation == installation
                                                          && post.Mounting == mounting
                                                          && post.State == state
                                                          && post.SignType == signType
