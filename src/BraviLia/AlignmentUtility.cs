@@ -121,7 +121,7 @@ namespace BraviLia
                         // so "CL" does not match "CL-2".
                         if (al.Name == name)
                         {
-                            TalsaNex.m_al = al;
+                            TalsaNex.CurrentAlignment = al;
                             TalsaNex.m_alignmentElementID = al.Element.ElementId;
                             return true;
                         }
@@ -148,7 +148,7 @@ namespace BraviLia
                             // case-sensitive test in the active model above.
                             if (currentAlignmentName.ToLower() == name.ToLower())
                             {
-                                TalsaNex.m_al = al;
+                                TalsaNex.CurrentAlignment = al;
                                 TalsaNex.m_alignmentElementID = al.Element.ElementId;
                                 return true;
                             }
@@ -160,9 +160,9 @@ namespace BraviLia
             return false;
         }
 
-        public static bool CurrentAlignmentDefined => (TalsaNex.m_al != null);
+        public static bool CurrentAlignmentDefined => (TalsaNex.CurrentAlignment != null);
 
-        public static string CurrentAlignmentName => GetAlignmentName(TalsaNex.m_al);
+        public static string CurrentAlignmentName => GetAlignmentName(TalsaNex.CurrentAlignment);
 
         /// <summary>
         /// Gives the plain name for an alignment in the active file and model, and
@@ -425,12 +425,12 @@ namespace BraviLia
         /// </summary>
         public static void SetCurrentAlignmentElements()
         {
-            if (null == TalsaNex.m_al)
+            if (null == TalsaNex.CurrentAlignment)
             {
                 return;
             }
 
-            var linear = Common.ElementUtility.GetElementByID64((long)TalsaNex.m_al.Element.ElementId);
+            var linear = Common.ElementUtility.GetElementByID64((long)TalsaNex.CurrentAlignment.Element.ElementId);
             if (null == linear)
             {
                 return;

@@ -82,17 +82,17 @@ namespace BraviLia
             {
                 element.DgnModelRef.GetDgnModel();
                 // Select an alignment if it hasn't yet been selected
-                TalsaNex.m_al = element.ParentElement == null ?
+                TalsaNex.CurrentAlignment = element.ParentElement == null ?
                     Alignment.CreateFromElement(m_con, element) :
                     Alignment.CreateFromElement(m_con, element.ParentElement);
                 // A pick that is not an alignment clears any highlights and leaves the tool in
                 // stage one.
-                if (TalsaNex.m_al == null)
+                if (TalsaNex.CurrentAlignment == null)
                 {
                     TalsaNex.RemoveAllHighlightsFromDrawing();
                     return false;
                 }
-                // The name comes from AlignmentUtility's current alignment rather than from m_al,
+                // The name comes from AlignmentUtility's current alignment rather than from CurrentAlignment,
                 // so it depends on CreateFromElement setting that value.
                 AlignmentName = AlignmentUtility.CurrentAlignmentName;
                 TalsaNex.HighlightElement(element);

@@ -107,16 +107,16 @@ namespace BraviLia
 
                 // Builds the alignment from the parent element when one exists, because the pick
                 // can land on a child element.
-                TalsaNex.m_al = element.ParentElement == null ? Bentley.CifNET.GeometryModel.SDK.Alignment.CreateFromElement(connection, element) : Bentley.CifNET.GeometryModel.SDK.Alignment.CreateFromElement(connection, element.ParentElement);
+                TalsaNex.CurrentAlignment = element.ParentElement == null ? Bentley.CifNET.GeometryModel.SDK.Alignment.CreateFromElement(connection, element) : Bentley.CifNET.GeometryModel.SDK.Alignment.CreateFromElement(connection, element.ParentElement);
 
                 
                 
-                if (TalsaNex.m_al as Bentley.CifNET.SDK.ConsensusItem == null)
+                if (TalsaNex.CurrentAlignment as Bentley.CifNET.SDK.ConsensusItem == null)
                 {
                     Common.LogUtility.LogError("m_al is null");
                 }
 
-                if (TalsaNex.m_al as Bentley.CifNET.SDK.ConsensusItem == null)
+                if (TalsaNex.CurrentAlignment as Bentley.CifNET.SDK.ConsensusItem == null)
                 {
                     SignsApp.microstation.MessageCenter.AddMessage("NOT AN ALIGNMENT", "", MsdMessageCenterPriority.Info, false);
                     Common.LogUtility.LogError("NOT AN ALIGNMENT");

@@ -713,11 +713,11 @@ namespace BraviLia
                 ConsensusConnectionEdit connectionEdit = ConsensusConnectionEdit.GetActive();
                 // When the picked element is a child, the alignment is built from its parent
                 // element instead.
-                TalsaNex.m_al = nativeElement.ParentElement != null ? Alignment.CreateFromElement(connectionEdit, nativeElement.ParentElement) : Alignment.CreateFromElement(connectionEdit, nativeElement);
+                TalsaNex.CurrentAlignment = nativeElement.ParentElement != null ? Alignment.CreateFromElement(connectionEdit, nativeElement.ParentElement) : Alignment.CreateFromElement(connectionEdit, nativeElement);
 
                 // Casting to the base ConsensusItem makes the null check use that type's
                 // comparison.
-                if ((Bentley.CifNET.SDK.ConsensusItem)TalsaNex.m_al == null)
+                if ((Bentley.CifNET.SDK.ConsensusItem)TalsaNex.CurrentAlignment == null)
                 {
                     SignsApp.microstation.MessageCenter.AddMessage("UNABLE TO CREATE ALIGNMENT", "", MsdMessageCenterPriority.Info, false);
                     LogUtility.LogError("UNABLE TO CREATE ALIGNMENT");

@@ -2184,7 +2184,7 @@ namespace BraviLia
             if (BraviLia.Properties.Settings.Default.userActiveAlignmentName?.Trim().Length > 0)
             {
                 // The alignment the combo shows, as Alignment_SelectionChanged sets it; another
-                // tool may have left TalsaNex.m_al on another one.
+                // tool may have left TalsaNex.CurrentAlignment on another one.
                 AlignmentUtility.SetCurrentAlignmentFromName(BraviLia.Properties.Settings.Default.userActiveAlignmentName);
                 SignsApp.microstation.CommandState.StartPrimitive(new DrawSignPanelsAlignment(), false);
             }

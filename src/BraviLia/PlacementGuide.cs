@@ -86,7 +86,7 @@ namespace BraviLia
                 DPoint3d givenPoint = ObjectUtility.ConvertComPointToNetPoint(Point);
 
                 //***************logic of calculating the angle relative to the align only on X-Y**********
-                Point3d closestPt = ObjectUtility.ConvertNetPointToComPoint(TalsaNex.m_al.LinearGeometry.ProjectPointOnPerpendicular(givenPoint, 0.0001).Coordinates);
+                Point3d closestPt = ObjectUtility.ConvertNetPointToComPoint(TalsaNex.CurrentAlignment.LinearGeometry.ProjectPointOnPerpendicular(givenPoint, 0.0001).Coordinates);
                 //********************relative changed to array*************************** 
                 if (Properties.Settings.Default.userRotation == "Relative" )
                 {
@@ -120,7 +120,7 @@ namespace BraviLia
                 var dpoint = new DPoint3d(Point.X, Point.Y, Point.Z);
                 // The station comes from the raw picked point, not from the offset position of the
                 // cell.
-                string station = PlacementGuide.GetStation(TalsaNex.m_al, dpoint);
+                string station = PlacementGuide.GetStation(TalsaNex.CurrentAlignment, dpoint);
                 // The element must be added before item types are attached and before Rewrite,
                 // since both act on an element that is already in the model.
                 oMSApp.ActiveModelReference.AddElement(newLineCell);
@@ -249,7 +249,7 @@ namespace BraviLia
                     {
                         //update get the station 
                         var dpoint = new DPoint3d(Point.X, Point.Y, Point.Z);
-                        string station = PlacementGuide.GetStation(TalsaNex.m_al, dpoint);
+                        string station = PlacementGuide.GetStation(TalsaNex.CurrentAlignment, dpoint);
                         SignsItemTypeLibrary.AttachPostItemType(newLineCell,station, AlignmentUtility.CurrentAlignmentName);
                     }
 
@@ -366,7 +366,7 @@ namespace BraviLia
                
                 Point3d placedPoint = Point;
                 DPoint3d givenPoint = ObjectUtility.ConvertComPointToNetPoint(Point);
-                LinearPoint closestDPt = TalsaNex.m_al.LinearGeometry.ProjectPointOnPerpendicular(givenPoint, 0.0001);
+                LinearPoint closestDPt = TalsaNex.CurrentAlignment.LinearGeometry.ProjectPointOnPerpendicular(givenPoint, 0.0001);
                 // The post is rotated relative to its projection on the alignment, and the jig
                 // line is drawn from this projection to the pick.
                 placedPoint = ObjectUtility.ConvertNetPointToComPoint(closestDPt.Coordinates);
@@ -394,7 +394,7 @@ namespace BraviLia
                 
                 //***********************************
                 var dpoint = new DPoint3d(Point.X, Point.Y, Point.Z);
-                string station = PlacementGuide.GetStation(TalsaNex.m_al, dpoint);
+                string station = PlacementGuide.GetStation(TalsaNex.CurrentAlignment, dpoint);
 
                 //************************************
                 newLineCell.Redraw(DrawMode);

@@ -53,7 +53,7 @@ namespace BraviLia
 
         // misc public properties
         public static LabelSettings labelSettings { get; set; }
-        public static CifGeom.Alignment m_al { get; set; }
+        public static CifGeom.Alignment CurrentAlignment { get; set; }
         public static long m_alignmentElementID { get; set; }
         public static bool IsSortAssembliesBlocked { get; set; } = false;
 
@@ -1403,7 +1403,7 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// Stations come from TalsaNex.m_al, so the alignment has to be set before this runs.
+        /// Stations come from TalsaNex.CurrentAlignment, so the alignment has to be set before this runs.
         /// Elements are visited in graphic-group scan order, and a post label gets the station of
         /// the last post seen before it.
         /// </summary>
@@ -1436,7 +1436,7 @@ namespace BraviLia
                     postItemType.Alignment = alignmentName;
                     var myOrigin = UpdatePost.GetPostPointOrigin(element);
 
-                    postItemType.Station = PlacementGuide.GetStation(TalsaNex.m_al, myOrigin);
+                    postItemType.Station = PlacementGuide.GetStation(TalsaNex.CurrentAlignment, myOrigin);
                     station = postItemType.Station;
                 }
                 else if (labelItemType.IsValid && labelItemType.IsPostLabel)

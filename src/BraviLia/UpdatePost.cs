@@ -104,15 +104,15 @@ namespace BraviLia
                 var point = GetPostPointOrigin(post);
                 if (alignments.ContainsKey(item.Alignment)) {
                     LogUtility.LogError(string.Format("UpdateStationOnSinglePost() alignment {0} from Dictionary", item.Alignment));
-                    // GetStation reads TalsaNex.m_al, so the cached alignment must be set
+                    // GetStation reads TalsaNex.CurrentAlignment, so the cached alignment must be set
                     // there first.
-                    TalsaNex.m_al = alignments[item.Alignment];
+                    TalsaNex.CurrentAlignment = alignments[item.Alignment];
                 } else {
                     if (AlignmentUtility.SetCurrentAlignmentFromName(item.Alignment)) {
                         LogUtility.LogError(string.Format("UpdateStationOnSinglePost() alignment {0} from dgn", item.Alignment));
                         // SetCurrentAlignmentFromName leaves the found alignment in
-                        // TalsaNex.m_al, which is then cached.
-                        alignments.Add(item.Alignment, TalsaNex.m_al);
+                        // TalsaNex.CurrentAlignment, which is then cached.
+                        alignments.Add(item.Alignment, TalsaNex.CurrentAlignment);
                     } else {
                         // A name that cannot be resolved is not cached, so each later post with it
                         // tries again.
@@ -122,7 +122,7 @@ namespace BraviLia
                 }
 
                 // The point is in master units, scaled from UORs by GetPostPointOrigin.
-                item.Station = PlacementGuide.GetStation(TalsaNex.m_al, point);
+                item.Station = PlacementGuide.GetStation(TalsaNex.CurrentAlignment, point);
             }
         }
 

@@ -690,7 +690,7 @@ namespace Common
 
                 if (AlignmentUtility.SetCurrentAlignmentFromName(postItemType.Alignment))
                 {
-                    return PlacementGuide.GetStation(TalsaNex.m_al, toPoint);
+                    return PlacementGuide.GetStation(TalsaNex.CurrentAlignment, toPoint);
                 }
             }
             return string.Empty;

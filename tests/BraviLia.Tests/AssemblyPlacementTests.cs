@@ -444,7 +444,7 @@ namespace BraviLia.Tests
             Host.AddAlignment(Host.ActiveModel, "ST-" + lane, new DPoint3d(0, y0, 0), new DPoint3d(2000, y0, 0));
             ChooseAlignment("ST-" + lane);
             Settings.Default.userStationPrecision = precision;
-            Assert.Equal(station, PlacementGuide.GetStation(TalsaNex.m_al, new DPoint3d(x, y0 + 7, 0)));
+            Assert.Equal(station, PlacementGuide.GetStation(TalsaNex.CurrentAlignment, new DPoint3d(x, y0 + 7, 0)));
         }
 
         [Fact]
