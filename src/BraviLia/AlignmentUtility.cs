@@ -122,7 +122,7 @@ namespace BraviLia
                         if (al.Name == name)
                         {
                             TalsaNex.CurrentAlignment = al;
-                            TalsaNex.m_alignmentElementID = al.Element.ElementId;
+                            TalsaNex.CurrentAlignmentElementId = al.Element.ElementId;
                             return true;
                         }
                     }
@@ -149,7 +149,7 @@ namespace BraviLia
                             if (currentAlignmentName.ToLower() == name.ToLower())
                             {
                                 TalsaNex.CurrentAlignment = al;
-                                TalsaNex.m_alignmentElementID = al.Element.ElementId;
+                                TalsaNex.CurrentAlignmentElementId = al.Element.ElementId;
                                 return true;
                             }
                         }

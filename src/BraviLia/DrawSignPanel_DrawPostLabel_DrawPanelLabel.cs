@@ -668,7 +668,7 @@ namespace BraviLia
             try
             {
                 // Stores the picked element's id for later alignment placement steps.
-                TalsaNex.m_alignmentElementID = e.ID64;
+                TalsaNex.CurrentAlignmentElementId = e.ID64;
 
                 var idd = e.ID64;
 

@@ -278,7 +278,7 @@ namespace BraviLia
         {
             var dataBlock = (DataBlock) Utilities.ComApp.CreateObjectInMicroStation("MicroStationDGN.DataBlock");
             dataBlock.Offset = 0;
-            var value = (int) TalsaNex.m_alignmentElementID;
+            var value = (int) TalsaNex.CurrentAlignmentElementId;
             dataBlock.CopyLong(ref value, true);
             cell.AddUserAttributeData(TalsaNex.AttributeId, dataBlock);
         }

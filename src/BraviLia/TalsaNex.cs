@@ -54,7 +54,7 @@ namespace BraviLia
         // misc public properties
         public static LabelSettings labelSettings { get; set; }
         public static CifGeom.Alignment CurrentAlignment { get; set; }
-        public static long m_alignmentElementID { get; set; }
+        public static long CurrentAlignmentElementId { get; set; }
         public static bool IsSortAssembliesBlocked { get; set; } = false;
 
         // private properties

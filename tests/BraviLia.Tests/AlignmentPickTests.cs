@@ -76,7 +76,7 @@ namespace BraviLia.Tests
         {
             string name = "PK-" + lane + "-";
             Element drawn = AddAlignment(Host.ActiveModel, name);
-            TalsaNex.m_alignmentElementID = 0;
+            TalsaNex.CurrentAlignmentElementId = 0;
 
             Alignment picked = Pick(20500);
             Assert.Equal(name, picked?.Name);
@@ -84,7 +84,7 @@ namespace BraviLia.Tests
 
             Select(picked.Name);
             Assert.Equal(name, AlignmentUtility.CurrentAlignmentName);
-            Assert.Equal((long)drawn.ElementId, TalsaNex.m_alignmentElementID);
+            Assert.Equal((long)drawn.ElementId, TalsaNex.CurrentAlignmentElementId);
         }
 
         [Fact]
@@ -97,7 +97,7 @@ namespace BraviLia.Tests
 
             Select(name);
             Assert.Equal("Road.dgn:Default::" + name, AlignmentUtility.CurrentAlignmentName);
-            Assert.Equal((long)drawn.ElementId, TalsaNex.m_alignmentElementID);
+            Assert.Equal((long)drawn.ElementId, TalsaNex.CurrentAlignmentElementId);
         }
 
         // ---- rules the pick rests on

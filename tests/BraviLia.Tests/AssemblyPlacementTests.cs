@@ -171,10 +171,10 @@ namespace BraviLia.Tests
         {
             string name = AddAlignment("BL-" + lane);
             Element alignment = Host.ActiveModel.GetGraphicElements().Last();
-            TalsaNex.m_alignmentElementID = 0;
+            TalsaNex.CurrentAlignmentElementId = 0;
             ChooseAlignment(name);
             Assert.Equal(name, AlignmentUtility.CurrentAlignmentName);
-            Assert.Equal((long)alignment.ElementId, TalsaNex.m_alignmentElementID);
+            Assert.Equal((long)alignment.ElementId, TalsaNex.CurrentAlignmentElementId);
         }
 
         [Theory]
