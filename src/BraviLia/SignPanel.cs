@@ -361,12 +361,12 @@ namespace BraviLia
                     {
                         // 22"x30" or 8'x42" or 1.5'x30" etc.
                         System.Text.StringBuilder building = new System.Text.StringBuilder();
-                        int width1 = 0;
-                        int width2 = 0;
-                        int height1 = 0;
-                        int height2 = 0;
-                        int bottom1 = 0;
-                        int bottom2 = 0;
+                        int widthFeet = 0;
+                        int widthInches = 0;
+                        int heightFeet = 0;
+                        int heightInches = 0;
+                        int bottomFeet = 0;
+                        int bottomInches = 0;
                         int howmany = 0;
 
                         // Digits accumulate until a mark. '\'' closes the feet and '"' closes the
@@ -382,31 +382,31 @@ namespace BraviLia
                             else if (c == '\'')
                             {
                                 if (howmany == 0)
-                                    width1 = int.Parse(building.ToString());
+                                    widthFeet = int.Parse(building.ToString());
                                 else if (howmany == 1)
-                                    height1 = int.Parse(building.ToString());
+                                    heightFeet = int.Parse(building.ToString());
                                 else
-                                    bottom1 = int.Parse(building.ToString());
+                                    bottomFeet = int.Parse(building.ToString());
                             }
                             else if (c == '"')
                             {
                                 if (howmany == 0)
-                                    width2 = int.Parse(building.ToString());
+                                    widthInches = int.Parse(building.ToString());
                                 else if (howmany == 1)
-                                    height2 = int.Parse(building.ToString());
+                                    heightInches = int.Parse(building.ToString());
                                 else
-                                    bottom2 = int.Parse(building.ToString());
+                                    bottomInches = int.Parse(building.ToString());
                             }
                             else if (c == 'x')
                             {
                                 if (building.Length > 0)
                                 {
                                     if (howmany == 0)
-                                        width2 += int.Parse(building.ToString());
+                                        widthInches += int.Parse(building.ToString());
                                     else if (howmany == 1)
-                                        height2 += int.Parse(building.ToString());
+                                        heightInches += int.Parse(building.ToString());
                                     else
-                                        bottom2 += int.Parse(building.ToString());
+                                        bottomInches += int.Parse(building.ToString());
                                 }
                                 howmany++;
                             }
@@ -418,34 +418,34 @@ namespace BraviLia
                         if (building.Length > 0)
                         {
                             if (howmany == 0)
-                                width2 += int.Parse(building.ToString());
+                                widthInches += int.Parse(building.ToString());
                             else if (howmany == 1)
-                                height2 += int.Parse(building.ToString());
+                                heightInches += int.Parse(building.ToString());
                             else
-                                bottom2 += int.Parse(building.ToString());
+                                bottomInches += int.Parse(building.ToString());
                         }
 
                         // some signs define their readable area size, e.g., W20-1 = 45"x72".
-                        if (width1 * 12 + width2 > 999)
+                        if (widthFeet * 12 + widthInches > 999)
                         {
-                            width1 = 0;
-                            width2 = 999;
+                            widthFeet = 0;
+                            widthInches = 999;
                         }
-                        if (height1 * 12 + height2 > 999)
+                        if (heightFeet * 12 + heightInches > 999)
                         {
-                            height1 = 0;
-                            height2 = 999;
+                            heightFeet = 0;
+                            heightInches = 999;
                         }
-                        if (bottom1 * 12 + bottom2 > 999)
+                        if (bottomFeet * 12 + bottomInches > 999)
                         {
-                            bottom1 = 0;
-                            bottom2 = 999;
+                            bottomFeet = 0;
+                            bottomInches = 999;
                         }
 
                         // 8'x42" gives width 96, height 42, bottom 0. 2'6"x30" gives width 30.
-                        width = width1 * 12 + width2;
-                        height = height1 * 12 + height2;
-                        bottom = bottom1 * 12 + bottom2;
+                        width = widthFeet * 12 + widthInches;
+                        height = heightFeet * 12 + heightInches;
+                        bottom = bottomFeet * 12 + bottomInches;
 
                     }
                     catch
