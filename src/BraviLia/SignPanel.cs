@@ -213,8 +213,8 @@ namespace BraviLia
             get
             {
                 // Side letter, then (row,column). Front, row 2, column 3 gives "F(2,3)".
-                string which = front ? "F" : "B";
-                return which + "(" + row.ToString() + "," + column.ToString() + ")";
+                string side = front ? "F" : "B";
+                return side + "(" + row.ToString() + "," + column.ToString() + ")";
             }
             set
             {
