@@ -248,11 +248,11 @@ namespace BraviLia
                     return text;
                 }
 
-                var bHeightFeetnumb = 0;
-                var bHeightInchesnumb = 0;
-                var bWidthFeetnumb = 0;
-                var bWidthInchesnumb = 0;
-                var bHeight = true;
+                var heightFeet = 0;
+                var heightInches = 0;
+                var widthFeet = 0;
+                var widthInches = 0;
+                var readingHeight = true;
 
                 try
                 {
@@ -267,44 +267,44 @@ namespace BraviLia
                         }
                         if (c == '\'')
                         {
-                            if (bHeight)
+                            if (readingHeight)
                             {
                                 // A mark with no digits before it, such as a leading ', makes
                                 // int.Parse throw. The inner catch then returns the filtered text.
-                                bHeightFeetnumb = int.Parse(output.ToString());
+                                heightFeet = int.Parse(output.ToString());
                             }
                             else
                             {
-                                bWidthFeetnumb = int.Parse(output.ToString());
+                                widthFeet = int.Parse(output.ToString());
                             }
                         }
                         else if (c == '"')
                         {
-                            if (bHeight)
+                            if (readingHeight)
                             {
-                                bHeightInchesnumb = int.Parse(output.ToString());
+                                heightInches = int.Parse(output.ToString());
                             }
                             else
                             {
-                                bWidthInchesnumb = int.Parse(output.ToString());
+                                widthInches = int.Parse(output.ToString());
                             }
                         }
                         else if (c == 'x')
                         {
                             if (output.Length > 0)
                             {
-                                if (bHeight)
+                                if (readingHeight)
                                 {
                                     // Digits before 'x' with no unit are inches, added to the
                                     // inches already read. For example, 5"3x gives height inches 8.
-                                    bHeightInchesnumb += int.Parse(output.ToString());
+                                    heightInches += int.Parse(output.ToString());
                                 }
                                 else
                                 {
-                                    bWidthInchesnumb += int.Parse(output.ToString());
+                                    widthInches += int.Parse(output.ToString());
                                 }
                             }
-                            bHeight = false;
+                            readingHeight = false;
                         }
                         output.Clear();
                     }
@@ -312,40 +312,40 @@ namespace BraviLia
                     {
                         // Trailing digits after the 'x' with no unit are width inches, added in
                         // the same way.
-                        bWidthInchesnumb += int.Parse(output.ToString());
+                        widthInches += int.Parse(output.ToString());
                     }
 
                     // maximum height/width allowed
-                    if (((bHeightFeetnumb * 12) + bHeightInchesnumb) > 999)
+                    if (((heightFeet * 12) + heightInches) > 999)
                     {
-                        bHeightFeetnumb = 0;
-                        bHeightInchesnumb = 999;
+                        heightFeet = 0;
+                        heightInches = 999;
                     }
-                    if (((bWidthFeetnumb * 12) + bWidthInchesnumb) > 999)
+                    if (((widthFeet * 12) + widthInches) > 999)
                     {
-                        bWidthFeetnumb = 0;
-                        bWidthInchesnumb = 999;
+                        widthFeet = 0;
+                        widthInches = 999;
                     }
 
                     var sizestring = string.Empty;
 
                     // Zero parts are omitted, so 0x0 returns just "x".
-                    if (bHeightFeetnumb != 0)
+                    if (heightFeet != 0)
                     {
-                        sizestring += bHeightFeetnumb.ToString() + "'";
+                        sizestring += heightFeet.ToString() + "'";
                     }
-                    if (bHeightInchesnumb != 0)
+                    if (heightInches != 0)
                     {
-                        sizestring += bHeightInchesnumb.ToString() + "\"";
+                        sizestring += heightInches.ToString() + "\"";
                     }
                     sizestring += "x";
-                    if (bWidthFeetnumb != 0)
+                    if (widthFeet != 0)
                     {
-                        sizestring += bWidthFeetnumb.ToString() + "'";
+                        sizestring += widthFeet.ToString() + "'";
                     }
-                    if (bWidthInchesnumb != 0)
+                    if (widthInches != 0)
                     {
-                        sizestring += bWidthInchesnumb.ToString() + "\"";
+                        sizestring += widthInches.ToString() + "\"";
                     }
 
                     return sizestring;
