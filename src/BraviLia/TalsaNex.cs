@@ -53,8 +53,8 @@ namespace BraviLia
 
         // misc public properties
         public static LabelSettings labelSettings { get; set; }
-        public static CifGeom.Alignment m_al { get; set; }
-        public static long m_alignmentElementID { get; set; }
+        public static CifGeom.Alignment CurrentAlignment { get; set; }
+        public static long CurrentAlignmentElementId { get; set; }
         public static bool IsSortAssembliesBlocked { get; set; } = false;
 
         // private properties
@@ -889,8 +889,8 @@ namespace BraviLia
 
                 // The library and item type are checked first, and postStation stays empty unless
                 // both exist and the element is valid.
-                if (ItemTypeUtility.TryGetItemTypeLibrary("SignITL", out MSDGNX.ItemTypeLibrary ifc) &&
-                    ItemTypeUtility.TryGetItemType(ifc, "SignPostIT", out MSDGNX.ItemType _) &&
+                if (ItemTypeUtility.TryGetItemTypeLibrary("SignITL", out MSDGNX.ItemTypeLibrary library) &&
+                    ItemTypeUtility.TryGetItemType(library, "SignPostIT", out MSDGNX.ItemType _) &&
                     postElement.IsValid)
                 {
                     PostItemType postItemType = new PostItemType(postElement);
@@ -902,7 +902,7 @@ namespace BraviLia
                 }
 
                 // The library is disposed on every path, including the one where it was not found.
-                Common.ObjectUtility.DisposeIfValid(ifc);
+                Common.ObjectUtility.DisposeIfValid(library);
 
                 return postStation;
             }
@@ -1242,7 +1242,7 @@ namespace BraviLia
             }
         }
 
-        internal static void ZoomAssemblyToView(string sAssemblyName)
+        internal static void ZoomAssemblyToView(string assemblyName)
         {
             try
             {
@@ -1258,9 +1258,9 @@ namespace BraviLia
                 {
                     if (element.ElementType == MSDGNX.MSElementType.CellHeader)
                     {
-                        AssemblyItemType assYT = new AssemblyItemType(element);
+                        AssemblyItemType assemblyItemType = new AssemblyItemType(element);
                         // Matches the whole name and zooms only to the first matching cell.
-                        if (!assYT.IsValid || assYT.Name != sAssemblyName)
+                        if (!assemblyItemType.IsValid || assemblyItemType.Name != assemblyName)
                         {
                             continue;
                         }
@@ -1295,9 +1295,8 @@ namespace BraviLia
                                 // (10,4,0) zooms about (5,2,0).
                                 var centerOfMass = app.Point3dAddScaled(ref low, ref rangeAdjusted, 0.5);
 
-                                Bentley.Interop.MicroStationDGN.View viewNew = view;
                                 rangeAdjusted = centerOfMass;
-                                viewNew.ZoomAboutPoint(ref rangeAdjusted, zoomFactor);
+                                view.ZoomAboutPoint(ref rangeAdjusted, zoomFactor);
                                 view.Redraw();
 
                                 break;
@@ -1348,7 +1347,7 @@ namespace BraviLia
         {
             HighlightGraphicGroup(Common.ElementUtility.GetGraphicGroupNumber(element));
         }
-        internal static void HighlightAssembyInDrawing(string assemblyName)
+        internal static void HighlightAssemblyInDrawing(string assemblyName)
         {
             // Highlight element
             try
@@ -1358,8 +1357,8 @@ namespace BraviLia
                 RemoveAllHighlightsFromDrawing();
                 foreach (MSDGNX.Elements.Element element in SignsApp.GetActiveDgnModel().GetGraphicElements())
                 {
-                    AssemblyItemType AYT = new AssemblyItemType(element);
-                    if (AYT.IsValid && AYT.Name == assemblyName)
+                    AssemblyItemType assemblyItemType = new AssemblyItemType(element);
+                    if (assemblyItemType.IsValid && assemblyItemType.Name == assemblyName)
                     {
                         using (MSDGNX.ElementAgendaDisplayable agenda = new MSDGNX.ElementAgendaDisplayable())
                         {
@@ -1404,7 +1403,7 @@ namespace BraviLia
         }
 
         /// <summary>
-        /// Stations come from TalsaNex.m_al, so the alignment has to be set before this runs.
+        /// Stations come from TalsaNex.CurrentAlignment, so the alignment has to be set before this runs.
         /// Elements are visited in graphic-group scan order, and a post label gets the station of
         /// the last post seen before it.
         /// </summary>
@@ -1437,7 +1436,7 @@ namespace BraviLia
                     postItemType.Alignment = alignmentName;
                     var myOrigin = UpdatePost.GetPostPointOrigin(element);
 
-                    postItemType.Station = PlacementGuide.GetStation(TalsaNex.m_al, myOrigin);
+                    postItemType.Station = PlacementGuide.GetStation(TalsaNex.CurrentAlignment, myOrigin);
                     station = postItemType.Station;
                 }
                 else if (labelItemType.IsValid && labelItemType.IsPostLabel)
@@ -1690,12 +1689,12 @@ namespace BraviLia
             {
                 List<MSDGNE.Element> result = FindAllPostsByAssemblyName(name, SignsApp.GetActiveDgnModel());
 
-                foreach (MSDGNX.DgnAttachment dgnModel in SignsApp.GetActiveDgnModel().GetDgnAttachments())
+                foreach (MSDGNX.DgnAttachment attachment in SignsApp.GetActiveDgnModel().GetDgnAttachments())
                 {
-                    if (dgnModel.IsMissingFile)
+                    if (attachment.IsMissingFile)
                         continue;
 
-                    result.AddRange(FindAllPostsByAssemblyName(name, dgnModel.GetDgnModel()));
+                    result.AddRange(FindAllPostsByAssemblyName(name, attachment.GetDgnModel()));
                 }
 
                 return result;
@@ -1946,8 +1945,7 @@ namespace BraviLia
                 return 0;
             }
 
-            double axisDelta = Math.Abs(panelWidth - panelHeight) / 2;
-            return axisDelta;
+            return Math.Abs(panelWidth - panelHeight) / 2;
         }
 
         private static double GetRotatedGapWidth(List<SignPanel> signPanels, int currentPanelIndex)

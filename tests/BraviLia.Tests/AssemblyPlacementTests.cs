@@ -171,10 +171,10 @@ namespace BraviLia.Tests
         {
             string name = AddAlignment("BL-" + lane);
             Element alignment = Host.ActiveModel.GetGraphicElements().Last();
-            TalsaNex.m_alignmentElementID = 0;
+            TalsaNex.CurrentAlignmentElementId = 0;
             ChooseAlignment(name);
             Assert.Equal(name, AlignmentUtility.CurrentAlignmentName);
-            Assert.Equal((long)alignment.ElementId, TalsaNex.m_alignmentElementID);
+            Assert.Equal((long)alignment.ElementId, TalsaNex.CurrentAlignmentElementId);
         }
 
         [Theory]
@@ -444,7 +444,7 @@ namespace BraviLia.Tests
             Host.AddAlignment(Host.ActiveModel, "ST-" + lane, new DPoint3d(0, y0, 0), new DPoint3d(2000, y0, 0));
             ChooseAlignment("ST-" + lane);
             Settings.Default.userStationPrecision = precision;
-            Assert.Equal(station, PlacementGuide.GetStation(TalsaNex.m_al, new DPoint3d(x, y0 + 7, 0)));
+            Assert.Equal(station, PlacementGuide.GetStation(TalsaNex.CurrentAlignment, new DPoint3d(x, y0 + 7, 0)));
         }
 
         [Fact]

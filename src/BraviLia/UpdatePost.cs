@@ -39,8 +39,8 @@ namespace BraviLia
             string signType = postItem.SignType;
             string option = postItem.Option;
 
-            var xmldoc = new TalsaNexXmlPosts(SignsApp.appSettings.peltelinXmlDoc);
-            var postXMLCellDef = xmldoc.GetPostDefs().Find(post => post.Installation == installation
+            var xmlPosts = new TalsaNexXmlPosts(SignsApp.appSettings.peltelinXmlDoc);
+            var postXMLCellDef = xmlPosts.GetPostDefs().Find(post => post.Installation == installation
                                                          && post.Mounting == mounting
                                                          && post.State == state
                                                          && post.SignType == signType
@@ -104,15 +104,15 @@ namespace BraviLia
                 var point = GetPostPointOrigin(post);
                 if (alignments.ContainsKey(item.Alignment)) {
                     LogUtility.LogError(string.Format("UpdateStationOnSinglePost() alignment {0} from Dictionary", item.Alignment));
-                    // GetStation reads TalsaNex.m_al, so the cached alignment must be set
+                    // GetStation reads TalsaNex.CurrentAlignment, so the cached alignment must be set
                     // there first.
-                    TalsaNex.m_al = alignments[item.Alignment];
+                    TalsaNex.CurrentAlignment = alignments[item.Alignment];
                 } else {
                     if (AlignmentUtility.SetCurrentAlignmentFromName(item.Alignment)) {
                         LogUtility.LogError(string.Format("UpdateStationOnSinglePost() alignment {0} from dgn", item.Alignment));
                         // SetCurrentAlignmentFromName leaves the found alignment in
-                        // TalsaNex.m_al, which is then cached.
-                        alignments.Add(item.Alignment, TalsaNex.m_al);
+                        // TalsaNex.CurrentAlignment, which is then cached.
+                        alignments.Add(item.Alignment, TalsaNex.CurrentAlignment);
                     } else {
                         // A name that cannot be resolved is not cached, so each later post with it
                         // tries again.
@@ -122,7 +122,7 @@ namespace BraviLia
                 }
 
                 // The point is in master units, scaled from UORs by GetPostPointOrigin.
-                item.Station = PlacementGuide.GetStation(TalsaNex.m_al, point);
+                item.Station = PlacementGuide.GetStation(TalsaNex.CurrentAlignment, point);
             }
         }
 
@@ -137,8 +137,7 @@ namespace BraviLia
         private static List<Bentley.DgnPlatformNET.Elements.Element> GetDesignFilePosts() {
             using (Common.TimerManager.CreateTimer("UpdatePost.GetDesignFilePosts")) {
                 // Scans every graphic element of the active model and checks its item type.
-                var posts = SignsApp.GetActiveDgnModel().GetGraphicElements().Where(s => SignsItemTypeLibrary.IsPostElement(s)).ToList();
-                return posts;
+                return SignsApp.GetActiveDgnModel().GetGraphicElements().Where(s => SignsItemTypeLibrary.IsPostElement(s)).ToList();
             }
         }
         /// <summary>
@@ -149,8 +148,7 @@ namespace BraviLia
             using (Common.TimerManager.CreateTimer("UpdatePost.GetDesignFilePostsWithStations")) {
                 var posts = GetDesignFilePosts();
                 IPostHasStation pst = new PostHasStation();
-                var postswithstations = posts.Where(s => pst.PostHasStationItemTypeValue(s)).ToList();
-                return postswithstations;
+                return posts.Where(s => pst.PostHasStationItemTypeValue(s)).ToList();
             }
         }
 
@@ -162,10 +160,10 @@ namespace BraviLia
         private static Bentley.GeometryNET.DPoint3d DividePointByUORPerMast(Bentley.GeometryNET.DPoint3d point) {
             Bentley.GeometryNET.DPoint3d returnpoint = new Bentley.GeometryNET.DPoint3d(0, 0, 0);
             // With 1000 UORs per master unit, a point of (2000, 500, 0) becomes (2, 0.5, 0).
-            double m_UORPerMaster = (double)SignsApp.microstation.ActiveModelReference.UORsPerMasterUnit;
-            returnpoint.X = point.X / m_UORPerMaster;
-            returnpoint.Y = point.Y / m_UORPerMaster;
-            returnpoint.Z = point.Z / m_UORPerMaster;
+            double uorPerMaster = SignsApp.microstation.ActiveModelReference.UORsPerMasterUnit;
+            returnpoint.X = point.X / uorPerMaster;
+            returnpoint.Y = point.Y / uorPerMaster;
+            returnpoint.Z = point.Z / uorPerMaster;
             return returnpoint;
         }
         /// <summary>

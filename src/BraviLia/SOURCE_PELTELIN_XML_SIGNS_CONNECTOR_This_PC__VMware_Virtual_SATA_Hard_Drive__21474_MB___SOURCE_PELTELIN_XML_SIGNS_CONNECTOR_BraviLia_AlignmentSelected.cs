@@ -1,5 +1,0 @@
-using Bentley.CifNET.GeometryModel.SDK;
-
-namespace BraviLia {
-    public delegate void AlignmentSelected(Alignment x);
-}
