@@ -52,10 +52,10 @@ namespace BraviLia
             {
                 return string.Empty;
             }
-            string uRIFromProject;
-            if (PwBridge.GetURIFromProject(pwId, out uRIFromProject))
+            string projectUri;
+            if (PwBridge.GetURIFromProject(pwId, out projectUri))
             {
-                return uRIFromProject.Replace("&space;", " ");
+                return projectUri.Replace("&space;", " ");
             }
             return string.Empty;
         }
@@ -69,15 +69,15 @@ namespace BraviLia
             {
                 return string.Empty;
             }
-            IntPtr intPtr;
-            intPtr = IntPtr.Zero;
+            IntPtr docItem;
+            docItem = IntPtr.Zero;
             // The item is freed right after the URI is read, so it must not be used past this
             // point.
-            PwBridge.AllocateAADOC_Item(flags, docId, ref intPtr);
-            string uRIFromDocument;
-            PwBridge.GetURIFromDocument(intPtr, out uRIFromDocument);
-            PwBridge.FreeAADOC_Item(intPtr);
-            return uRIFromDocument.Replace("&space;", " ");
+            PwBridge.AllocateAADOC_Item(flags, docId, ref docItem);
+            string documentUri;
+            PwBridge.GetURIFromDocument(docItem, out documentUri);
+            PwBridge.FreeAADOC_Item(docItem);
+            return documentUri.Replace("&space;", " ");
         }
 
         /// <summary>
@@ -117,31 +117,31 @@ namespace BraviLia
             {
                 return false;
             }
-            bool flag = true;
+            bool succeeded = true;
             if (!PwBridge.StringsToMonikers(new string[]
             {
                 urn
             }, ref arrayMon))
             {
                 PwBridge.ErrorMessage();
-                flag = false;
+                succeeded = false;
             }
             if (!PwBridge.AccessArrayMoniker(arrayMon, 0, ref mon))
             {
                 PwBridge.ErrorMessage();
-                flag = false;
+                succeeded = false;
             }
             if (!PwBridge.Guid.GetDocumentGuidFromMoniker(mon, ref guid))
             {
                 PwBridge.ErrorMessage();
-                flag = false;
+                succeeded = false;
             }
             if (!PwBridge.GetDocumentIdsByGUID(guid, ref docIdOut, ref projIdOut))
             {
                 PwBridge.ErrorMessage();
-                flag = false;
+                succeeded = false;
             }
-            if (!flag)
+            if (!succeeded)
             {
                 return false;
             }
@@ -158,13 +158,13 @@ namespace BraviLia
         {
             if (ProjectMode.IsPWMode(libraryPath))
             {
-                int num;
-                int num2;
+                int projId;
+                int docId;
 
-                if (TryGetDocumentIdsFromUrn(libraryPath, out num, out num2))
+                if (TryGetDocumentIdsFromUrn(libraryPath, out projId, out docId))
                 {
                     // Becomes empty if the copy-out fails.
-                    libraryPath = PWCopyOut(fcnName, num, num2);
+                    libraryPath = PWCopyOut(fcnName, projId, docId);
                 }
                 else
                 {
