@@ -112,16 +112,16 @@ namespace BraviLia
         private BTransform3d CalculateTransform(DPoint3d startPoint, DPoint3d endPoint)
         {
             _ = ElementUtility.GetModelReference(SelectedModel.ModelName);
-            var unitToMeter = SelectedModel.GetModelInfo().UorPerMaster;
+            var uorPerMaster = SelectedModel.GetModelInfo().UorPerMaster;
             // Uses the StartPoint property, not the startPoint argument.
             var d = endPoint - StartPoint;
-            var newValue = new Bentley.Interop.MicroStationDGN.Point3d
+            var translation = new Bentley.Interop.MicroStationDGN.Point3d
             {
-                X = d.X / unitToMeter,
-                Y = d.Y / unitToMeter,
-                Z = d.Z / unitToMeter
+                X = d.X / uorPerMaster,
+                Y = d.Y / uorPerMaster,
+                Z = d.Z / uorPerMaster
             };
-            return SignsApp.microstation.Transform3dFromPoint3d(ref newValue);
+            return SignsApp.microstation.Transform3dFromPoint3d(ref translation);
         }
 
         private void MoveReferenceAttachment(DPoint3d endPoint)
