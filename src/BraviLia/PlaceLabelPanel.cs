@@ -122,8 +122,7 @@ namespace BraviLia
 		private int GetGGNumberFromPanelElement()
 		{
 			BD.Element element = ElementUtility.GetElementByID64((long)PanelElement.ElementId);
-			int gg = element.GraphicGroup;
-			return gg;
+			return element.GraphicGroup;
 		}
 
 		/// <summary>
@@ -161,8 +160,8 @@ namespace BraviLia
 				for (int iItem = 0; iItem < hitPath.Count; iItem++)
 				{
 					Element currentElement = hitPath.GetPathElement(iItem);
-					var temp = new PanelItemType(currentElement);
-					if (temp.IsValid)
+					var candidate = new PanelItemType(currentElement);
+					if (candidate.IsValid)
 					{
 						PanelElement = currentElement;
 						break;
@@ -215,11 +214,11 @@ namespace BraviLia
 			else
 			{
 				//Move the label to the data point
-				TransformInfo tavg = new TransformInfo(DTransform3d.FromTranslation(new DVector3d(new DPoint3d() { X = 0, Y = 0, Z = 0 }, ev.Point)));
+				TransformInfo translation = new TransformInfo(DTransform3d.FromTranslation(new DVector3d(new DPoint3d() { X = 0, Y = 0, Z = 0 }, ev.Point)));
 				// The label was built around the origin, so translating by the vector from the
 				// origin to the point puts its origin at the data point. For example, a point at
 				// (100, 50, 0) moves it by exactly (100, 50, 0).
-				CellElement.ApplyTransform(tavg);
+				CellElement.ApplyTransform(translation);
 				// Existing labels are deleted only when the new one is placed, so a reset before
 				// placement keeps them.
 				TalsaNex.DeleteLabelIdsFromDrawing((long)PanelElement.ElementId);
@@ -252,8 +251,8 @@ namespace BraviLia
 			for (int iItem = 0; iItem < iElement; iItem++)
 			{
 				Element currentElement = hitPath.GetPathElement(iItem);
-				var temp = new PanelItemType(currentElement);
-				if (temp.IsValid)
+				var candidate = new PanelItemType(currentElement);
+				if (candidate.IsValid)
 				{
 					return true;
 				}

@@ -120,8 +120,7 @@ namespace BraviLia
         private int GetGGNumberFromPostElement()
         {
             BD.Element element = ElementUtility.GetElementByID64((long)postElement.ElementId);
-            int gg = element.GraphicGroup;
-            return gg;
+            return element.GraphicGroup;
         }
 
         /// <summary>
@@ -199,10 +198,10 @@ namespace BraviLia
             else
             {
                 //Move the label to the data point
-                TransformInfo tavg = new TransformInfo(DTransform3d.FromTranslation(new DVector3d(new DPoint3d() { X = 0, Y = 0, Z = 0 }, ev.Point)));
+                TransformInfo translation = new TransformInfo(DTransform3d.FromTranslation(new DVector3d(new DPoint3d() { X = 0, Y = 0, Z = 0 }, ev.Point)));
                 // Translating by the vector from the origin to the point puts the label's origin
                 // at the data point.
-                CellElement.ApplyTransform(tavg);
+                CellElement.ApplyTransform(translation);
                 // Existing labels are deleted only when the new one is placed, so a reset before
                 // placement keeps them.
                 TalsaNex.DeleteLabelIdsFromDrawing((long)postElement.ElementId);
@@ -228,7 +227,6 @@ namespace BraviLia
                 return false;
             }
 
-            int iElement = hitPath.Count;
             Element cursorElement = hitPath.GetCursorElement();
             if (cursorElement == null)
             {
@@ -236,8 +234,8 @@ namespace BraviLia
                 return false;
             }
 
-            PostItemType temp = new PostItemType(cursorElement);
-            if (!temp.IsValid)
+            PostItemType candidate = new PostItemType(cursorElement);
+            if (!candidate.IsValid)
             {
                 cantAcceptReason = @"This is not a post.";
                 return false;
@@ -245,7 +243,7 @@ namespace BraviLia
 
             // A post that already has a label is still accepted; the reason text is filled in but
             // true is returned. OnDataButton then replaces the existing label.
-            if (temp.HasLabel())
+            if (candidate.HasLabel())
             {
                 cantAcceptReason = @"Post already has a label.";
             }
