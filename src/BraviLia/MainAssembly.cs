@@ -3301,14 +3301,14 @@ namespace BraviLia
 
         private void ButtonPayItem_Click(object sender, RoutedEventArgs e)
         {
-            PayItemDatabaseWindow temp = new PayItemDatabaseWindow("Signing");
-            temp.ShowDialog();
+            PayItemDatabaseWindow dialog = new PayItemDatabaseWindow("Signing");
+            dialog.ShowDialog();
             // Post pay fields change only when the dialog was accepted with a pay item (OK on a
             // category node leaves none selected).
-            if (temp.DialogResult == true && temp.SelectedPayItem2 != null)
+            if (dialog.DialogResult == true && dialog.SelectedPayItemData != null)
             {
-                TalsaNex.CurAssembly.Post.PayItem = temp.SelectedPayItem2.attributes.Description;
-                TalsaNex.CurAssembly.Post.PayName = temp.SelectedPayItem2.attributes.Id;
+                TalsaNex.CurAssembly.Post.PayItem = dialog.SelectedPayItemData.attributes.Description;
+                TalsaNex.CurAssembly.Post.PayName = dialog.SelectedPayItemData.attributes.Id;
             }
 
         }

@@ -30,9 +30,9 @@ namespace BraviLia
         /// Stored lower-cased so the category match in LoadTreeView is case-insensitive.
         /// </summary>
         private string SelectionType { get; set; }
-        private bool DontShow { get { return (bool)Settings.Default.DontShowPayItemDb; } }
+        private bool DontShow { get { return Settings.Default.DontShowPayItemDb; } }
         public string SelectedPayItem { get; set; }
-        public PayItem SelectedPayItem2 { get; set; }
+        public PayItem SelectedPayItemData { get; set; }
 
         private string FilterString = string.Empty;
         /// <summary>
@@ -182,7 +182,7 @@ namespace BraviLia
         /// pay items that pass the filter or nonempty subcategories, so branches with no matches
         /// are pruned.
         /// </summary>
-        private void getCategories(TreeViewItem n, List<Category> cats)
+        private void getCategories(TreeViewItem parent, List<Category> cats)
         {
             //Iterate through the categories and assign accordingly
             //We need to determine here if there are items associated with this category
@@ -202,7 +202,7 @@ namespace BraviLia
 
                 if (item.Items.Count > 0)
                 {
-                    n.Items.Add(item);
+                    parent.Items.Add(item);
                 }
             }
         }
@@ -211,7 +211,7 @@ namespace BraviLia
         /// Adds one leaf per pay item whose label contains FilterString, ignoring case. A blank
         /// filter adds all of them. The PayItem object is kept in Tag for selection.
         /// </summary>
-        private void getPayItems(TreeViewItem n, Category cat)
+        private void getPayItems(TreeViewItem parent, Category cat)
         {
             //Iterate through the categories and assign accordingly
             if (cat.PayItems == null)
@@ -237,7 +237,7 @@ namespace BraviLia
                     TreeViewItem item = new TreeViewItem();
                     item.Header = payName;
                     item.Tag = payItem;
-                    n.Items.Add(item);
+                    parent.Items.Add(item);
                 }
             }
         }
@@ -270,17 +270,16 @@ namespace BraviLia
         {
             try
             {
-                TreeViewItem item = new TreeViewItem();
-                item = (TreeViewItem)TreeViewPayItem.SelectedItem;
+                TreeViewItem item = (TreeViewItem)TreeViewPayItem.SelectedItem;
                 if (item == null)
                 {
                     return;
                 }
 
                 // Category nodes can be selected too. In that case the header is a category title
-                // and Tag is null, so SelectedPayItem2 becomes null.
+                // and Tag is null, so SelectedPayItemData becomes null.
                 SelectedPayItem = item.Header.ToString();
-                SelectedPayItem2 = (PayItem)item.Tag;
+                SelectedPayItemData = (PayItem)item.Tag;
 
                 // Setting DialogResult is valid only when the window was opened with ShowDialog.
                 // Any exception it throws is caught and logged.
