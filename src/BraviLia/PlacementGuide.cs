@@ -94,10 +94,10 @@ namespace BraviLia
                     // alignment, measured in XY only. Subtracting PI turns it to face from the
                     // alignment toward the pick, e.g. a pick due north of the alignment gives
                     // atan2(-d, 0) = -PI/2, so -3PI/2 is added to the user angle.
-                    double pointangel = Math.Atan2(closestPt.Y - Point.Y, closestPt.X - Point.X);
+                    double pointAngle = Math.Atan2(closestPt.Y - Point.Y, closestPt.X - Point.X);
                     // In Relative mode the user angle is an offset added to the perpendicular
                     // direction; in Absolute mode only the user angle is applied.
-                    newRotationAngle += pointangel - Math.PI;
+                    newRotationAngle += pointAngle - Math.PI;
                 }
 
                 //***************logic of calculating the angle relative to the align only on X-Y**********
@@ -115,7 +115,7 @@ namespace BraviLia
 
                 // Any mode other than Normal is a dynamic preview; only the final Normal pass
                 // writes to the model, attaches data and links the post.
-                if (DrawMode != 0) { return; }
+                if (DrawMode != MsdDrawingMode.Normal) { return; }
                 //update get the station 
                 var dpoint = new DPoint3d(Point.X, Point.Y, Point.Z);
                 // The station comes from the raw picked point, not from the offset position of the
@@ -237,7 +237,7 @@ namespace BraviLia
 
                 newLineCell.Redraw(DrawMode);
                 //***************************************
-                if (DrawMode == 0)
+                if (DrawMode == MsdDrawingMode.Normal)
                 {
                     oMSApp.ActiveModelReference.AddElement(newLineCell);
 
@@ -292,7 +292,7 @@ namespace BraviLia
             return line;
         }
 
-        static TextNodeElement GetJiglabel(Point3d point, View view)
+        static TextNodeElement GetJigLabel(Point3d point, View view)
         {
             TextNodeElement textNodeElement = new DrawSignPostLabel().TextNodeElement;
 
@@ -376,8 +376,8 @@ namespace BraviLia
                 {
                     // placedPoint already holds the projection on the alignment here, so this is
                     // the same perpendicular direction used for panels.
-                    double pointangel = System.Math.Atan2(placedPoint.Y - Point.Y, placedPoint.X - Point.X);
-                    newAngle += pointangel - Math.PI;
+                    double pointAngle = System.Math.Atan2(placedPoint.Y - Point.Y, placedPoint.X - Point.X);
+                    newAngle += pointAngle - Math.PI;
                 }
                 //***********************relative angle*********
                 //***********************relative angle*********
@@ -407,11 +407,11 @@ namespace BraviLia
                     GetJigLine(oMSApp, placedPoint, Point).Redraw(DrawMode);
 
                     // The label reads these shared values when it is built, so they must be set
-                    // before GetJiglabel.
+                    // before GetJigLabel.
                     TalsaNex.PostLabelPayItem = p.PayName;
                     TalsaNex.PostLabelState = p.State;
                     TalsaNex.PostLabelStation = station;
-                    GetJiglabel(Point, View).Redraw(DrawMode);
+                    GetJigLabel(Point, View).Redraw(DrawMode);
                 }
 
                 if (DrawMode == MsdDrawingMode.Normal)
@@ -514,7 +514,7 @@ namespace BraviLia
 
                 newLineCell.Redraw(DrawMode);
                 //***************************************
-                if (DrawMode == 0)
+                if (DrawMode == MsdDrawingMode.Normal)
                 {
                     oMSApp.ActiveModelReference.AddElement(newLineCell);
                     SignsItemTypeLibrary.AttachPostItemType(newLineCell,"","");
@@ -687,13 +687,13 @@ namespace BraviLia
         /// </summary>
         private static string GetStationFromPoint(Alignment alignment, LinearPoint point)
         {
-            int decimals = Math.Max(0, stationprecision);
+            int decimals = Math.Max(0, StationPrecision);
             double distance = Math.Round(point.DistanceAlong / FormatSettingsConstants.GetMasterUnitsToMeters(), decimals);
             double hundreds = Math.Floor(distance / 100);
             return hundreds + "+" + (distance - hundreds * 100).ToString(decimals > 0 ? "00." + new string('0', decimals) : "00");
         }
 
-        private static int stationprecision
+        private static int StationPrecision
         {
             get
             {
