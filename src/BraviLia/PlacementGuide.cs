@@ -62,18 +62,18 @@ namespace BraviLia
             {
                 //-------------scaling annotation----------------
                 //---------------clone element----------
-                CellElement newLineCell = AssemblyCell.Clone().AsCellElement();
+                CellElement newCell = AssemblyCell.Clone().AsCellElement();
                 CellElement postCell = null;
                 oMSApp.ActiveSettings.AnnotationScaleEnabled = true;
                 //get the matrix from DSettings
                 Matrix3d m = oMSApp.Matrix3dFromScale(TalsaNex.GetAnnoScale);
                 
                 // applying the matrx on the element{clone}
-                newLineCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(ref m, oMSApp.Point3dZero()));
+                newCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(ref m, oMSApp.Point3dZero()));
                 //-------------scaling annotation---done-------------
 
                 //------- rotate along the Plan view
-                newLineCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
+                newCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
                         oMSApp.Matrix3dFromVectorAndRotationAngle(oMSApp.Point3dFromXYZ(0, 0, 1), oMSApp.ActiveSettings.Angle),
 
                       oMSApp.Point3dZero() //instead of the center of cell .............
@@ -101,14 +101,14 @@ namespace BraviLia
                 }
 
                 //***************logic of calculating the angle relative to the align only on X-Y**********
-                newLineCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
+                newCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
                    oMSApp.Matrix3dFromVectorAndRotationAngle(oMSApp.Point3dFromXYZ(0, 0, 1), newRotationAngle),
 
                  oMSApp.Point3dZero() //instead of the center of cell .............
                  ));
 
-                offSetPlacement(ref newLineCell, ref Point, oMSApp, ref closestPt);
-                newLineCell.Redraw(DrawMode);
+                offSetPlacement(ref newCell, ref Point, oMSApp, ref closestPt);
+                newCell.Redraw(DrawMode);
 
 
                 oMSApp.ActiveModelReference.PropagateAnnotationScale();
@@ -123,12 +123,12 @@ namespace BraviLia
                 string station = PlacementGuide.GetStation(TalsaNex.m_al, dpoint);
                 // The element must be added before item types are attached and before Rewrite,
                 // since both act on an element that is already in the model.
-                oMSApp.ActiveModelReference.AddElement(newLineCell);
-                SignsItemTypeLibrary.AttachAssemblyItemType(newLineCell, AlignmentUtility.CurrentAlignmentName);
-                AttachPanelWithItemType(newLineCell,station);
+                oMSApp.ActiveModelReference.AddElement(newCell);
+                SignsItemTypeLibrary.AttachAssemblyItemType(newCell, AlignmentUtility.CurrentAlignmentName);
+                AttachPanelWithItemType(newCell,station);
                 if (TalsaNex.CurAssembly.Combined)
                 {
-                    SignsItemTypeLibrary.AttachPostItemType(newLineCell,station, AlignmentUtility.CurrentAlignmentName);
+                    SignsItemTypeLibrary.AttachPostItemType(newCell,station, AlignmentUtility.CurrentAlignmentName);
                 }
 
                 // A new graphic group number is used unless a post for this assembly is found, in
@@ -150,11 +150,11 @@ namespace BraviLia
                     graphicGroup = element.GraphicGroup;
                 }
 
-                newLineCell.GraphicGroup = graphicGroup;
-                newLineCell.Rewrite();
+                newCell.GraphicGroup = graphicGroup;
+                newCell.Rewrite();
                 // The panel is remembered so a post placed next can join its group and connect to
                 // it.
-                SignsApp.Assembly2ConnectCell = newLineCell;
+                SignsApp.Assembly2ConnectCell = newCell;
                 if (postCell != null)
                 {
                     DrawConnectorLine(SignsApp.Assembly2ConnectCell, postCell,
@@ -202,17 +202,17 @@ namespace BraviLia
 
                 //-------------scaling annotation----------------
                 //---------------clone element----------
-                CellElement newLineCell = AssemblyCell.Clone().AsCellElement();
+                CellElement newCell = AssemblyCell.Clone().AsCellElement();
 
                 //get the matrix from DSettings
                 Matrix3d m = oMSApp.Matrix3dFromScale(TalsaNex.GetAnnoScale);
                 // applying the matrx on the element{clone}
-                newLineCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
+                newCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
                     ref m, oMSApp.Point3dZero()));
                 //-------------scaling annotation---done-------------
 
                 //------- rotate along the Plan view
-                newLineCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
+                newCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
                     oMSApp.Matrix3dFromVectorAndRotationAngle(oMSApp.Point3dFromXYZ(0, 0, 1), oMSApp.ActiveSettings.Angle),
 
                   oMSApp.Point3dZero() //instead of the center of cell .............
@@ -221,7 +221,7 @@ namespace BraviLia
                 if (Properties.Settings.Default.userRotation == "Absolute")
                 {
                     double newRotationAngle = Properties.Settings.Default.userAngle * (System.Math.PI / 180);
-                    newLineCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
+                    newCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
                         oMSApp.Matrix3dFromVectorAndRotationAngle(oMSApp.Point3dFromXYZ(0, 0, 1), newRotationAngle),
 
                        oMSApp.Point3dZero() //instead of the center of cell .............
@@ -230,27 +230,27 @@ namespace BraviLia
                 // Non-relative panels and posts are turned to match the view rotation before being
                 // moved to the pick.
                 Transform3d t = Transforms.ViewRotation(View);
-                newLineCell.Transform(t);
+                newCell.Transform(t);
                 Transform3d t1 = oMSApp.Transform3dFromPoint3d(ref Point);
-                newLineCell.Transform(t1);
+                newCell.Transform(t1);
                
 
-                newLineCell.Redraw(DrawMode);
+                newCell.Redraw(DrawMode);
                 //***************************************
                 if (DrawMode == MsdDrawingMode.Normal)
                 {
-                    oMSApp.ActiveModelReference.AddElement(newLineCell);
+                    oMSApp.ActiveModelReference.AddElement(newCell);
 
                     // Panels placed this way get an empty alignment name and station, unless the
                     // assembly is combined, in which case the post data gets the computed station.
-                    SignsItemTypeLibrary.AttachAssemblyItemType(newLineCell, "");
-                    AttachPanelWithItemType(newLineCell,"");
+                    SignsItemTypeLibrary.AttachAssemblyItemType(newCell, "");
+                    AttachPanelWithItemType(newCell,"");
                     if (TalsaNex.CurAssembly.Combined)
                     {
                         //update get the station 
                         var dpoint = new DPoint3d(Point.X, Point.Y, Point.Z);
                         string station = PlacementGuide.GetStation(TalsaNex.m_al, dpoint);
-                        SignsItemTypeLibrary.AttachPostItemType(newLineCell,station, AlignmentUtility.CurrentAlignmentName);
+                        SignsItemTypeLibrary.AttachPostItemType(newCell,station, AlignmentUtility.CurrentAlignmentName);
                     }
 
                     int graphicGroup = SignsApp.microstation.UpdateGraphicGroupNumber();
@@ -262,9 +262,9 @@ namespace BraviLia
                     }
                     
 
-                    newLineCell.GraphicGroup = graphicGroup;
-                    newLineCell.Rewrite();
-                    SignsApp.Assembly2ConnectCell = newLineCell;
+                    newCell.GraphicGroup = graphicGroup;
+                    newCell.Rewrite();
+                    SignsApp.Assembly2ConnectCell = newCell;
                 }
             }
             catch (Exception exc)
@@ -333,8 +333,8 @@ namespace BraviLia
                 SignPost p = TalsaNex.CurAssembly.Post;
 
                 // A null cell from the cache ends the placement with nothing drawn.
-                CellElement newLineCell = CellCache.GetCellElement(p);
-                if (newLineCell == null)
+                CellElement newCell = CellCache.GetCellElement(p);
+                if (newCell == null)
                 {
                     SignsApp.ModifyEventEnabled = true;
                     return;
@@ -345,14 +345,14 @@ namespace BraviLia
                     // A missing or invalid post layer is logged and the cell keeps its own level;
                     // placement still goes on.
                     string layername = SignsApp.appSettings.GetPostLayer(p.State);
-                    newLineCell.Level = SignsApp.microstation.ActiveDesignFile.Levels.Find(layername);
+                    newCell.Level = SignsApp.microstation.ActiveDesignFile.Levels.Find(layername);
                 }
                 catch (Exception e)
                 {
                     LogUtility.LogEx(e);
                 }
 
-                newLineCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
+                newCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
                  oMSApp.Matrix3dFromVectorAndRotationAngle(oMSApp.Point3dFromXYZ(0, 0, 1), oMSApp.ActiveSettings.Angle),
                   oMSApp.Point3dZero() //instead of the center of cell .............
                   ));
@@ -383,21 +383,21 @@ namespace BraviLia
                 //***********************relative angle*********
                //***********************relative angle*********
 
-                newLineCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
+                newCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
                   oMSApp.Matrix3dFromVectorAndRotationAngle(oMSApp.Point3dFromXYZ(0, 0, 1), newAngle),
                  oMSApp.Point3dZero() //instead of the center of cell .............
                  ));
        
 
 
-                offSetPlacement(ref newLineCell, ref Point, oMSApp, ref closestPt);
+                offSetPlacement(ref newCell, ref Point, oMSApp, ref closestPt);
                 
                 //***********************************
                 var dpoint = new DPoint3d(Point.X, Point.Y, Point.Z);
                 string station = PlacementGuide.GetStation(TalsaNex.m_al, dpoint);
 
                 //************************************
-                newLineCell.Redraw(DrawMode);
+                newCell.Redraw(DrawMode);
 
                 // During preview a jig line and a label with pay item, state and station are
                 // shown; they are never added to the model.
@@ -416,8 +416,8 @@ namespace BraviLia
 
                 if (DrawMode == MsdDrawingMode.Normal)
                 {
-                    oMSApp.ActiveModelReference.AddElement(newLineCell);
-                    SignsItemTypeLibrary.AttachPostItemType(newLineCell,station, AlignmentUtility.CurrentAlignmentName);
+                    oMSApp.ActiveModelReference.AddElement(newCell);
+                    SignsItemTypeLibrary.AttachPostItemType(newCell,station, AlignmentUtility.CurrentAlignmentName);
                    
                     int graphicGroup = SignsApp.microstation.UpdateGraphicGroupNumber();
 
@@ -428,19 +428,19 @@ namespace BraviLia
                         graphicGroup = SignsApp.Assembly2ConnectCell.GraphicGroup;
                     }
 
-                    newLineCell.GraphicGroup = graphicGroup;
+                    newCell.GraphicGroup = graphicGroup;
                     // Only posts placed here store the alignment element ID as user attribute
                     // data, before Rewrite so it is saved. The ID is cast to int.
-                    SetAlignmentID(newLineCell);
-                    newLineCell.Rewrite();
+                    SetAlignmentID(newCell);
+                    newCell.Rewrite();
                     if (Properties.Settings.Default.userConnectOnPlace &&
                         SignsApp.Assembly2ConnectCell != null)
                     {
-                        DrawConnectorLine(SignsApp.Assembly2ConnectCell, newLineCell, TalsaNex.CurAssembly.Name, false, graphicGroup);
+                        DrawConnectorLine(SignsApp.Assembly2ConnectCell, newCell, TalsaNex.CurAssembly.Name, false, graphicGroup);
                     }
 
                     //sets the postCell element as a SignPostItemType
-                    PostItemType signPostItemType = new PostItemType(newLineCell);
+                    PostItemType signPostItemType = new PostItemType(newCell);
                     // A valid post with no panel placed before it brings in its assembly.
                     if (signPostItemType.IsValid && SignsApp.Assembly2ConnectCell == null)
                     {
@@ -474,7 +474,7 @@ namespace BraviLia
 
                 SignPost p = TalsaNex.CurAssembly.Post;
 
-                CellElement newLineCell = null;
+                CellElement newCell = null;
 
                 string lib = Properties.Settings.Default.userPostBlockLib;
                 if (!File.Exists(lib)) { return; }
@@ -482,17 +482,17 @@ namespace BraviLia
                 // made from it by block name.
                 oMSApp.AttachCellLibrary(lib, MsdConversionMode.MsdConversionModeByFileName);
 
-                newLineCell = oMSApp.CreateCellElement3(p.BlockName, oMSApp.Point3dZero(), true);
+                newCell = oMSApp.CreateCellElement3(p.BlockName, oMSApp.Point3dZero(), true);
                 try
                 {
                     string layername = SignsApp.appSettings.GetPostLayer(p.State);
-                    newLineCell.Level = SignsApp.microstation.ActiveDesignFile.Levels.Find(layername);
+                    newCell.Level = SignsApp.microstation.ActiveDesignFile.Levels.Find(layername);
                 }
                 catch (Exception e)
                 {
                     LogUtility.LogEx(e);
                 }
-                newLineCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
+                newCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
                     oMSApp.Matrix3dFromVectorAndRotationAngle(oMSApp.Point3dFromXYZ(0, 0, 1), oMSApp.ActiveSettings.Angle),
 
                   oMSApp.Point3dZero() //instead of the center of cell .............
@@ -501,23 +501,23 @@ namespace BraviLia
                 if (Properties.Settings.Default.userRotation == "Absolute")
                 {
                     double newAngle = Properties.Settings.Default.userAngle * (System.Math.PI / 180);
-                    newLineCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
+                    newCell.Transform(oMSApp.Transform3dFromMatrix3dAndFixedPoint3d(
                         oMSApp.Matrix3dFromVectorAndRotationAngle(oMSApp.Point3dFromXYZ(0, 0, 1), newAngle),
 
                        oMSApp.Point3dZero() //instead of the center of cell .............
                        ));
                 }
                 Transform3d t = Transforms.ViewRotation(View);
-                newLineCell.Transform(t);
+                newCell.Transform(t);
                 Transform3d t1 = oMSApp.Transform3dFromPoint3d(ref Point);
-                newLineCell.Transform(t1);
+                newCell.Transform(t1);
 
-                newLineCell.Redraw(DrawMode);
+                newCell.Redraw(DrawMode);
                 //***************************************
                 if (DrawMode == MsdDrawingMode.Normal)
                 {
-                    oMSApp.ActiveModelReference.AddElement(newLineCell);
-                    SignsItemTypeLibrary.AttachPostItemType(newLineCell,"","");
+                    oMSApp.ActiveModelReference.AddElement(newCell);
+                    SignsItemTypeLibrary.AttachPostItemType(newCell,"","");
                    
 
                     int graphicGroup = SignsApp.microstation.UpdateGraphicGroupNumber();
@@ -526,13 +526,13 @@ namespace BraviLia
                         graphicGroup = 
                             SignsApp.Assembly2ConnectCell.GraphicGroup;
                     }
-                    newLineCell.GraphicGroup = graphicGroup;
-                    newLineCell.Rewrite();
+                    newCell.GraphicGroup = graphicGroup;
+                    newCell.Rewrite();
                     // DrawConnectorLine returns early when no panel was placed before, so a null
                     // panel only skips the line.
                     if (Properties.Settings.Default.userConnectOnPlace)
                     { 
-                        DrawConnectorLine(SignsApp.Assembly2ConnectCell, newLineCell, 
+                        DrawConnectorLine(SignsApp.Assembly2ConnectCell, newCell, 
                             TalsaNex.CurAssembly.Name, false,graphicGroup);
                     }
                     TalsaNex.IsPlacementCmd = false;
