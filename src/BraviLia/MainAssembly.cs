@@ -58,7 +58,7 @@ namespace BraviLia
         private string panelMode = string.Empty;
         private string relocateLocation = string.Empty;
 
-        private TalsaNexXmlPosts fsp = null;
+        private TalsaNexXmlPosts xmlPosts = null;
         private List<PostDef> xmlPostDefs = null;
         private SignAssembly EditAssembly = null;
         private bool IsAssemblyConfirmed = true;
@@ -124,9 +124,9 @@ namespace BraviLia
                     
                 }
 
-                this.fsp = new TalsaNexXmlPosts(SignsApp.appSettings.peltelinXmlDoc);
-                this.xmlPostDefs = this.fsp.GetPostDefs();
-                this.postDefFilter = this.fsp.GetPostDefs();
+                this.xmlPosts = new TalsaNexXmlPosts(SignsApp.appSettings.peltelinXmlDoc);
+                this.xmlPostDefs = this.xmlPosts.GetPostDefs();
+                this.postDefFilter = this.xmlPosts.GetPostDefs();
 
                 // The panel search list shows at most 10 definitions, both at start and when the
                 // filter is empty.
@@ -1334,10 +1334,10 @@ namespace BraviLia
                     {
                         // If the item wasn't found in post def filter, add it back in case someone
                         // made a bad selection.
-                        TalsaNexXmlPosts fsp = new TalsaNexXmlPosts();
+                        TalsaNexXmlPosts xmlPosts = new TalsaNexXmlPosts();
                         // This default lookup compares the state exactly, with case, unlike the
                         // "contains" tests used for sign type and option.
-                        string mount = fsp.GetPostDefaults.FirstOrDefault(x => x.state == TalsaNex.CurAssembly.Panels[0].State).mounting;
+                        string mount = xmlPosts.GetPostDefaults.FirstOrDefault(x => x.state == TalsaNex.CurAssembly.Panels[0].State).mounting;
                         if (!this.cbMounting.Items.Contains(mount))
                         {
                             this.cbMounting.Items.Add(mount);
@@ -1424,8 +1424,8 @@ namespace BraviLia
                     // default during confirmation or when the filtered list is empty.
                     if (!this.IsAssemblyConfirmed || this.cbSignType.Items.Count == 0)
                     {
-                        TalsaNexXmlPosts fsp = new TalsaNexXmlPosts();
-                        string sig = fsp.GetPostDefaults.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).signtype;
+                        TalsaNexXmlPosts xmlPosts = new TalsaNexXmlPosts();
+                        string sig = xmlPosts.GetPostDefaults.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).signtype;
                         if (!this.cbSignType.Items.Contains(sig))
                         {
                             this.cbSignType.Items.Add(sig);
@@ -1481,8 +1481,8 @@ namespace BraviLia
                     {
                         // If the item wasn't found in post def filter, add it back in case someone
                         // made a bad selection.
-                        TalsaNexXmlPosts fsp = new TalsaNexXmlPosts();
-                        var opt = fsp.GetPostDefaults.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).option;
+                        TalsaNexXmlPosts xmlPosts = new TalsaNexXmlPosts();
+                        var opt = xmlPosts.GetPostDefaults.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).option;
                         if (!this.cbOption.Items.Contains(opt))
                         {
                             this.cbOption.Items.Add(opt);
@@ -1575,8 +1575,8 @@ namespace BraviLia
                 }
                 else
                 {
-                    TalsaNexXmlPosts fsp = new TalsaNexXmlPosts();
-                    var posts = fsp.GetPostDefaults;
+                    TalsaNexXmlPosts xmlPosts = new TalsaNexXmlPosts();
+                    var posts = xmlPosts.GetPostDefaults;
                     string signtype = posts.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).signtype;
                     string payName = posts.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).payitemname;
                     string payItem = posts.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).payitemdesc;
@@ -1798,11 +1798,11 @@ namespace BraviLia
                         }
                     }
 
-                    TalsaNexXmlPosts fsp = new TalsaNexXmlPosts();
+                    TalsaNexXmlPosts xmlPosts = new TalsaNexXmlPosts();
                     // Picks the default installation for the first panel's state. The state is
                     // matched with a case-insensitive "contains" test, so the first default whose
                     // state contains that text wins.
-                    string installation = fsp.GetPostDefaults.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).installation;
+                    string installation = xmlPosts.GetPostDefaults.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).installation;
                     if (!this.cbInstallation.Items.Contains(installation))
                     {
                         this.cbInstallation.Items.Add(installation);
@@ -2792,7 +2792,7 @@ namespace BraviLia
                 // The filter is reset to every post definition so that a browsed assembly is not
                 // limited by the area and width filter left over from a previous assembly.
                 this.postDefFilter.Clear();
-                this.postDefFilter = this.fsp.GetPostDefs();
+                this.postDefFilter = this.xmlPosts.GetPostDefs();
 
                 if (this.cbAssemblies.SelectedItem == null)
                 {
