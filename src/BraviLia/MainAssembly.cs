@@ -744,13 +744,13 @@ namespace BraviLia
                     string cbApptext = this.cbApp.SelectedItem.ToString();
                     string cbClstext = this.cbClass.SelectedItem.ToString();
 
-                    IEnumerable<PanelDef> views;
-                    views = SignsApp.appSettings.GetPanelNameDefs(cbApptext, cbClstext);
+                    IEnumerable<PanelDef> panelDefs;
+                    panelDefs = SignsApp.appSettings.GetPanelNameDefs(cbApptext, cbClstext);
 
 
-                    foreach (PanelDef view in views)
+                    foreach (PanelDef panelDef in panelDefs)
                     {
-                        string combinestring = view.PanelName + " [" + view.PanelDesc + "]";
+                        string combinestring = panelDef.PanelName + " [" + panelDef.PanelDesc + "]";
 
                         lstnamedesc.Add(combinestring);
                     }
@@ -759,9 +759,9 @@ namespace BraviLia
                     // "A10".
                     lstnamedesc = lstnamedesc.OrderBy(x => x, new Common.Forms.NaturalStringComparer()).ToList();
 
-                    foreach (var view in lstnamedesc)
+                    foreach (var nameDesc in lstnamedesc)
                     {
-                        this.cbName.Items.Add(view);
+                        this.cbName.Items.Add(nameDesc);
                     }
                 }
 
@@ -814,7 +814,7 @@ namespace BraviLia
                     cbDesc = "[" + cbnameparts[1].Trim();
                 }
 
-                PanelDef view = SignsApp.appSettings.panelDefs.Find(a =>
+                PanelDef panelDef = SignsApp.appSettings.panelDefs.Find(a =>
                      (a.App.Trim() == this.cbApp.SelectedItem.ToString().Trim()) &&
                      (a.ClassName.Trim() == this.cbClass.SelectedItem.ToString().Trim()) &&
                      (a.PanelName.Trim() == cbNameText.Trim()));
@@ -827,13 +827,13 @@ namespace BraviLia
                     TalsaNex.CurPanel.PanelDescription = cbDesc;
                 }
 
-                if (view != null)
+                if (panelDef != null)
                 {
                     using (DispatcherProcessingDisabled disp = Dispatcher.DisableProcessing())
                     {
-                        foreach (var view2 in view.Sizes)
+                        foreach (var size in panelDef.Sizes)
                         {
-                            this.cbSize.Items.Add(view2);
+                            this.cbSize.Items.Add(size);
                         }
 
                         if (this.cbSize.Items.Count == 0)
@@ -2726,13 +2726,13 @@ namespace BraviLia
                 }
 
                 this.popupPostSearch.IsOpen = false;
-                PostDef panelDef = (PostDef)((ListViewItem)sender).Content;
-                this.cbInstallation.Text = panelDef.Installation;
-                this.cbMounting.Text = panelDef.Mounting;
-                this.cbPostState.Text = panelDef.State;
-                this.cbSignType.Text = panelDef.SignType;
-                this.cbOption.Text = panelDef.Option;
-                this.tbPayItem.Text = panelDef.PayName;
+                PostDef postDef = (PostDef)((ListViewItem)sender).Content;
+                this.cbInstallation.Text = postDef.Installation;
+                this.cbMounting.Text = postDef.Mounting;
+                this.cbPostState.Text = postDef.State;
+                this.cbSignType.Text = postDef.SignType;
+                this.cbOption.Text = postDef.Option;
+                this.tbPayItem.Text = postDef.PayName;
             }
             catch (Exception exc)
             {
