@@ -2851,8 +2851,7 @@ namespace BraviLia
                             sa.Panels[index].Units = pit.UnitOfMeasure;
                             sa.Panels[index].PanelRotation = pit.PanelRotation;
 
-                            SignPanel sp = new SignPanel();
-                            sp = sa.Panels[index];
+                            SignPanel sp = sa.Panels[index];
 
                             FieldSetters fieldSetters = new FieldSetters();
                             fieldSetters.SetFields(id, ref sp);
