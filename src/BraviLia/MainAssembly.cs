@@ -186,14 +186,14 @@ namespace BraviLia
                     themeURI = "pack://application:,,,/BraviLia;component/Forms/ThemeDark.xaml";
                 }
 
-                var ResourceDictionary = new ResourceDictionary { Source = new Uri(themeURI, UriKind.Absolute) };
+                var themeDictionary = new ResourceDictionary { Source = new Uri(themeURI, UriKind.Absolute) };
 
                 // Remove Old MergedDictionary and Add New One
                 this.Resources.MergedDictionaries.Clear();
-                this.Resources.MergedDictionaries.Add(ResourceDictionary);
+                this.Resources.MergedDictionaries.Add(themeDictionary);
 
                 // Set Alt+Tab Dropdown Panel Color
-                System.Windows.Application.Current.Resources.MergedDictionaries.Add(ResourceDictionary);
+                System.Windows.Application.Current.Resources.MergedDictionaries.Add(themeDictionary);
             }
                 
             catch (Exception oException)
@@ -209,12 +209,12 @@ namespace BraviLia
                 if (Common.ThemeUtility.IsWindowsInDarkMode())
                 {
                     
-                    var ResourceDictionary = new System.Windows.ResourceDictionary
+                    var themeDictionary = new System.Windows.ResourceDictionary
                     {
                         Source = new Uri("pack://application:,,,/BraviLia;component/Forms/ThemeDark.xaml", UriKind.Absolute)
                     };
 
-                    this.Resources.MergedDictionaries.Add(ResourceDictionary);
+                    this.Resources.MergedDictionaries.Add(themeDictionary);
                 }
              }
             catch (Exception exc)
