@@ -304,9 +304,9 @@ namespace BraviLia
 
             foreach (var sp in assembly.Panels)
             {
-                var value1 = string.Equals(sp.Location, location, System.StringComparison.OrdinalIgnoreCase);
-                var value2 = string.Equals(sp.BlockName, CellElement.Name, System.StringComparison.OrdinalIgnoreCase);
-                if (value1 && value2)
+                var locationMatches = string.Equals(sp.Location, location, System.StringComparison.OrdinalIgnoreCase);
+                var blockNameMatches = string.Equals(sp.BlockName, CellElement.Name, System.StringComparison.OrdinalIgnoreCase);
+                if (locationMatches && blockNameMatches)
                 {
                     return sp;
                 }
@@ -326,7 +326,7 @@ namespace BraviLia
             // When no matching panel is found the item type stays attached with no values set.
             Attach();
             var sa = TalsaNex.CurAssembly;
-            var sp = sa.Post;
+            var post = sa.Post;
             var sn = GetSignPanel();
             if (sn == null) { return; }
             PayItemNumber = sn.PayName;
@@ -336,8 +336,8 @@ namespace BraviLia
             // panel.
             if (sa.IsPanelOnly)
             {
-                PayItemNumber = sp.PayName;
-                PayItemDescription = sp.PayItem;
+                PayItemNumber = post.PayName;
+                PayItemDescription = post.PayItem;
             }
             UnitOfMeasure = "EA";
             panelApplication = sn.Application;
