@@ -60,14 +60,14 @@ namespace Common
             using (TextReader stream = new StreamReader(fullPath))
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(PayitemDatabase));
-                PayitemDatabase temp = (PayitemDatabase)serializer.Deserialize(stream);
+                PayitemDatabase database = (PayitemDatabase)serializer.Deserialize(stream);
                 if (_instance == null)
                 {
-                    _instance = temp;
+                    _instance = database;
                 }
                 else
                 {
-                    _instance.GetSignalization().Categories.AddRange(temp.GetSignalization().Categories);
+                    _instance.GetSignalization().Categories.AddRange(database.GetSignalization().Categories);
                 }
             }
         }
@@ -124,4 +124,4 @@ namespace Common
         }
 
     } // end of PayitemDatabase class
-} // end of namespace BraviLia
+} // end of namespace Common
