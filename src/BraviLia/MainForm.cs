@@ -15,7 +15,7 @@ namespace BraviLia
     /// </summary>
     public class MainForm : Bentley.MstnPlatformNET.WinForms.Adapter
     {
-        public MainAssembly mna;
+        public MainAssembly mainAssembly;
         public ToolboxLabel toolBoxLabel;
         public ToolboxOther toolBoxOther;
         public ToolboxSettings toolBoxSettings;
@@ -40,14 +40,14 @@ namespace BraviLia
                 this.AutoOpen = false;
 
 
-                mna = new MainAssembly();
+                mainAssembly = new MainAssembly();
                 toolBoxLabel = new ToolboxLabel();
                 toolBoxOther= new ToolboxOther();
                 // ToolboxSettings receives this form, so it can reach tabMain and the other public
                 // members.
                 toolBoxSettings = new ToolboxSettings(this);
 
-                eHostAC.Child = mna;
+                eHostAC.Child = mainAssembly;
                 eHostAC.Visible = true;
                 eHostLabels.Child = toolBoxLabel;
                 eHostLabels.Visible = true;
