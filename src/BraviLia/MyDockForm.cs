@@ -20,8 +20,7 @@ namespace BraviLia
 
         public MyDockForm()
         {
-            MainAssembly mna = new MainAssembly();
-            this.Content = mna;
+            this.Content = new MainAssembly();
 
             this.Title = "Dockable Window";
             // Attaches to the host with a 100x100 initial size before the window is shown.
