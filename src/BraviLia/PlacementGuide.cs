@@ -229,10 +229,8 @@ namespace BraviLia
                 }
                 // Non-relative panels and posts are turned to match the view rotation before being
                 // moved to the pick.
-                Transform3d t = Transforms.ViewRotation(View);
-                newCell.Transform(t);
-                Transform3d t1 = oMSApp.Transform3dFromPoint3d(ref Point);
-                newCell.Transform(t1);
+                newCell.Transform(Transforms.ViewRotation(View));
+                newCell.Transform(oMSApp.Transform3dFromPoint3d(ref Point));
                
 
                 newCell.Redraw(DrawMode);
@@ -507,10 +505,8 @@ namespace BraviLia
                        oMSApp.Point3dZero() //instead of the center of cell .............
                        ));
                 }
-                Transform3d t = Transforms.ViewRotation(View);
-                newCell.Transform(t);
-                Transform3d t1 = oMSApp.Transform3dFromPoint3d(ref Point);
-                newCell.Transform(t1);
+                newCell.Transform(Transforms.ViewRotation(View));
+                newCell.Transform(oMSApp.Transform3dFromPoint3d(ref Point));
 
                 newCell.Redraw(DrawMode);
                 //***************************************
