@@ -58,7 +58,7 @@ namespace BraviLia
         private string panelMode = string.Empty;
         private string relocateLocation = string.Empty;
 
-        private TalsaNexXmlPosts fsp = null;
+        private TalsaNexXmlPosts xmlPosts = null;
         private List<PostDef> xmlPostDefs = null;
         private SignAssembly EditAssembly = null;
         private bool IsAssemblyConfirmed = true;
@@ -124,9 +124,9 @@ namespace BraviLia
                     
                 }
 
-                this.fsp = new TalsaNexXmlPosts(SignsApp.appSettings.peltelinXmlDoc);
-                this.xmlPostDefs = this.fsp.GetPostDefs();
-                this.postDefFilter = this.fsp.GetPostDefs();
+                this.xmlPosts = new TalsaNexXmlPosts(SignsApp.appSettings.peltelinXmlDoc);
+                this.xmlPostDefs = this.xmlPosts.GetPostDefs();
+                this.postDefFilter = this.xmlPosts.GetPostDefs();
 
                 // The panel search list shows at most 10 definitions, both at start and when the
                 // filter is empty.
@@ -186,14 +186,14 @@ namespace BraviLia
                     themeURI = "pack://application:,,,/BraviLia;component/Forms/ThemeDark.xaml";
                 }
 
-                var ResourceDictionary = new ResourceDictionary { Source = new Uri(themeURI, UriKind.Absolute) };
+                var themeDictionary = new ResourceDictionary { Source = new Uri(themeURI, UriKind.Absolute) };
 
                 // Remove Old MergedDictionary and Add New One
                 this.Resources.MergedDictionaries.Clear();
-                this.Resources.MergedDictionaries.Add(ResourceDictionary);
+                this.Resources.MergedDictionaries.Add(themeDictionary);
 
                 // Set Alt+Tab Dropdown Panel Color
-                System.Windows.Application.Current.Resources.MergedDictionaries.Add(ResourceDictionary);
+                System.Windows.Application.Current.Resources.MergedDictionaries.Add(themeDictionary);
             }
                 
             catch (Exception oException)
@@ -209,12 +209,12 @@ namespace BraviLia
                 if (Common.ThemeUtility.IsWindowsInDarkMode())
                 {
                     
-                    var ResourceDictionary = new System.Windows.ResourceDictionary
+                    var themeDictionary = new System.Windows.ResourceDictionary
                     {
                         Source = new Uri("pack://application:,,,/BraviLia;component/Forms/ThemeDark.xaml", UriKind.Absolute)
                     };
 
-                    this.Resources.MergedDictionaries.Add(ResourceDictionary);
+                    this.Resources.MergedDictionaries.Add(themeDictionary);
                 }
              }
             catch (Exception exc)
@@ -744,13 +744,13 @@ namespace BraviLia
                     string cbApptext = this.cbApp.SelectedItem.ToString();
                     string cbClstext = this.cbClass.SelectedItem.ToString();
 
-                    IEnumerable<PanelDef> views;
-                    views = SignsApp.appSettings.GetPanelNameDefs(cbApptext, cbClstext);
+                    IEnumerable<PanelDef> panelDefs;
+                    panelDefs = SignsApp.appSettings.GetPanelNameDefs(cbApptext, cbClstext);
 
 
-                    foreach (PanelDef view in views)
+                    foreach (PanelDef panelDef in panelDefs)
                     {
-                        string combinestring = view.PanelName + " [" + view.PanelDesc + "]";
+                        string combinestring = panelDef.PanelName + " [" + panelDef.PanelDesc + "]";
 
                         lstnamedesc.Add(combinestring);
                     }
@@ -759,9 +759,9 @@ namespace BraviLia
                     // "A10".
                     lstnamedesc = lstnamedesc.OrderBy(x => x, new Common.Forms.NaturalStringComparer()).ToList();
 
-                    foreach (var view in lstnamedesc)
+                    foreach (var nameDesc in lstnamedesc)
                     {
-                        this.cbName.Items.Add(view);
+                        this.cbName.Items.Add(nameDesc);
                     }
                 }
 
@@ -814,7 +814,7 @@ namespace BraviLia
                     cbDesc = "[" + cbnameparts[1].Trim();
                 }
 
-                PanelDef view = SignsApp.appSettings.panelDefs.Find(a =>
+                PanelDef panelDef = SignsApp.appSettings.panelDefs.Find(a =>
                      (a.App.Trim() == this.cbApp.SelectedItem.ToString().Trim()) &&
                      (a.ClassName.Trim() == this.cbClass.SelectedItem.ToString().Trim()) &&
                      (a.PanelName.Trim() == cbNameText.Trim()));
@@ -827,13 +827,13 @@ namespace BraviLia
                     TalsaNex.CurPanel.PanelDescription = cbDesc;
                 }
 
-                if (view != null)
+                if (panelDef != null)
                 {
                     using (DispatcherProcessingDisabled disp = Dispatcher.DisableProcessing())
                     {
-                        foreach (var view2 in view.Sizes)
+                        foreach (var size in panelDef.Sizes)
                         {
-                            this.cbSize.Items.Add(view2);
+                            this.cbSize.Items.Add(size);
                         }
 
                         if (this.cbSize.Items.Count == 0)
@@ -1334,10 +1334,10 @@ namespace BraviLia
                     {
                         // If the item wasn't found in post def filter, add it back in case someone
                         // made a bad selection.
-                        TalsaNexXmlPosts fsp = new TalsaNexXmlPosts();
+                        TalsaNexXmlPosts xmlPosts = new TalsaNexXmlPosts();
                         // This default lookup compares the state exactly, with case, unlike the
                         // "contains" tests used for sign type and option.
-                        string mount = fsp.GetPostDefaults.FirstOrDefault(x => x.state == TalsaNex.CurAssembly.Panels[0].State).mounting;
+                        string mount = xmlPosts.GetPostDefaults.FirstOrDefault(x => x.state == TalsaNex.CurAssembly.Panels[0].State).mounting;
                         if (!this.cbMounting.Items.Contains(mount))
                         {
                             this.cbMounting.Items.Add(mount);
@@ -1424,8 +1424,8 @@ namespace BraviLia
                     // default during confirmation or when the filtered list is empty.
                     if (!this.IsAssemblyConfirmed || this.cbSignType.Items.Count == 0)
                     {
-                        TalsaNexXmlPosts fsp = new TalsaNexXmlPosts();
-                        string sig = fsp.GetPostDefaults.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).signtype;
+                        TalsaNexXmlPosts xmlPosts = new TalsaNexXmlPosts();
+                        string sig = xmlPosts.GetPostDefaults.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).signtype;
                         if (!this.cbSignType.Items.Contains(sig))
                         {
                             this.cbSignType.Items.Add(sig);
@@ -1481,8 +1481,8 @@ namespace BraviLia
                     {
                         // If the item wasn't found in post def filter, add it back in case someone
                         // made a bad selection.
-                        TalsaNexXmlPosts fsp = new TalsaNexXmlPosts();
-                        var opt = fsp.GetPostDefaults.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).option;
+                        TalsaNexXmlPosts xmlPosts = new TalsaNexXmlPosts();
+                        var opt = xmlPosts.GetPostDefaults.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).option;
                         if (!this.cbOption.Items.Contains(opt))
                         {
                             this.cbOption.Items.Add(opt);
@@ -1575,8 +1575,8 @@ namespace BraviLia
                 }
                 else
                 {
-                    TalsaNexXmlPosts fsp = new TalsaNexXmlPosts();
-                    var posts = fsp.GetPostDefaults;
+                    TalsaNexXmlPosts xmlPosts = new TalsaNexXmlPosts();
+                    var posts = xmlPosts.GetPostDefaults;
                     string signtype = posts.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).signtype;
                     string payName = posts.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).payitemname;
                     string payItem = posts.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).payitemdesc;
@@ -1798,11 +1798,11 @@ namespace BraviLia
                         }
                     }
 
-                    TalsaNexXmlPosts fsp = new TalsaNexXmlPosts();
+                    TalsaNexXmlPosts xmlPosts = new TalsaNexXmlPosts();
                     // Picks the default installation for the first panel's state. The state is
                     // matched with a case-insensitive "contains" test, so the first default whose
                     // state contains that text wins.
-                    string installation = fsp.GetPostDefaults.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).installation;
+                    string installation = xmlPosts.GetPostDefaults.FirstOrDefault(x => x.state.ToLower().Contains(TalsaNex.CurAssembly.Panels[0].State.ToLower())).installation;
                     if (!this.cbInstallation.Items.Contains(installation))
                     {
                         this.cbInstallation.Items.Add(installation);
@@ -2726,13 +2726,13 @@ namespace BraviLia
                 }
 
                 this.popupPostSearch.IsOpen = false;
-                PostDef panelDef = (PostDef)((ListViewItem)sender).Content;
-                this.cbInstallation.Text = panelDef.Installation;
-                this.cbMounting.Text = panelDef.Mounting;
-                this.cbPostState.Text = panelDef.State;
-                this.cbSignType.Text = panelDef.SignType;
-                this.cbOption.Text = panelDef.Option;
-                this.tbPayItem.Text = panelDef.PayName;
+                PostDef postDef = (PostDef)((ListViewItem)sender).Content;
+                this.cbInstallation.Text = postDef.Installation;
+                this.cbMounting.Text = postDef.Mounting;
+                this.cbPostState.Text = postDef.State;
+                this.cbSignType.Text = postDef.SignType;
+                this.cbOption.Text = postDef.Option;
+                this.tbPayItem.Text = postDef.PayName;
             }
             catch (Exception exc)
             {
@@ -2792,7 +2792,7 @@ namespace BraviLia
                 // The filter is reset to every post definition so that a browsed assembly is not
                 // limited by the area and width filter left over from a previous assembly.
                 this.postDefFilter.Clear();
-                this.postDefFilter = this.fsp.GetPostDefs();
+                this.postDefFilter = this.xmlPosts.GetPostDefs();
 
                 if (this.cbAssemblies.SelectedItem == null)
                 {
@@ -2851,8 +2851,7 @@ namespace BraviLia
                             sa.Panels[index].Units = pit.UnitOfMeasure;
                             sa.Panels[index].PanelRotation = pit.PanelRotation;
 
-                            SignPanel sp = new SignPanel();
-                            sp = sa.Panels[index];
+                            SignPanel sp = sa.Panels[index];
 
                             FieldSetters fieldSetters = new FieldSetters();
                             fieldSetters.SetFields(id, ref sp);
@@ -3301,14 +3300,14 @@ namespace BraviLia
 
         private void ButtonPayItem_Click(object sender, RoutedEventArgs e)
         {
-            PayItemDatabaseWindow temp = new PayItemDatabaseWindow("Signing");
-            temp.ShowDialog();
+            PayItemDatabaseWindow dialog = new PayItemDatabaseWindow("Signing");
+            dialog.ShowDialog();
             // Post pay fields change only when the dialog was accepted with a pay item (OK on a
             // category node leaves none selected).
-            if (temp.DialogResult == true && temp.SelectedPayItem2 != null)
+            if (dialog.DialogResult == true && dialog.SelectedPayItemData != null)
             {
-                TalsaNex.CurAssembly.Post.PayItem = temp.SelectedPayItem2.attributes.Description;
-                TalsaNex.CurAssembly.Post.PayName = temp.SelectedPayItem2.attributes.Id;
+                TalsaNex.CurAssembly.Post.PayItem = dialog.SelectedPayItemData.attributes.Description;
+                TalsaNex.CurAssembly.Post.PayName = dialog.SelectedPayItemData.attributes.Id;
             }
 
         }
