@@ -113,7 +113,7 @@ namespace BraviLia
                 
                 if (TalsaNex.CurrentAlignment as Bentley.CifNET.SDK.ConsensusItem == null)
                 {
-                    Common.LogUtility.LogError("m_al is null");
+                    Common.LogUtility.LogError("CurrentAlignment is null");
                 }
 
                 if (TalsaNex.CurrentAlignment as Bentley.CifNET.SDK.ConsensusItem == null)
